@@ -1,0 +1,51 @@
+namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver {
+    public enum ReceiverModuleEvent { 
+        All = 0, 
+        Trigger1 = 1, 
+        Trigger2 = 2, 
+        Trigger3 = 3, 
+        Trigger4 = 4, 
+        Trigger5 = 5, 
+        Trigger6 = 6, 
+        Trigger7 = 7, 
+        Trigger8 = 8, 
+        User1 = 101, 
+        User2 = 102, 
+        User3 = 103, 
+        User4 = 104, 
+
+        // Wfa Marker Events
+        Timer1Expired = 201, 
+        Timer2Expired = 202, 
+        Timer3Expired = 203, 
+        Timer4Expired = 204, 
+        Tagged1 = 205, 
+        Ovld1 = 206, 
+        Done1 = 207, 
+        RunState1 = 208, 
+        TrigState1 = 209, 
+        IdleState1 = 210, 
+        Tagged0 = 211, 
+        Ovld0 = 212, 
+        Done0 = 213, 
+        RunState0 = 214, 
+        TrigState0 = 215, 
+        IdleState0 = 216, 
+        Stall = 217, 
+        FlashError = 218, 
+        User = 219, 
+
+        // Backpack Events
+        Sync = 220, 
+        FeldStat = 221, 
+        FeldDcm = 222, 
+        FeldInPll = 223, 
+        FeldPll = 224, 
+        AdcOvld = 225, 
+        AdcDrop = 226, 
+        // Source Events
+        UserEvent2 = 227, 
+        SchedDet = 228,
+        RfFlashError = 229,
+    }
+}

@@ -1,0 +1,47 @@
+using System.Reflection;
+
+namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver {
+    [Obfuscation(Exclude = true)]
+    public enum ReceiverSlugABusNode {
+        N5_3VA_R                 = 0x215,
+        P5_4VA_A                 = 0x235, 
+        P5_4VA_R                 = 0x255,  
+        P5_4VA_S                 = 0x275,  
+        N5_3VA_A                 = 0x295,  
+        P6_5VA_R                 = 0x2b5,  
+        N5_3VA_S                 = 0x2d5,  
+        P15VA_R                  = 0x2f5,  
+        P15VA_A                  = 0x315, 
+        P15VA_S                  = 0x335,  
+        N15VA_R                  = 0x355, 
+        N15VA_S                  = 0x375,  
+        N15VA_A                  = 0x395,  
+        P3_6VA_R                 = 0x3b5, 
+        P3_6VA_S                 = 0x3d5, 
+        P3_6VA_A                 = 0x3f5,  
+        TEMP_SENSOR              = 0x415,    
+        P3_6VA_REF               = 0x435, 
+        P12V_PXI                 = 0x455, 
+        P3_3V_PXI                = 0x475, 
+        Current12V_PXI_2         = 0x495, 
+        Current3_3V_PXI_1        = 0x4b5,  
+        Current3_3V_PXI_2        = 0x4d5,  
+        Current12V_PXI_1         = 0x4f5,
+        DC_P3_3VD_2LO_PLL        = 0x010,
+        DC_P5VA_2LO_VCCCP_PLL    = 0x011,
+        DC_P5VA_2LO_VCC1_PLL     = 0x012,
+        DC_P15VA_DIV3            = 0x013,
+        DC_P3_3VD_FPGA           = 0x014,
+        DC_FROM_PWR              = 0x015,
+        DC_P4_8VA_RF_DEC         = 0x016, 
+        DC_GND                   = 0x017, 
+        DC_P1_2VD_FPGA           = 0x018, 
+        DC_N15VA_DIV3            = 0x019,
+        DC_P3_3VD_1LO_PLL        = 0x01a, 
+        DC_P3_3VA_1LO_PLL        = 0x01b, 
+        DC_P5VA_1LO_CP           = 0x01c, 
+        DC_2LO_PWR               = 0x01d, 
+        DC_N3_3VA                = 0x01e,  
+        DC_A_TEMP                = 0x01f
+    }
+}

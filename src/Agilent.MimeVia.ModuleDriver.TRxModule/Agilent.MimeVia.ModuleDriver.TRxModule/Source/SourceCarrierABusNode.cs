@@ -1,0 +1,40 @@
+using System.Reflection;
+
+namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source {
+    [Obfuscation(Exclude = true)]
+    public enum SourceCarrierABusNode {
+        Analog_n5V                  = 0x00,
+        Analog_1_8V                 = 0x01,
+        Digital_1_2V                = 0x02,
+        RfABus                      = 0x03,  
+        Analog_10V                  = 0x04, 
+        Analog_12V                  = 0x05,  
+        Digital_1V                  = 0x06,  
+        Analog_5V                   = 0x07, 
+        BackPlane_3_3V              = 0x08,  
+        Analog_3_3V                 = 0x09,  
+        Analog_1_2V                 = 0x0A,  
+        Digital_1_8V                = 0x0B,  
+        Analog_1V                   = 0x0C,  
+        DCOM                        = 0x0D, 
+        Digital_2_5V                = 0x0E,  
+        Analog_n10V                 = 0x0F, 
+        IQDacCommonModeI            = 0x10,  
+        Trigger1Threshold           = 0x11,  
+        IQDacQP                     = 0x12, 
+        IQDacQN                     = 0x13, 
+        IQDacCommonModeQ            = 0x14,
+        Trigger0Threshold           = 0x15,   
+        Reference_5V                = 0x16,  
+        Termination_0_9V            = 0x17,  
+        ACOM                        = 0x18, 
+        Trigger0Input               = 0x19,  
+        Trigger1Input               = 0x1A, 
+        FrontPanelSync              = 0x1B,   
+        IQDacIP                     = 0x1C, 
+        IQDacIN                     = 0x1D,
+        Backplane_12A               = 0x1E,  
+        Backplane_3_3A              = 0x1F,  
+        PhaseDetect                 = 0x20,   
+    }
+}

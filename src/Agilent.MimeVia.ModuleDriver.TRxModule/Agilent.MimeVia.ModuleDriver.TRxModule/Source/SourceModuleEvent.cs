@@ -1,0 +1,33 @@
+namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source {
+    public enum SourceModuleEvent { 
+        All = 0, 
+        Trigger1 = 1, 
+        Trigger2 = 2, 
+        Trigger3 = 3, 
+        Trigger4 = 4, 
+        Trigger5 = 5, 
+        Trigger6 = 6, 
+        Trigger7 = 7, 
+        Trigger8 = 8, 
+        User1 = 101, 
+        User2 = 102, 
+        User3 = 103, 
+        User4 = 104, 
+        Timer1Expired = 201, 
+        Timer2Expired = 202, 
+        Timer3Expired = 203, 
+        Timer4Expired = 204, 
+        SyncTrig = 205, 
+        SyncRun = 206, 
+        SyncIdle = 207, 
+        Sync = 208, 
+        Stop = 209, 
+        Pause = 210,
+        Arm = 211,
+        BbgUser0 = 212,
+        BbgUser1 = 213,
+        Stall = 214,
+        FeldStat = 215,
+        AecStall = 216
+    }
+}

@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver;
+
+namespace Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Receiver {
+    //FeGainDataComputation
+    internal class FeGainDataComputation : FeGainDataComputationBase {
+        private int NOISE_FIGURE_START_BAND = 12;
+        private int GPSA_START_BAND = 12 + 26;
+        private Dictionary<string, List<Point>> _nfDiffer;
+        private Dictionary<string, List<Point>> _gpsaDiffer;
+        private int LAST_BAND = 12 + 26 + 8;
+
+
+        internal FeGainDataComputation(int nfband, int gpsaband, int total) {
+            NOISE_FIGURE_START_BAND = nfband;
+            GPSA_START_BAND = gpsaband;
+            LAST_BAND = total;
+        }
+        protected override void Prepare() {
+            Dictionary<string, List<Point>> normalRefList = null;
+            if (NOISE_FIGURE_START_BAND > 0) {
+                // nf
+                normalRefList = GetReferenceList(ReferenceList, 0, NOISE_FIGURE_START_BAND);
+                if (SaveFile) {
+                    Save("ref_normal", normalRefList);
+                }
+            }
+            Dictionary<string, List<Point>> nfRefList = GetReferenceList(ReferenceList, NOISE_FIGURE_START_BAND, GPSA_START_BAND);
+            if (SaveFile) {
+                Save("ref_nf", nfRefList);
+            }
+            // gpsa
+            Dictionary<string, List<Point>> gpsaRefList = GetReferenceList(ReferenceList, GPSA_START_BAND, LAST_BAND);
+            if (SaveFile) {
+                Save("ref_gpsa", gpsaRefList);
+            }
+            if (normalRefList != null) {
+                _nfDiffer = GetDiffer(nfRefList, normalRefList);
+                if (SaveFile) {
+                    Save("diff_nf", _nfDiffer);
+                }
+            }
+            _gpsaDiffer = GetDiffer(gpsaRefList, normalRefList);
+
+            if (SaveFile) {
+                Save("dif_gpsa", _gpsaDiffer);
+            }
+        }
+
+        public override List<FEGain> Handle(List<FEGain> fegainList) {
+            if (fegainList.Max(em => em.PointList.Max(el => el.band)) < NOISE_FIGURE_START_BAND - 1) {
+                return fegainList;
+            }
+            List<FEGain> ret = CloneList<FEGain>(fegainList, true);
+            Dictionary<string, List<Point>> portList = GetPortListFromFeGain(ret, 0, NOISE_FIGURE_START_BAND);
+            if (SaveFile) {
+                Save(FileName + "_port_normal", portList);
+            }
+
+            Dictionary<string, List<Point>> portList_nf = new Dictionary<string, List<Point>>();
+            for (int i = 0; i < _handlingState.GetLength(0); i++) {
+                if (portList.ContainsKey(_handlingState[i, 0]) && _nfDiffer.ContainsKey(_handlingState[i, 1])) {
+                    portList_nf[_handlingState[i, 0]] = ComputeWholeList(_nfDiffer[_handlingState[i, 1]], portList[_handlingState[i, 0]], operation.plus);
+                }
+            }
+            if (SaveFile) {
+                Save(FileName + "_port_nf", portList_nf);
+            }
+            Dictionary<string, List<Point>> portList_gpsa = new Dictionary<string, List<Point>>();
+            for (int i = 0; i < _handlingState.GetLength(0); i++) {
+                if (portList.ContainsKey(_handlingState[i, 0]) && _gpsaDiffer.ContainsKey(_handlingState[i, 1])) {
+                    portList_gpsa[_handlingState[i, 0]] = ComputeWholeList(_gpsaDiffer[_handlingState[i, 1]], portList[_handlingState[i, 0]], operation.plus);
+                }
+            }
+            if (SaveFile) {
+                Save(FileName + "_port_gpsa", portList_gpsa);
+            }
+            if (SaveFile) {
+                ListFeGainSaveUtil.WriteFeGainStateDataToCSV(null, FileName + "_port_original", ret, "RfResponseCal", FileName);
+            }
+            foreach (string state in _needHandleState) {
+                bool onOff;
+                int index = RfResponseUtility.FeGainStateToIndex(RxFeGainStateUtil.ToIntFeGainState(state, out onOff), onOff);
+                if (index < ret.Count && portList_nf.ContainsKey(state) && portList_gpsa.ContainsKey(state)) {
+                    if (ret[index].PointList.Any(em => em.band >= NOISE_FIGURE_START_BAND)) {
+                        ret[index].PointList.RemoveAll(em => em.band >= NOISE_FIGURE_START_BAND);
+                    }
+                    ret[index].PointList.AddRange(portList_nf[state]);
+                    ret[index].PointList.AddRange(portList_gpsa[state]);
+                }
+            }
+            if (SaveFile) {
+                ListFeGainSaveUtil.WriteFeGainStateDataToCSV(null, FileName + "_port_after", ret, "RfResponseCal", FileName);
+            }
+
+            for (int i = 0; i < ret.Count; i++) {
+                string state = RfResponseUtility.FeGainIndexToStringState(i);
+                if (!_needHandleState.Contains(state)) {
+                    int anotherIndex = StateReflect(i);
+                    ret[i].PointList.Clear();
+                    ret[i].PointList.AddRange(CloneList<Point>(ret[anotherIndex].PointList));
+                }
+            }
+            if (SaveFile) {
+                ListFeGainSaveUtil.WriteFeGainStateDataToCSV(null, FileName + "_port_final", ret, "RfResponseCal", FileName);
+            }
+            return ret;
+        }
+
+        protected override int BandReflect(int bandin) {
+            int ret = -1;
+            switch (bandin) {
+                case 0:
+                case 1:
+                case 2:
+                case 3:
+                case 4:
+                case 5:
+                case 6:
+                case 7:
+                case 8:
+                case 9:
+                case 10:
+                case 11:
+                    ret = bandin;
+                    break;
+                case 12:
+                    ret = 0;
+                    break;
+                case 13:
+                    ret = 1;
+                    break;
+                case 14:
+                    ret = 2;
+                    break;
+                case 15:
+                    ret = 3;
+                    break;
+                case 16:
+                case 17:
+                case 18:
+                case 19:
+                case 20:
+                case 21:
+                    ret = 4;
+                    break;
+                case 22:
+                case 23:
+                case 24:
+                case 25:
+                case 26:
+                    ret = 5;
+                    break;
+                case 27:
+                    ret = 6;
+                    break;
+                case 28:
+                case 29:
+                    ret = 7;
+                    break;
+                case 30:
+                case 31:
+                    ret = 8;
+                    break;
+                case 32:
+                    ret = 9;
+                    break;
+                case 33:
+                case 34:
+                case 35:
+                case 36:
+                case 37:
+                    ret = 10;
+                    break;
+                case 38:
+                    ret = 0;
+                    break;
+                case 39:
+                    ret = 1;
+                    break;
+                case 40:
+                    ret = 2;
+                    break;
+                case 41:
+                    ret = 4;
+                    break;
+                case 42:
+                    ret = 5;
+                    break;
+                case 43:
+                    ret = 7;
+                    break;
+                case 44:
+                    ret = 9;
+                    break;
+                case 45:
+                    ret = 10;
+                    break;
+                default:
+                    ret = -1;
+                    break;
+            }
+            return ret;
+        }
+    }
+}

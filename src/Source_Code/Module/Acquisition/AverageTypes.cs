@@ -1,0 +1,11 @@
+namespace Agilent.MimeVia.ModuleDriver.TRxModule.Acquisition
+{
+    public enum AverageTypes
+    {
+        None,
+        RmsCounted,
+        PeakCounted,
+        RmsDuration,
+        PeakDuration,
+    }
+}

@@ -1,0 +1,12 @@
+namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
+{
+    [System.Reflection.Obfuscation(Exclude = true)]
+    enum FeldsparBuf
+    {
+        GateA,
+        GateB,
+        Filter1,
+        Filter2,
+        StateStatus
+    }
+}

@@ -1,0 +1,3 @@
+namespace Agilent.ModularInstruments.M9214.MoonstoneAPI {
+    internal delegate void MemoryMoveDelegate(int srcAddr, int dstAddr, int length);
+}
