@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI;
-using Agilent.ModularInstruments.M9214.MoonstoneAPI.Enums;
 
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation

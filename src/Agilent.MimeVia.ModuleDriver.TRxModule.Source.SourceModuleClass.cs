@@ -12,21 +12,13 @@ using Agilent.ModularInstruments.Trigger;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI;
 using Agilent.ModularInstruments.Core.Platform;
 using Agilent.ModularInstruments.Core.License;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Constraint;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Execution;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Tree;
 using Agilent.MimeVia.ModuleDriver.Core;
 using Agilent.MimeVia.ModuleDriver.Core.Firmware;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Digital;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio.BaseClass;
-using EventBF_Mod = Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator.EventBF_Mod;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Calibration.Rfio;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio.Rffc5072;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
 {

@@ -6,7 +6,6 @@ using Agilent.ModularInstruments.Core.Utility;
 using Agilent.MimeVia.ModuleDriver.Core;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio.BaseClass;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source

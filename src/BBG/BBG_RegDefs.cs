@@ -7,6 +7,47 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG
 {
     internal class BBG_RegDefs
     {
+        #region Carrier register indexes (RegArrayCarrier positions, see CarrierReg_BBG)
+        internal const int Cntrl = (int)CarrierReg_BBG.Control;
+        internal const int MuxEnable = (int)CarrierReg_BBG.MuxEnable;
+        internal const int MuxPause = (int)CarrierReg_BBG.MuxPause;
+        internal const int MuxFlow = (int)CarrierReg_BBG.MuxFlow;
+        internal const int ControlStreamReg = (int)CarrierReg_BBG.ControlStreamReg;
+        internal const int Resume = (int)CarrierReg_BBG.Resume;
+        internal const int Event = (int)CarrierReg_BBG.Resume;
+        internal const int SignalSelect0 = (int)CarrierReg_BBG.SignalSelect0;
+        internal const int SignalSelect1 = (int)CarrierReg_BBG.SignalSelect1;
+        internal const int SyncControl = (int)CarrierReg_BBG.SyncControl;
+        internal const int SyncConfig = (int)CarrierReg_BBG.SyncConfig;
+        internal const int FeldsparMarkerMask = (int)CarrierReg_BBG.FeldsparMarkerMask;
+        internal const int FeldsparMarkDelayA = (int)CarrierReg_BBG.FeldsparMarkDelayA;
+        internal const int FeldsparMarkDelayB = (int)CarrierReg_BBG.FeldsparMarkDelayB;
+        internal const int DacConstant = (int)CarrierReg_BBG.DacConstant;
+        internal const int CommonModeOutSetup = (int)CarrierReg_BBG.CommonModeOutSetup;
+        internal const int DacCntrl = (int)CarrierReg_BBG.DacCntrl;
+        internal const int DacICntrl = (int)CarrierReg_BBG.DacICntrl;
+        internal const int DacAux1Cntrl = (int)CarrierReg_BBG.DacAux1Cntrl;
+        internal const int DacQCntrl = (int)CarrierReg_BBG.DacQCntrl;
+        internal const int DacAux2Cntrl = (int)CarrierReg_BBG.DacAux2Cntrl;
+        internal const int Trigger1Delay = (int)CarrierReg_BBG.Trigger1Delay;
+        internal const int Trigger2Delay = (int)CarrierReg_BBG.Trigger2Delay;
+        internal const int Trigger3Delay = (int)CarrierReg_BBG.Trigger3Delay;
+        internal const int Trigger4Delay = (int)CarrierReg_BBG.Trigger4Delay;
+        internal const int DramConfig0 = (int)CarrierReg_BBG.DramConfig0;
+        internal const int DramConfig1 = (int)CarrierReg_BBG.DramConfig1;
+        internal const int DramConfig2 = (int)CarrierReg_BBG.DramConfig2;
+        internal const int DramConfig3 = (int)CarrierReg_BBG.DramConfig3;
+        internal const int DramConfig4 = (int)CarrierReg_BBG.DramConfig4;
+        internal const int FeldsparPllCore = (int)CarrierReg_BBG.FeldsparPLLcore;
+        internal const int FeldsparPllLvds = (int)CarrierReg_BBG.FeldsparPLLlvds;
+        internal const int FeldsparPllDefaults = (int)CarrierReg_BBG.FeldsparPLLdefaults;
+        internal const int Dma3Control4 = (int)CarrierReg_BBG.Dma3Control4;
+        internal const int Error = (int)CarrierReg_BBG.Error;
+        internal const int ErrorMask = (int)CarrierReg_BBG.ErrorMask;
+        internal const int SlugFlashCmd = (int)CarrierReg_BBG.SlugFlashCmd;
+        internal const int LedBlink = (int)CarrierReg_BBG.LedBlink;
+        #endregion
+
 
         internal RegDef[] RegDefs_BBG
         {

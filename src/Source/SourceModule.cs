@@ -17,8 +17,6 @@ using Agilent.ModularInstruments.Source;
 using Agilent.ModularInstruments.Source.Fpgas;
 using Agilent.CalTest.ModuleCommon.Data;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Triggering;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Events;
 
 using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
 using System.Data;
@@ -109,7 +107,6 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
         SoftwareLatchPropertyBacking m_EnableHmc833RefSelectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("EnableHmc833RefSelection", typeof(SourceModule), false);
         SoftwareLatchPropertyBacking m_resetTransceiverSoftwareLatch = SoftwareLatchPropertyBacking.Register("ResetTransceiver", typeof(SourceModule), 0);
         SoftwareLatchPropertyBacking m_Use128TapsFilterSoftwareLatch = SoftwareLatchPropertyBacking.Register("Use128TapsFilter", typeof(SourceModule), false);
-        bool m_Use128TapsFilter = true;
         SoftwareLatchPropertyBacking m_HDLoopBackSoftwareLatch = SoftwareLatchPropertyBacking.Register("HDLoopBack", typeof(SourceModule), 0);
         SoftwareLatchPropertyBacking m_HDLoopBackInitSoftwareLatch = SoftwareLatchPropertyBacking.Register("HDLoopBackInit", typeof(SourceModule), 0);
         internal SoftwareLatchPropertyBacking m_DumpLatchValuesSoftwareLatch = SoftwareLatchPropertyBacking.Register("DumpLatchValues", typeof(SourceModule), 0);

@@ -137,6 +137,15 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
         CancelAlignIn,
     }
 
+    /// <summary>
+    /// Trigger-register commands that latch the Feldspar state or status registers into the state buffer.
+    /// </summary>
+    enum Trig_Fields
+    {
+        GrabState = TrigBF_fs.StartStateOutput,
+        GrabStatusRegValues = TrigBF_fs.StartStatusOutput,
+    }
+
     [System.Reflection.Obfuscation(Exclude = true)]
     enum UsrCk_CountBF
     {

@@ -318,13 +318,13 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
         {
             m_FieldList = new FieldList();
         }
-        public Sequence(FieldList fieldList, int marks, int next, int repeatCount)
+        public Sequence(FieldList fieldList, int marks, int nextSeq = 0, int repeat = 1)
             : this()
         {
             if (fieldList != null) m_FieldList = fieldList;
             m_Marks = marks;
-            m_NextSequence = next;
-            m_RepeatCount = repeatCount;
+            m_NextSequence = nextSeq;
+            m_RepeatCount = repeat;
         }
         public Sequence(FieldList fieldList, int marks, int next, int repeatCount, bool triggeredAdvance)
             : this()

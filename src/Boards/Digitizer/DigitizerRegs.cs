@@ -6,6 +6,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
         VectorAverage = 1,
         Histogram = 2,
         Power = 3,
+        Capture = Off,  // plain capture: no accumulation
     }
 
     [System.Reflection.Obfuscation( Exclude=true )]
@@ -43,6 +44,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
     {
         Dram = 0,
         FastCap = 1,
+        DataMemory = Dram,
     }
 
     [System.Reflection.Obfuscation( Exclude=true )]
@@ -117,6 +119,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
     {
         Off = 0,
         Complex = 3,
+        Disabled = Off,
+        OFF = Off,
     }
 
     public enum DataSizes : int
@@ -510,6 +514,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
         Magnitude = 8,
         FrequencyMask = 9,
         RFBurst = 10,
+        Fifo = 11,
+        External1 = 12,
     }
 
     [System.Reflection.Obfuscation( Exclude=true )]
@@ -762,6 +768,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
     Dma3Count,
     Dma2Control4,
     Dma3Control4,
+    CommandEx = CommandExt,
+    Event = Resume,
+    SlugFlashCmd = RfFlashCmd,
+    TemperatureReg = Temperature,
+    ClockGenReadback = ClockGenRead,
+    Error2 = ErrorMask,
     }
 
     [System.Reflection.Obfuscation( Exclude=true )]

@@ -114,3 +114,32 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
     public IfFrequencies _2stIF;
     }
 }
+
+namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
+{
+    // Values of the RfCntrlBF, RfAttenBF and RfCalPeriodBF bit fields.
+    internal enum _2LoPLLEnableE { Disable = 0, Enable = 1 }
+    internal enum _1LoEnableE { Disable = 0, Enable = 1 }
+    internal enum _3LoEnableE { Disable = 0, Enable = 1 }
+    internal enum _2IFPathE { FixedIF_2_4G = 0 }
+    internal enum _2LoAT2E { ATT1 = 0 }
+    internal enum _2LoFilterE { Pass_0p05_to_0p6G = 0, Pass_0p05_to_6G = 1, Pass_0p05_to_8G = 2 }
+    internal enum InputFilterE { Filter_0p36_to_3p4G = 0 }
+    internal enum Att11E { ATT1_0 = 0 }
+    internal enum IFFilterE { IfOut_3p8GHz_40MHzBW = 0 }
+    internal enum PreIFAttE { ATT1_0 = 0 }
+    internal enum RfInputAtt1E { ATT1_0 = 0 }
+    internal enum PreampEnableE { PreampDisable = 0, PreampEnable = 1 }
+    internal enum StepCalEnableE { DisableCalSource = 0, EnableCalSource = 1 }
+    internal enum TriggerPowerEnableE { DisableInputPowerTrigger = 0, EnableInputPowerTrigger = 1 }
+    internal enum _2LoNullingEnableE { Disable = 0, Enable = 1 }
+    internal enum StepCalClkEnableE { StepCalPeriodClockDisabled = 0, StepCalPeriodClockEnabled = 1 }
+    internal enum StepCalSelectE { LowFreqSelected = 0, HighFreqSelected = 1 }
+}
+
+namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
+{
+    // Values of the RfModeBF and RfUtilityBF bit fields.
+    internal enum GPIO_DNC_RFIOE { GPIO_DNC_RFIO_LOW = 0, GPIO_DNC_RFIO_HIGH = 1 }
+    internal enum Trigger1SwitchE { RfInputPowerTriggerSwitch = 0, StepCalSwitch = 1 }
+}

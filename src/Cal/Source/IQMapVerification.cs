@@ -8,7 +8,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
     using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
     using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
     using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
-    using IqMapCal;
+    using static IqMapCal;
 
     /// <summary>
     /// Update to new IQ architecture

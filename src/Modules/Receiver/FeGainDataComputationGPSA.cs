@@ -35,7 +35,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Receiver {
             if (fegainList.Max(em => em.PointList.Max(el => el.band)) < NORMAL_END_BAND - 1) {
                 return fegainList;
             }
-            List<FEGain> ret = CloneList<FEGain>(fegainList, true);
+            List<FEGain> ret = CloneList(fegainList, true);
             Dictionary<string, List<Point>> portList = GetPortListFromFeGain(ret, 0, NORMAL_END_BAND);
             if (SaveFile) {
                 Save(FileName + "_port_normal", portList);
@@ -72,7 +72,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Receiver {
                 if (!_needHandleState.Contains(state)) {
                     int anotherIndex = StateReflect(i);
                     ret[i].PointList.Clear();
-                    ret[i].PointList.AddRange(CloneList<Point>(ret[anotherIndex].PointList));
+                    ret[i].PointList.AddRange(CloneList(ret[anotherIndex].PointList));
                 }
             }
             if (SaveFile) {

@@ -13,12 +13,8 @@ using Agilent.ModularInstruments.Core.DspLib;
 using Agilent.ModularInstruments.Core.Helpers;
 using Agilent.ModularInstruments.Core.Settings;
 using Agilent.MimeVia.ModuleDriver.Common.Type;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Dac.SigmaDac;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.LDac;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source.Enums;
-using Agilent.MimeVia.ModuleDriver.TRxModule.SaSourceModule;
 using Agilent.MimeVia.ModuleDriver.Interfaces.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
 

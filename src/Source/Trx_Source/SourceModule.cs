@@ -19,7 +19,6 @@ using Agilent.ModularInstruments.Utility;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.SynthControl;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation;
 
@@ -295,8 +294,6 @@ TempSensor,         C,  25,   0.0,  75.0, true, Module {0} in slot {1}:  INFO  P
 		private bool m_useCalDiskFile = false;
 		private bool m_EnableLOPllBWSelection = false;
 		private bool m_EnableHmc833RefSelection = false;
-		private int m_HDLoopBack = 0;
-		private int m_HDLoopBackInit;
 		private bool m_OptimizeForIM3 = false;
 		private bool m_DisableMixerChannel = false;
 		private int m_RfBlankEnhance = 0;

@@ -18,6 +18,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule
     {
         PreAmp,
         Bypass,
+        Preamp = PreAmp,
     }
 
     [ComVisible(true)]

@@ -1,6 +1,5 @@
 using System;
 
-using Agilent.MimeVia.ModuleDriver.TRxModule.TransceiverModule;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
 {
@@ -86,10 +85,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             RootFolerName = "TestData\\";
             string infor = string.Empty;
 
-            Receiver.ReceiverModule receiver = (Receiver.ReceiverModule)tranceiver.ReceiverModule;
+            TRxModule.Receiver.ReceiverModule receiver = (TRxModule.Receiver.ReceiverModule)tranceiver.ReceiverModule;
             infor = "Module_"+tranceiver.SerialNumber;
             infor += string.Format("_DCP{0}_", receiver.DownConverter.BoardRevision);
-            Source.SourceModule source = (Source.SourceModule)tranceiver.SourceModule;
+            TRxModule.Source.SourceModule source = (TRxModule.Source.SourceModule)tranceiver.SourceModule;
             infor +=string.Format("_MSOP{0}", source.Modulator.BoardRevision);
             MoudleName = infor;
             MidlleName = middleName;

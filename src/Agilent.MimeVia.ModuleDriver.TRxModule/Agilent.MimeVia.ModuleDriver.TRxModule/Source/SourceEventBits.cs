@@ -30,6 +30,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source {
         Trig                 = 0x00000010,      /* BBG2.0 trigger idle state */
         S2C_User1            = 0x00000008,      /* Backpack S2C User 1 */
         OverTemp             = 0x00000002,      /* BBG2.0 ot_module_event output */
-        ALM0                 = 0x00000001       /* BBG2.0 alm0_module_event output */
+        ALM0                 = 0x00000001,      /* BBG2.0 alm0_module_event output */
+        FlashCmdComplete     = FlashComplete,   /* names the event handlers use */
+        SlugFlashCmdComplete = RfFlashComplete,
+        TimerExpired         = Timer,
+        Trig1TransitionDetected = Trig1,
+        Trig2TransitionDetected = Trig2,
+        Trig3TransitionDetected = Trig3,
+        Trig4TransitionDetected = Trig4
     } 
 }

@@ -92,6 +92,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
 	
 		#region properties
 		internal bool FpgaVersion_00_1_2 => CarrierFpgaVersionGTE(18);
+		/// <summary>Indexes of carrier registers that the code reaches by role.</summary>
+		internal readonly CarrierIndexes Carrier = new CarrierIndexes();
+		internal class CarrierIndexes
+		{
+			/// <summary>The first of the four user (software) registers: plain registers without bit fields.</summary>
+			internal readonly CarrierReg_Digitizer SoftwareReg0 = CarrierReg_Digitizer.ControlStreamStatus0;
+		}
 		[System.Reflection.Obfuscation(Exclude = true)]
 		internal enum DigitizerBuf { LowerThreshold, UpperThreshold, };
         internal Buffer32 LowerThreshold => mBuffers[(int)DigitizerBuf.LowerThreshold];  

@@ -186,6 +186,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator
     {
         High = 0,
         Low = 1,
+        HighPower = High,
+        LowPower = Low,
+        UpperChannel = High,
+        LowerChannel = Low,
+        Normalmode = High,
+        Hi_PowerMode = Low,
     }
 
     #endregion

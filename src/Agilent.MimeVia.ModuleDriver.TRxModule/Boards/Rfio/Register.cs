@@ -77,7 +77,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
     {
         LowPwr = 0,
         HighPwr = 1,
-        Through = 2
+        Through = 2,
+        // names the alignments use: the path with the AMP9 amplifier (high power) or without it (low power)
+        HighPower = HighPwr, Hi_PWR_Enable = HighPwr, AMP9 = HighPwr, PreAmp = HighPwr, Path2 = HighPwr,
+        LowPower = LowPwr, Hi_PWR_Bypass = LowPwr, Bypass = LowPwr, Power15 = LowPwr, Path1 = LowPwr
     }
 
     public enum RFIOPort

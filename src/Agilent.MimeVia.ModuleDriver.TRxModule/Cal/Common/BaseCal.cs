@@ -28,6 +28,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
     {
         None,
         Complete,
-        Quick
+        Quick,
+        Off = None
     }
 }

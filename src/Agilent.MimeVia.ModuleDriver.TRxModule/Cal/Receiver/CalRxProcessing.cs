@@ -7,17 +7,17 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
     {
         ABusCal,
         RxVcoTuningCal,
-        LoPowerLevelCal,
-        LoNullingCal,
+        VcoPowerLevelCal,
+        LoNulling,
         StepCal,
-        IfAttenCal,
-        RfResponseFactoryReferenceAlignment,
-        RfResponseCal,
-        RfResponseDynamic,
+        AttenCal,
+        RfResponseAlignment,
+        RfResponse,
+        RfResponseDyn,
         IfSlopeCal,
         RfBurstCal,
-        RfDanlCal,
-        RfResponseFastDynamic,
+        RfDanlCalcIndex,
+        RfResponseFastDyn,
         ConversionGain
     }
 

@@ -9,8 +9,6 @@ using Agilent.ModularInstruments.Core.Utility;
 using Agilent.ModularInstruments.Core.Events;
 using Agilent.ModularInstruments.Trigger;
 using Agilent.ModularInstruments.Core.Settings;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Source.IFControl;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Switching.Source;
 using System.Diagnostics;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver

@@ -18,8 +18,6 @@ using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
 using Agilent.ModularInstruments.Trigger;
 using Agilent.ModularInstruments.Core.Events;
 using Agilent.ModularInstruments.Core.Utility;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Source.IFControl;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Switching.Source;
 using System.Diagnostics;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver

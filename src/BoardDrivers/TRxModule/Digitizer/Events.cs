@@ -5,7 +5,6 @@ using Agilent.MimeVia.ModuleDriver.Core;
 using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Events;
 using Agilent.ModularInstruments.Core.Utility;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Implementation;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
 {

@@ -636,6 +636,8 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI {
         public enum FilterShapes {
             /// <summary> No filtering, uses the micro interpolator coefficients directly.</summary>
             None = 0,
+            /// <summary> Filter off: the same as None.</summary>
+            Off = None,
             /// <summary> Raised Cosine RRC filter, using the computed response for Raised Cosine. </summary>
             RaisedCosine,
             /// <summary> Parameter used to set the square root of a Raised Cosine Filter.</summary>

@@ -622,25 +622,25 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
         {
             base.ResetDefaultRegValues();
 
-            this.Reg.SlugControl.Field(RfCntrlBF._2LoPLLEnable).Value = (int)RfCntrlBF._2LoPLLEnableE.Enable;
-            this.Reg.SlugControl.Field(RfCntrlBF._1LoEnable).Value = (int)RfCntrlBF._1LoEnableE.Enable;
+            this.Reg.SlugControl.Field(RfCntrlBF._2LoPLLEnable).Value = (int)_2LoPLLEnableE.Enable;
+            this.Reg.SlugControl.Field(RfCntrlBF._1LoEnable).Value = (int)_1LoEnableE.Enable;
             _2LoFilter _2loFilter = HWDownConverter.Get2ndFilterFromFreq(LoInputFrequency);
             this.Reg.SlugControl.Field(RfCntrlBF._2LoFilter).Value = _2LoFilterRegValue[(int)_2loFilter];
-            this.Reg.SlugControl.Field(RfCntrlBF._2IFPath).Value = (int)RfCntrlBF._2IFPathE.FixedIF_2_4G;
-            this.Reg.SlugControl.Field(RfCntrlBF._2LoAT2).Value = (int)RfCntrlBF._2LoAT2E.ATT1;
-            this.Reg.SlugControl.Field(RfCntrlBF._3LoEnable).Value = (int)RfCntrlBF._3LoEnableE.Enable;
-            this.Reg.SlugControl.Field(RfCntrlBF.InputFilter).Value = (int)RfCntrlBF.InputFilterE.Filter_0p36_to_3p4G;
+            this.Reg.SlugControl.Field(RfCntrlBF._2IFPath).Value = (int)_2IFPathE.FixedIF_2_4G;
+            this.Reg.SlugControl.Field(RfCntrlBF._2LoAT2).Value = (int)_2LoAT2E.ATT1;
+            this.Reg.SlugControl.Field(RfCntrlBF._3LoEnable).Value = (int)_3LoEnableE.Enable;
+            this.Reg.SlugControl.Field(RfCntrlBF.InputFilter).Value = (int)InputFilterE.Filter_0p36_to_3p4G;
 
-            this.Reg.RfAtten.Field(RfAttenBF.IFFilter).Value = (int)RfAttenBF.IFFilterE.IfOut_3p8GHz_40MHzBW;
-            this.Reg.RfAtten.Field(RfAttenBF.TriggerPowerEnable).Value = (int)RfAttenBF.TriggerPowerEnableE.DisableInputPowerTrigger;
-            this.Reg.RfAtten.Field(RfAttenBF._2LoNullingEnable).Value = (int)RfAttenBF._2LoNullingEnableE.Disable;
-            this.Reg.RfAtten.Field(RfAttenBF.StepCalEnable).Value = (int)RfAttenBF.StepCalEnableE.DisableCalSource;
-            this.Reg.RfAtten.Field(RfAttenBF.PreampEnable).Value = (int)RfAttenBF.PreampEnableE.PreampEnable;
-            this.Reg.RfAtten.Field(RfAttenBF.RfInputAtt1).Value = (int)RfAttenBF.RfInputAtt1E.ATT1_0;
-            this.Reg.RfAtten.Field(RfAttenBF.PreIFAtt).Value = (int)RfAttenBF.PreIFAttE.ATT1_0;
-            this.Reg.RfAtten.Field(RfAttenBF.ATT11).Value = (int)RfAttenBF.Att11E.ATT1_0;
-            this.Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalClkEnable).Value = (int)RfCalPeriodBF.StepCalClkEnableE.StepCalPeriodClockDisabled;
-            this.Reg.RfMode.Field(RfModeBF.GPIO_DNC_RFIO).Value = (int)RfModeBF.GPIO_DNC_RFIOE.GPIO_DNC_RFIO_HIGH;
+            this.Reg.RfAtten.Field(RfAttenBF.IFFilter).Value = (int)IFFilterE.IfOut_3p8GHz_40MHzBW;
+            this.Reg.RfAtten.Field(RfAttenBF.TriggerPowerEnable).Value = (int)TriggerPowerEnableE.DisableInputPowerTrigger;
+            this.Reg.RfAtten.Field(RfAttenBF._2LoNullingEnable).Value = (int)_2LoNullingEnableE.Disable;
+            this.Reg.RfAtten.Field(RfAttenBF.StepCalEnable).Value = (int)StepCalEnableE.DisableCalSource;
+            this.Reg.RfAtten.Field(RfAttenBF.PreampEnable).Value = (int)PreampEnableE.PreampEnable;
+            this.Reg.RfAtten.Field(RfAttenBF.RfInputAtt1).Value = (int)RfInputAtt1E.ATT1_0;
+            this.Reg.RfAtten.Field(RfAttenBF.PreIFAtt).Value = (int)PreIFAttE.ATT1_0;
+            this.Reg.RfAtten.Field(RfAttenBF.ATT11).Value = (int)Att11E.ATT1_0;
+            this.Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalClkEnable).Value = (int)StepCalClkEnableE.StepCalPeriodClockDisabled;
+            this.Reg.RfMode.Field(RfModeBF.GPIO_DNC_RFIO).Value = (int)GPIO_DNC_RFIOE.GPIO_DNC_RFIO_HIGH;
 
             // Need to force an update of the plug-in reg values to match the new defaults.
             this.m_bRegSettingsDirty_PlugInHw = true;
@@ -955,16 +955,16 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
                 HiPerfTimer.BusyWait(.50);
 
                 //Issue Register Write: VCO Supply On
-                Reg.SlugControl.Field(RfCntrlBF._1LoEnable).Value = (int)RfCntrlBF._1LoEnableE.Enable;
-                Reg.SlugControl.Field(RfCntrlBF._2LoPLLEnable).Write((int)RfCntrlBF._2LoPLLEnableE.Enable);
+                Reg.SlugControl.Field(RfCntrlBF._1LoEnable).Value = (int)_1LoEnableE.Enable;
+                Reg.SlugControl.Field(RfCntrlBF._2LoPLLEnable).Write((int)_2LoPLLEnableE.Enable);
 
                 HiPerfTimer.BusyWait(.50);
             }
             else
             {
                 //Issue Register Write: VCO Supply Off
-                Reg.SlugControl.Field(RfCntrlBF._1LoEnable).Value = (int)RfCntrlBF._1LoEnableE.Disable;
-                Reg.SlugControl.Field(RfCntrlBF._2LoPLLEnable).Write((int)RfCntrlBF._2LoPLLEnableE.Disable);
+                Reg.SlugControl.Field(RfCntrlBF._1LoEnable).Value = (int)_1LoEnableE.Disable;
+                Reg.SlugControl.Field(RfCntrlBF._2LoPLLEnable).Write((int)_2LoPLLEnableE.Disable);
 
                 HiPerfTimer.BusyWait(.50);
             }
@@ -1073,17 +1073,17 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
         }
         internal void SetStepCalSingal(bool open, bool highFreq)
         {
-            Reg.RfAtten.Field(RfAttenBF.StepCalEnable).Value = (open) ? (int)RfAttenBF.StepCalEnableE.EnableCalSource :
-                                                                        (int)RfAttenBF.StepCalEnableE.DisableCalSource;
+            Reg.RfAtten.Field(RfAttenBF.StepCalEnable).Value = (open) ? (int)StepCalEnableE.EnableCalSource :
+                                                                        (int)StepCalEnableE.DisableCalSource;
 
             if (false == open)
             {
-                Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalClkEnable).Value = (int)RfCalPeriodBF.StepCalClkEnableE.StepCalPeriodClockDisabled;
+                Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalClkEnable).Value = (int)StepCalClkEnableE.StepCalPeriodClockDisabled;
                 return;
             }
 
-            Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalClkEnable).Value = (int)RfCalPeriodBF.StepCalClkEnableE.StepCalPeriodClockDisabled;
-            Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalSelect).Value = (highFreq) ? (int)RfCalPeriodBF.StepCalSelectE.HighFreqSelected : (int)RfCalPeriodBF.StepCalSelectE.LowFreqSelected;
+            Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalClkEnable).Value = (int)StepCalClkEnableE.StepCalPeriodClockDisabled;
+            Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalSelect).Value = (highFreq) ? (int)StepCalSelectE.HighFreqSelected : (int)StepCalSelectE.LowFreqSelected;
         }
 
         internal void SaveLoNullingDacValue()
@@ -1395,8 +1395,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
         private void UpdateRegValues_RfTrigger()
         {
             Reg32 rfTriggerDacReg = Reg.GetRegForPlugIn(9);
-            Reg.RfAtten.Field(RfAttenBF.TriggerPowerEnable).Value = (RfTriggerEnable) ? (int)RfAttenBF.TriggerPowerEnableE.EnableInputPowerTrigger :
-                                                          (int)RfAttenBF.TriggerPowerEnableE.DisableInputPowerTrigger;
+            Reg.RfAtten.Field(RfAttenBF.TriggerPowerEnable).Value = (RfTriggerEnable) ? (int)TriggerPowerEnableE.EnableInputPowerTrigger :
+                                                          (int)TriggerPowerEnableE.DisableInputPowerTrigger;
 
             Reg.RfTriggerTime.Field(RfTriggerTimeBF.NegHoldTime).Value = (int)RfTriggerTimeNegHold / 10;
             Reg.RfTriggerTime.Field(RfTriggerTimeBF.PosHoldTime).Value = (int)RfTriggerTimePosHold / 10;
@@ -1460,28 +1460,28 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
         {
             bool highFreq = StepCalHighFreqEnable;
 
-            int highFreqVal = (highFreq == true) ? (int)RfCalPeriodBF.StepCalSelectE.HighFreqSelected : (int)RfCalPeriodBF.StepCalSelectE.LowFreqSelected;
+            int highFreqVal = (highFreq == true) ? (int)StepCalSelectE.HighFreqSelected : (int)StepCalSelectE.LowFreqSelected;
             Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalSelect).Value = highFreqVal;
 
-            Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalClkEnable).Value = (StepCalSwitch == true) ? (int)RfCalPeriodBF.StepCalClkEnableE.StepCalPeriodClockEnabled :
-                                                            (int)RfCalPeriodBF.StepCalClkEnableE.StepCalPeriodClockDisabled;
-            Reg.RfAtten.Field(RfAttenBF.StepCalEnable).Value = (StepCalSwitch == true) ? (int)RfAttenBF.StepCalEnableE.EnableCalSource :
-                                                            (int)RfAttenBF.StepCalEnableE.DisableCalSource;
+            Reg.RfCalPeriod.Field(RfCalPeriodBF.StepCalClkEnable).Value = (StepCalSwitch == true) ? (int)StepCalClkEnableE.StepCalPeriodClockEnabled :
+                                                            (int)StepCalClkEnableE.StepCalPeriodClockDisabled;
+            Reg.RfAtten.Field(RfAttenBF.StepCalEnable).Value = (StepCalSwitch == true) ? (int)StepCalEnableE.EnableCalSource :
+                                                            (int)StepCalEnableE.DisableCalSource;
 
             Reg.RfUtility.Field(RfUtilityBF.Trigger1Switch).Value = (StepCalSwitch == true) ? // Enable
-                                                                    (int)RfUtilityBF.Trigger1SwitchE.StepCalSwitch : // USE
-                                                                    (int)RfUtilityBF.Trigger1SwitchE.RfInputPowerTriggerSwitch; //Ignore
+                                                                    (int)Trigger1SwitchE.StepCalSwitch : // USE
+                                                                    (int)Trigger1SwitchE.RfInputPowerTriggerSwitch; //Ignore
 
         }
         private void UpdateRegValues_LoNulling()
         {
             if (LoNullingSwitch == true)
             {
-                Reg.RfAtten.Field(RfAttenBF._2LoNullingEnable).Value = (int)RfAttenBF._2LoNullingEnableE.Enable;
+                Reg.RfAtten.Field(RfAttenBF._2LoNullingEnable).Value = (int)_2LoNullingEnableE.Enable;
             }
             else
             {
-                Reg.RfAtten.Field(RfAttenBF._2LoNullingEnable).Value = (int)RfAttenBF._2LoNullingEnableE.Disable;
+                Reg.RfAtten.Field(RfAttenBF._2LoNullingEnable).Value = (int)_2LoNullingEnableE.Disable;
             }
         }
 
@@ -1520,8 +1520,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
         private void UpdateRegValues_Power()
         {
             Reg.RfAtten.Field(RfAttenBF.PreampEnable).Value = ((m_RfInputPath == RfInputPaths.Bypass) ?
-                                  (int)RfAttenBF.PreampEnableE.PreampDisable :
-                                  (int)RfAttenBF.PreampEnableE.PreampEnable);
+                                  (int)PreampEnableE.PreampDisable :
+                                  (int)PreampEnableE.PreampEnable);
             // Set ATT8 Value
             Reg.RfAtten.Field(RfAttenBF.RfInputAtt1).Value = (int)AttenLatchVal(m_RfInputAtt, eAttenuator.ATT8);
 
@@ -1907,11 +1907,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
                 double lo2Freq = LoInputFrequency;
                 // set filter value resistor.
                 if (lo2Freq < 600e6)
-                    loFilter = (int)RfCntrlBF._2LoFilterE.Pass_0p05_to_0p6G;
+                    loFilter = (int)_2LoFilterE.Pass_0p05_to_0p6G;
                 else if (lo2Freq < 2.9e9)
-                    loFilter = (int)RfCntrlBF._2LoFilterE.Pass_0p05_to_6G;
+                    loFilter = (int)_2LoFilterE.Pass_0p05_to_6G;
                 else if (lo2Freq < 4.6e9)
-                    loFilter = (int)RfCntrlBF._2LoFilterE.Pass_0p05_to_8G;
+                    loFilter = (int)_2LoFilterE.Pass_0p05_to_8G;
             }
             #endregion
             return loFilter;

@@ -17,10 +17,8 @@ using Agilent.ModularInstruments.Source;
 using Agilent.ModularInstruments.StimulusModel;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.FPGA;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Impairments;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Peer2Peer;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation;
 
@@ -978,7 +976,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
 		}
 		#endregion IPeerToPeer
 
-		public Impairments.IImpairments Impairments
+		public IImpairments Impairments
 		{
 			get { return this; }
 		}

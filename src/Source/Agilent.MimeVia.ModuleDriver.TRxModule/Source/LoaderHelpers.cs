@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Agilent.ModularInstruments.Core.Utility;
-using Agilent.MimeVia.ModuleDriver.TRxModule.BasicSource;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
 {

@@ -301,7 +301,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule
             }
         }
 
-        internal static AlignDataCreateBase IQMapAlignDataCreator { get; set; }
+        internal static AlignDataCreateIQMapBase IQMapAlignDataCreator { get; set; }
         internal static Threshold4AlignBW[] AlignBWPartition4IfResponse
         {
             get

@@ -4,6 +4,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
     using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver;
     using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
     using Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Receiver;
+    using Agilent.ModularInstruments;
     using Agilent.ModularInstruments.Core.DspLib;
     using Agilent.ModularInstruments.Core.Flash;
     using Agilent.ModularInstruments.Core.Module;

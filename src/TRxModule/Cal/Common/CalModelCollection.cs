@@ -10,10 +10,7 @@ using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
 using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Utility;
 using Agilent.ModularInstruments.Core.Flash;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Diagnostics;
-using Agilent.MimeVia.ModuleDriver.TRxModule.ModuleFramework;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Modulations;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
 
@@ -1458,12 +1455,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             // Ensure two configured channels & setup Rx input select
             receiverModule.Digitizer.Channels[0].Reset();
             receiverModule.Digitizer.Channels[1].Reset();
-            receiverModule.Digitizer.Channels[1].InputDataSelect = Digitizer.DataSelection.Off;
+            receiverModule.Digitizer.Channels[1].InputDataSelect = Boards.Digitizer.DataSelection.Off;
             sourceModule.ExternalFixtureLoss.Clear();
             receiverModule.ExternalFixtureLoss.Clear();
 
             // Notify the cal tab (it is possible that its the case of the validation)
-            BaseCal.AlignMgr.UpdateDataTab(m_BaseCal, StatusMessageFilterLevels.Off, new string[] { ValidationModeToString(alignmentOptions.ValidationMode) + " started" });
+            BaseCal.AlignMgr.UpdateDataTab(m_BaseCal, StatusMessageFilterLevels.Off, new string[] { ValidationModeToString((ValidationModes)(int)alignmentOptions.ValidationMode) + " started" });
 
             m_Timestamp = HiPerfTimer.TimeStamp;
             BaseCal.AlignMgr.StartAlignment(inSynchronous, null);
@@ -1477,11 +1474,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
         {
             BaseCal.AlignMgr.ReportProgress(100);
 
-            BaseCal.AlignMgr.UpdateDataTab(m_BaseCal, StatusMessageFilterLevels.Off, new string[] { string.Format("{0} finished - Status: {1} - Elapsed time: {2:f1}s", ValidationModeToString(BaseCal.AlignMgr.AlignmentOptions.ValidationMode), e.Status.ToString(), HiPerfTimer.ElapsedTime(m_Timestamp)) });
+            BaseCal.AlignMgr.UpdateDataTab(m_BaseCal, StatusMessageFilterLevels.Off, new string[] { string.Format("{0} finished - Status: {1} - Elapsed time: {2:f1}s", ValidationModeToString((ValidationModes)(int)BaseCal.AlignMgr.AlignmentOptions.ValidationMode), e.Status.ToString(), HiPerfTimer.ElapsedTime(m_Timestamp)) });
 
             m_Cal.ResourceReceiverModule.Digitizer.Channels[0].Reset();
             m_Cal.ResourceReceiverModule.Digitizer.Channels[1].Reset();
-            m_Cal.ResourceReceiverModule.Digitizer.Channels[1].InputDataSelect = Digitizer.DataSelection.Off;
+            m_Cal.ResourceReceiverModule.Digitizer.Channels[1].InputDataSelect = Boards.Digitizer.DataSelection.Off;
             RecallTransceiver(m_Cal.ResourceSourceModule, m_Cal.ResourceReceiverModule);
             EnableSlugEvent(m_Cal.ResourceSourceModule, m_Cal.ResourceReceiverModule);
             if (m_AlignmentPass == VALIDATION_PASS)
@@ -1507,7 +1504,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                 // proceed with validation
                 DisableSlugEvent(m_Cal.ResourceSourceModule, m_Cal.ResourceReceiverModule);
                 m_AlignmentPass = VALIDATION_PASS;
-                BaseCal.AlignMgr.AlignmentOptions.ValidationMode = ValidationModes.Quick;
+                BaseCal.AlignMgr.AlignmentOptions.ValidationMode = (double)ValidationModes.Quick;
                 // Notify the cal tab (it is possible that its the case of the validation)
                 BaseCal.AlignMgr.UpdateDataTab(m_BaseCal, StatusMessageFilterLevels.Off, new string[] { ValidationModeToString(ValidationModes.Quick) + " started" });
 

@@ -509,11 +509,15 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             description = _description;
             IsTest = false;
         }
-        public AlignmentMethodAttribute(string _description, uint _step)
+        public AlignmentMethodAttribute(string _description, uint priority)
         {
             description = _description;
-            sequenceCount = _step;
+            sequenceCount = priority;
             IsTest = false;
+        }
+        public AlignmentMethodAttribute(string _description, AlignSequence.AlignPriority priority)
+            : this(_description, (uint)priority)
+        {
         }
         public AlignmentMethodAttribute(string _description, bool isTest)
         {

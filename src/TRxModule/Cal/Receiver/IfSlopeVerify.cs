@@ -12,10 +12,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
     using Agilent.ModularInstruments.Core.IO;
     using Agilent.ModularInstruments.Core.DspLib;
     using Agilent.MimeVia.ModuleDriver.Core;
-    using Agilent.MimeVia.ModuleDriver.TRxModule.Source.BBG;
     using Agilent.MimeVia.ModuleDriver.TRxModule;
     using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
-    using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Riq;
     using System.IO;
 
 

@@ -413,7 +413,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             ReceiverModule rx = (ReceiverModule)resources[(int)Adapter4RxTxModule.ReceiverModuleIndex];  // important hardware element - receiver module.
             SourceModule tx = (SourceModule)resources[(int)Adapter4RxTxModule.SourceModuleIndex];  // important hardware element - source module.
             Transceiver trx = rx.TransceiverModule;
-            RFIO rfio = rx.RFIO;
+            RFIO_SubModule rfio = rx.RFIO;
             SourceExternalLoopbackAlignmentOption sel_options = (SourceExternalLoopbackAlignmentOption)options;
             RfResponseCal resp_cal = (this.CalModels as SourceCal).RfResponseCal;
 

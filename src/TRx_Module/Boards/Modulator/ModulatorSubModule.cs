@@ -111,7 +111,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator
             ) : base(boardName, boardType, parentModule, lockObject, options)
         {
             mNumOfDisableEventLock = new object();
-            RegManager = new ModulatorReg(boardName, parentModule, parentModule.CommonReg, LockObject);
+            RegManager = new ModulatorReg(boardName, parentModule, (CommonRegServer)parentModule.CommonReg, LockObject);
 
             // Get accessors.
             SlugSoftwareRestFPGA = Reg.GetRegForPlugIn(19);
@@ -972,7 +972,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator
             HardwareConstants.GuaranteeBands4Align = HWModulator.GuaranteeBands4Align;
             HardwareConstants.IQMapConversionfactorStableFrequency = HWModulator.IQMapConversionFactorStableFrequency;
             HardwareConstants.AlignBWPartition4IQMap = HWModulator.AlignBWPartition4IQMap;
-            HardwareConstants.IQMapAlignDataCreator = HWModulator.IQMapAlignDataCreator;
+            HardwareConstants.IQMapAlignDataCreator = (AlignDataCreateIQMapBase)HWModulator.IQMapAlignDataCreator;
             HardwareConstants.AlignBWPartition4IfResponse = HWModulator.AlignBWPartition4IfResponse;
             HardwareConstants.IFResponseAlignDataCreator = HWModulator.IFResponseAlignDataCreator;
             HardwareConstants.MinPowerSettingForC25MixerChannel = HWModulator.MinPowerSettingForC25MixerChannel;

@@ -44,7 +44,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
         }
 
         // subroutine that our DelegateWrapper delegate instance will invoke
-        internal static void InvokeWrappedDelegate(System.Delegate d, object[] args)
+        internal static void InvokeWrappedDelegate(System.Delegate d, params object[] args)
         {
             // dynamically invoke the delegate, and trap any exceptions that the client's delegate raises
             try

@@ -14,7 +14,7 @@ using System.Data;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 using System.Reflection;
 
-using RxAlignConfiguration = Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.RxAlignConstant.RxAlignConfiguration;
+using static Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.RxAlignConstant;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
 {
@@ -589,7 +589,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         {
             RfResponseCalDefaultTable table
                 = new RfResponseCalDefaultTable(GetPortRefGain);
-            Point[] FreqVlaueList = FrequencyListUtil.GetFrequencyList(toZeros);
+            FrequencyBandList FreqVlaueList = FrequencyListUtil.GetFrequencyList(toZeros);
             table.CreateDefaultFeGainTable(ListFEGain, startIndex, m_FEGainStates_NUMBER, port, FreqVlaueList, toZeros);
         }
 
@@ -597,7 +597,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         {
             RfResponseCalDefaultTable table = new RfResponseCalDefaultTable(GetPortRefGain);
 
-            Point[] FreqVlaueList = FrequencyListUtil.GetFrequencyList(toZeros);
+            FrequencyBandList FreqVlaueList = FrequencyListUtil.GetFrequencyList(toZeros);
 
                 table.CreateDefaultFeGainState(ListFEGain, feGainIndex,
                 tableNumber, port, FreqVlaueList, toZeros);

@@ -21,7 +21,7 @@ using Agilent.ModularInstruments.Core.Register;
 using Agilent.ModularInstruments.Core.Secure;
 using Agilent.ModularInstruments.Core.Settings;
 using Agilent.ModularInstruments.Core.Utility;
-using Agilent.ModularInstruments.M9214.MoonstoneAPI.Filter;
+using static Agilent.ModularInstruments.M9214.MoonstoneAPI.Filter;
 using Agilent.ModularInstruments.Receiver;
 using Agilent.ModularInstruments.Trigger;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer;

@@ -3,8 +3,6 @@ using Agilent.ModularInstruments.Core.Exceptions;
 using Agilent.ModularInstruments.Core.Utility;
 using Agilent.ModularInstruments.Core.Utility.Etms;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG.BBG_SubModule;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Interfaces;
 
 namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
 {

@@ -1,6 +1,4 @@
 using System;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.SS;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Interfaces;
 using Boards = Agilent.MimeVia.ModuleDriver.TRxModule.Boards;
 
 namespace Agilent.ModularInstruments.M9214.MoonstoneAPI

@@ -11,11 +11,8 @@ using Agilent.ModularInstruments.Core.DspLib;
 using Agilent.MimeVia.ModuleDriver.Common_IO;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Source;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Synthesizer;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Logs;
 using Agilent.CalTest.Common;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source

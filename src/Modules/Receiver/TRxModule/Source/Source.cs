@@ -22,7 +22,6 @@ using Agilent.MimeVia.ModuleDriver.Common.IO;
 using S93000.Common;
 using Agilent.ModularInstruments.Core.RF;
 using Agilent.ModularInstruments.FeldsparAPI;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.FF;
 
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
@@ -371,13 +370,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
                 // Turn on Burst once for each fieldList
                 int opt = ((first) ? 1 : 0);
                 var field = new Field(
-                    isConverter: false,
-                    modT: content.ModulationType,
-                    arbDataSource: ArbDataSource.Dram,
+                    constant: false,
+                    dataFormat: content.ModulationType,
+                    dataSource: ArbDataSource.Dram,
                     length: totalSamples,
-                    opt: opt,
-                    repeat: 0,
-                    segment: m);
+                    marks: opt,
+                    mapSelect: 0,
+                    memorySegment: m);
                 first = false;
                 fieldList.Add(field);
             }
@@ -476,13 +475,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
                     {
                         int optForSegment = (firstSegment ? opt : 0);
                         var field = new Field(
-                            isConverter: false,
-                            modT: content.ModulationType,
-                            arbDataSource: ArbDataSource.Dram,
+                            constant: false,
+                            dataFormat: content.ModulationType,
+                            dataSource: ArbDataSource.Dram,
                             length: m.Length,
-                            opt: optForSegment,
-                            repeat: 0,
-                            segment: m);
+                            marks: optForSegment,
+                            mapSelect: 0,
+                            memorySegment: m);
                         firstSegment = false;
                         fieldList.Add(field);
                     }

@@ -148,6 +148,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG
         #region Sequencer registers
         /// <summary>Current timer comparisons.  Sequencer will timeout, advance, and lookup next control.</summary>
         internal Reg32 CS_Timer { get { return RegArrayCarrier[5] as Reg32; } }
+        internal Reg32 Timer { get { return CS_Timer; } }
         internal Reg32 ControlStreamForward { get { return RegArrayCarrier[59] as Reg32; } }
         #endregion
         #region Sequencer Misc. Status
@@ -181,7 +182,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG
             factory.CreateBitFields(regDefs.BFdefs_MuxStream, RegArrayCarrier, CarrierReg_BBG.MuxEnable, CarrierReg_BBG.MuxFlow, mModuleName, string.Empty);
             factory.CreateBitFields(regDefs.BFDefs_Error, RegArrayCarrier, CarrierReg_BBG.Error, CarrierReg_BBG.ErrorMask, mModuleName, string.Empty);
             factory.CreateBitFields(regDefs.BFdefs_FeldsparMarkDelay, RegArrayCarrier,CarrierReg_BBG.FeldsparMarkDelayA, CarrierReg_BBG.FeldsparMarkDelayB, mModuleName, string.Empty);
-            factory.CreateBitFields(regDefs.BFdefs_FeldsparPll, RegArrayCarrier,CarrierReg_BBG.FeldsparPllCore, CarrierReg_BBG.FeldsparPllDefaults, mModuleName, string.Empty);
+            factory.CreateBitFields(regDefs.BFdefs_FeldsparPll, RegArrayCarrier,CarrierReg_BBG.FeldsparPLLcore, CarrierReg_BBG.FeldsparPLLdefaults, mModuleName, string.Empty);
             factory.CreateBitFields(BBG_RegDefs.BFDefs_Event,                                       GetRegForCarrier(BBG_RegDefs.Event),           mModuleName, string.Empty);
 
             factory.CreateBitFields(regDefs.BFdefs_DacIQCntrl, GetRegForCarrier(BBG_RegDefs.DacICntrl), mModuleName, string.Empty);
@@ -270,7 +271,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG
 
         public override void ApplyCarrierRegs(IRegDriver driver, bool bForceApply)
         {
-            mModule.RegApply(driver, RegArrayCarrier, CarrierReg_BBG.Cntrl, CarrierReg_BBG.HwKeyUpper, bForceApply);
+            mModule.RegApply(driver, RegArrayCarrier, CarrierReg_BBG.Control, CarrierReg_BBG.HwKeyUpper, bForceApply);
         }
         #endregion
     }

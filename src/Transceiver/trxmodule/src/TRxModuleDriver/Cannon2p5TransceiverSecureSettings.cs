@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Agilent.ModularInstruments.Core;
 using Agilent.ModularInstruments.Core.License;
-using Agilent.ModularInstruments.Core.Secure.SecureSettings;
+using Agilent.ModularInstruments.Core.Secure;
 using Agilent.MimeVia.ModuleDriver.Core;
 using Agilent.MimeVia.ModuleDriver.Interfaces;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.WBDownconv;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule
 {

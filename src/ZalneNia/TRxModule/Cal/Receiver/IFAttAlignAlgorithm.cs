@@ -13,7 +13,6 @@ using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Util.Log;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
 {

@@ -842,7 +842,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
 			}
 
 			mSourceModule = sourceModule;
-			RegManager = new RFIO_SrcReg(BoardName + "-Src", mSourceModule, mSourceModule.CommonReg, ((SourceModule)mSourceModule).SubLockObject);
+			RegManager = new RFIO_SrcReg(BoardName + "-Src", mSourceModule, (CommonRegServer)mSourceModule.CommonReg, ((SourceModule)mSourceModule).SubLockObject);
 		}
 
 		/// <summary>
@@ -872,7 +872,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
 			}
 
 			mReceiverModule = receiverModule;
-			RegManager2 = new RFIO_RcvReg(BoardName + "-Rcv", mReceiverModule, mReceiverModule.CommonReg, ((ReceiverModule)mReceiverModule).SubLockObject);
+			RegManager2 = new RFIO_RcvReg(BoardName + "-Rcv", mReceiverModule, (CommonRegServer)mReceiverModule.CommonReg, ((ReceiverModule)mReceiverModule).SubLockObject);
 		}
 
 		/// <summary>
@@ -1268,10 +1268,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
 				//Make sure common node not outside the normalized range of the power row.
 				if (((SourceModule)mSourceModule).UseRfGainCorrection)
 				{
-					int commonNodeMaxOffsetDB;
-					int commonNodeMinOffsetDB;
+					int commonNodeMaxOffsetDB = 0;
+					int commonNodeMinOffsetDB = 0;
 
-					SrcCal.RfGainCal.QueryAmplitudeBase(out commonNodeMaxOffsetDB, out commonNodeMinOffsetDB);
+					SrcCal.RfGainCal.QueryAmplitudeBase(ref commonNodeMaxOffsetDB, ref commonNodeMinOffsetDB);
 					if (CommonNodePower > commonNodeMaxOffsetDB)
 					{
 						residualCommonNodePower = CommonNodePower - commonNodeMaxOffsetDB;

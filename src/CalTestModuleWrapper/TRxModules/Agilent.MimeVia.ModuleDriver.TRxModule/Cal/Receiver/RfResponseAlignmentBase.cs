@@ -7,26 +7,16 @@ using System.IO;
 using System.Data;
 using Agilent.MimeVia.ModuleDriver.TRxModule;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
-using Agilent.MimeVia.ModuleDriver.TRxModule.DeviceResults.Common;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Control.Firmware;
-using Agilent.MimeVia.ModuleDriver.TRxModule.DataAccess.Factories;
 using Agilent.CalTest.Common;
 using Agilent.MimeVia.ModuleDriver.Core;
 
 
 using A = Agilent.MimeVia.ModuleDriver.TRxModule;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Utilities.Base;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Winding;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common.CalUtilities;
 using Agilent.SA.Instrument;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.St;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.ToneFileUtility;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Receiver;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Source;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
 using Agilent.Instrument;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Utility;
 using Agilent.MimeVia.ModuleDriver.Core.License;
 using Agilent.MimeVia.ModuleDriver.Core.License.Module;
 

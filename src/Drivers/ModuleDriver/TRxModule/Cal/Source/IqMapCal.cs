@@ -17,12 +17,13 @@ using Agilent.ModularInstruments.Receiver;
 using Agilent.ModularInstruments.Trigger;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Feldspar;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
+using DownConverter = Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter.DownConverterSubModule;
+using Modulator = Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator.ModulatorSubModule;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
 {

@@ -6,7 +6,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
     {
         private static RxAlignConfigure mAlignCfg;
 
-        internal static Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Receiver.RxAlignConfigure RxAlignConfiguration
+        internal static Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.RxAlignConfigure RxAlignConfiguration
         {
             get
             {

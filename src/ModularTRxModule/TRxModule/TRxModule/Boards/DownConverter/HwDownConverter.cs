@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.FeCal;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Receiver;
 using Agilent.ModularInstruments;
 using Agilent.ModularInstruments.Core.DspLib;
@@ -10,7 +9,6 @@ using Agilent.ModularInstruments.Core.Flash;
 using Agilent.ModularInstruments.Core.Register;
 using Agilent.ModularInstruments.Core.PhysDriver;
 using Agilent.ModularInstruments.Core.Module;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Mounts;
 using Agilent.ModularInstruments.Core.SysUtil;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
@@ -104,12 +102,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
          
             ReceiverBandSettings = new ReceiverBandSettings[]
 			{
-				new ReceiverBandSettings(){         MinFreq_Hz = 10E+06   ,  MaxFreq_Hz = 1E+09      , FilterIndex = Agilent.ModularInstruments.RfInputFilters._1000MHz, FilterRegValue = 36, useFirstMixer=false, useSecondMixerHigh=true, useThirdMixer=true, useThirdMixerLow=false      },
-				new ReceiverBandSettings(){         MinFreq_Hz = 1E+09    ,  MaxFreq_Hz = 2.11E+09    , FilterIndex = Agilent.ModularInstruments.RfInputFilters._2000MHz, FilterRegValue = 222, useFirstMixer=false, useSecondMixerHigh=true, useThirdMixer=false, useThirdMixerLow=false     },
-				new ReceiverBandSettings(){         MinFreq_Hz = 2.11E+09 ,  MaxFreq_Hz = 3.2E+09     , FilterIndex = Agilent.ModularInstruments.RfInputFilters._3200MHz, FilterRegValue = 30, useFirstMixer=false, useSecondMixerHigh=false, useThirdMixer=false, useThirdMixerLow=false    },
-				new ReceiverBandSettings(){         MinFreq_Hz = 3.2E+09  ,  MaxFreq_Hz = 3.9E+09     , FilterIndex = Agilent.ModularInstruments.RfInputFilters._3900MHz, FilterRegValue = 46, useFirstMixer=false, useSecondMixerHigh=false, useThirdMixer=true, useThirdMixerLow=false      },
-                new ReceiverBandSettings(){         MinFreq_Hz = 3.9E+09  ,  MaxFreq_Hz = 4.5E+09     , FilterIndex = Agilent.ModularInstruments.RfInputFilters._4500MHz, FilterRegValue = 211, useFirstMixer=true, useSecondMixerHigh=false, useThirdMixer=false, useThirdMixerLow=false      },
-                new ReceiverBandSettings(){         MinFreq_Hz = 4.5E+09  ,  MaxFreq_Hz = 6.1E+09     , FilterIndex = Agilent.ModularInstruments.RfInputFilters._6000MHz, FilterRegValue = 25, useFirstMixer=true, useSecondMixerHigh=true, useThirdMixer=false, useThirdMixerLow=false      },
+				new ReceiverBandSettings(){         MinFreq_Hz = 10E+06   ,  MaxFreq_Hz = 1E+09      , FilterIndex = RfInputFilters._1000MHz, FilterRegValue = 36, useFirstMixer=false, useSecondMixerHigh=true, useThirdMixer=true, useThirdMixerLow=false      },
+				new ReceiverBandSettings(){         MinFreq_Hz = 1E+09    ,  MaxFreq_Hz = 2.11E+09    , FilterIndex = RfInputFilters._2000MHz, FilterRegValue = 222, useFirstMixer=false, useSecondMixerHigh=true, useThirdMixer=false, useThirdMixerLow=false     },
+				new ReceiverBandSettings(){         MinFreq_Hz = 2.11E+09 ,  MaxFreq_Hz = 3.2E+09     , FilterIndex = RfInputFilters._3200MHz, FilterRegValue = 30, useFirstMixer=false, useSecondMixerHigh=false, useThirdMixer=false, useThirdMixerLow=false    },
+				new ReceiverBandSettings(){         MinFreq_Hz = 3.2E+09  ,  MaxFreq_Hz = 3.9E+09     , FilterIndex = RfInputFilters._3900MHz, FilterRegValue = 46, useFirstMixer=false, useSecondMixerHigh=false, useThirdMixer=true, useThirdMixerLow=false      },
+                new ReceiverBandSettings(){         MinFreq_Hz = 3.9E+09  ,  MaxFreq_Hz = 4.5E+09     , FilterIndex = RfInputFilters._4500MHz, FilterRegValue = 211, useFirstMixer=true, useSecondMixerHigh=false, useThirdMixer=false, useThirdMixerLow=false      },
+                new ReceiverBandSettings(){         MinFreq_Hz = 4.5E+09  ,  MaxFreq_Hz = 6.1E+09     , FilterIndex = RfInputFilters._6000MHz, FilterRegValue = 25, useFirstMixer=true, useSecondMixerHigh=true, useThirdMixer=false, useThirdMixerLow=false      },
 			};
 
             BandIndexRangeNormal = new int[] { 0, ReceiverBandSettings.Length - 1 };

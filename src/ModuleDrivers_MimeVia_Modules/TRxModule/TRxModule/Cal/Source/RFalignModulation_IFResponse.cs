@@ -1056,7 +1056,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                 ReceiverModule receiver = (ReceiverModule)resources[(int)eAlignresources.Receiver];
                 SourceModule source = (SourceModule)resources[(int)eAlignresources.Source];
                 BBG_SubModule baseband = source.BBG;
-                ModulatorSubmodule modulator = source.Modulator;
+                ModulatorSubModule modulator = source.Modulator;
                 DEFAULT_LATENCY = baseband.FilterTaps / 2;
 
                 int latency = DEFAULT_LATENCY;
@@ -1829,7 +1829,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             ReceiverModule receiver = (ReceiverModule)resources[(int)eAlignresources.Receiver];
             SourceModule source = (SourceModule)resources[(int)eAlignresources.Source];
             BBG_SubModule baseband = source.BBG;
-            ModulatorSubmodule modulator = source.Modulator;
+            ModulatorSubModule modulator = source.Modulator;
 
             source.UseRfResponseCorrection = true;
             source.UseRfCalTables = true;
@@ -2295,7 +2295,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             int triggerDelay = int.MinValue, bool useSync = false)
         {
             DigitizerSubModule digitizer = receiver.Digitizer;
-            RFIODownconverter rfDownConv = receiver.DownConverter;
+            Boards.DownConverter.DownConverterSubModule rfDownConv = receiver.DownConverter;
             if (digitizer.ClockSource != ClockSources.External)
                 digitizer.SetClockSource(ClockSources.External);
 

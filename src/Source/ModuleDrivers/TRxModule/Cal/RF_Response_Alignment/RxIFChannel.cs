@@ -527,7 +527,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             set;
         }
 
-        internal StepCalPathAdditionalCFG(bool optimize, bool sync, StepCalDataName only)
+        internal StepCalPathAdditionalCFG(bool optimize, bool sync, StepCalDataName only = StepCalDataName.None)
         {
             OnlyData = only;
             Optimize = optimize;

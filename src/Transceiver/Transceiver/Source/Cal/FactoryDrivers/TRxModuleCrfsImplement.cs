@@ -249,7 +249,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
         {
             try
             {
-                Stream binaryReader = Common.TRxModuleUtility.ReadFromFileOrEmbeddedResource(baseName, headerFile, Common.TRxConfig.CFG_ALL);
+                Stream binaryReader = TRxModuleUtility.ReadFromFileOrEmbeddedResource(baseName, headerFile, TRxConfig.CFG_ALL);
                 
                 using(BinaryReader2 reader = new BinaryReader2(binaryReader))
                 { 
@@ -344,7 +344,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
             }
             else
             {
-                Stream arbstream = Common.TRxModuleUtility.ReadFromFileOrEmbeddedResource(waveFormName, path, Common.TRxConfig.CFG_ALL);
+                Stream arbstream = TRxModuleUtility.ReadFromFileOrEmbeddedResource(waveFormName, path, TRxConfig.CFG_ALL);
                 if (arbstream != null)
                 {
                     arbstream.Close();

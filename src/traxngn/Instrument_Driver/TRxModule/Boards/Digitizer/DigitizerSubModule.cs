@@ -51,6 +51,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
             ApplyTrigger = 0x200 | 0x20,
             ApplyMagTrigLevel = 0x400,      // Requires update of mag trigger threshold.
             ApplyInputDataSelect = 0x800,
+            ApplyIQTrigThresholds = 0x1000,
             ApplyFreqMaskTrigThreshold = 0x2000,  // Requires update of freq mask trigger threshold.
             ApplyFDPMag = 0x4000,
             ApplyAll = 0xFFFFFFFF

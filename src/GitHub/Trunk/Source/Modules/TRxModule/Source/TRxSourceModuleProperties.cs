@@ -16,7 +16,6 @@ using Agilent.MimeVia.ModuleDriver.Interfaces.Instruments;
 using Agilent.MimeVia.ModuleDriver.Interfaces.Utility;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Common.ArbFileManagement;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation;
 #endregion
 

@@ -4,13 +4,7 @@ using Agilent.ModularInstruments.Core.DspLib;
 using Agilent.ModularInstruments;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.Configrations;
 using System.Xml.Serialization;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Receiver;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Rx.Module.Instrument.Configration;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Rx.Module;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Tx.Boards.Transmitter;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Rx.Module.Instrument.Setup;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver

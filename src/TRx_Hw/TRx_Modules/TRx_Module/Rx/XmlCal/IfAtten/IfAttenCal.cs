@@ -11,17 +11,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using Agilent.ModularInstruments;
 using Agilent.SA.BackusDsp.Core;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Calboard;
 using System.Reflection.Emit;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Rx.Module;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Receiver;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Rx.Module.Instrument.Configration;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Tx.Boards.Transmitter;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Rx.Module.Instrument.Setup;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.XmlCal.Shared;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.Configrations;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Tx.Boards;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Tx.Module.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
 

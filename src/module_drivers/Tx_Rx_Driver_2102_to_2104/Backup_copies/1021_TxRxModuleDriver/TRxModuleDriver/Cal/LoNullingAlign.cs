@@ -9,7 +9,6 @@ using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Utility;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.FrontEnd;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 

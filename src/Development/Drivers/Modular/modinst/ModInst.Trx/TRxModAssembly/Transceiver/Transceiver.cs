@@ -16,7 +16,6 @@ using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.PowerSupply;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.FactoryDrivers;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.AGigDigitizer;
 using System.Threading;
 using CalTestModuleWrapper;
 using Agilent.CalTest.ModuleCommon;

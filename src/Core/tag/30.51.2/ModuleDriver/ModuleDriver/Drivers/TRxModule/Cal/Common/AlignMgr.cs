@@ -413,7 +413,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
         /// <param name="cal">The cal for which the data tab is updated</param>
         /// <param name="level">Filter level of this message</param>
         /// <param name="rowStrings">Strings shown on the data tab</param>
-        internal void UpdateDataTab(BaseCal cal, StatusMessageFilterLevels level, string[] rowStrings)
+        internal void UpdateDataTab(BaseCal cal, StatusMessageFilterLevels level, params string[] rowStrings)
         {
             if ((cal.AlignOptions != null)
              && ((int)cal.AlignOptions.StatusMessageFilterLevel - (int)level >= 0))

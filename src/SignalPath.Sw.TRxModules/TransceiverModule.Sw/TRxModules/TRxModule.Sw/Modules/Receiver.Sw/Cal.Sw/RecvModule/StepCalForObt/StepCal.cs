@@ -5,10 +5,6 @@ using System.Diagnostics;
 using System.IO;
 
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.TestSuiteBase.MoonStoneHardware;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.OLDCal;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.MIMO.TestSuite.MeasureAPI;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver.StepCal1.TestSuite.MeasureTest;
 
 using Agilent.ModularInstruments;
 using Agilent.ModularInstruments.Core;
