@@ -35,7 +35,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
             OutputPort          = 1 << 3,
             IQDriveLevel        = 1 << 4,
             RmsModulation       = 1 << 5,
-            Use128TapsFilter    = 1 << 6
+            Use128TapsFilter    = 1 << 6,
+            FrequencyCorrection = 1 << 7,
+            ResidualErrorCorrection = 1 << 8,
+            Ucap                = 1 << 9,
+            RF_OutputPort       = OutputPort,
+            RfSourcePowerLevel  = PowerLevel,
+            RMS_Modulation      = RmsModulation
         }
 
         private enum SimpleFlashBlocks : int
@@ -94,7 +100,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
         {
             None = 0,
             Fast = 1,
-            Full = 2
+            Full = 2,
+            Low = Fast
         }
 
         public enum eRfBlankingEnhance

@@ -45,5 +45,13 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
         /// Control Stream data.
         /// </summary>
         Control = 4,
+        /// <summary>
+        /// ASCII text I+Q data, loaded as 64-Bit I+Q data.
+        /// </summary>
+        ASCII = IQ64Bit,
+        /// <summary>
+        /// Signed 16-Bit I and Q fields, i.e. 32-Bit I+Q data.
+        /// </summary>
+        IQ16BitSigned = IQ32Bit,
     }
 }

@@ -7,6 +7,11 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
         GateB,
         Filter1,
         Filter2,
-        StateStatus
+        StateStatus,
+        bufIngest0 = GateA,
+        bufIngest1 = GateB,
+        bufHQ = Filter1,
+        bufPlayback = Filter2,
+        bufState = StateStatus
     }
 }

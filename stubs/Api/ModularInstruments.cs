@@ -137,9 +137,6 @@ namespace Agilent.ModularInstruments
         _2000MHz = 2, XOverMinus7p5 = 2,
     }
 
-    /// <summary>The receiver's RF input (preselector) filters.</summary>
-    public enum RfInputFilters { _1000MHz, _2000MHz, _3200MHz, _3900MHz, _4500MHz, _6000MHz }
-
     /// <summary>The receiver's frequency conversion (mixing) mode.</summary>
     public enum ConversionMode
     {

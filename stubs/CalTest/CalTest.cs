@@ -144,11 +144,3 @@ namespace CalTestModuleWrapper.Services
     public class EquipmentService { }
 }
 
-namespace Agilent.CalTest.Common { }
-namespace Agilent.CalTest.Common.MathLibary.Interpolators { }
-namespace Agilent.CalTest.Common.Utilities { }
-namespace Agilent.CalTest.ModuleCommon.Data { }
-namespace Agilent.CalTest.ModuleCommon.DataStore { }
-namespace Agilent.CalTest.ModuleCommon.Properties { }
-namespace Agilent.CalTest.ModuleWrapper { }
-namespace Agilent.CalTest.PersistenceManager { }

@@ -177,14 +177,3 @@ namespace Agilent.Etms.MeasurementDrivers.Interfaces
     }
 }
 
-namespace Agilent.Etms.Common.Drivers.InstallConfigurationService { }
-namespace Agilent.Etms.Common.Drivers.InstallConfigurationService.Interfaces { }
-namespace Agilent.Etms.Common.MeasurementDrivers.MesAdapters.A1450xMes.Interfaces.DataSet { }
-namespace Agilent.Etms.Constants { }
-namespace Agilent.Etms.MeasurementDrivers.Interfaces.capabilities { }
-namespace Agilent.Etms.MeasurementDrivers.Interfaces.ch01 { }
-namespace Agilent.Etms.MeasurementDrivers.Interfaces.configuration { }
-namespace Agilent.Etms.MeasurementDrivers.MBO.Interfaces { }
-namespace Agilent.Etms.MeasurementDrivers.MBO.Interfaces.ch01 { }
-namespace Agilent.Etms.Utilities { }
-namespace Agilent.ModularInstruments.Core.Utility.Etms { }

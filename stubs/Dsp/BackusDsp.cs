@@ -186,4 +186,3 @@ namespace Agilent.SA.BackusDsp
     }
 }
 
-namespace Agilent.SA.BackusDsp.Core { }

@@ -86,4 +86,3 @@ namespace Agilent.ModularInstruments.Core.DspLib
     }
 }
 
-namespace Agilent.ModularInstruments.Core.DspToolbox { }

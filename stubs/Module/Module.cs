@@ -157,8 +157,18 @@ namespace Agilent.ModularInstruments.Core.Module
 			SecureSettings = CreateSecureSettings();
 		}
 
-		/// <summary>The flash files of the carrier board.</summary>
-		protected virtual List<FlashFileInfo> CreateCarrierFlashFileInfo() { return new List<FlashFileInfo>(); }
+		/// <summary>The flash files of the carrier board: its header (block 0x80) and the secure settings (block 0x81).</summary>
+		protected virtual List<FlashFileInfo> CreateCarrierFlashFileInfo()
+		{
+			return new List<FlashFileInfo>
+			{
+				new FlashFileInfo(1, FlashFileType.BoardInfo, 0x80, 0, 0x00008000),
+				new FlashFileInfo(FG3040G_FLASH.SECURE_BLOCK_ID, FlashFileType.Global, 0x81, 0, 0x00008000),
+			};
+		}
+
+		/// <summary>The carrier board's file system in <paramref name="flash"/>: the files <see cref="CreateCarrierFlashFileInfo"/> lists.</summary>
+		public IFlashFileSystem CreateCarrierFlashFileSystem(AbstractFlash flash) { return new FlashFileSystem(flash, CreateCarrierFlashFileInfo()); }
 
 		/// <summary>The flash files of a plug-in board whose board information is in the given block.</summary>
 		public virtual List<FlashFileInfo> CreatePlugInFlashFileInfo(ushort boardInfoBlock) { return new List<FlashFileInfo>(); }

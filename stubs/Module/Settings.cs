@@ -63,6 +63,25 @@ namespace Agilent.ModularInstruments.Core.Settings
 			SetPropertyChangePending(bit);
 			return true;
 		}
+
+		/// <summary>Marks the property bits (an enum's flag bits as a number) as changed.</summary>
+		protected void SetPropertyChangePending(uint bits) { mPendingChanges |= bits; NeedValidate = true; }
+
+		/// <summary>Clears the property bits.</summary>
+		protected void ClearPropertyChangePending(uint bits) { mPendingChanges &= ~(ulong)bits; }
+
+		/// <summary>True when any of the property bits is pending.</summary>
+		protected bool PropertyChangePending(uint bits) { return (mPendingChanges & bits) != 0; }
+
+		/// <summary>Sets memberVar to newValue and marks bits when the value changes; returns true on a change.</summary>
+		protected bool SetIfPropertyChanged<T>(ref T memberVar, T newValue, uint bits)
+		{
+			if (EqualityComparer<T>.Default.Equals(memberVar, newValue))
+				return false;
+			memberVar = newValue;
+			SetPropertyChangePending(bits);
+			return true;
+		}
 		#endregion
 
 		#region Apply sequence

@@ -26,6 +26,7 @@ namespace Agilent.ModularInstruments.Core.Utility
 	/// <summary>A parameter outside its allowed range or set.</summary>
 	public class InvalidParameterException : ArgumentException
 	{
+		public InvalidParameterException() : base("Invalid parameter.") { }
 		public InvalidParameterException(string message) : base(message) { }
 	}
 
@@ -147,6 +148,9 @@ namespace Agilent.ModularInstruments.Core.Utility
 
 		/// <summary>Milliseconds since the last MarkTime() on this thread.</summary>
 		public static double ElapsedTime_mS() { return ElapsedTime() * 1000.0; }
+
+		/// <summary>Milliseconds between two time stamps.</summary>
+		public static double ElapsedTime_mS(long startTimeStamp, long stopTimeStamp) { return (stopTimeStamp - startTimeStamp) * 1000.0 / Stopwatch.Frequency; }
 	}
 	#endregion
 
@@ -252,12 +256,12 @@ namespace Agilent.ModularInstruments.Core.Utility
 		/// <summary>Waits up to timeout ms; true when an exit was asked for.</summary>
 		public bool IsExiting(int timeout) { return mExit.WaitOne(timeout); }
 
-		/// <summary>Asks the thread to exit and waits for it.</summary>
-		public void Exit()
+		/// <summary>Asks the thread to exit and waits up to timeout ms for it.</summary>
+		public void Exit(int timeout)
 		{
 			mExit.Set();
 			if (mThread.IsAlive && mThread != Thread.CurrentThread)
-				mThread.Join();
+				mThread.Join(timeout);
 		}
 	}
 	#endregion
@@ -272,6 +276,8 @@ namespace Agilent.ModularInstruments.Core.Utility
 		void AddInformation(string message);
 		/// <summary>Logs the error and throws it as an exception.</summary>
 		void ThrowException(string message);
+		/// <summary>Logs the error and throws it again.</summary>
+		void ThrowException(Exception error);
 	}
 
 	/// <summary>The error log kept in memory and echoed to the trace.</summary>
@@ -293,6 +299,11 @@ namespace Agilent.ModularInstruments.Core.Utility
 		{
 			AddError(message);
 			throw new InternalApplicationException(message);
+		}
+		public void ThrowException(Exception error)
+		{
+			AddError(error);
+			System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
 		}
 	}
 

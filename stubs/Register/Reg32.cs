@@ -122,6 +122,12 @@ namespace Agilent.ModularInstruments.Core.Register
 			return (i >= 0 && i < mFields.Length) ? mFields[i] : null;
 		}
 
+		/// <summary>The bit field with index <paramref name="i"/>, or null.</summary>
+		public IBitField Field(uint i)
+		{
+			return Field((int)i);
+		}
+
 		/// <summary>The bit field <paramref name="bf"/>, or null.</summary>
 		public IBitField this[Enum bf]
 		{
@@ -243,6 +249,12 @@ namespace Agilent.ModularInstruments.Core.Register
 				NeedApply = true;
 				Apply(driver, true);
 			}
+		}
+
+		/// <summary>Writes the software copy if it changed.</summary>
+		public void Apply()
+		{
+			Apply(Driver, false);
 		}
 
 		/// <inheritdoc/>
@@ -415,6 +427,12 @@ namespace Agilent.ModularInstruments.Core.Register
 		public void Write(IRegDriver driver, int value)
 		{
 			mReg.Write(driver, value);
+		}
+
+		/// <summary>Writes the register if it changed.</summary>
+		public void Apply()
+		{
+			mReg.Apply(false);
 		}
 
 		/// <summary>Writes the register if it changed (or always when forced).</summary>

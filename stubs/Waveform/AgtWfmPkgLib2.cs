@@ -130,4 +130,3 @@ namespace Agilent.BasebandStudio.AgtWfmPkgLib2
     }
 }
 
-namespace Agilent.BasebandStudio.CommonUI { }

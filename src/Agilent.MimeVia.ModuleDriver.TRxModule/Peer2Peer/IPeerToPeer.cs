@@ -76,6 +76,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Peer2Peer
         K_I31V1 = 101,
         [Description("24-bits same as I32LE.  Least significant 8 bits for marks")]
         K_I24M8 = 102,
+        [Description("16-bit signed I and Q, 2 integer and 13 fraction bits, little-endian")]
+        S2p13B = 103,
+        [Description("Signed I and Q, 10 integer and 11 fraction bits, in the DSP's 64-bit sample layout")]
+        S10p11B4DspLayout = 104,
     }
 
     [ComVisible(true)]

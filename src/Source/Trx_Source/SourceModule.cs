@@ -801,7 +801,7 @@ TempSensor,         C,  25,   0.0,  75.0, true, Module {0} in slot {1}:  INFO  P
 					SourceChannel hwchannel = this.m_BBG.Channels[0];
 					byte[] prtMarker = null;
 					double[] prtData = null;
-					FormatWaveformAndMarkerData(DataBuffer, MarkersBuffer, waveformLength, ref prtData, ref prtMarker);
+					FormatWaveformAndMarkerData(DataBuffer, MarkersBuffer, waveformLength, out prtData, out prtMarker);
 					MemorySegment ms = new MemorySegment((uint)waveformLength, ArbDataFormat.IQ64Bit);
 					avlEntry.AddDramMemoryReference(ms);
 					hwchannel.Arb.DramSegmentList.Add(ms);

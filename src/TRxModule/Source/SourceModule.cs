@@ -34,6 +34,7 @@ using Agilent.MimeVia.ModuleDriver.Features;
 using Agilent.MimeVia.ModuleDriver.Core.License;
 using Agilent.Etms.Common.Drivers.InstallConfigurationService;
 using Agilent.Etms.Common.Drivers.InstallConfigurationService.Interfaces;
+using Agilent.BasebandStudio.AgtWfmPkgLib2;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
 {
@@ -307,7 +308,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
                 double ScaleValue = (float)waveformHeader.Platform_RuntimeScaling / 100;
                 bool UseOption = waveformHeader.Base_RequiredOption != 0 ? true : false;
                 string LicenseSpecifications = waveformHeader.License_Specification;
-                string WaveformId = waveformHeader.Base_UniqueWaveformId;
+                string WaveformId = waveformHeader.Base_UniqueWaveformId.ToString();
 
                 byte PulseData = waveformHeader.Platform_PulseRouting;
                 Marker pulseMarker;

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using Agilent.ModularInstruments;
 using Agilent.ModularInstruments.Core;
+using Agilent.ModularInstruments.Core.Board;
 using Agilent.ModularInstruments.Core.DspLib;
+using Agilent.ModularInstruments.Core.Flash;
 using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Register;
 using Agilent.ModularInstruments.Core.Utility;
@@ -41,6 +43,28 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
             }
         }
         public BaseCal Cal { get; set; }
+
+        /// <summary>
+        /// Creates the carrier board: the module's carrier files (header, secure settings, ...) in the carrier flash,
+        /// which is handed on in <paramref name="headerFlash"/> to the plug-ins that keep their headers there; the FPGA
+        /// version (one number per byte) comes from the version register.
+        /// </summary>
+        public override AbstractBoard CreateBoard(ref AbstractFlash headerFlash, IBitField plugInJtagEnable, IBitField flashError,
+            Reg32T<SlugFlashCmdBF> flashCmdReg, Reg32 flashLockReg, Reg32 flashSpiAddrReg)
+        {
+            headerFlash = CreateCarrierFlash(flashError);
+            int version = CommonReg.GetRegCommon(eCommonReg.Version).Read();
+            Board = new WbuBoardPlugIn(ParentModule.CreateCarrierFlashFileSystem(headerFlash), ParentModule,
+                string.Format("{0}.{1}.{2}.{3}", (version >> 24) & 0xFF, (version >> 16) & 0xFF, (version >> 8) & 0xFF, version & 0xFF));
+            return Board;
+        }
+
+        /// <summary>The carrier's 32 MB parallel flash: 256 blocks of 128 KB.</summary>
+        protected virtual AbstractFlash CreateCarrierFlash(IBitField flashError)
+        {
+            return new NumonyxFlash(0x2000000, 0x20000, 256, 0, 0, ParentModule, flashError, false,
+                null, null, null, null, null, null, null);
+        }
 
         internal void RefreshFeldsparStatusRegs()
         {

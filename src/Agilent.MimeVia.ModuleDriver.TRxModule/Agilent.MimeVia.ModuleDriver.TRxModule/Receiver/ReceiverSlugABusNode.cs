@@ -42,6 +42,26 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver {
         DC_P5VA_1LO_CP           = 0x01c, 
         DC_2LO_PWR               = 0x01d, 
         DC_N3_3VA                = 0x01e,  
-        DC_A_TEMP                = 0x01f
+        DC_A_TEMP                = 0x01f,
+        TIME_BASE_TEMPERATURE    = 0x515,
+        CALMODULE_TEMP           = 0x535,
+        CALMODULE_V_3V           = 0x555,
+        V_LP_ANALOG              = 0x575,
+        V_P                      = 0x595,
+        V_N                      = 0x5b5,
+        LO_SIG_REJECTION         = 0x5d5,
+        LO_REF_REJECTION         = 0x5f5,
+        SPARE_V2                 = 0x615,
+        OPTIMUM_CLIP_LEVEL       = 0x635,
+        P24V_POWER_MONITOR_VOLTS = 0x655,
+        P12_POWER_MONITOR_VOLTS  = 0x675,
+        N12_POWER_MONITOR_VOLTS  = 0x695,
+        N5_POWER_MONITOR_VOLTS   = 0x6b5,
+        N15_POWER_MONITOR_VOLTS  = 0x6d5,
+        P3_POWER_MONITOR_VOLTS   = 0x6f5,
+        RCVR_POWER_MONITOR_CURRENT = 0x715,
+        RCVR_POWER_MONITOR_POWER = 0x735,
+        CALMODULE_I_3V_A         = 0x755,
+        CALMODULE_I_3V_B         = 0x775
     }
 }

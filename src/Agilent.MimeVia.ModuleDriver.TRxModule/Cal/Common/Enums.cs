@@ -12,7 +12,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
         CFG_C20,
         CFG_C20_12,
         CFG_C20_13,
-        CFG_C25
+        CFG_C25,
+        CFG_P17,
+        CFG_P18,
+        CFG_12P1,
+        CFG_08P3,
+        CFG_06P5
     }
     public enum eMimoRole
     {

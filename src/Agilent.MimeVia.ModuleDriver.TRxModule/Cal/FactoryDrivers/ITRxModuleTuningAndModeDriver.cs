@@ -33,6 +33,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
         None = 0x00,
         RW = 0x01,
         RO = 0x02,
+        Read = RO,
         WO = 0x04,
         Feldspar = 0x08,
         Cmd = 0x10,

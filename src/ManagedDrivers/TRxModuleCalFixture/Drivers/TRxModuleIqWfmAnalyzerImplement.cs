@@ -486,7 +486,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
 
         public void RunAlignment(String AlignmentName)
         {
-            foreach (var receiverCalibrationComponent in mReceiverModule.CalModel)
+            foreach (Cal.Common.BaseCal receiverCalibrationComponent in mReceiverModule.CalModel)
             {
                 if (receiverCalibrationComponent.Name == AlignmentName)
                 {

@@ -188,7 +188,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule
             return DefineAlignmentFrequencyBands4IqMap(false, dynamicFrequencySeparationPoints);
         }
 
-        internal static AlignBand[] DefineAlignmentFrequencyBands4IqMap(bool largeFreqStep, double[] dynamicFrequencySeparationPoints)
+        internal static AlignBand[] DefineAlignmentFrequencyBands4IqMap(bool largeFreqStep, double[] dynamicFrequencySeparationPoints = null)
         {
             if (IQMapAlignDataCreator != null)
             {
@@ -301,7 +301,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule
             }
         }
 
-        internal static AlignDataCreateIQMapBase IQMapAlignDataCreator { get; set; }
+        internal static Boards.Modulator.AlignDataCreateIQMapBase IQMapAlignDataCreator { get; set; }
         internal static Threshold4AlignBW[] AlignBWPartition4IfResponse
         {
             get

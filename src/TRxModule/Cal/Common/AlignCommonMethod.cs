@@ -6,7 +6,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
     /// <summary>
     /// 对齐过程中使用到的共用函数 
     /// </summary>
-    internal class AlignCommonMethod
+    internal static class AlignCommonMethod
     {
         /// <summary>
         /// 频响减去阶跃响应
@@ -66,7 +66,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
         /// </summary>
         /// <param name="tFilt"></param>
         /// <returns></returns>
-        internal static double[] GetMaxMin(Complex[] tFilt)
+        internal static double[] GetMaxMin(this Complex[] tFilt)
         {
             double[] result = new double[3];
             double[] mags = new double[tFilt.Length];
@@ -96,7 +96,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             delta = max - min;
         }
 
-        internal static Complex[] NewAndCopy(Complex[] data)
+        internal static Complex[] NewAndCopy(this Complex[] data)
         {
             if (data != null)
             {
@@ -116,7 +116,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             }
         }
 
-        internal static bool Copy(Complex[] sor, Complex[] des)
+        internal static bool Copy(this Complex[] sor, Complex[] des)
         {
             if (sor != null && des != null && sor.Length == des.Length)
             {

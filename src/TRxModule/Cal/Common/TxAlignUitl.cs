@@ -80,7 +80,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
 
             var bram0Files = new FieldList();
             bram0Files.Add(new Field(false, ArbDataFormat.IQ64Bit, ArbDataSource.BlockRam, (uint)iqLength, 1, 0, bram0Seg));
-            mArb.SequenceList.Add(new Sequence(bram0Files, loopCount: 0, jumpToSequenceNumber: 0, endSequenceNumber: 1));
+            mArb.SequenceList.Add(new Sequence(bram0Files, 0, 0, 1));
 
             //set Digital Output(For transmission fine alignment)
             bbg.Channels[0].Input = BBG_SubModule.Inputs.Arb;

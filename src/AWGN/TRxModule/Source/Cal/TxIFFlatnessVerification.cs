@@ -647,6 +647,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             return data;
         }
 
+        private Complex[] PXACaptureIQ(PXA pxa, double sampleRate, int length, int averages, double frequency)
+        {
+            return pxa.IQCapture(frequency, mSource.PowerLevel, sampleRate, length, averages);
+        }
+
       
 
         private string GetArbFileName(string name)

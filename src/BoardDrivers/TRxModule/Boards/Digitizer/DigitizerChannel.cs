@@ -1027,6 +1027,43 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
             }
         }
 
+        /// <summary>
+        /// Scales 64 bit samples: a 32 bit I word then a 32 bit Q word, the I word's LSB flagging an overload
+        /// </summary>
+        private static void ScaleRaw64<T>(ArraySegment<int> rawData, ArraySegment<T> dataSegment, int sampleCount, double scaleI, double scaleQ, ref bool overload)
+        {
+            int offset = rawData.Offset;
+            int[] array = rawData.Array;
+
+            int dataOffset = dataSegment.Offset;
+            double[] destD = dataSegment.Array as double[];
+            float[] destF = dataSegment.Array as float[];
+            Complex[] destC = dataSegment.Array as Complex[];
+
+            for (int i = 0; i < sampleCount; i++)
+            {
+                if ((array[offset] & 0x1) != 0)
+                    overload = true;
+                double re = array[offset++] * scaleI;
+                double im = array[offset++] * scaleQ;
+                if (destC != null)
+                {
+                    destC[dataOffset].re = re;
+                    destC[dataOffset++].im = im;
+                }
+                else if (destD != null)
+                {
+                    destD[dataOffset++] = re;
+                    destD[dataOffset++] = im;
+                }
+                else if (destF != null)
+                {
+                    destF[dataOffset++] = (float)re;
+                    destF[dataOffset++] = (float)im;
+                }
+            }
+        }
+
         private static void ScaleRaw32<T>(ArraySegment<int> rawData, ArraySegment<T> dataSegment, int sampleCount, double scaleI, double scaleQ)
         {
             int offset = rawData.Offset;

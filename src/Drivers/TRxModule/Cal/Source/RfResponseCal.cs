@@ -11,7 +11,6 @@ using Agilent.ModularInstruments.Core.DspLib;
 using Agilent.MimeVia.ModuleDriver.Common_IO;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Source;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
 using Agilent.CalTest.Common;
 
@@ -101,30 +100,30 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             int numFreqPoints = this.QueryFrequencyCount();
 
             // below arrays has 2 columns represent two trns9530 RF switch value, such high and low
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_FD1_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_FD2_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_HD1_AMP_CORRECTION, m_ATT6_DIFFERENT_NUMBER_HD1_AMPTHRU_C20, numFreqPoints);
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_HD1_PAD_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_HD2_AMP_CORRECTION, m_ATT6_DIFFERENT_NUMBER_HD2_AMP_C20, numFreqPoints);
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_HD2_PAD_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_FD1_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_FD2_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_HD1_AMP_CORRECTION, m_ATT6_DIFFERENT_NUMBER_HD1_AMPTHRU_C20, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_HD1_PAD_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_HD2_AMP_CORRECTION, m_ATT6_DIFFERENT_NUMBER_HD2_AMP_C20, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_HD2_PAD_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
 
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_TARGET_IQ_POWER, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_TARGET_IQ_POWER, numFreqPoints);
 
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_SRC_FREQUENCY_INDEX, m_FREQUENCY_INDEX_NUMBER, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_SRC_FREQUENCY_INDEX, m_FREQUENCY_INDEX_NUMBER, numFreqPoints);
 
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_BYPASS_PATH_THRESHOLD, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_BYPASS_PATH_THRESHOLD, numFreqPoints);
 
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_HD1_SWITCHPOINT, numFreqPoints);
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_HD2_SWITCHPOINT, numFreqPoints);
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_HD1_SWITCHPOINT_HIGHRANGE, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_HD1_SWITCHPOINT, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_HD2_SWITCHPOINT, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_HD1_SWITCHPOINT_HIGHRANGE, numFreqPoints);
 
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_HD1_THRU_CORRECTION, m_ATT6_DIFFERENT_NUMBER_HD1_AMPTHRU_C20, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_HD1_THRU_CORRECTION, m_ATT6_DIFFERENT_NUMBER_HD1_AMPTHRU_C20, numFreqPoints);
 
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_SRC_FREQUENCY_BAND_INFO, 4, m_FREQUENCY_BAND_NUMBER);
+            BaseCalUtil.InitialArray(this, ref m_SRC_FREQUENCY_BAND_INFO, 4, m_FREQUENCY_BAND_NUMBER);
 
             // below arrays has 2 columns represent two trns9530 RF switch value, such high and low
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_FD3_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
-            BaseCal.BaseCalUtil.InitialArray(this, ref m_PORT_FD4_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_FD3_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
+            BaseCalUtil.InitialArray(this, ref m_PORT_FD4_CORRECTION, m_ATT6_DIFFERENT_NUMBER, numFreqPoints);
 
         }
 
@@ -322,46 +321,46 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             }
             
             // The columns switched because these Tables were transposed. They will be transposed back when read in
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_FD1", columns, m_PORT_FD1_CORRECTION);
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_FD2", columns, m_PORT_FD2_CORRECTION);
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_AMP", columns, m_PORT_HD1_AMP_CORRECTION);
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_PAD", columns, m_PORT_HD1_PAD_CORRECTION);
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD2_AMP", columns, m_PORT_HD2_AMP_CORRECTION);
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD2_PAD", columns, m_PORT_HD2_PAD_CORRECTION);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_FD1", columns, m_PORT_FD1_CORRECTION);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_FD2", columns, m_PORT_FD2_CORRECTION);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_AMP", columns, m_PORT_HD1_AMP_CORRECTION);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_PAD", columns, m_PORT_HD1_PAD_CORRECTION);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD2_AMP", columns, m_PORT_HD2_AMP_CORRECTION);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD2_PAD", columns, m_PORT_HD2_PAD_CORRECTION);
 
             List<TableColumn> column1D = new List<TableColumn>();
             column1D.Add(new TableColumn() { name = "HD1_SWITCHPOINT", type = typeof(double) });
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_SWITCHPOINT", column1D, m_PORT_HD1_SWITCHPOINT);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_SWITCHPOINT", column1D, m_PORT_HD1_SWITCHPOINT);
 
             column1D = new List<TableColumn>();
             column1D.Add(new TableColumn() { name = "HD2_SWITCHPOINT", type = typeof(double) });
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD2_SWITCHPOINT", column1D, m_PORT_HD2_SWITCHPOINT);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD2_SWITCHPOINT", column1D, m_PORT_HD2_SWITCHPOINT);
 
             column1D = new List<TableColumn>();
             column1D.Add(new TableColumn() { name = "TARGET_IQ_POWER", type = typeof(double) });
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "TARGET_IQ_POWER", column1D, m_TARGET_IQ_POWER);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "TARGET_IQ_POWER", column1D, m_TARGET_IQ_POWER);
 
             // The columns switched because these Tables were transposed. 
             //They will be transposed back when read in
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "SRC_FREQUENCY_INDEX", columns, m_SRC_FREQUENCY_INDEX);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "SRC_FREQUENCY_INDEX", columns, m_SRC_FREQUENCY_INDEX);
 
             column1D = new List<TableColumn>();
             column1D.Add(new TableColumn() { name = "BYPASS_THRESHOLD", type = typeof(double) });
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "BYPASS_PATH_THRESHOLD", column1D, m_BYPASS_PATH_THRESHOLD);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "BYPASS_PATH_THRESHOLD", column1D, m_BYPASS_PATH_THRESHOLD);
 
             // The columns switched because these Tables were transposed. 
             //They will be transposed back when read in
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "SRC_FREQUENCY_BAND_INFO", columnsSingle, m_SRC_FREQUENCY_BAND_INFO);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "SRC_FREQUENCY_BAND_INFO", columnsSingle, m_SRC_FREQUENCY_BAND_INFO);
 
             // The columns switched because these Tables were transposed. They will be transposed back when read in
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_FD3", columns, m_PORT_FD3_CORRECTION);
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_FD4", columns, m_PORT_FD4_CORRECTION);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_FD3", columns, m_PORT_FD3_CORRECTION);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_FD4", columns, m_PORT_FD4_CORRECTION);
 
             column1D = new List<TableColumn>();
             column1D.Add(new TableColumn() { name = "HD1_SWITCHPOINT_HIGHRANGE", type = typeof(double) });
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_SWITCHPOINT_HIGHRANGE", column1D, m_PORT_HD1_SWITCHPOINT_HIGHRANGE);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_SWITCHPOINT_HIGHRANGE", column1D, m_PORT_HD1_SWITCHPOINT_HIGHRANGE);
 
-            BaseCal.BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_THRU", columns, m_PORT_HD1_THRU_CORRECTION);
+            BaseCalUtil.GenerateTable(this, m_dataSet, "PORT_HD1_THRU", columns, m_PORT_HD1_THRU_CORRECTION);
         }
 
         protected override bool ResetTable(int tableNumber)
@@ -380,7 +379,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             }
             SetDefaultValues();
 
-            BaseCal.BaseCalUtil.ResetArray(this, m_TARGET_IQ_POWER, 0);
+            BaseCalUtil.ResetArray(this, m_TARGET_IQ_POWER, 0);
 
             foreach (DataTable table in m_dataSet.Tables)
             {
@@ -392,15 +391,15 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                 //if the data type can be resolved
                 if (myType == typeof(Int16))
                 {
-                    ret = BaseCal.BaseCalUtil.ResetTableGenerics<Int16>(this, m_dataSet, tableNumber, TransTableNumber2Array<Int16>);
+                    ret = BaseCalUtil.ResetTableGenerics<Int16>(this, m_dataSet, tableNumber, TransTableNumber2Array<Int16>);
                 }
                 else if (myType == typeof(Int32))
                 {
-                    ret = BaseCal.BaseCalUtil.ResetTableGenerics<Int32>(this, m_dataSet, tableNumber, TransTableNumber2Array<Int32>);
+                    ret = BaseCalUtil.ResetTableGenerics<Int32>(this, m_dataSet, tableNumber, TransTableNumber2Array<Int32>);
                 }
                 else if (myType == typeof(Double))
                 {
-                    ret = BaseCal.BaseCalUtil.ResetTableGenerics<Double>(this, m_dataSet, tableNumber, TransTableNumber2Array<Double>);
+                    ret = BaseCalUtil.ResetTableGenerics<Double>(this, m_dataSet, tableNumber, TransTableNumber2Array<Double>);
                 }
                 if (!ret)
                 {
@@ -428,17 +427,17 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                     //now if the data type can be resolved, write it back accordingly
                     if (myType == typeof(Int16))
                     {
-                        ret = BaseCal.BaseCalUtil.UpdateSingleValueFromTablesGenerics<Int16>(this, tableNumber,
+                        ret = BaseCalUtil.UpdateSingleValueFromTablesGenerics<Int16>(this, tableNumber,
                                         rowNumber, columnNumber, value, TransTableNumber2Array<Int16>);
                     }
                     else if (myType == typeof(Int32))
                     {
-                        ret = BaseCal.BaseCalUtil.UpdateSingleValueFromTablesGenerics<Int32>(this, tableNumber,
+                        ret = BaseCalUtil.UpdateSingleValueFromTablesGenerics<Int32>(this, tableNumber,
                                         rowNumber, columnNumber, value, TransTableNumber2Array<Int32>);
                     }
                     else if (myType == typeof(Double))
                     {
-                        ret = BaseCal.BaseCalUtil.UpdateSingleValueFromTablesGenerics<Double>(this, tableNumber,
+                        ret = BaseCalUtil.UpdateSingleValueFromTablesGenerics<Double>(this, tableNumber,
                                         rowNumber, columnNumber, value, TransTableNumber2Array<Double>);
                     }
                     if (ret)
@@ -478,17 +477,17 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                     //now if the data type can be resolved, write it back accordingly
                     if (myType == typeof(Int16))
                     {
-                        ret = BaseCal.BaseCalUtil.UpdateSingleRowFromTablesGenerics<Int16>(this, tableNumber,
+                        ret = BaseCalUtil.UpdateSingleRowFromTablesGenerics<Int16>(this, tableNumber,
                                         rowNumber, values, TransTableNumber2Array<Int16>);
                     }
                     else if (myType == typeof(Int32))
                     {
-                        ret = BaseCal.BaseCalUtil.UpdateSingleRowFromTablesGenerics<Int32>(this, tableNumber,
+                        ret = BaseCalUtil.UpdateSingleRowFromTablesGenerics<Int32>(this, tableNumber,
                                         rowNumber, values, TransTableNumber2Array<Int32>);
                     }
                     else if (myType == typeof(Double))
                     {
-                        ret = BaseCal.BaseCalUtil.UpdateSingleRowFromTablesGenerics<Double>(this, tableNumber,
+                        ret = BaseCalUtil.UpdateSingleRowFromTablesGenerics<Double>(this, tableNumber,
                                         rowNumber, values, TransTableNumber2Array<Double>);
                     }
                     if (ret)
@@ -517,17 +516,17 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                     //now if the data type can be resolved, write it back accordingly
                     if (myType == typeof(Int16))
                     {
-                        ret = BaseCal.BaseCalUtil.UpdateSingleColumnFromTablesGenerics<Int16>(this, tableNumber,
+                        ret = BaseCalUtil.UpdateSingleColumnFromTablesGenerics<Int16>(this, tableNumber,
                                         columnNumber, values, TransTableNumber2Array<Int16>);
                     }
                     else if (myType == typeof(Int32))
                     {
-                        ret = BaseCal.BaseCalUtil.UpdateSingleColumnFromTablesGenerics<Int32>(this, tableNumber,
+                        ret = BaseCalUtil.UpdateSingleColumnFromTablesGenerics<Int32>(this, tableNumber,
                                         columnNumber, values, TransTableNumber2Array<Int32>);
                     }
                     else if (myType == typeof(Double))
                     {
-                        ret = BaseCal.BaseCalUtil.UpdateSingleColumnFromTablesGenerics<Double>(this, tableNumber,
+                        ret = BaseCalUtil.UpdateSingleColumnFromTablesGenerics<Double>(this, tableNumber,
                                         columnNumber, values, TransTableNumber2Array<Double>);
                     }
                     if (ret)

@@ -116,7 +116,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
                 {
                     var channel = m_BBG.Channels[0];
                     channel.Arb.DramSegmentList.Add(memorySegment);
-                    channel.Arb.SetMemory(memorySegment, Offset: 0, Data: new ArraySegment<double>(interleavedIQ));
+                    channel.Arb.SetMemory(memorySegment, sampleOffset: 0, arbData: new ArraySegment<double>(interleavedIQ));
                 }
             }
             catch (OutOfMemoryException oException)
@@ -149,7 +149,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
                 {
                     var channel = m_BBG.Channels[0];
                     channel.Arb.DramSegmentList.Add(memorySegment);
-                    channel.Arb.SetMemory(memorySegment, Offset: 0, Data: new ArraySegment<float>(interleavedIQ));
+                    channel.Arb.SetMemory(memorySegment, sampleOffset: 0, arbData: new ArraySegment<float>(interleavedIQ));
                 }
             }
             catch (OutOfMemoryException oException)
@@ -182,7 +182,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
                 {
                     var channel = m_BBG.Channels[0];
                     channel.Arb.DramSegmentList.Add(memorySegment);
-                    channel.Arb.SetMemory(memorySegment, Offset: 0, Data: new ArraySegment<short>(interleavedIQ));
+                    channel.Arb.SetMemory(memorySegment, sampleOffset: 0, arbData: new ArraySegment<short>(interleavedIQ));
                 }
             }
             catch (OutOfMemoryException oException)
@@ -918,7 +918,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
                 var encryptedName = Path.GetFileName(FileName);
                 // Need to remove first since the arbs uploaded through IVI only through 
                 // ClearModulationCatalog
-                RemoveArb(encryptedName, deleteFileToo: true);
+                RemoveArb(encryptedName, modulationStop: true);
                 UploadEncryptedArb(encryptedName, FileName);
                 PlayArb(encryptedName, StartTriggerType.Start);
             }
@@ -938,7 +938,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
             var encryptedName = Path.GetFileName(FileName);
             // Need to remove first since the arbs uploaded through IVI only through 
             // ClearModulationCatalog
-            RemoveArb(encryptedName, deleteFileToo: true);
+            RemoveArb(encryptedName, modulationStop: true);
             UploadEncryptedArb(encryptedName, FileName);
             PlayArbSubset(encryptedName, shortTime, StartEvent);
         }

@@ -64,6 +64,24 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
         Mark1, // RW 32 
         Trig, // RW
         PllStatus, // RW
+        // First registers of the register sets (RegSetIQ: Q, I; RegSetCFM: modulus, fine, coarse) and the LO phase registers
+        ScaleA5 = ScaleA_Q,
+        DCOffsetAin3 = DCOffsetA_Qin,
+        DCOffsetAout3 = DCOffsetA_Qout,
+        ScaleB7 = ScaleB_Q,
+        DCOffsetBin7 = DCOffsetB_Qin,
+        DCOffsetBout7 = DCOffsetB_Qout,
+        ResamplerACoarse = ResA_FineModulus,
+        ResamplerBCoarse = ResB_FineModulus,
+        LO1ACoarse = LO1A_FineModulus,
+        LO1BCoarse = LO1B_FineModulus,
+        LO2ACoarse = LO2A_FineModulus,
+        LO2BCoarse = LO2B_FineModulus,
+        UserClockResamplerCoarse = UClk_FineMod,
+        LOfa0 = LO1A_DeltaFreq,
+        LOfa2 = LO2A_DeltaFreq,
+        LOfb0 = LO1B_DeltaFreq,
+        LOfb2 = LO2B_DeltaFreq,
     };
 
     [System.Reflection.Obfuscation(Exclude = true)]

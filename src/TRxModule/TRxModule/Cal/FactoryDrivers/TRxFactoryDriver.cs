@@ -188,12 +188,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
 
         public int AttenLatchVal(double attenVal, M9430xAttenuator whichAtten)
         {
-            return m_SourceModule.Modulator.AttenLatchVal(attenVal, whichAtten);
+            return m_SourceModule.Modulator.AttenLatchVal(attenVal, (TRxModule.Common.AbstractCommonSlug.eAttenuator)whichAtten);
         }
 
         public double AttenValue_dB(int attenLatchVal, M9430xAttenuator whichAtten)
         {
-            return m_SourceModule.Modulator.AttenValue(attenLatchVal, whichAtten);
+            return m_SourceModule.Modulator.AttenValue(attenLatchVal, (TRxModule.Common.AbstractCommonSlug.eAttenuator)whichAtten);
         }
 
         public string FEGainState

@@ -8,7 +8,6 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
     using Common;
     using Cal.Common;
     using Boards;
-    using Boards.Source;
 
     [Serializable]
     public class ABusCal : BaseCal

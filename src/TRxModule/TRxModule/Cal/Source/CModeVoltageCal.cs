@@ -10,7 +10,6 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
     using Common;
     using Cal.Common;
     using Boards;
-    using Boards.Source;
     using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
 
 

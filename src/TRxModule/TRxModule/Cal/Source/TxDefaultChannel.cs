@@ -5,7 +5,6 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
     using System.IO;
     using System.Globalization;
     using System.Linq;
-    using Boards.Source;
     using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
 
     internal class TxDefaultChannelFile

@@ -524,7 +524,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             {
                 receiver.Digitizer.Stop();
                 receiver.Digitizer.Start(false);
-                receiver.Digitizer.TriggerArm(TrigState.State_1);
+                receiver.Digitizer.TriggerArm((int)TrigState.State_1);
                 if (!receiver.CoreEvents.WaitForEvent(wait, WaitTime))
                 {
                     throw new InternalApplicationException("Measurement did not trigger (TrigState0)");

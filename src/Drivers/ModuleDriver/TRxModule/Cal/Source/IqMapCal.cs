@@ -1848,6 +1848,24 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
         }
 
         /// <summary>
+        /// PXA : Response given input from the source with frequency ARB signals played.
+        /// </summary>
+        /// <param name="choose">1 = plain PXA capture; otherwise the externally triggered capture that can keep the PXA settings.</param>
+        /// <param name="checkSetting">Keep the current PXA settings (reference level, attenuation).</param>
+        /// <param name="expectedLevel">Expected level at the PXA input, in dBm.</param>
+        private Complex[] PXAIqCapture(SourceModule source, double sampleRate, int blockSize, int averages, AlignmentFrequency frequency, int iqDrivemdB, AlignMgr exec, int choose, bool checkSetting, double expectedLevel)
+        {
+            source.IQDriveLevel_nmdB = -1 * iqDrivemdB;
+            source.Apply();
+            exec.UpdateDataTab(this, StatusMessageFilterLevels.Verbose, String.Format("PXA I/Q capture at {0} MHz.", frequency.frequencyValue / 1e6));
+            if (choose == 1)
+            {
+                return m_PXA.IQCapture(source.ActualFrequency, expectedLevel, sampleRate, blockSize, averages);
+            }
+            return m_PXA.IQCapture(source.ActualFrequency, expectedLevel, sampleRate, blockSize, averages, 0.0, checkSetting);
+        }
+
+        /// <summary>
         /// Receiver : Response given input from the source with frequency ARB signals played
         /// </summary>
         private Complex[] ReceiverIqCapture(ReceiverModule receiver, SourceModule source, AlignmentFrequency frequency, double inputLevel, int iqDrivemdB, double sampleRate, int blockSize, int average, int triggerDelay = int.MinValue, bool useSync = false)

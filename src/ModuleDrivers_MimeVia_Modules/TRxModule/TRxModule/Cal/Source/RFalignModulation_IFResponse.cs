@@ -10,7 +10,6 @@ using Agilent.ModularInstruments.Core.Events;
 using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Utility;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Source;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
@@ -2290,6 +2289,31 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             correction[imagIndex] = Dsp.PolyFit(imag, startfreq, stepFreq, fitOrderImag + 1, 0);
         }
 
+        /// <summary>
+        /// PXA : I/Q capture of the source output at the given frequency.
+        /// </summary>
+        /// <param name="choose">1 = plain PXA capture; otherwise the externally triggered capture delayed by the measured trigger delay offset.</param>
+        /// <param name="checkSetting">Keep the current PXA settings (reference level, attenuation).</param>
+        /// <param name="softwareAverage">Average single PXA captures here instead of in the PXA.</param>
+        private Complex[] PXAIqCapture(SourceModule source, double sampleRate, int blockSize, int averages, double frequency,
+            int iqDrivemdB, AlignMgr exec, int choose = 1, bool checkSetting = false, bool softwareAverage = false)
+        {
+            source.IQDriveLevel_nmdB = -1 * iqDrivemdB;
+            source.Apply();
+            int captures = softwareAverage ? Math.Max(1, Math.Abs(averages)) : 1;
+            Complex[] iq = new Complex[blockSize];
+            for (int n = 0; n < captures; n++)
+            {
+                Complex[] data = (choose == 1) ?
+                    m_PXA.IQCapture(frequency, DEFAULT_PXA_INPUT_LEVEL, sampleRate, blockSize, softwareAverage ? 1 : averages) :
+                    m_PXA.IQCapture(frequency, DEFAULT_PXA_INPUT_LEVEL, sampleRate, blockSize, softwareAverage ? 1 : averages, mTriggerDelayOffset, checkSetting || n > 0);
+                for (int i = 0; i < blockSize && i < data.Length; i++)
+                    iq[i] += data[i] / captures;
+            }
+            exec.UpdateDataTab(this, StatusMessageFilterLevels.Verbose, "PXA I/Q capture done.");
+            return (iq);
+        }
+
         private Complex[] ReceiverIqCapture(ReceiverModule receiver, SourceModule source,
             AlignmentFrequency  frequency, double inputLevel, int iqDrivemdB, double sampleRate, int blockSize, int average,
             int triggerDelay = int.MinValue, bool useSync = false)
@@ -2462,7 +2486,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             {
                 digitizer.Stop();
                 digitizer.Start();
-                digitizer.TriggerArm();
+                digitizer.TriggerArm(1);
 
                 if (!receiver.CoreEvents.WaitForEvent(triggerWait, 1000))
                     return BinarySearchResult.High;

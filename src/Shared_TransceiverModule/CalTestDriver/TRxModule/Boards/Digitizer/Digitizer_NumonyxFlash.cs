@@ -59,7 +59,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
             if (reg == null) // should never happen - mistake in code if it does occur
                 throw new Exception("Unrecoverable type cast failure during digitizer construction.");
 
-            Field f = reg.MuxEnable.Field(MuxStreamBF.FromFlash_ToProc2);
+            IBitField f = reg.MuxEnable.Field(MuxStreamBF.FromFlash_ToProc2);
             mMuxBitField_FlashToProc = f as BitField;
 
             this.EndFlashDmaReadFunc = new EndFlashDmaRead(ClearMuxEnableBit);

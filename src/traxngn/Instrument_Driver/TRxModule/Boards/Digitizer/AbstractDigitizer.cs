@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Agilent.ModularInstruments;
 using Agilent.ModularInstruments.Core.DspLib;
+using Agilent.ModularInstruments.Core.Flash;
 using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Register;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter;
@@ -54,6 +55,14 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
         {
             Reg.FinishConstruction();
             IsFinishedConstruction = true;
+        }
+
+        /// <summary>The digitizer's carrier flash, read and programmed through the digitizer's flash interface.</summary>
+        protected override AbstractFlash CreateCarrierFlash(IBitField flashError)
+        {
+            Reg.FinishConstruction();
+            return new NumonyxFlash_Digitizer(0x2000000, 0x20000, 256, 0, 0, this, flashError, false,
+                Reg.Status.Field(StatusBF_Digitizer.FlashBusy), null, null, null, null, null, null);
         }
 
         #region clocks

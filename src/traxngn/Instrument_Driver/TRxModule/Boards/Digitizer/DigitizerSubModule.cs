@@ -1912,8 +1912,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
         /// <summary>
         ///     Supplies the Arm command to the two measurement blocks, one or both, according to the bit mask argument.
         /// </summary>
-        /// <param name="channels"></param>
-        public void TriggerArm( int channels )
+        /// <param name="channels">Bit mask: 1 arms measurement 0 (the default), 2 measurement 1.</param>
+        public void TriggerArm( int channels = 1 )
         {
             int value = 0;
             if ( ( channels & 1 ) != 0 ) {

@@ -666,11 +666,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 TruncateProcessor processer = new TruncateProcessor(data);
                 if ((int)validationMode != 0)
                 {
-                    processer.TruncateMethod = new Truncate(this.TruncateFull);
+                    processer.TruncateMethod = new Cal.Common.Truncate(this.TruncateFull);
                 }
                 else
                 {
-                    processer.TruncateMethod = new Truncate(this.TruncateQuick);
+                    processer.TruncateMethod = new Cal.Common.Truncate(this.TruncateQuick);
                 }
 
                 data.Data = filt;
@@ -811,12 +811,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
 
             ComplexDataBase cplxData = new ComplexDataBase();
             TruncateProcessor convertion = new TruncateProcessor(cplxData);
-            convertion.TruncateMethod = new Truncate(this.TruncateFull);
+            convertion.TruncateMethod = new Cal.Common.Truncate(this.TruncateFull);
 
             string messageHeadding = skipOut ? "Val" : "Ori";
 
             if (skipOut && validationMode == ValidationModes.Quick)
-                convertion.TruncateMethod = new Truncate(this.TruncateQuick);
+                convertion.TruncateMethod = new Cal.Common.Truncate(this.TruncateQuick);
 
             cplxData.Data = data.Response;
             cplxData.Sufix += messageHeadding;
