@@ -103,7 +103,8 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>Creates the module on an open session; a null register driver means registers through the session.</summary>
 		protected AbstractCoreModule(string moduleName, int modelCode, ISession session, IRegDriver regDriver, Dictionary<string, string> options)
 		{
-			ModuleName = moduleName;
+			// the framework names a module "<name>-<slot>"
+			ModuleName = string.Format("{0}-{1}", moduleName, session != null ? session.SlotNumber : 0);
 			ModelCode = modelCode;
 			Options = options ?? new Dictionary<string, string>();
 			ErrorLog = new ErrorLog();
