@@ -146,7 +146,10 @@ namespace Agilent.ModularInstruments.Core.Events
 			}
 		}
 
-		public CoreEventConfiguration GetEventConfiguration(Enum eventId) { return GetEventConfiguration(GetEventMask(eventId)); }
+		public CoreEventConfiguration GetEventConfiguration(Enum eventId) { return GetEventConfiguration(MaskOf(eventId)); }
+
+		// the framework's own event bits are masks already; a module's event identifiers go through its GetEventMask
+		private int MaskOf(Enum eventId) { return eventId is CommonCoreEventBits ? Convert.ToInt32(eventId) : GetEventMask(eventId); }
 
 		/// <summary>Sets the configuration of the event mask.</summary>
 		public void ConfigureEvent(int mask, CoreEventOptions options)
@@ -154,7 +157,7 @@ namespace Agilent.ModularInstruments.Core.Events
 			lock (mConfigs) mConfigs[mask] = new CoreEventConfiguration(options);
 		}
 
-		public void ConfigureEvent(Enum eventId, CoreEventOptions options) { ConfigureEvent(GetEventMask(eventId), options); }
+		public void ConfigureEvent(Enum eventId, CoreEventOptions options) { ConfigureEvent(MaskOf(eventId), options); }
 		#endregion
 
 		#region Handlers
@@ -178,8 +181,8 @@ namespace Agilent.ModularInstruments.Core.Events
 				EnableEvent(mask);
 		}
 
-		public void AddHandler(Enum eventId, EventHandler handler) { AddHandler(GetEventMask(eventId), handler); }
-		public void AddHandler(Enum eventId, EventHandler handler, bool enable) { AddHandler(GetEventMask(eventId), handler, enable); }
+		public void AddHandler(Enum eventId, EventHandler handler) { AddHandler(MaskOf(eventId), handler); }
+		public void AddHandler(Enum eventId, EventHandler handler, bool enable) { AddHandler(MaskOf(eventId), handler, enable); }
 
 		/// <summary>Unsubscribes a handler; the event is disabled when its last handler leaves.</summary>
 		public void RemoveHandler(int mask, EventHandler handler)
@@ -222,11 +225,11 @@ namespace Agilent.ModularInstruments.Core.Events
 
 		/// <summary>Enables the event mask.</summary>
 		public void EnableEvent(int mask) { Interlocked.Exchange(ref mEnabled, mEnabled | mask); }
-		public void EnableEvent(Enum eventId) { EnableEvent(GetEventMask(eventId)); }
+		public void EnableEvent(Enum eventId) { EnableEvent(MaskOf(eventId)); }
 
 		/// <summary>Disables the event mask.</summary>
 		public void DisableEvent(int mask) { Interlocked.Exchange(ref mEnabled, mEnabled & ~mask); }
-		public void DisableEvent(Enum eventId) { DisableEvent(GetEventMask(eventId)); }
+		public void DisableEvent(Enum eventId) { DisableEvent(MaskOf(eventId)); }
 
 		/// <summary>Enables every event that has a subscriber.</summary>
 		public void EnableSubscribedEvents()
@@ -243,7 +246,7 @@ namespace Agilent.ModularInstruments.Core.Events
 				mEventReg.Write(mEventReg.Read() & ~mask);
 		}
 
-		public void ClearEvent(Enum eventId) { ClearEvent(GetEventMask(eventId)); }
+		public void ClearEvent(Enum eventId) { ClearEvent(MaskOf(eventId)); }
 		#endregion
 
 		#region Waiting
@@ -255,7 +258,7 @@ namespace Agilent.ModularInstruments.Core.Events
 			return w;
 		}
 
-		public ICoreWaitObject RegisterWaitForEvent(Enum eventId) { return RegisterWaitForEvent(GetEventMask(eventId)); }
+		public ICoreWaitObject RegisterWaitForEvent(Enum eventId) { return RegisterWaitForEvent(MaskOf(eventId)); }
 
 		/// <summary>Waits up to 10 s for the event; true when it occurred.</summary>
 		public bool WaitForEvent(ICoreWaitObject waitObject) { return WaitForEvent(waitObject, 10000, null); }

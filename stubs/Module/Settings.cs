@@ -39,7 +39,7 @@ namespace Agilent.ModularInstruments.Core.Settings
 		#endregion
 
 		#region Pending changes
-		private static ulong Bits(Enum bit) { return Convert.ToUInt64(bit); }
+		private static ulong Bits(Enum bit) { return unchecked((ulong)Convert.ToInt64(bit)); }
 
 		/// <summary>Marks the property bits as changed.</summary>
 		protected void SetPropertyChangePending(Enum bit)

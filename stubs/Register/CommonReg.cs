@@ -206,7 +206,7 @@ namespace Agilent.ModularInstruments.Core.Register
 			foreach (eCommonReg r in all)
 			{
 				int addr;
-				if (!addrs.TryGetValue(r, out addr))
+				if (!addrs.TryGetValue(r, out addr) && !(r == eCommonReg.ModCmd && addrs.TryGetValue(eCommonReg.Command, out addr)))
 				{
 					addr = DefaultAddress(r);
 				}
@@ -221,7 +221,7 @@ namespace Agilent.ModularInstruments.Core.Register
 						bfType = eventBF; Add(fields, eventDefs); break;
 					case eCommonReg.Status: case eCommonReg.ModuleStatus:
 						bfType = statusBF; Add(fields, statusDefs); break;
-					case eCommonReg.Command:
+					case eCommonReg.Command: case eCommonReg.ModCmd: // the module command register goes by either name
 						bfType = commandBF; Add(fields, commandDefs); break;
 					case eCommonReg.ErrorStatus: case eCommonReg.ErrorMask:
 						bfType = errorBF; Add(fields, errorDefs); break;
@@ -268,7 +268,7 @@ namespace Agilent.ModularInstruments.Core.Register
 		{
 			switch (r)
 			{
-				case eCommonReg.Command: return 0x000;
+				case eCommonReg.Command: case eCommonReg.ModCmd: return 0x000;
 				case eCommonReg.Timer: return 0x0F4;
 				case eCommonReg.Version: return 0x450;
 				case eCommonReg.Status: case eCommonReg.ModuleStatus: return 0x454;
