@@ -17,9 +17,6 @@ namespace Agilent.ModularInstruments
 
         /// <summary>Runs the module's self test.</summary>
         void SelfTest(out int selfTestCode, out string selfTestMessage);
-
-        /// <summary>Gets the assembly name of a board and its hardware id.</summary>
-        string GetAssemblyName(int boardIndex, string boardName, out int hardwareId);
     }
 
     /// <summary>The service interface of a module: board data, registers, bit fields and software latches by name.</summary>

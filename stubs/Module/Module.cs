@@ -172,7 +172,10 @@ namespace Agilent.ModularInstruments.Core.Module
 		public IFlashFileSystem CreateCarrierFlashFileSystem(AbstractFlash flash) { return new FlashFileSystem(flash, CreateCarrierFlashFileInfo()); }
 
 		/// <summary>The flash files of a plug-in board whose board information is in the given block.</summary>
-		public virtual List<FlashFileInfo> CreatePlugInFlashFileInfo(ushort boardInfoBlock) { return new List<FlashFileInfo>(); }
+		public virtual List<FlashFileInfo> CreatePlugInFlashFileInfo(ushort boardInfoBlock)
+		{
+			return new List<FlashFileInfo> { new FlashFileInfo(1, FlashFileType.BoardInfo, boardInfoBlock, 0, 0x00008000) };
+		}
 		#endregion
 
 		#region Identity and resources
@@ -327,12 +330,6 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>The FPGA version of the board.</summary>
 		public string GetFpgaVersion(int board) { return GetBoardTypeVersion(board); }
 
-		/// <summary>The assembly name of a board; hardwareId is the board type (revision bits 5 and up).</summary>
-		public string GetAssemblyName(int boardIndex, string boardName, out int hardwareId)
-		{
-			hardwareId = GetBoardHardwareRevision(boardIndex) >> 5;
-			return boardName;
-		}
 		#endregion
 
 		#region Service: ABus
