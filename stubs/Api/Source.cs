@@ -9,6 +9,8 @@ namespace Agilent.ModularInstruments.Source
     public enum BinaryFileFormats
     {
         InterleavedDoublePlusMarkers, InterleavedDouble, InterleavedSingle, InterleavedSignedInt16,
-        Unknown, Auto, ASCII, Int16, Int32, Double,
+        Unknown, Auto,
+        // the names the upload path (UploadArbFile) reads the same layouts by: doubles with markers, doubles, singles, shorts
+        ASCII = InterleavedDoublePlusMarkers, Double = InterleavedDouble, Int16 = InterleavedSingle, Int32 = InterleavedSignedInt16,
     }
 }

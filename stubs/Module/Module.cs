@@ -49,9 +49,9 @@ namespace Agilent.ModularInstruments.Core.Module
 	public enum RecordingStatus { Inactive, Prearm, TriggerArmed, InProgress, Recording, Paused, DoStreaming }
 	/// <summary>Values the FPGA returns on failed reads.</summary>
 	public enum FPGA_ERROR { READ_ERROR = -1 }
-	/// <summary>Property change bits of the module base.</summary>
+	/// <summary>Property change bits of the module base: above the 32 bits the modules' own PropertyChanged enums use.</summary>
 	[Flags]
-	public enum CorePropertyChanged : long { LedColor = 1, All = -1 }
+	public enum CorePropertyChanged : long { LedColor = 1L << 32, All = unchecked((long)0xFFFFFFFF00000000) }
 	/// <summary>Board indexes of a module.</summary>
 	public enum CommonBoardIndex { Carrier = 0, Digital = 0, Board0 = 0, IO = 1 }
 	#endregion
@@ -615,7 +615,7 @@ namespace Agilent.ModularInstruments.Core.Module
 
 		#region Common properties
 		/// <summary>True when a property of the module base changed.</summary>
-		protected bool AnyPropertyChangePending_CommonProperties { get { return base.AnyPropertyChangePending; } }
+		protected bool AnyPropertyChangePending_CommonProperties { get { return PropertyChangePending(CorePropertyChanged.All); } }
 
 		/// <summary>True when common registers must be written.</summary>
 		protected bool AnyRegSettingsDirty_Common { get { return CommonReg != null && CommonReg.GetGroupDirtyBit("Common") != null && CommonReg.GetGroupDirtyBit("Common").IsDirty; } }

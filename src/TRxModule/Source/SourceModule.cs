@@ -183,7 +183,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
             {
                 throw new Exception("the ARB file is not a WAVEFORM file");
             }
-            String filePath = Path.GetDirectoryName(ArbFile) + "\\";
+            String filePath = Path.GetDirectoryName(ArbFile) + Path.DirectorySeparatorChar;
             String fileName = Path.GetFileName(ArbFile);
 
             if (playShortWaveform)

@@ -25,6 +25,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
       : base(session)
     {
       session.Memory[0x450] = unchecked((int)0xD000000F);    // Set FPGA version as an arbitrary value
+      session.Memory[0x454] = 0x10000000;    // Module status: the modulator (slug) board is present
+      session.Memory[0x6B4] = 0x00000001;    // Modulator RF status: the RFIO board is present
     }
 
     public override void WriteNotify(MockSession session, Int16 bar, Int32 offset, Object arg)
