@@ -1880,10 +1880,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 				{
 					float vI = (float)RandomGaussian(rand, (double)0.0, (double)0.001);
 					float pI = (float)RandomGaussian(rand, (double)0.0, (double)(0.02));
-					Data[i * 2] = (T)(object)(System.Math.Sin(2 * Math.PI * i / Samples + pI) + (double)vI);
+					Data[i * 2] = (T)Convert.ChangeType(System.Math.Sin(2 * Math.PI * i / Samples + pI) + (double)vI, typeof(T));
 					float vQ = (float)RandomGaussian(rand, (double)0.0, (double)0.002);
 					float pQ = (float)RandomGaussian(rand, (double)0.0, (double)(0.010));
-					Data[i * 2 + 1] = (T)(object)(System.Math.Cos(2 * Math.PI * i / Samples + pQ) + (double)vQ);
+					Data[i * 2 + 1] = (T)Convert.ChangeType(System.Math.Cos(2 * Math.PI * i / Samples + pQ) + (double)vQ, typeof(T));
 				}
 			}
 			else		// True power spectrum.
