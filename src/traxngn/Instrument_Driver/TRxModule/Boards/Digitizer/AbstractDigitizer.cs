@@ -57,6 +57,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
             IsFinishedConstruction = true;
         }
 
+        /// <summary>Writes the changed digitizer carrier registers (all when <paramref name="force"/>) to the board.</summary>
+        public override void ApplyRegValuesToHw(bool force)
+        {
+            Reg.ApplyCarrierRegs(ActiveDriver, force);
+        }
+
         /// <summary>The digitizer's carrier flash, read and programmed through the digitizer's flash interface.</summary>
         protected override AbstractFlash CreateCarrierFlash(IBitField flashError)
         {
