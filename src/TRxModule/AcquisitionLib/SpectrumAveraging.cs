@@ -23,7 +23,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Acquisition
 
             set
             {
-                if (mCount < 0)
+                if (value < 0)
                 {
                     throw new Exception(
                         @"The spectrum averaging Count must be greater than 0.");
