@@ -148,8 +148,8 @@ namespace Agilent.ModularInstruments.Core.Events
 
 		public CoreEventConfiguration GetEventConfiguration(Enum eventId) { return GetEventConfiguration(MaskOf(eventId)); }
 
-		// the framework's own event bits are masks already; a module's event identifiers go through its GetEventMask
-		private int MaskOf(Enum eventId) { return eventId is CommonCoreEventBits ? Convert.ToInt32(eventId) : GetEventMask(eventId); }
+		// event bits ([Flags]: the framework's and a module's *EventBits) are masks already; a module's event identifiers go through its GetEventMask
+		private int MaskOf(Enum eventId) { return eventId.GetType().IsDefined(typeof(FlagsAttribute), false) ? Convert.ToInt32(eventId) : GetEventMask(eventId); }
 
 		/// <summary>Sets the configuration of the event mask.</summary>
 		public void ConfigureEvent(int mask, CoreEventOptions options)
@@ -239,11 +239,11 @@ namespace Agilent.ModularInstruments.Core.Events
 					EnableEvent(mask);
 		}
 
-		/// <summary>Clears the event bits in the event register.</summary>
+		/// <summary>Clears the event bits in the event register (write 1 to clear).</summary>
 		public void ClearEvent(int mask)
 		{
 			if (mEventReg != null)
-				mEventReg.Write(mEventReg.Read() & ~mask);
+				mEventReg.Write(mask);
 		}
 
 		public void ClearEvent(Enum eventId) { ClearEvent(MaskOf(eventId)); }

@@ -16,6 +16,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 
 		public const int FROM_PROC_TO_CTRL_MASK = 1 << 28;
 
+		// Command bits of the digitizer's measurements and the events they raise (TrigState0|Done0, TrigState1|Done1)
+		public const int SYNC_ASSERT_MASK = 0x20;
+		public const int MEAS0_ARM_MASK = 0x80;
+		public const int MEAS1_ARM_MASK = 0x100;
+		public const int TRIG_DONE0_EVENTS = (1 << 21) | (1 << 23);
+		public const int TRIG_DONE1_EVENTS = (1 << 27) | (1 << 29);
+
 		public ReceiverHardwareSimulation(MockSession session) : base(session)
 		{
 		}
@@ -45,6 +52,17 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 							if ((val & 0x400000) != 0)
 							{
 								mShadowEvent |= 0x40;
+								session.Memory[0x460] = mShadowEvent;
+								mSession = session;
+								if ((mShadowEvent & mShadowEventMask) != 0)
+								{
+									mInterruptSignal.Set();
+								}
+							}
+							// SyncAssert or Meas0ArmEn / Meas1ArmEn: the measurement triggers and its capture (what capture memory holds) is done
+							if ((val & (SYNC_ASSERT_MASK | MEAS0_ARM_MASK | MEAS1_ARM_MASK)) != 0)
+							{
+								mShadowEvent |= ((val & (SYNC_ASSERT_MASK | MEAS0_ARM_MASK)) != 0 ? TRIG_DONE0_EVENTS : 0) | ((val & MEAS1_ARM_MASK) != 0 ? TRIG_DONE1_EVENTS : 0);
 								session.Memory[0x460] = mShadowEvent;
 								mSession = session;
 								if ((mShadowEvent & mShadowEventMask) != 0)
