@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using System.Threading;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer;
 using Agilent.ModularInstruments.Common.IO;
 using Agilent.ModularInstruments.Core.Utility;
 
@@ -17,8 +15,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 		public const int CLOCK_GEN_READBACK_ADDRESS = 0x105 * 0x04;
 
 		public const int FROM_PROC_TO_CTRL_MASK = 1 << 28;
-		/// <summary>The command register bit of the digitizer's sync (start) command, as the register definitions place it.</summary>
-		public static readonly int SYNC_ASSERT_MASK = 1 << DigitizerRegDefs.BFDefs_Command.First(d => d.BFIndex == (int)CommandBF_Digitizer.SyncAssert).StartBit;
+
+		// Command bits of the digitizer's measurements and the events they raise (TrigState0|Done0, TrigState1|Done1)
+		public const int SYNC_ASSERT_MASK = 0x20;
+		public const int MEAS0_ARM_MASK = 0x80;
+		public const int MEAS1_ARM_MASK = 0x100;
+		public const int TRIG_DONE0_EVENTS = (1 << 21) | (1 << 23);
+		public const int TRIG_DONE1_EVENTS = (1 << 27) | (1 << 29);
 
 		public ReceiverHardwareSimulation(MockSession session) : base(session)
 		{
@@ -56,10 +59,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 									mInterruptSignal.Set();
 								}
 							}
-							if ((val & SYNC_ASSERT_MASK) != 0)
+							// SyncAssert or Meas0ArmEn / Meas1ArmEn: the measurement triggers and its capture (what capture memory holds) is done
+							if ((val & (SYNC_ASSERT_MASK | MEAS0_ARM_MASK | MEAS1_ARM_MASK)) != 0)
 							{
-								// The capture started by the digitizer's sync (start) command triggers at once and finishes.
-								mShadowEvent |= (int)(DigitizerEventBits.TrigState0 | DigitizerEventBits.Done0);
+								mShadowEvent |= ((val & (SYNC_ASSERT_MASK | MEAS0_ARM_MASK)) != 0 ? TRIG_DONE0_EVENTS : 0) | ((val & MEAS1_ARM_MASK) != 0 ? TRIG_DONE1_EVENTS : 0);
 								session.Memory[0x460] = mShadowEvent;
 								mSession = session;
 								if ((mShadowEvent & mShadowEventMask) != 0)
