@@ -148,8 +148,9 @@ namespace Agilent.ModularInstruments.Core.Events
 
 		public CoreEventConfiguration GetEventConfiguration(Enum eventId) { return GetEventConfiguration(MaskOf(eventId)); }
 
-		// the framework's own event bits are masks already; a module's event identifiers go through its GetEventMask
-		private int MaskOf(Enum eventId) { return eventId is CommonCoreEventBits ? Convert.ToInt32(eventId) : GetEventMask(eventId); }
+		// the framework's own event bits and a module's *EventBits are masks already; a module's event
+		// register bit-field identifiers (EventBF_*) go through its GetEventMask
+		private int MaskOf(Enum eventId) { return eventId is CommonCoreEventBits || eventId.GetType().Name.EndsWith("EventBits") ? Convert.ToInt32(eventId) : GetEventMask(eventId); }
 
 		/// <summary>Sets the configuration of the event mask.</summary>
 		public void ConfigureEvent(int mask, CoreEventOptions options)
@@ -239,11 +240,11 @@ namespace Agilent.ModularInstruments.Core.Events
 					EnableEvent(mask);
 		}
 
-		/// <summary>Clears the event bits in the event register.</summary>
+		/// <summary>Clears the event bits in the event register (write 1 to clear).</summary>
 		public void ClearEvent(int mask)
 		{
 			if (mEventReg != null)
-				mEventReg.Write(mEventReg.Read() & ~mask);
+				mEventReg.Write(mask);
 		}
 
 		public void ClearEvent(Enum eventId) { ClearEvent(MaskOf(eventId)); }

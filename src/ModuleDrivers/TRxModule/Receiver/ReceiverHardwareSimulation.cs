@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Threading;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer;
 using Agilent.ModularInstruments.Common.IO;
 using Agilent.ModularInstruments.Core.Utility;
 
@@ -15,6 +17,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 		public const int CLOCK_GEN_READBACK_ADDRESS = 0x105 * 0x04;
 
 		public const int FROM_PROC_TO_CTRL_MASK = 1 << 28;
+
+		// the command register's sync assert (measurement start) bit, where the digitizer's command bit fields place it
+		private static readonly int SYNC_ASSERT_MASK = 1 << DigitizerRegDefs.BFDefs_Command.First(d => d.BFIndex == (int)CommandBF_Digitizer.SyncAssert).StartBit;
 
 		public ReceiverHardwareSimulation(MockSession session) : base(session)
 		{
@@ -45,6 +50,16 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 							if ((val & 0x400000) != 0)
 							{
 								mShadowEvent |= 0x40;
+								session.Memory[0x460] = mShadowEvent;
+								mSession = session;
+								if ((mShadowEvent & mShadowEventMask) != 0)
+								{
+									mInterruptSignal.Set();
+								}
+							}
+							if ((val & SYNC_ASSERT_MASK) != 0)	// the channel 0 measurement triggers and its capture is done
+							{
+								mShadowEvent |= (int)(DigitizerEventBits.TrigState0 | DigitizerEventBits.Done0);
 								session.Memory[0x460] = mShadowEvent;
 								mSession = session;
 								if ((mShadowEvent & mShadowEventMask) != 0)

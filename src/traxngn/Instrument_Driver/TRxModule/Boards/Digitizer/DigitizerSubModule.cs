@@ -2655,7 +2655,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
             scale = 0x200000;
 
             if ( this.DownConverter != null ) {
-                if ( CalFilterTaps != m_H.Length ) {
+                if ( CalFilterTaps != m_H.Length || 2 * CalFilterTaps != m_aCoef.Length ) {
                     sizeDouble = 2 * CalFilterTaps; // complex
                     m_H = new Complex[CalFilterTaps];
                     m_HZeroPad = new Complex[sizeDouble];

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Agilent.MimeVia.ModuleDriver.TRxModule;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver;
+using Xunit;
+
+namespace TRxModule.Tests
+{
+    /// <summary>The receiver alignments as a host runs them: Calibration.RunAlignment on the factory-made transceiver.</summary>
+    [Collection("transceiver")]
+    public class ReceiverAlignmentTests
+    {
+        private const short CaptureMemory0 = 16;    // AddressSpace.Cap0Output: where the digitizer's capture is read from
+        private readonly TransceiverFixture mFixture;
+
+        public ReceiverAlignmentTests(TransceiverFixture fixture)
+        {
+            mFixture = fixture;
+        }
+
+        private ReceiverCal Cals => mFixture.Receiver.ReceiverCalibrationModel;
+
+        /// <summary>Runs alignment <paramref name="id"/>; gives the done status (null when none) and the status messages.</summary>
+        private AlignDoneStatusEnum? Run(int id, List<string> messages)
+        {
+            var cal = (Calibration)mFixture.Transceiver.GetCalibrationObject();
+            AlignDoneStatusEnum? done = null;
+            EventHandler<StatusEventArgs> status = (s, e) => messages.Add(e.StatusMessage);
+            EventHandler<AlignDoneStatusEventArgs> completed = (s, e) => done = e.Status;
+            cal.AlignmentStatus += status;
+            cal.AlignmentCompleted += completed;
+            try
+            {
+                cal.RunAlignment(id, 0);
+            }
+            finally
+            {
+                cal.AlignmentStatus -= status;
+                cal.AlignmentCompleted -= completed;
+            }
+            return done;
+        }
+
+        /// <summary>Fills the channel 0 capture memory with one I,Q pair repeated.</summary>
+        private void PlaceCapture(int i, int q)
+        {
+            int[] words = new int[2 * 2048];
+            for (int n = 0; n < words.Length; n += 2)
+            {
+                words[n] = i;
+                words[n + 1] = q;
+            }
+            mFixture.ReceiverSession.MoveOut32(CaptureMemory0, 0, words.Length, words, 0);
+        }
+
+        [Fact]
+        public void RxVcoTuningTakesOneSwitchValuePerLockedFrequencyAndStopsOnUnlock()
+        {
+            HwDownConverterBase hw = mFixture.Receiver.DownConverter.HWDownConverter;
+            var ranges = hw.RxVcoPllFrequencyRanges;
+            var status = mFixture.Receiver.DownConverter.Reg.RfStatus;
+            hw.RxVcoPllFrequencyRanges = new[] { new FrequencyRange4VcoTuning(2.0e9, 2.002e9, 1e6) };
+            try
+            {
+                var messages = new List<string>();
+                Assert.Equal(AlignDoneStatusEnum.Complete, Run(1, messages));
+                Assert.Equal(CalDataSources.Align, Cals.RxVcoTuningCal.DataSource);
+                Assert.Equal(3, Cals.RxVcoTuningCal.DataContent.Tables["VcoPll"].Rows.Count);
+
+                mFixture.ReceiverSession.Memory[status.Offset] = status.Field(RfStatusBF._2LoPllUnlock).Mask;   // the 2nd LO reports unlock
+                Assert.Equal(AlignDoneStatusEnum.Error, Run(1, messages));
+                Assert.Contains(messages, m => m.Contains("unlock status"));
+            }
+            finally
+            {
+                mFixture.ReceiverSession.Memory.Remove(status.Offset);
+                hw.RxVcoPllFrequencyRanges = ranges;
+            }
+        }
+
+        [Fact]
+        public void LoNullingKeepsTheFrequenciesWhereTheCapturedFeedThroughIsNulled()
+        {
+            var messages = new List<string>();
+            PlaceCapture(0x10000000, 0x10000000);   // a strong LO feed-through that the nulling DAC does not move
+            Assert.Equal(AlignDoneStatusEnum.Error, Run(3, messages));
+            Assert.Contains(messages, m => m.Contains("Unable to sufficiently nil LO feed through"));
+
+            PlaceCapture(0, 0);                     // no feed-through left
+            Assert.Equal(AlignDoneStatusEnum.Complete, Run(3, messages));
+            Assert.Equal(CalDataSources.Align, Cals.LoNullingCal.DataSource);
+        }
+
+        [Fact]
+        public void VcoPowerLevelLeavesTheCsvAttenuationOnABoardBelowRevision11()
+        {
+            Assert.True(mFixture.Receiver.DownConverter.BoardRevision < 11);
+            Assert.Equal(AlignDoneStatusEnum.Complete, Run(2, new List<string>()));
+            Assert.NotEqual(CalDataSources.Align, Cals.VcoPowerLevelCal.DataSource);
+            Assert.Equal(6, Cals.VcoPowerLevelCal.QueryLoAttenuation(1.5e9, 0));   // VcoPowerLevel.csv
+        }
+
+        /// <summary>These alignments route a trigger signal that the module's trigger tables do not offer.</summary>
+        [Theory]
+        [InlineData(4, "StepCalAdcClock")]      // StepCal (after its LO nulling): receiver trigger 3
+        [InlineData(5, "trigger abnormal")]     // IfAttenuator: receiver trigger 3 from Nb2p0ModuleFrontPanel
+        [InlineData(6, "ok_sw")]                // RF response factory reference: source trigger 3 for the chirp
+        [InlineData(8, "ok_sw")]                // RF response dynamic
+        [InlineData(12, "ok_sw")]               // RF response fast dynamic
+        [InlineData(13, "ok_sw")]               // conversion gain
+        [InlineData(9, "ok_sw")]                // IF slope
+        public void AlignmentsEndInTheirErrorWhenTheTriggerSignalIsNotOffered(int id, string reason)
+        {
+            var messages = new List<string>();
+            PlaceCapture(0, 0);
+            Assert.Equal(AlignDoneStatusEnum.Error, Run(id, messages));
+            Assert.Contains(messages, m => m.Contains(reason));
+        }
+
+        [Theory]
+        [InlineData(0)]     // RxA-Bus
+        [InlineData(10)]    // RFBurst
+        [InlineData(11)]    // RfDanlCal
+        public void AlignmentsWithoutAnAlignmentEntryDoNotRun(int id)
+        {
+            var messages = new List<string>();
+            Assert.Null(Run(id, messages));
+            Assert.Empty(messages);
+        }
+    }
+}
