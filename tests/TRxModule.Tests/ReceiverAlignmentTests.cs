@@ -23,8 +23,8 @@ namespace TRxModule.Tests
 
         private ReceiverCal Cals => mFixture.Receiver.ReceiverCalibrationModel;
 
-        /// <summary>Runs alignment <paramref name="id"/>; gives the done status (null when none) and the status messages.</summary>
-        private AlignDoneStatusEnum? Run(int id, List<string> messages)
+        /// <summary>Runs alignment <paramref name="id"/> (setup -1: its verification); gives the done status (null when none) and the status messages.</summary>
+        private AlignDoneStatusEnum? Run(int id, List<string> messages, int setup = 0)
         {
             var cal = (Calibration)mFixture.Transceiver.GetCalibrationObject();
             AlignDoneStatusEnum? done = null;
@@ -34,7 +34,7 @@ namespace TRxModule.Tests
             cal.AlignmentCompleted += completed;
             try
             {
-                cal.RunAlignment(id, 0);
+                cal.RunAlignment(id, setup);
             }
             finally
             {
@@ -69,6 +69,7 @@ namespace TRxModule.Tests
                 Assert.Equal(AlignDoneStatusEnum.Complete, Run(1, messages));
                 Assert.Equal(CalDataSources.Align, Cals.RxVcoTuningCal.DataSource);
                 Assert.Equal(3, Cals.RxVcoTuningCal.DataContent.Tables["VcoPll"].Rows.Count);
+                Assert.Equal(AlignDoneStatusEnum.Complete, Run(1, messages, -1));
 
                 mFixture.ReceiverSession.Memory[status.Offset] = status.Field(RfStatusBF._2LoPllUnlock).Mask;   // the 2nd LO reports unlock
                 Assert.Equal(AlignDoneStatusEnum.Error, Run(1, messages));
@@ -92,6 +93,7 @@ namespace TRxModule.Tests
             PlaceCapture(0, 0);                     // no feed-through left
             Assert.Equal(AlignDoneStatusEnum.Complete, Run(3, messages));
             Assert.Equal(CalDataSources.Align, Cals.LoNullingCal.DataSource);
+            Assert.Equal(AlignDoneStatusEnum.Complete, Run(3, messages, -1));
         }
 
         [Fact]
