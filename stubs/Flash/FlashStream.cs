@@ -108,10 +108,11 @@ namespace Agilent.ModularInstruments.Core.Flash
 		{
 		}
 
-		/// <inheritdoc/>
+		/// <summary>The length is fixed by the flash blocks: a length within the area leaves it as it is (a write erases the blocks it reaches).</summary>
 		public override void SetLength(long value)
 		{
-			throw new NotSupportedException("FlashStream: the length is fixed by the flash blocks.");
+			if (value < 0 || value > mLength)
+				throw new NotSupportedException("FlashStream: the length is fixed by the flash blocks.");
 		}
 		#endregion
 	}

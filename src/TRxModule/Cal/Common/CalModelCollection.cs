@@ -1101,6 +1101,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                     selectedFilePresenceList = mCalFilesPresent_User;
                     break;
                 case CalDataSources.File:
+                case CalDataSources.DebugFile:
                     selectedFilePresenceList = mCalFilesPresent_Disk;
                     break;
                 case CalDataSources.Internal:

@@ -79,6 +79,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         protected override void InitializeNonSerializedObjects()
         {
             this.m_dataSet = null;
+            this.m_Limits_LoAtt_dB = new PropertyLimits<double>(0, 31.5);
         }
 
         /// <summary>
