@@ -53,6 +53,18 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         {
             AlignOptions = new ConversionGainAlignmentOptions();
         }
+
+        /// <summary>
+        /// Deserializes a conversion gain cal file (the counterpart of Serialize, found by the cal model collection when loading).
+        /// </summary>
+        /// <param name="data">The serialized cal file.</param>
+        internal static ConversionGain Deserialize(byte[] data)
+        {
+            ConversionGain gain = BaseCal.ObjectFormatter.Deserialize(new System.IO.MemoryStream(data)) as ConversionGain;
+            if (gain != null)
+                gain.OnDeserialized();
+            return gain;
+        }
         #endregion
 
         #region Methods

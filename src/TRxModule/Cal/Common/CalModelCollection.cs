@@ -363,7 +363,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
         /// <exception cref="InstrumentOperationException">Thrown if File System Can't be Accessed.</exception>
         public bool LoadCalModels(CalDataSources LoadSource, bool bInternalAccessRights)
         {     
-            bool bRetVal = true;
+            bool bRetVal = false;
             CalDataSources invalidOptions = CalDataSources.Align;
 
             if (!bInternalAccessRights)

@@ -39,8 +39,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
 
         internal static void RunWorker(System.Delegate d, params object[] args)
         {
-            // dynamically invoke our delegate through our DelegateWrapper delegate
-            wrapperInstance.BeginInvoke(d, args, wrapperDoneCallback, null);
+            // dynamically invoke our delegate on a thread-pool thread (delegates have no BeginInvoke/EndInvoke on .NET Core),
+            // then notify the client as WrapperDelegateDone does
+            System.Threading.ThreadPool.QueueUserWorkItem(state => { InvokeWrappedDelegate(d, args); OnWorkerDone(mExitStatus); });
         }
 
         // subroutine that our DelegateWrapper delegate instance will invoke
