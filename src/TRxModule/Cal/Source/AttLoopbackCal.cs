@@ -22,7 +22,6 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
     {
         #region Private members
         private const short m_ATTENUATOR_NUMBER = 3;
-        private const int m_RX_MEASURE_MAXIMUM_TRIES = 10;
 
         private int[,] m_ATT_LOOPBACK_ATTENUATION;
         #endregion
@@ -236,27 +235,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             modulator.ATT3_4 = setting.Att3x_Bypass + ((attenuator == 2) ? step : 0);
             tx.RFIO.Att5 = setting.Att5_Bypass;
             tx.RFIO.Att6 = setting.Att6_Bypass;
-            rx.TransceiverModule.Apply();
-            Thread.Sleep(10);
-
-            double power = Double.MinValue;
-            bool overload = true;
-            for (int tries = 0; overload && tries < m_RX_MEASURE_MAXIMUM_TRIES; tries++)
-            {
-                if (tries > 0)
-                {
-                    rx.Power += 1;
-                    rx.TransceiverModule.Apply();
-                }
-                overload = false;
-                rx.ArmAndWait();
-                rx.GetPower(0, PowerUnits.dBm, ref power, ref overload);
-            }
-            if (overload)
-            {
-                throw new InvalidOperationException(String.Format("Receiver overloaded at {0} MHz.", setting.Frequency));
-            }
-            return power;
+            return SourceOffsetCal.MeasureReceiverPower(rx, setting.Frequency);
         }
 
         /// <summary>

@@ -353,6 +353,15 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             tx.PowerLevel = level;
             rx.Frequency = setting.Frequency * 1e6;
             rx.Power = level;
+            return MeasureReceiverPower(rx, setting.Frequency);
+        }
+
+        /// <summary>
+        /// Applies the settings and returns the receiver's power reading (dBm), raising the receiver range until the
+        /// reading is not overloaded.
+        /// </summary>
+        internal static double MeasureReceiverPower(ReceiverModule rx, double frequencyMHz)
+        {
             rx.TransceiverModule.Apply();
             Thread.Sleep(10);
 
@@ -371,7 +380,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             }
             if (overload)
             {
-                throw new InvalidOperationException(String.Format("Receiver overloaded at {0} MHz.", setting.Frequency));
+                throw new InvalidOperationException(String.Format("Receiver overloaded at {0} MHz.", frequencyMHz));
             }
             return power;
         }
