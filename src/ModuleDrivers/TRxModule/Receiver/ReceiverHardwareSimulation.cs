@@ -17,7 +17,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 		public const int FROM_PROC_TO_CTRL_MASK = 1 << 28;
 
 		// Command bits of the digitizer's measurements and the events they raise (TrigState0|Done0, TrigState1|Done1)
-		public const int SYNC_ASSERT_MASK = 0x20;
+		public const int SYNC_ASSERT_MASK = (int)Boards.Digitizer.ReceiverCommand.SyncAssert;
 		public const int MEAS0_ARM_MASK = 0x80;
 		public const int MEAS1_ARM_MASK = 0x100;
 		public const int TRIG_DONE0_EVENTS = (1 << 21) | (1 << 23);
