@@ -148,8 +148,8 @@ namespace Agilent.ModularInstruments.Core.Events
 
 		public CoreEventConfiguration GetEventConfiguration(Enum eventId) { return GetEventConfiguration(MaskOf(eventId)); }
 
-		// the framework's own event bits are masks already; a module's event identifiers go through its GetEventMask
-		private int MaskOf(Enum eventId) { return eventId is CommonCoreEventBits ? Convert.ToInt32(eventId) : GetEventMask(eventId); }
+		// the framework's own event bits and a board's *EventBits are masks already; a module's event identifiers go through its GetEventMask
+		private int MaskOf(Enum eventId) { return eventId is CommonCoreEventBits || eventId.GetType().Name.EndsWith("EventBits", StringComparison.Ordinal) ? Convert.ToInt32(eventId) : GetEventMask(eventId); }
 
 		/// <summary>Sets the configuration of the event mask.</summary>
 		public void ConfigureEvent(int mask, CoreEventOptions options)

@@ -338,7 +338,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			for (Type t = ABus != null ? ABus.GetType() : null; t != null; t = t.BaseType)
 				if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(ABusSlugT<,>))
-					return string.Join(",", t.GetGenericArguments().Where(a => a.IsEnum).SelectMany(a => Enum.GetNames(a)));
+					return string.Join(",", t.GetGenericArguments().Where(a => a.IsEnum).SelectMany(a => Enum.GetNames(a)).Distinct());
 			return string.Empty;
 		}
 
@@ -541,26 +541,38 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>The names of the register groups, comma separated.</summary>
 		public string GetRegisterGroups() { return string.Join(",", CommonReg.GroupNames); }
 
-		/// <summary>The registers of a group as "name,offset" pairs, comma separated.</summary>
+		/// <summary>The registers of a group as "name,offset" pairs, comma separated; a name is the register's own,
+		/// without the board prefix ("RfAtten" of "DownConverter.RfAtten").</summary>
 		public string GetRegisterNames(string groupName)
 		{
 			return string.Join(",", (CommonReg.GetGroup(groupName) ?? new IRegister[0]).Where(r => r != null)
-				.Select(r => r.Name + "," + r.Offset.ToString(CultureInfo.InvariantCulture)));
+				.Select(r => r.Name.Substring(r.Name.IndexOf('.') + 1) + "," + r.Offset.ToString(CultureInfo.InvariantCulture)));
 		}
 
 		/// <summary>A register's definition: "size,type" and then "field,start,bits" for each field.</summary>
 		public string GetRegisterDefinition(string groupName, string registerName)
 		{
-			IRegister reg = (CommonReg.GetGroup(groupName) ?? new IRegister[0]).FirstOrDefault(r => r != null && r.Name == registerName);
-			if (reg == null)
-				throw new InvalidParameterException(string.Format("No register '{0}' in group '{1}'", registerName, groupName));
-			var parts = new List<string> { "32", reg.RegType.ToString() };
+			IRegister reg = FindRegister(groupName, registerName);
+			var parts = new List<string> { "32", AccessTypeName(reg.RegType) };
 			var fields = reg is RegBase ? ((RegBase)reg).Fields : new IBitField[0];
 			if (fields.Length == 0)
 				parts.AddRange(new[] { "Value", "0", "32" });
 			foreach (IBitField f in fields)
 				parts.AddRange(new[] { f.Name, f.StartBit.ToString(CultureInfo.InvariantCulture), f.BitCount.ToString(CultureInfo.InvariantCulture) });
 			return string.Join(",", parts);
+		}
+
+		/// <summary>The latch access type ("RW", "RO", "WO", "VolatileRw", "Flash") of a register type.</summary>
+		private static string AccessTypeName(RegType type)
+		{
+			switch (type)
+			{
+				case RegType.Volatile: return "VolatileRw";
+				case RegType.ReadOnly: case RegType.Read: case RegType.Status: case RegType.Error: case RegType.ReadOnTrigger: return "RO";
+				case RegType.WriteOnly: case RegType.WO: case RegType.WO16: case RegType.WO32: case RegType.WriteOnTrigger: return "WO";
+				case RegType.Flash: return "Flash";
+				default: return "RW";
+			}
 		}
 
 		/// <summary>Writes the registers that need it (all when forceApply) through the driver.</summary>

@@ -377,6 +377,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
             string latch = string.Empty;
             bool latchPresent = false;
             Dictionary<LatchDef, ITRxModuleLatchAccess> latchContainer;
+            InitializeLatches();
             if (latchName.StartsWith("Receiver"))
             {
                 latch = latchName.Substring("Receiver".Length + 1);
