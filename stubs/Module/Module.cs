@@ -51,7 +51,7 @@ namespace Agilent.ModularInstruments.Core.Module
 	public enum FPGA_ERROR { READ_ERROR = -1 }
 	/// <summary>Property change bits of the module base.</summary>
 	[Flags]
-	public enum CorePropertyChanged : long { LedColor = 1, All = -1 }
+	public enum CorePropertyChanged : long { LedColor = 1L << 32, All = -1 }
 	/// <summary>Board indexes of a module.</summary>
 	public enum CommonBoardIndex { Carrier = 0, Digital = 0, Board0 = 0, IO = 1 }
 	#endregion
@@ -623,14 +623,14 @@ namespace Agilent.ModularInstruments.Core.Module
 		#endregion
 
 		#region Common properties
-		/// <summary>True when a property of the module base changed.</summary>
-		protected bool AnyPropertyChangePending_CommonProperties { get { return base.AnyPropertyChangePending; } }
+		/// <summary>True when a property of the module base changed (its bits lie above the module's own 32 bits).</summary>
+		protected bool AnyPropertyChangePending_CommonProperties { get { return PropertyChangePending(CorePropertyChanged.LedColor); } }
 
 		/// <summary>True when common registers must be written.</summary>
 		protected bool AnyRegSettingsDirty_Common { get { return CommonReg != null && CommonReg.GetGroupDirtyBit("Common") != null && CommonReg.GetGroupDirtyBit("Common").IsDirty; } }
 
-		/// <summary>Computes the common register values.</summary>
-		protected void UpdateRegValues_CommomProperties(bool forceApply) { ClearPropertyChangePending(CorePropertyChanged.All); }
+		/// <summary>Computes the common register values; the module's own pending properties stay pending.</summary>
+		protected void UpdateRegValues_CommomProperties(bool forceApply) { ClearPropertyChangePending(CorePropertyChanged.LedColor); }
 
 		/// <summary>Writes the common registers.</summary>
 		protected void ApplyRegValuesToHw_CommonOnly(bool forceApply)
