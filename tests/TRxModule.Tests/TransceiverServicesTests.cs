@@ -223,6 +223,27 @@ namespace TRxModule.Tests
         }
 
         [Fact]
+        public void RfFlatnessTestWithDefaultCallbacksMeasuresTheCapturedTone()
+        {
+            bool abort = false;
+            double Measure(int amplitude)
+            {
+                // a tone in the capture memory the digitizer reads (I then Q words, overload bit clear)
+                var words = new int[1024];
+                for (int i = 0; i < 512; i++)
+                {
+                    words[2 * i] = (int)(amplitude * Math.Cos(2 * Math.PI * 64 * i / 512)) & ~1;
+                    words[2 * i + 1] = (int)(amplitude * Math.Sin(2 * Math.PI * 64 * i / 512)) & ~1;
+                }
+                mFixture.ReceiverSession.MoveOut32(16, 0, words.Length, words, 0);
+                Assert.True(mFixture.Transceiver.RfFlatnessTest(1000, 1000, 100, -20, -20, 10, 100, false, ref abort,
+                    out double[,] levels, out _, out _, null, null, null, null, null, null));
+                return levels[0, 0];
+            }
+            Assert.Equal(20.0, Measure(1 << 28) - Measure((1 << 28) / 10), 1);
+        }
+
+        [Fact]
         public void RfFlatnessTestSweepsLevelsAndFrequenciesThroughTheCallbacks()
         {
             var transceiver = mFixture.Transceiver;
