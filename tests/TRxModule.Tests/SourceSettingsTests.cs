@@ -269,13 +269,13 @@ namespace TRxModule.Tests
                 s.UploadArbF("w11a-f", iq.Select(x => (float)x).ToArray(), 1e6, 0.5, 1);
                 s.UploadArbS("w11a-s", iq.Select(x => (short)(x * 32767)).ToArray(), 1e6, 0.5, 1);
                 s.UploadArbDm("w11a-dm", iq, 1e6, 0.5, 0.8, new byte[300], Marker.One, Marker.Two);
-                s.UploadArbDoublesWithMarkers("w11a-short", ref shortIq, ref rate, 0.5, 1, new byte[50], Marker.None, Marker.None);
+                s.UploadArbDoublesWithMarkers("w11a-short", ref shortIq, ref rate, 0.5, 1, new byte[50], Marker.None, Marker.None, false, "", 42);
 
                 Assert.Equal(new[] { (300u, ArbDataFormat.IQ64Bit), (300u, ArbDataFormat.IQ32Bit), (300u, ArbDataFormat.IQ32Bit), (300u, ArbDataFormat.IQ64Bit) },
                     new[] { "w11a-d", "w11a-f", "w11a-s", "w11a-dm" }.Select(n => (Entry(n).Samples, Entry(n).ModulationType)));
                 Assert.Equal((Marker.One, Marker.Two, 0.8), (Entry("w11a-dm").RfBlankingMarker, Entry("w11a-dm").AlcHoldMarker, Entry("w11a-dm").ScaleFactor));
                 // 50 samples are repeated up to the shortest undistorted length (256 values): 150 samples
-                Assert.Equal((150u, 2e6), (Entry("w11a-short").Samples, Entry("w11a-short").SampleRate));
+                Assert.Equal((150u, 2e6, 42u), (Entry("w11a-short").Samples, Entry("w11a-short").SampleRate, Entry("w11a-short").WaveformIdentifier));
                 Assert.Equal(8 * (300 + 150 + 150 + 300 + 150), s.ModulationCatalog.MemoryUsed - used);
             }
             finally

@@ -72,7 +72,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
         )
         {
             // Wrapper for backwards compatibility.
-            UploadArbDm(referenceName, interleavedIQ, sampleRate, rmsPower, scaleFactor, markers, rfBlankingMarker, alcHoldMarker, isLicensed, licenseSpecification, 0);
+            UploadArbDm(referenceName, interleavedIQ, sampleRate, rmsPower, scaleFactor, markers, rfBlankingMarker, alcHoldMarker, isLicensed, licenseSpecification, waveformIdentifier);
         }
 
         /// <summary>
