@@ -16,50 +16,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
     /// <summary>
     /// Receive-path registers of the RF I/O board, in the receiver module's plug-in register space.
     /// </summary>
-    internal class RFIO_RcvReg : CommonRegClient
+    internal class RFIO_RcvReg : RfioPathReg<RfioRcvControlBF>
     {
-        /// <summary>Receive-path control register.</summary>
-        public Reg32T<RfioRcvControlBF> Control;
-        /// <summary>Read-back of the control register.</summary>
-        public Reg32T<RfioRcvControlBF> ControlShadow;
-
         internal RFIO_RcvReg(string moduleName, AbstractCoreModule endpoint, CommonRegServer parentReg, object lockObject)
-            : base(moduleName, endpoint, parentReg, 1, lockObject)
-        {
-            RegFactory factory = new RegFactory(endpoint, Reg32.ConstructReg);
-            RegArrayPlugIn = factory.CreateRegArray(RfioRegDefs.ControlDefs(typeof(RfioRcvControlBF)), typeof(RfioReg),
-                endpoint.RegDriver, mModuleName, string.Empty, lockObject);
-            UpdateBitField(endpoint);
-        }
-
-        /// <summary>(Re)creates the bit fields on the registers and reads the board's current setting.</summary>
-        internal void UpdateBitField(AbstractCoreModule module)
-        {
-            if (Control == null)
-            {
-                RegFactory factory = new RegFactory(module, Reg32.ConstructReg);
-                int count = System.Enum.GetNames(typeof(RfioRcvControlBF)).Length;
-                factory.CreateBitFields(RfioRegDefs.ControlBitFields(0, count, (int)RfioRcvControlBF.ATT7), RegArrayPlugIn, mModuleName, string.Empty);
-                factory.CreateBitFields(RfioRegDefs.ControlBitFields(1, count, (int)RfioRcvControlBF.ATT7), RegArrayPlugIn, mModuleName, string.Empty);
-                Control = new Reg32T<RfioRcvControlBF>(GetRegForPlugIn((int)RfioReg.RfioControl));
-                ControlShadow = new Reg32T<RfioRcvControlBF>(GetRegForPlugIn((int)RfioReg.RfioControlShadow));
-            }
-            else
-            {
-                RefreshPlugInRegs();
-            }
-        }
-
-        public override void FinishConstruction()
-        {
-        }
-
-        public override void ApplyPlugInRegs(IRegDriver driver, bool bForceApply)
-        {
-            Control.Apply(driver, bForceApply);
-        }
-
-        public override void ApplyCarrierRegs(IRegDriver driver, bool bForceApply)
+            : base(moduleName, endpoint, parentReg, lockObject, (int)RfioRcvControlBF.ATT7)
         {
         }
     }

@@ -42,20 +42,25 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
     }
 
     /// <summary>
-    /// Source-path registers of the RF I/O board, in the source module's plug-in register space.
+    /// The control register of one RF I/O path and its read-back, in the plug-in register space of the module that
+    /// drives the path; <typeparamref name="TControl"/> names the path's switches and attenuators.
     /// </summary>
-    internal class RFIO_SrcReg : CommonRegClient
+    internal abstract class RfioPathReg<TControl> : CommonRegClient where TControl : struct
     {
-        /// <summary>Source-path control register.</summary>
-        public Reg32T<RfioSrcControlBF> Control;
+        /// <summary>Control register of the path.</summary>
+        public Reg32T<TControl> Control;
         /// <summary>Read-back of the control register.</summary>
-        public Reg32T<RfioSrcControlBF> ControlShadow;
+        public Reg32T<TControl> ControlShadow;
 
-        internal RFIO_SrcReg(string moduleName, AbstractCoreModule endpoint, CommonRegServer parentReg, object lockObject)
+        private readonly int[] mAttenuators;
+
+        /// <param name="attenuators">Fields of <typeparamref name="TControl"/> that are 5-bit attenuators.</param>
+        protected RfioPathReg(string moduleName, AbstractCoreModule endpoint, CommonRegServer parentReg, object lockObject, params int[] attenuators)
             : base(moduleName, endpoint, parentReg, 1, lockObject)
         {
+            mAttenuators = attenuators;
             RegFactory factory = new RegFactory(endpoint, Reg32.ConstructReg);
-            RegArrayPlugIn = factory.CreateRegArray(RfioRegDefs.ControlDefs(typeof(RfioSrcControlBF)), typeof(RfioReg),
+            RegArrayPlugIn = factory.CreateRegArray(RfioRegDefs.ControlDefs(typeof(TControl)), typeof(RfioReg),
                 endpoint.RegDriver, mModuleName, string.Empty, lockObject);
             UpdateBitField(endpoint);
         }
@@ -66,11 +71,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
             if (Control == null)
             {
                 RegFactory factory = new RegFactory(module, Reg32.ConstructReg);
-                int count = System.Enum.GetNames(typeof(RfioSrcControlBF)).Length;
-                factory.CreateBitFields(RfioRegDefs.ControlBitFields(0, count, (int)RfioSrcControlBF.ATT5, (int)RfioSrcControlBF.ATT6), RegArrayPlugIn, mModuleName, string.Empty);
-                factory.CreateBitFields(RfioRegDefs.ControlBitFields(1, count, (int)RfioSrcControlBF.ATT5, (int)RfioSrcControlBF.ATT6), RegArrayPlugIn, mModuleName, string.Empty);
-                Control = new Reg32T<RfioSrcControlBF>(GetRegForPlugIn((int)RfioReg.RfioControl));
-                ControlShadow = new Reg32T<RfioSrcControlBF>(GetRegForPlugIn((int)RfioReg.RfioControlShadow));
+                int count = System.Enum.GetNames(typeof(TControl)).Length;
+                factory.CreateBitFields(RfioRegDefs.ControlBitFields(0, count, mAttenuators), RegArrayPlugIn, mModuleName, string.Empty);
+                factory.CreateBitFields(RfioRegDefs.ControlBitFields(1, count, mAttenuators), RegArrayPlugIn, mModuleName, string.Empty);
+                Control = new Reg32T<TControl>(GetRegForPlugIn((int)RfioReg.RfioControl));
+                ControlShadow = new Reg32T<TControl>(GetRegForPlugIn((int)RfioReg.RfioControlShadow));
             }
             else
             {
@@ -88,6 +93,17 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
         }
 
         public override void ApplyCarrierRegs(IRegDriver driver, bool bForceApply)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Source-path registers of the RF I/O board, in the source module's plug-in register space.
+    /// </summary>
+    internal class RFIO_SrcReg : RfioPathReg<RfioSrcControlBF>
+    {
+        internal RFIO_SrcReg(string moduleName, AbstractCoreModule endpoint, CommonRegServer parentReg, object lockObject)
+            : base(moduleName, endpoint, parentReg, lockObject, (int)RfioSrcControlBF.ATT5, (int)RfioSrcControlBF.ATT6)
         {
         }
     }
