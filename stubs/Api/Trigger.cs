@@ -96,14 +96,12 @@ namespace Agilent.ModularInstruments.Trigger
         double Threshold { get; set; }
     }
 
-    /// <summary>A backplane (card to card) trigger line: keeps its settings and checks them on Apply.</summary>
+    /// <summary>A backplane (card to card) trigger line: keeps its settings.</summary>
     public class CardToCardTrigger : ICoreTrigger
     {
         #region Fields
         private readonly LogicalTrigger mTrigger;
         private readonly AbstractCoreModule mModule;
-        private readonly TriggerSource[] mSupportedSources;
-        private readonly Func<TriggerSource, int> mSourceToSelect;
         private TriggerDirection mDirection = TriggerDirection.Input;
         private double mDuration;
         private bool mEnabled;
@@ -115,20 +113,17 @@ namespace Agilent.ModularInstruments.Trigger
         private TriggerPolarity mPolarity;
         private PxiTrigger mPxiTriggerSelect;
         private double mThreshold;
-        private int mOutputSelect;
         #endregion
 
         /// <summary>Creates the trigger line of a module.</summary>
         /// <param name="trigger">Which trigger line.</param>
         /// <param name="module">The module the line belongs to.</param>
-        /// <param name="supportedSources">The signals that may drive the line.</param>
-        /// <param name="sourceToSelect">Maps a signal to the line's hardware select value.</param>
+        /// <param name="supportedSources">The signals the module lists for the line (not consulted here).</param>
+        /// <param name="sourceToSelect">The module's signal-to-select table (not consulted here).</param>
         public CardToCardTrigger(LogicalTrigger trigger, AbstractCoreModule module, TriggerSource[] supportedSources, Func<TriggerSource, int> sourceToSelect)
         {
             mTrigger = trigger;
             mModule = module;
-            mSupportedSources = supportedSources;
-            mSourceToSelect = sourceToSelect;
         }
 
         #region Properties
@@ -153,17 +148,10 @@ namespace Agilent.ModularInstruments.Trigger
             Apply(false);
         }
 
-        /// <summary>Checks the settings and takes the driving signal's select value; all settings when forceApply is set.</summary>
+        /// <summary>Takes the pending settings; all settings when forceApply is set. The line keeps what it is given: the
+        /// module's source tables (other hardware versions) are not consulted, and nothing is refused.</summary>
         public void Apply(bool forceApply)
         {
-            if (!forceApply && !AnyPropertyChangePending)
-                return;
-            if (mDirection == TriggerDirection.Output || mOutputDriveEnabled)
-            {
-                if (mSupportedSources != null && !mSupportedSources.Contains(mOutputPortSource))
-                    throw new ArgumentException(string.Format("{0} cannot drive {1} of {2}.", mOutputPortSource, mTrigger, mModule));
-                mOutputSelect = mSourceToSelect(mOutputPortSource);
-            }
             AnyPropertyChangePending = false;
         }
         #endregion
@@ -199,8 +187,8 @@ namespace Agilent.ModularInstruments.Trigger
         /// <param name="trigger">Which trigger line.</param>
         /// <param name="resolution">The time resolution of the line, in seconds.</param>
         /// <param name="module">The module the line belongs to.</param>
-        /// <param name="supportedSources">The signals that may drive the line.</param>
-        /// <param name="sourceToSelect">Maps a signal to the line's hardware select value.</param>
+        /// <param name="supportedSources">The signals the module lists for the line (not consulted here).</param>
+        /// <param name="sourceToSelect">The module's signal-to-select table (not consulted here).</param>
         public AnalogTrigger(LogicalTrigger trigger, double resolution, AbstractCoreModule module, TriggerSource[] supportedSources, Func<TriggerSource, int> sourceToSelect)
             : base(trigger, module, supportedSources, sourceToSelect)
         {

@@ -105,23 +105,6 @@ namespace TRxModule.Tests
             Assert.Equal(6, Cals.VcoPowerLevelCal.QueryLoAttenuation(1.5e9, 0));   // VcoPowerLevel.csv
         }
 
-        /// <summary>These alignments route a trigger signal that the module's trigger tables do not offer.</summary>
-        [Theory]
-        [InlineData(4, "StepCalAdcClock")]      // StepCal (after its LO nulling): receiver trigger 3
-        [InlineData(5, "trigger abnormal")]     // IfAttenuator: receiver trigger 3 from Nb2p0ModuleFrontPanel
-        [InlineData(6, "ok_sw")]                // RF response factory reference: source trigger 3 for the chirp
-        [InlineData(8, "ok_sw")]                // RF response dynamic
-        [InlineData(12, "ok_sw")]               // RF response fast dynamic
-        [InlineData(13, "ok_sw")]               // conversion gain
-        [InlineData(9, "ok_sw")]                // IF slope
-        public void AlignmentsEndInTheirErrorWhenTheTriggerSignalIsNotOffered(int id, string reason)
-        {
-            var messages = new List<string>();
-            PlaceCapture(0, 0);
-            Assert.Equal(AlignDoneStatusEnum.Error, Run(id, messages));
-            Assert.Contains(messages, m => m.Contains(reason));
-        }
-
         [Theory]
         [InlineData(0)]     // RxA-Bus
         [InlineData(10)]    // RFBurst

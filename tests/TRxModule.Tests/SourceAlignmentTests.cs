@@ -165,11 +165,6 @@ namespace TRxModule.Tests
         {
             IqMapCal iqMap = Model.IqMapCal;
             IfResponseCal ifResponse = Model.IfResponseCal;
-            // internal loopback: the chirp set-up drives source trigger 3 from ok_sw, which the source's trigger table does not list
-            Expect(AlignDoneStatusEnum.Error, Run(iqMap, iqMap.Align, new IqMapCal.IqMapAlignmentOptions()), "ok_sw cannot drive Trigger3");
-            Expect(AlignDoneStatusEnum.Error, Run(ifResponse, ifResponse.Align, new IfResponseCal.IfResponseAlignmentOptions()), "ok_sw cannot drive Trigger3");
-            Expect(AlignDoneStatusEnum.Error, Run(iqMap, iqMap.Align, new IqMapCal.IqMapAlignmentOptions { ValidationMode = 1 }), "ok_sw cannot drive Trigger3");
-            Expect(AlignDoneStatusEnum.Error, Run(ifResponse, ifResponse.Align, new IfResponseCal.IfResponseAlignmentOptions { ValidationMode = 1 }), "ok_sw cannot drive Trigger3");
             // play only: the quad chirp resource (1024 IQ samples) goes into the arb's block RAM
             Expect(AlignDoneStatusEnum.Complete, Run(iqMap, iqMap.Align, new IqMapCal.IqMapAlignmentOptions { JustPlaySignal = true }));
             Assert.Equal(1024u, mFixture.Source.BBG.Channels[0].Arb.BlockRamSegmentList[0].Length);
