@@ -230,6 +230,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule
                 // Determine module type
                 if (simulated)
                 {
+                    if (transceiverObject == null)
+                    {
+                        Transceiver.TrxGenericName = Transceiver.SupportedTRxModule[0].TrxGenericName;
+                        Transceiver.ReceiverGenericName = Transceiver.SupportedTRxModule[0].ReceiverGenericName;
+                        Transceiver.SourceGenericName = Transceiver.SupportedTRxModule[0].SourceGenericName;
+                        Transceiver.CanUseBackplaneReference = Transceiver.SupportedTRxModule[0].CanUseBackplaneReference;
+                    }
                     if (resource.Contains(Transceiver.ReceiverGenericName))
                     {
                         itemName = Transceiver.ReceiverGenericName;

@@ -580,6 +580,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG
         /// <summary>Aborts playback and idles the generator.</summary>
         public void Stop()
         {
+            if (!IsFinishedConstruction)
+                return;
             Reg.Command.Field(CommandBF_BBG.ABusAbort).Write(ActiveDriver, 1);
             Reg.Control.Field(ControlBF_BBG.SrcEn).Value = 0;
             Reg.Control.Field(ControlBF_BBG.ForceIdle).Value = 1;

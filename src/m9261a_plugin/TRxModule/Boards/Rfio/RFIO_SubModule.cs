@@ -1146,6 +1146,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
 			{
 				return;
 			}
+			if (HWRFIO == null)
+			{
+				// a source opened alone has no RF IO board of its own: the default RF IO hardware
+				this.HWRFIO = new HwRFIOBase(SrcReg, RcvReg);
+			}
 		}
 
 		/// <summary>Called after flash file system is downloaded to module hardware.</summary>

@@ -754,6 +754,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule
             this.m_sourceModule.Apply();
 
             // Start temperature monitoring.
+            ShutdownTemperatureMonitor();
             mTempMon = new TemperatureMonitor(TemperatureQuery);
             mLogTempSub = mTempMon.Subscribe(5, null, 20000, TemperatureReport, false);
 
