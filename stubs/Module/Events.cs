@@ -103,7 +103,8 @@ namespace Agilent.ModularInstruments.Core.Events
 	#region Events
 	/// <summary>
 	/// Events read from a module's event register: handlers per event mask, wait objects that poll the register,
-	/// and the enable mask of the subscribed events.
+	/// and the enable mask of the subscribed events (written to the interrupt mask). The module calls
+	/// <see cref="DispatchEvents"/> when its interrupt is raised.
 	/// </summary>
 	public abstract class AbstractCoreEvents : ICoreEvents
 	{
@@ -113,13 +114,17 @@ namespace Agilent.ModularInstruments.Core.Events
 			private readonly AbstractCoreEvents mOwner;
 			public WaitObject(AbstractCoreEvents owner, int mask) { mOwner = owner; Mask = mask; }
 			public int Mask { get; private set; }
-			public bool Wait(int timeoutMs) { return mOwner.Poll(Mask, timeoutMs, null); }
-			public void Reset() { mOwner.ClearEvent(Mask); }
+			// the bits of the mask that a dispatch cleared from the register before the wait saw them
+			public int Occurred;
+			public bool Wait(int timeoutMs) { return mOwner.Poll(this, timeoutMs, null); }
+			public void Reset() { Interlocked.Exchange(ref Occurred, 0); mOwner.ClearEvent(Mask); }
 		}
 		#endregion
 
 		#region Fields
 		private readonly Reg32 mEventReg;
+		/// <summary>The interrupt mask register that the enabled events are written to, or null.</summary>
+		protected Reg32 mInterruptMaskReg;
 		private readonly Dictionary<int, EventHandler> mHandlers = new Dictionary<int, EventHandler>();
 		private readonly Dictionary<int, CoreEventConfiguration> mConfigs = new Dictionary<int, CoreEventConfiguration>();
 		private readonly List<ICoreWaitObject> mWaitObjects = new List<ICoreWaitObject>();
@@ -213,7 +218,15 @@ namespace Agilent.ModularInstruments.Core.Events
 			foreach (var pair in fire)
 			{
 				CoreEventConfiguration config = GetEventConfiguration(pair.Key);
-				if (config.ClearPending) ClearEvent(pair.Key);
+				if (config.ClearPending)
+				{
+					// a wait registered for these bits still sees the occurrence
+					lock (mWaitObjects)
+						foreach (WaitObject w in mWaitObjects)
+							if ((w.Mask & pending & pair.Key) != 0)
+								Interlocked.Exchange(ref w.Occurred, w.Occurred | (w.Mask & pending & pair.Key));
+					ClearEvent(pair.Key);
+				}
 				if (config.AutoDisable) DisableEvent(pair.Key);
 				pair.Value(this, config.EventArgs ?? EventArgs.Empty);
 			}
@@ -223,12 +236,18 @@ namespace Agilent.ModularInstruments.Core.Events
 		#region Event register
 		private int ReadEvents() { return mEventReg != null ? mEventReg.Read() : 0; }
 
-		/// <summary>Enables the event mask.</summary>
-		public void EnableEvent(int mask) { Interlocked.Exchange(ref mEnabled, mEnabled | mask); }
+		/// <summary>Enables the event mask: its events raise the module's interrupt.</summary>
+		public void EnableEvent(int mask) { WriteInterruptMask(Interlocked.Exchange(ref mEnabled, mEnabled | mask) | mask); }
 		public void EnableEvent(Enum eventId) { EnableEvent(MaskOf(eventId)); }
 
 		/// <summary>Disables the event mask.</summary>
-		public void DisableEvent(int mask) { Interlocked.Exchange(ref mEnabled, mEnabled & ~mask); }
+		public void DisableEvent(int mask) { WriteInterruptMask(Interlocked.Exchange(ref mEnabled, mEnabled & ~mask) & ~mask); }
+
+		private void WriteInterruptMask(int enabled)
+		{
+			if (mInterruptMaskReg != null)
+				mInterruptMaskReg.Write(enabled);
+		}
 		public void DisableEvent(Enum eventId) { DisableEvent(MaskOf(eventId)); }
 
 		/// <summary>Enables every event that has a subscriber.</summary>
@@ -269,7 +288,7 @@ namespace Agilent.ModularInstruments.Core.Events
 		/// <summary>Waits up to timeoutMs for the event or the abort handle; true when the event occurred.</summary>
 		public bool WaitForEvent(ICoreWaitObject waitObject, int timeoutMs, WaitHandle abort)
 		{
-			return Poll(waitObject.Mask, timeoutMs, abort);
+			return Poll(waitObject, timeoutMs, abort);
 		}
 
 		/// <summary>Removes a wait registration.</summary>
@@ -278,12 +297,14 @@ namespace Agilent.ModularInstruments.Core.Events
 			lock (mWaitObjects) mWaitObjects.Remove(waitObject);
 		}
 
-		private bool Poll(int mask, int timeoutMs, WaitHandle abort)
+		private bool Poll(ICoreWaitObject waitObject, int timeoutMs, WaitHandle abort)
 		{
+			int mask = waitObject.Mask;
+			WaitObject own = waitObject as WaitObject;
 			long start = HiPerfTimer.TimeStamp;
 			while (true)
 			{
-				if ((ReadEvents() & mask) != 0)
+				if ((own != null && Interlocked.Exchange(ref own.Occurred, 0) != 0) || (ReadEvents() & mask) != 0)
 				{
 					ClearEvent(mask);
 					return true;
@@ -314,6 +335,7 @@ namespace Agilent.ModularInstruments.Core.Events
 
 		public CommonCoreEvents(CommonReg reg) : base(reg)
 		{
+			mInterruptMaskReg = reg != null ? reg.GetRegCommon(eCommonReg.InterruptMask) : null;
 			mCarrierErrors = new ErrorEvents(reg);
 		}
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Agilent.ModularInstruments.Common.IO;
 using Agilent.ModularInstruments.Core.ABus;
 using Agilent.ModularInstruments.Core.Board;
@@ -97,6 +98,9 @@ namespace Agilent.ModularInstruments.Core.Module
 		private readonly Dictionary<ISession, DMA> mDmaAttributes = new Dictionary<ISession, DMA>();
 		private readonly RecordingControl mRecordingControl = new RecordingControl();
 		private bool mDisposed;
+		private ICoreEvents mCoreEvents;
+		private Thread mInterruptThread;
+		private readonly ManualResetEvent mInterruptStop = new ManualResetEvent(false);
 		#endregion
 
 		#region Construction
@@ -210,8 +214,16 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>The module's registers.</summary>
 		public IRegManager RegManager { get; protected set; }
 		public CommonReg CommonReg { get { return RegManager as CommonReg; } }
-		/// <summary>The events of the module.</summary>
-		public ICoreEvents CoreEvents { get; protected set; }
+		/// <summary>The events of the module; once it has them, a simulated module serves its interrupt (see <see cref="StartInterruptService"/>).</summary>
+		public ICoreEvents CoreEvents
+		{
+			get { return mCoreEvents; }
+			protected set
+			{
+				mCoreEvents = value;
+				StartInterruptService();
+			}
+		}
 		/// <summary>The ABus of the module.</summary>
 		public IABusAccess ABus { get { return mABus; } }
 		/// <summary>The module's file system.</summary>
@@ -648,6 +660,45 @@ namespace Agilent.ModularInstruments.Core.Module
 		protected void ResetCommonCarrierRegs() { }
 		#endregion
 
+		#region Interrupt
+		/// <summary>Starts the thread that, while the module is open, dispatches its events each time the hardware
+		/// simulation raises the interrupt (an unmasked event was set).</summary>
+		private void StartInterruptService()
+		{
+			if (mInterruptThread != null || mHardwareSimulation == null || mDisposed)
+				return;
+			WaitHandle[] handles = { mInterruptStop, mHardwareSimulation.InterruptSignal };
+			mInterruptThread = new Thread(() =>
+			{
+				while (WaitHandle.WaitAny(handles) != 0)
+				{
+					AbstractCoreEvents events = CoreEvents as AbstractCoreEvents;
+					try
+					{
+						if (events != null)
+							events.DispatchEvents();
+					}
+					catch (Exception)
+					{
+						// a handler's failure does not end the interrupt service
+					}
+				}
+			});
+			mInterruptThread.IsBackground = true;
+			mInterruptThread.Name = ModuleName + " interrupt";
+			mInterruptThread.Start();
+		}
+
+		/// <summary>Stops the interrupt service; no handler is called afterwards.</summary>
+		private void StopInterruptService()
+		{
+			mInterruptStop.Set();
+			if (mInterruptThread != null && mInterruptThread != Thread.CurrentThread)
+				mInterruptThread.Join();
+			mInterruptThread = null;
+		}
+		#endregion
+
 		#region Life cycle
 		/// <summary>Completes construction (registers, boards, events, triggers).</summary>
 		public abstract void FinishConstruction();
@@ -734,6 +785,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			if (mDisposed) return;
 			mDisposed = true;
+			StopInterruptService();
 			if (disposing && PxiSessions != null)
 				foreach (ISession s in PxiSessions.Where(s => s != null).Distinct())
 					s.Close();

@@ -8,7 +8,8 @@ namespace Agilent.ModularInstruments.Core.Utility
 {
 	/// <summary>
 	/// Answers the register writes of a simulated module that need an answer: keeps the event register
-	/// (write 1 to clear), the interrupt mask, and the timers that set an event bit when they expire.
+	/// (write 1 to clear), the interrupt mask, and the timers that set an event bit when they expire; signals the
+	/// interrupt when an unmasked event is set.
 	/// A module's own simulation derives from it and hands the writes it does not handle to <see cref="WriteNotify"/>.
 	/// </summary>
 	public class HardwareSimulation
@@ -35,6 +36,25 @@ namespace Agilent.ModularInstruments.Core.Utility
 		public HardwareSimulation(MockSession session)
 		{
 			mSession = session;
+		}
+
+		/// <summary>Set when an unmasked event is set; the module's interrupt service waits on it.</summary>
+		public WaitHandle InterruptSignal
+		{
+			get { return mInterruptSignal; }
+		}
+
+		/// <summary>Sets <paramref name="eventBits"/> in the event register as the device does when they occur
+		/// (its temperature and alarm monitors, for instance), raising the interrupt when one of them is unmasked.</summary>
+		public void RaiseEvent(int eventBits)
+		{
+			lock (mSession)
+			{
+				mShadowEvent |= eventBits;
+				mSession.Memory[EVENT_ADDRESS] = mShadowEvent;
+				if ((mShadowEvent & mShadowEventMask) != 0)
+					mInterruptSignal.Set();
+			}
 		}
 
 		/// <summary>Answers a write of <paramref name="arg"/> to <paramref name="offset"/> in space <paramref name="bar"/>.</summary>
