@@ -9,9 +9,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
         SLUG_FLASH = 3, START_TEST_MODE, START_FIFO, CAL_TRIGGER, TRIG_SCHED, SCHED_RESET, PLAYBACK_MODE, RFCM_RESET,
         DIGITIZER_RESET, ABORT,
         // common command register bits: ids of CommandBF_Digitizer, so that SyncAssert, UserEvent, Resume and the
-        // ForceSyncIdle bits sit where ReceiverCommand (and the receiver's hardware simulation) has them
-        RF_RESET = 0, RF_SYNTH_UPDATE = 1, RF_HARMONIC_COUNT_RESET = 2, RF_CHANNEL_CAL_START = 3, RF_AUTO_SYNC_ENABLE = 4,
-        RF_FREQ_SELECT = 5, RF_LOCAL_OSCILLATOR_ENABLE = 7, RF_SWEEP_START = 8, GAIN_GLITCH_TEST = 9, SYNTH_R_UPDATE = 10,
+        // ForceSyncIdle bits sit where ReceiverCommand (and the receiver's hardware simulation) has them, and ABusStart
+        // on bit 22, which the simulation answers with the ABus-complete event
+        RF_RESET = 0, RF_SYNTH_UPDATE = 1, RF_HARMONIC_COUNT_RESET = 10, RF_CHANNEL_CAL_START = 3, RF_AUTO_SYNC_ENABLE = 4,
+        RF_FREQ_SELECT = 5, RF_LOCAL_OSCILLATOR_ENABLE = 7, RF_SWEEP_START = 8, GAIN_GLITCH_TEST = 9, SYNTH_R_UPDATE = 2,
         DIGITIZER_START = 11, RF_SYNTH_R_MOD = 12, RF_GAIN_OVERRIDE = 15, RF_SYNTH_N_MOD = 13, RF_ADC_SRC_SEL = 14,
         RF_BAND_OVERRIDE = 16, RF_BAND_SELECT = 17, RF_HARMONICS_MODE = 20, RF_DEFAULT = 21, RF_BIASES_DEFAULT = 18,
         MOD_ADC_SRC_SEL = 6, MOD_SINGLE_TONE = 19, PWRCNTRL_ENABLE = 22, TEST_ANALOG_BUS_ENABLE = 23, LEGACY_RF_INPUT = 24,

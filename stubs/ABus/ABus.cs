@@ -1,5 +1,8 @@
 // Stands in for the module framework's analog bus (Agilent.ModularInstruments.Core.ABus: IABusAccess, ABusSlugT<,>).
 using System;
+using System.Linq;
+using System.Threading;
+using Agilent.ModularInstruments.Core.Events;
 using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Register;
 
@@ -41,7 +44,9 @@ namespace Agilent.ModularInstruments.Core.ABus
 	/// <summary>
 	/// The ABus of a module with slug (plug-in) nodes <typeparamref name="TSlug"/>, routed through carrier node
 	/// <c>rfABusNode</c>, and carrier nodes <typeparamref name="TCarrier"/>. A slug node is selected through the
-	/// select field; the simulated bus carries no signal, so its ADC converts 0 V.
+	/// select field, the carrier node through the ABus select register; a conversion is started with the module's
+	/// ABusStart command bit, ends with its ABusComplete event, and its result (volts, as a 32-bit float) is read
+	/// from the ABus data register. The simulated device converts nothing: the result is whatever that register holds.
 	/// </summary>
 	public class ABusSlugT<TSlug, TCarrier> : IABusAccess
 		where TSlug : struct, Enum
@@ -52,16 +57,26 @@ namespace Agilent.ModularInstruments.Core.ABus
 		protected ABusNodeInfo[] mNodeInfoArrayCarrier;
 		/// <summary>Reading information of the slug nodes, indexed by node value.</summary>
 		protected ABusNodeInfo[] mNodeInfoArraySlug;
+		private readonly AbstractCoreModule mModule;
 		private readonly IBitField mSelectBF;
+		private readonly RegBase mSelectReg;
+		private readonly TCarrier mRfABusNode;
+		private readonly int mSettlingTime;
 		private TSlug mNodeSlug;
 		private bool mPropertyChangePending;
 		private bool mRegDirty;
 		#endregion
 
-		/// <summary>Creates the ABus of <paramref name="module"/>, selecting slug nodes through <paramref name="selectBF"/> of <paramref name="selectReg"/>.</summary>
+		/// <summary>Creates the ABus of <paramref name="module"/>, selecting slug nodes through <paramref name="selectBF"/> of
+		/// <paramref name="selectReg"/> and the carrier through <paramref name="rfABusNode"/>; a conversion waits
+		/// <paramref name="settlingTime"/> ms after a node is selected.</summary>
 		public ABusSlugT(AbstractCoreModule module, IBitField selectBF, RegBase selectReg, TCarrier rfABusNode, int settlingTime)
 		{
+			mModule = module;
 			mSelectBF = selectBF;
+			mSelectReg = selectReg;
+			mRfABusNode = rfABusNode;
+			mSettlingTime = settlingTime;
 		}
 
 		/// <summary>The slug node the bus rests on between measurements.</summary>
@@ -99,8 +114,10 @@ namespace Agilent.ModularInstruments.Core.ABus
 		/// <inheritdoc/>
 		public void ApplyRegValuesToHw(bool forceApply)
 		{
-			if ((mRegDirty || forceApply) && mSelectBF != null)
-				mSelectBF.Write(System.Convert.ToInt32(mNodeSlug));
+			if (mSelectBF != null)
+				mSelectBF.Value = System.Convert.ToInt32(mNodeSlug);
+			if (mSelectReg != null)
+				mSelectReg.Apply(mModule.ActiveDriver, mRegDirty || forceApply);
 			mRegDirty = false;
 		}
 
@@ -110,16 +127,16 @@ namespace Agilent.ModularInstruments.Core.ABus
 			TSlug slug;
 			TCarrier carrier;
 			if (Enum.TryParse(nodeName, out slug))
-				return Readings(slug, numReadings);
+				return Readings(slug, numAverages, delay, numReadings);
 			if (Enum.TryParse(nodeName, out carrier))
-				return Readings(carrier, numReadings);
+				return Readings(carrier, numAverages, delay, numReadings);
 			throw new ArgumentException(string.Format("Unknown ABus node '{0}'.", nodeName));
 		}
 
 		/// <inheritdoc/>
 		public double[] ReadABusNode(Enum node, int numSamples, int numAverages, int numReadings, out double mean, out double stdDev, out string units)
 		{
-			double[] readings = Readings(node, numReadings);
+			double[] readings = Readings(node, numAverages, 0, numReadings);
 			mean = 0;
 			foreach (double r in readings)
 				mean += r / readings.Length;
@@ -135,7 +152,7 @@ namespace Agilent.ModularInstruments.Core.ABus
 		/// <summary>Reads slug node <paramref name="node"/> once, averaged over <paramref name="averages"/> conversions.</summary>
 		public double ReadABusNode(TSlug node, int averages)
 		{
-			return Readings(node, 1)[0];
+			return Readings(node, averages, 0, 1)[0];
 		}
 
 		/// <summary>Creates the reading information of every node of <paramref name="nodeEnum"/>, indexed by node value.</summary>
@@ -156,27 +173,57 @@ namespace Agilent.ModularInstruments.Core.ABus
 			return table != null && index >= 0 && index < table.Length && table[index] != null ? table[index] : new ABusNodeInfo();
 		}
 
-		private double[] Readings(Enum node, int numReadings)
+		private double[] Readings(Enum node, int numAverages, int delay, int numReadings)
 		{
 			ABusNodeInfo info = Info(node);
 			bool slug = node is TSlug;
-			if (slug && mSelectBF != null)
-				mSelectBF.Write(System.Convert.ToInt32(node));
+			CommonReg reg = mModule.CommonReg;
 			var readings = new double[Math.Max(1, numReadings)];
-			for (int i = 0; i < readings.Length; i++)
+			lock (mModule.HardwareResources)
 			{
-				double volts = SampleAdc() / info.Scaling;
-				readings[i] = info.Convert != null ? info.Convert(volts) : volts;
+				if (slug && mSelectBF != null)
+					mSelectBF.Write(mModule.ActiveDriver, System.Convert.ToInt32(node));
+				reg.GetRegCommon(eCommonReg.ABusSelect).Write(mModule.ActiveDriver, System.Convert.ToInt32(slug ? (Enum)mRfABusNode : node));
+				if (mSettlingTime > 0)
+					Thread.Sleep(mSettlingTime);
+				for (int i = 0; i < readings.Length; i++)
+				{
+					if (i > 0 && delay > 0)
+						Thread.Sleep(delay);
+					double sum = 0;
+					int averages = Math.Max(1, numAverages);
+					for (int a = 0; a < averages; a++)
+						sum += SampleAdc(reg);
+					double volts = sum / averages / info.Scaling;
+					readings[i] = info.Convert != null ? info.Convert(volts) : volts;
+				}
+				if (slug && mSelectBF != null)
+					mSelectBF.Write(mModule.ActiveDriver, System.Convert.ToInt32(mNodeSlug));
 			}
-			if (slug && mSelectBF != null)
-				mSelectBF.Write(System.Convert.ToInt32(mNodeSlug));
 			return readings;
 		}
 
-		/// <summary>One ADC conversion: nothing drives the simulated analog bus.</summary>
-		private static double SampleAdc()
+		/// <summary>One conversion: starts it, waits for its ABusComplete event and reads the result word.</summary>
+		private double SampleAdc(CommonReg reg)
 		{
-			return 0.0;
+			Reg32 command = reg.GetRegCommon(eCommonReg.Command);
+			IBitField start = command.Fields.First(f => f.Name == "ABusStart");
+			IBitField complete = reg.GetRegCommon(eCommonReg.Event).Fields.First(f => f.Name == "ABusComplete");
+			AbstractCoreEvents events = (AbstractCoreEvents)mModule.CoreEvents;
+			ICoreWaitObject done = events.RegisterWaitForEvent(complete.Mask);
+			try
+			{
+				done.Reset();
+				// the command bits are strobes: only the start bit is written
+				mModule.ActiveDriver.RegWrite(command.Offset, start.Mask);
+				if (!events.WaitForEvent(done, 1000))
+					throw new TimeoutException(string.Format("{0}: the ABus conversion did not complete", mModule.ModuleName));
+			}
+			finally
+			{
+				events.RemoveSignal(done);
+			}
+			return BitConverter.Int32BitsToSingle((int)reg.GetRegCommon(eCommonReg.ABusData).ReadValue(mModule.ActiveDriver));
 		}
 	}
 }

@@ -149,5 +149,6 @@ namespace Agilent.ModularInstruments.Core.Register
 		MODULE_CIO_INPUTS,
 		ARB_CTRL, ARB_ADDRESS, ARB_COUNTS, ARB_MARKER_CTRL0, ARB_MARKER_ADDRESS0, ARB_MARKER_CTRL1, ARB_MARKER_ADDRESS1,
 		TrigThreshld1, TrigThreshld2, Timer,
+		ABusSelect, ABusData,
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
+using Agilent.ModularInstruments.Core.Register;
 using Agilent.ModularInstruments.Core.Utility;
 using Xunit;
 
@@ -40,6 +41,24 @@ namespace TRxModule.Tests
             overTemp.Reset();
             simulation.RaiseEvent((int)SourceEventBits.OverTemp);
             Assert.False(overTemp.Wait(300));
+        }
+
+        [Fact]
+        public void AbusConversionGivesTheResultWordOfTheModuleThatConverted()
+        {
+            int data = mFixture.Source.CommonReg.GetRegCommon(eCommonReg.ABusData).Offset;
+            mFixture.SourceSession.Memory[data] = BitConverter.SingleToInt32Bits(0.3f);
+            mFixture.ReceiverSession.Memory[data] = BitConverter.SingleToInt32Bits(0.75f);
+            try
+            {
+                Assert.Equal(30.0, mFixture.Receiver.RFIO.TemperatureQ(4), 3);          // the source's ABus: 100 C per volt
+                Assert.Equal(1.5, mFixture.Receiver.ABus.Measure("V_P", 800, 2, 0, 1)[0], 6);   // node scaled by 0.5
+            }
+            finally
+            {
+                mFixture.SourceSession.Memory[data] = 0;
+                mFixture.ReceiverSession.Memory[data] = 0;
+            }
         }
     }
 }
