@@ -249,8 +249,8 @@ namespace Agilent.ModularInstruments.Core.Module
 		public virtual string InstrumentCapability { get { return "<InstrumentCapability/>"; } }
 		/// <summary>The module temperature in degrees C.</summary>
 		public virtual double Temperature { get { return double.NaN; } }
-		/// <summary>True when the plug-in board answers.</summary>
-		public virtual bool PlugInPresent { get { return true; } }
+		/// <summary>True when the device reports its plug-in board present (the plug-in present bit of the module status register).</summary>
+		public virtual bool PlugInPresent { get { return CommonReg != null && CommonReg.GetRegCommon(eCommonReg.ModuleStatus).Field((int)StatusBF.PlugInPresent).Read() == 1; } }
 		/// <summary>The field driving the front panel LED.</summary>
 		protected virtual IBitField LedStatusBitField { get { return null; } }
 		#endregion
@@ -729,15 +729,36 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>Checks the module: model and plug-in; throws for the errors in throwExceptionOn.</summary>
 		public virtual ModuleErrors ValidateModule(ModuleErrors throwExceptionOn) { return ValidateModule(null, throwExceptionOn); }
 
-		/// <summary>Checks the module against the expected model.</summary>
+		/// <summary>Checks the module against the expected model: the device's model code and its plug-in board.
+		/// Each check is a row of the self-test log.</summary>
 		protected ModuleErrors ValidateModule(Enum expectedModel, ModuleErrors throwExceptionOn)
 		{
 			ModuleErrors errors = ModuleErrors.NoError;
-			if (!PlugInPresent)
+			int revision = CommonReg != null ? CommonReg.GetRegCommon(eCommonReg.Version).Read() : 0;
+			if (expectedModel != null)
+			{
+				int expected = Convert.ToInt32(expectedModel, CultureInfo.InvariantCulture);
+				int device = Session != null ? Session.ModelCode : ModelCode;
+				if (device != expected)
+					errors |= ModuleErrors.ModelMismatch;
+				AddSelfTestRow(errors & ModuleErrors.ModelMismatch, "Model", string.Format("0x{0:X4}", device), string.Format("0x{0:X4}", expected), revision);
+			}
+			bool present = PlugInPresent;
+			if (!present)
 				errors |= ModuleErrors.PlugInMissing;
+			AddSelfTestRow(present ? ModuleErrors.NoError : ModuleErrors.PlugInMissing, "PlugInPresent", present ? "1" : "0", "1", revision);
 			if ((errors & throwExceptionOn) != 0)
 				throw new HardwareInitializationException(string.Format("Module {0} ({1}) failed validation: {2}", ModuleName, expectedModel, errors));
 			return errors;
+		}
+
+		/// <summary>The header of the self-test log; each row below it is code,slot,module,serial,test,units,measured,requirement,revision.</summary>
+		private const string SelfTestLogHeader = "Code,Slot,Module,Serial,Test,Units,Measured,Requirement,Revision";
+
+		private void AddSelfTestRow(ModuleErrors code, string test, string measured, string requirement, int revision)
+		{
+			SelfTestManager.Add(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},,{5},{6},0x{7:X8}",
+				(int)code, Slot, ModuleName, SerialNumber, test, measured, requirement, revision));
 		}
 
 		/// <summary>Checks an FPGA source file.</summary>
@@ -749,12 +770,12 @@ namespace Agilent.ModularInstruments.Core.Module
 			return errors;
 		}
 
-		/// <summary>Runs the self test: 0 and an empty message when the module validates.</summary>
+		/// <summary>Runs the self test: 0 and an empty message when the module validates; the log has a row per check.</summary>
 		public virtual void SelfTest(out int code, out string message)
 		{
 			SelfTestManager.Clear();
+			SelfTestManager.Add(SelfTestLogHeader);
 			ModuleErrors errors = ValidateModule(ModuleErrors.NoError);
-			SelfTestManager.Add(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", ModuleName, SerialNumber, errors));
 			code = (int)errors;
 			message = errors == ModuleErrors.NoError ? string.Empty : string.Format("{0}: {1}", ModuleName, errors);
 		}

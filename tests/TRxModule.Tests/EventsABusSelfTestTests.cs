@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using System.Threading;
+using Agilent.MimeVia.ModuleDriver.TRxModule;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
+using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Register;
 using Agilent.ModularInstruments.Core.Utility;
 using Xunit;
@@ -58,6 +61,38 @@ namespace TRxModule.Tests
             {
                 mFixture.SourceSession.Memory[data] = 0;
                 mFixture.ReceiverSession.Memory[data] = 0;
+            }
+        }
+
+        [Fact]
+        public void SourceSelfTestChecksModelAndPlugInAndLogsAResultRowForEach()
+        {
+            var transceiver = mFixture.Transceiver;
+            string folder = Path.GetDirectoryName(typeof(Transceiver).Assembly.Location);
+            string log = Path.Combine(folder, "_RowsCurrentResult_B1.txt");
+            string all = Path.Combine(folder, "_RowsLog_" + transceiver.SerialNumber + "_B1.rtf");
+            int status = mFixture.Source.CommonReg.GetRegCommon(eCommonReg.ModuleStatus).Offset;
+            int present = mFixture.SourceSession.Memory[status];
+            try
+            {
+                transceiver.StartSelfTestLog("Rows_B1");
+                Assert.True(transceiver.RunSelfTest(0));
+                mFixture.SourceSession.Memory[status] = 0;          // the device no longer reports its modulator board
+                Assert.False(transceiver.RunSelfTest(0));
+                transceiver.CloseSelfTestLog("Rows_B1");
+                string text = File.ReadAllText(log);
+                Assert.Matches(@"-Model,\s+\S+,\s+0x4302,\s+Pass", text);
+                Assert.Matches(@"-PlugInPresent,\s+\S+,\s+1,\s+Pass", text);
+                Assert.Matches(@"-PlugInPresent,\s+\S+,\s+0 - 1,\s+Fail", text);
+                mFixture.Source.SelfTest(out int code, out string message);
+                Assert.Equal((int)ModuleErrors.PlugInMissing, code);
+                Assert.Contains("PlugInMissing", message);
+            }
+            finally
+            {
+                mFixture.SourceSession.Memory[status] = present;
+                File.Delete(log);
+                File.Delete(all);
             }
         }
     }
