@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Agilent.ModularInstruments.Common.IO;
 using Agilent.ModularInstruments.Core.ABus;
 using Agilent.ModularInstruments.Core.Board;
@@ -97,6 +98,9 @@ namespace Agilent.ModularInstruments.Core.Module
 		private readonly Dictionary<ISession, DMA> mDmaAttributes = new Dictionary<ISession, DMA>();
 		private readonly RecordingControl mRecordingControl = new RecordingControl();
 		private bool mDisposed;
+		private ICoreEvents mCoreEvents;
+		private Thread mInterruptThread;
+		private readonly ManualResetEvent mInterruptStop = new ManualResetEvent(false);
 		#endregion
 
 		#region Construction
@@ -210,8 +214,16 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>The module's registers.</summary>
 		public IRegManager RegManager { get; protected set; }
 		public CommonReg CommonReg { get { return RegManager as CommonReg; } }
-		/// <summary>The events of the module.</summary>
-		public ICoreEvents CoreEvents { get; protected set; }
+		/// <summary>The events of the module; once it has them, a simulated module serves its interrupt (see <see cref="StartInterruptService"/>).</summary>
+		public ICoreEvents CoreEvents
+		{
+			get { return mCoreEvents; }
+			protected set
+			{
+				mCoreEvents = value;
+				StartInterruptService();
+			}
+		}
 		/// <summary>The ABus of the module.</summary>
 		public IABusAccess ABus { get { return mABus; } }
 		/// <summary>The module's file system.</summary>
@@ -237,8 +249,8 @@ namespace Agilent.ModularInstruments.Core.Module
 		public virtual string InstrumentCapability { get { return "<InstrumentCapability/>"; } }
 		/// <summary>The module temperature in degrees C.</summary>
 		public virtual double Temperature { get { return double.NaN; } }
-		/// <summary>True when the plug-in board answers.</summary>
-		public virtual bool PlugInPresent { get { return true; } }
+		/// <summary>True when the device reports its plug-in board present (the plug-in present bit of the module status register).</summary>
+		public virtual bool PlugInPresent { get { return CommonReg != null && CommonReg.GetRegCommon(eCommonReg.ModuleStatus).Field((int)StatusBF.PlugInPresent).Read() == 1; } }
 		/// <summary>The field driving the front panel LED.</summary>
 		protected virtual IBitField LedStatusBitField { get { return null; } }
 		#endregion
@@ -648,6 +660,45 @@ namespace Agilent.ModularInstruments.Core.Module
 		protected void ResetCommonCarrierRegs() { }
 		#endregion
 
+		#region Interrupt
+		/// <summary>Starts the thread that, while the module is open, dispatches its events each time the hardware
+		/// simulation raises the interrupt (an unmasked event was set).</summary>
+		private void StartInterruptService()
+		{
+			if (mInterruptThread != null || mHardwareSimulation == null || mDisposed)
+				return;
+			WaitHandle[] handles = { mInterruptStop, mHardwareSimulation.InterruptSignal };
+			mInterruptThread = new Thread(() =>
+			{
+				while (WaitHandle.WaitAny(handles) != 0)
+				{
+					AbstractCoreEvents events = CoreEvents as AbstractCoreEvents;
+					try
+					{
+						if (events != null)
+							events.DispatchEvents();
+					}
+					catch (Exception)
+					{
+						// a handler's failure does not end the interrupt service
+					}
+				}
+			});
+			mInterruptThread.IsBackground = true;
+			mInterruptThread.Name = ModuleName + " interrupt";
+			mInterruptThread.Start();
+		}
+
+		/// <summary>Stops the interrupt service; no handler is called afterwards.</summary>
+		private void StopInterruptService()
+		{
+			mInterruptStop.Set();
+			if (mInterruptThread != null && mInterruptThread != Thread.CurrentThread)
+				mInterruptThread.Join();
+			mInterruptThread = null;
+		}
+		#endregion
+
 		#region Life cycle
 		/// <summary>Completes construction (registers, boards, events, triggers).</summary>
 		public abstract void FinishConstruction();
@@ -678,15 +729,36 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>Checks the module: model and plug-in; throws for the errors in throwExceptionOn.</summary>
 		public virtual ModuleErrors ValidateModule(ModuleErrors throwExceptionOn) { return ValidateModule(null, throwExceptionOn); }
 
-		/// <summary>Checks the module against the expected model.</summary>
+		/// <summary>Checks the module against the expected model: the device's model code and its plug-in board.
+		/// Each check is a row of the self-test log.</summary>
 		protected ModuleErrors ValidateModule(Enum expectedModel, ModuleErrors throwExceptionOn)
 		{
 			ModuleErrors errors = ModuleErrors.NoError;
-			if (!PlugInPresent)
+			int revision = CommonReg != null ? CommonReg.GetRegCommon(eCommonReg.Version).Read() : 0;
+			if (expectedModel != null)
+			{
+				int expected = Convert.ToInt32(expectedModel, CultureInfo.InvariantCulture);
+				int device = Session != null ? Session.ModelCode : ModelCode;
+				if (device != expected)
+					errors |= ModuleErrors.ModelMismatch;
+				AddSelfTestRow(errors & ModuleErrors.ModelMismatch, "Model", string.Format("0x{0:X4}", device), string.Format("0x{0:X4}", expected), revision);
+			}
+			bool present = PlugInPresent;
+			if (!present)
 				errors |= ModuleErrors.PlugInMissing;
+			AddSelfTestRow(present ? ModuleErrors.NoError : ModuleErrors.PlugInMissing, "PlugInPresent", present ? "1" : "0", "1", revision);
 			if ((errors & throwExceptionOn) != 0)
 				throw new HardwareInitializationException(string.Format("Module {0} ({1}) failed validation: {2}", ModuleName, expectedModel, errors));
 			return errors;
+		}
+
+		/// <summary>The header of the self-test log; each row below it is code,slot,module,serial,test,units,measured,requirement,revision.</summary>
+		private const string SelfTestLogHeader = "Code,Slot,Module,Serial,Test,Units,Measured,Requirement,Revision";
+
+		private void AddSelfTestRow(ModuleErrors code, string test, string measured, string requirement, int revision)
+		{
+			SelfTestManager.Add(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},,{5},{6},0x{7:X8}",
+				(int)code, Slot, ModuleName, SerialNumber, test, measured, requirement, revision));
 		}
 
 		/// <summary>Checks an FPGA source file.</summary>
@@ -698,12 +770,12 @@ namespace Agilent.ModularInstruments.Core.Module
 			return errors;
 		}
 
-		/// <summary>Runs the self test: 0 and an empty message when the module validates.</summary>
+		/// <summary>Runs the self test: 0 and an empty message when the module validates; the log has a row per check.</summary>
 		public virtual void SelfTest(out int code, out string message)
 		{
 			SelfTestManager.Clear();
+			SelfTestManager.Add(SelfTestLogHeader);
 			ModuleErrors errors = ValidateModule(ModuleErrors.NoError);
-			SelfTestManager.Add(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", ModuleName, SerialNumber, errors));
 			code = (int)errors;
 			message = errors == ModuleErrors.NoError ? string.Empty : string.Format("{0}: {1}", ModuleName, errors);
 		}
@@ -734,6 +806,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			if (mDisposed) return;
 			mDisposed = true;
+			StopInterruptService();
 			if (disposing && PxiSessions != null)
 				foreach (ISession s in PxiSessions.Where(s => s != null).Distinct())
 					s.Close();
