@@ -198,6 +198,16 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>A lock for the hardware resources of the module.</summary>
 		public object HardwareResources { get; private set; }
 		private ISession Session { get; set; }
+		/// <summary>The device the module stands for: the resource its simulated session was opened on, else the
+		/// module name (name and slot); the simulated flash chips are kept per device for the life of the process.</summary>
+		internal string DeviceKey
+		{
+			get
+			{
+				MockSession mock = Session as MockSession;
+				return mock != null && !string.IsNullOrEmpty(mock.Resource) ? mock.Resource : ModuleName;
+			}
+		}
 		/// <summary>The register session (BAR0).</summary>
 		public ISession PxiSessionBAR0 { get { return PxiSessions[0]; } }
 		/// <summary>The sessions made by CreatePxiSessions.</summary>
@@ -491,10 +501,14 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>The value of the latch: the module property of that name, else the latch's own value.</summary>
 		public long ReadSoftwareLatchValue(string name)
 		{
-			SoftwareLatchPropertyBacking latch = Latch(name);
-			var property = GetType().GetProperty(name);
-			object value = property != null && property.CanRead ? property.GetValue(this) : latch.Value;
-			return Convert.ToInt64(value, CultureInfo.InvariantCulture);
+			return Convert.ToInt64(CurrentLatchValue(Latch(name)), CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>What the latch reads now: the module property of that name, else the latch's own value.</summary>
+		private object CurrentLatchValue(SoftwareLatchPropertyBacking latch)
+		{
+			var property = GetType().GetProperty(latch.Name);
+			return property != null && property.CanRead ? property.GetValue(this) : latch.Value;
 		}
 
 		/// <summary>Writes the latch value (through the module property of that name when there is one, which a lock
@@ -524,13 +538,13 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>Unlocks every latch and brings back its default.</summary>
 		protected void ResetSoftwareLatches() { lock (mLatches) foreach (var l in mLatches.Values) l.Reset(); }
 
-		/// <summary>Writes the latch values to a file named prefix + module + time in the temp folder.</summary>
+		/// <summary>Writes the latch values (what each reads now) to a file named prefix + module + time in the temp folder.</summary>
 		protected void DumpLatchValues(string prefix)
 		{
 			var lines = new List<string>();
 			lock (mLatches)
 				foreach (var l in mLatches.Values)
-					lines.Add(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", l.Name, l.Value, l.Locked));
+					lines.Add(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", l.Name, CurrentLatchValue(l), l.Locked));
 			string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
 				string.Format("{0}{1}_{2:yyyyMMdd_HHmmss}.csv", prefix, ModuleName, DateTime.Now));
 			System.IO.File.WriteAllLines(file, lines);
