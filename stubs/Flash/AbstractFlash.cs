@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using Agilent.ModularInstruments.Core.Module;
 
@@ -14,8 +13,8 @@ namespace Agilent.ModularInstruments.Core.Flash
 
 	/// <summary>
 	/// A flash device of a module: erase blocks (sectors) of one or two sizes, read and programmed through the
-	/// FPGA's flash buffer. The bytes live in a simulated chip that belongs to the module (one per chip select),
-	/// so every flash object that addresses the same chip sees the same contents.
+	/// FPGA's flash buffer. The bytes live in a simulated chip that belongs to the module's device (one per chip
+	/// select) for the life of the process, so every flash object that addresses the same chip sees the same contents.
 	/// </summary>
 	public abstract class AbstractFlash
 	{
@@ -255,8 +254,7 @@ namespace Agilent.ModularInstruments.Core.Flash
 	internal class FlashChip
 	{
 		private const int PAGE = 4096;
-		private static readonly ConditionalWeakTable<object, Dictionary<string, FlashChip>> sChips = new ConditionalWeakTable<object, Dictionary<string, FlashChip>>();
-		private static readonly object sNoModule = new object();
+		private static readonly Dictionary<string, Dictionary<string, FlashChip>> sChips = new Dictionary<string, Dictionary<string, FlashChip>>();
 		private readonly Dictionary<long, byte[]> mPages = new Dictionary<long, byte[]>();
 		private readonly HashSet<int> mLocked = new HashSet<int>();
 
@@ -266,10 +264,16 @@ namespace Agilent.ModularInstruments.Core.Flash
 			PageSizeIsStandard = true;
 		}
 
-		/// <summary>The chip at <paramref name="key"/> of <paramref name="module"/>.</summary>
-		public static FlashChip Get(object module, string key)
+		/// <summary>The chip at <paramref name="key"/> of the device <paramref name="module"/> stands for; a module opened
+		/// again on the same device finds the chips as it left them.</summary>
+		public static FlashChip Get(ICoreModule module, string key)
 		{
-			Dictionary<string, FlashChip> chips = sChips.GetValue(module ?? sNoModule, m => new Dictionary<string, FlashChip>());
+			AbstractCoreModule core = module as AbstractCoreModule;
+			string device = core != null ? core.DeviceKey : module != null ? module.ModuleName : string.Empty;
+			Dictionary<string, FlashChip> chips;
+			lock (sChips)
+				if (!sChips.TryGetValue(device, out chips))
+					sChips[device] = chips = new Dictionary<string, FlashChip>();
 			lock (chips)
 			{
 				FlashChip chip;

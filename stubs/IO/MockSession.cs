@@ -51,9 +51,13 @@ namespace Agilent.ModularInstruments.Common.IO
 		/// <inheritdoc/>
 		public short SlotNumber { get; private set; }
 
+		/// <summary>The resource the session was opened on (null until opened or when opened on none).</summary>
+		internal string Resource { get; private set; }
+
 		/// <inheritdoc/>
 		public void Open(string resource, int timeout, bool simulated)
 		{
+			Resource = resource;
 		}
 
 		/// <inheritdoc/>
