@@ -98,22 +98,24 @@ namespace Agilent.ModularInstruments
     /// <summary>
     /// The receiver's IF output filters. The value is the filter's index (0..3), which the down converter
     /// uses to pick the filter's register setting; the board generations and alignments name the same
-    /// four filters differently, so those names share the index.
+    /// four filters differently, so those names share the index. The callers number the filters from the
+    /// widest (0 = 160 MHz, 1 = 80 MHz, 2 = 40 MHz, 3 = bypass: the analyzer's IfPath "B160M" ... "B15M");
+    /// a name that says a bandwidth has that filter's index.
     /// </summary>
     public enum IfOutputFilters
     {
-        BW40_MHz_3429_MHz = 0,
+        BW160_MHz_3190_MHz = 0,
         BW80_MHz_3190_MHz = 1,
-        BW160_MHz_3190_MHz = 2,
+        BW40_MHz_3429_MHz = 2,
         BypassFilter = 3,
 
-        OutputBW40 = 0, _45MHz = 0, filter41MHz = 0, stopBand80MHz = 0, Narrow = 0, Narrowest = 0, qtrFilter = 0,
+        OutputBW40 = 2, _45MHz = 2, filter41MHz = 2, stopBand80MHz = 2, Narrow = 0, Narrowest = 0, qtrFilter = 2,
         Flat = 0, Quick = 0, Filter25M_67M = 0, ifOutputLessThanOrEqualTo10MHz = 0,
 
         OutputBw80 = 1, _90MHz = 1, filter82MHz = 1, stopBand160MHz = 1, Filter_160_MHz = 1, Medium = 1, Widest = 1,
         halfFilter = 1, SlopeLowIf = 1, Thru_Filter_50Hz_Bandwidth = 1, ifOutputLessThanOrEqualTo60MHz = 1,
 
-        OutputBw160 = 2, _180MHz = 2, filter164MHz = 2, stopBand320MHz = 2, Filter_320_MHz = 2, Wide = 2, fullFilter = 2,
+        OutputBw160 = 0, _180MHz = 0, filter164MHz = 0, stopBand320MHz = 0, Filter_320_MHz = 0, Wide = 2, fullFilter = 0,
         SlopeHighIf = 2, Filter_2 = 2, MBoards_Thruput_2Hz = 2,
 
         BYPASS = 3, filter21MHz = 3, Filter300M_300kg = 3,
