@@ -114,7 +114,9 @@ namespace Agilent.ModularInstruments.Receiver
     /// <summary>What starts an acquisition or a waveform play.</summary>
     public enum StartTriggerType
     {
-        Immediate, Internal, InternalTimer, ProgrammedTrigger, Start, OFF,
+        Immediate, Internal, InternalTimer, ProgrammedTrigger,
         IMMEDIATE = Immediate,
+        // PlayArbFile starts a .wfm play with Start, PlayArbFile_WAVEFORM with OFF: both mean "play now"
+        Start = Immediate, OFF = Immediate,
     }
 }

@@ -366,8 +366,8 @@ namespace TRxModule.Tests
                 Assert.Equal((250u, 200u, Marker.Two), (Entry("w11a-full").Samples, Entry("w11a-part").Samples, Entry("w11a-full").RfBlankingMarker));
                 Assert.Contains("shorter than requested", Assert.ThrowsAny<Exception>(() => s.LoadShortVsgWaveform("w11a-long", dir, "c.WAVEFORM", 0, 1.0)).Message);
                 Assert.Contains("Waveform Type", Assert.ThrowsAny<Exception>(() => s.LoadVsgWaveform("w11a-txt", dir, "c.txt")).Message);
-                // PlayArbFile_WAVEFORM loads the file, then PlayArb refuses the start event it is handed (StartTriggerType.OFF)
-                Assert.Contains("Invalid start event type", Assert.ThrowsAny<Exception>(() => s.PlayArbFile_WAVEFORM(dir + "c.WAVEFORM")).Message);
+                // PlayArbFile_WAVEFORM loads the file, then plays it (its start event StartTriggerType.OFF is Immediate)
+                s.PlayArbFile_WAVEFORM(dir + "c.WAVEFORM");
                 Assert.Equal(250u, Entry("c.WAVEFORM").Samples);
             }
             finally
