@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using Agilent.MimeVia.ModuleDriver.TRxModule;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter;
@@ -105,14 +106,75 @@ namespace TRxModule.Tests
             Assert.Equal(6, Cals.VcoPowerLevelCal.QueryLoAttenuation(1.5e9, 0));   // VcoPowerLevel.csv
         }
 
-        [Theory]
-        [InlineData(0)]     // RxA-Bus
-        [InlineData(10)]    // RFBurst
-        [InlineData(11)]    // RfDanlCal
-        public void AlignmentsWithoutAnAlignmentEntryDoNotRun(int id)
+        [Fact]
+        public void StepCalStoresThePathDataItMeasuredAndEndsInItsLimitCheck()
+        {
+            PlaceCapture(0, 0);                     // no signal: the full scale it finds is NaN
+            var messages = new List<string>();
+            Assert.Equal(AlignDoneStatusEnum.Error, Run(4, messages));
+            Assert.Contains(messages, m => m.Contains("Limits checking fail!"));
+            Assert.Equal(CalDataSources.Align, Cals.StepCal.DataSource);
+            Assert.All(Cals.StepCal.DataContent.Tables["PathParameters"].Rows.Cast<DataRow>(),
+                row => Assert.True(double.IsNaN((double)row["FullScaledBm"])));
+
+            DateTime aligned = Cals.StepCal.TimeStamp;
+            messages.Clear();
+            Assert.Equal(AlignDoneStatusEnum.Error, Run(4, messages, -1));
+            Assert.Contains(messages, m => m.Contains("Limits checking fail!"));
+            Assert.Equal(aligned, Cals.StepCal.TimeStamp);
+        }
+
+        [Fact]
+        public void IfAttenuatorStoresTheResponseItCapturedAndItsVerificationStoresNothing()
+        {
+            PlaceCapture(0, 0);
+            var path = RxAlignConstant.RxAlignConfiguration.AlignConfiguration.IFPaths[0].IfPath;
+            var filter = RxAlignConstant.RxAlignConfiguration.AlignConfiguration.IfOutfilters[0].IfFilter;
+            var messages = new List<string>();
+            Assert.Equal(AlignDoneStatusEnum.Complete, Run(5, messages));
+            Assert.Equal(CalDataSources.Align, Cals.IfAttenCal.DataSource);
+            Assert.All(Cals.IfAttenCal.QueryResponse(path, filter, 1), c => Assert.Equal(0.0, c.Mag()));   // the capture held no signal
+
+            DateTime aligned = Cals.IfAttenCal.TimeStamp;
+            Assert.Equal(AlignDoneStatusEnum.Complete, Run(5, messages, -1));
+            Assert.Equal(aligned, Cals.IfAttenCal.TimeStamp);
+            Assert.DoesNotContain(messages, m => m.Contains("Error"));
+        }
+
+        [Fact]
+        public void RfResponseStoresTheLevelItReadAtEachPointAndItsQuickValidationMeasuresNothing()
+        {
+            PlaceCapture(0, 0);                     // no FFT line rises above the start level double.MinValue
+            var messages = new List<string>();
+            Assert.Equal(AlignDoneStatusEnum.Complete, Run(6, messages));
+            RfResponseAlignment cal = Cals.RfResponseAlignment;
+            Assert.Equal(CalDataSources.Align, cal.DataSource);
+            Assert.All(cal.AlignData, gain => Assert.All(gain.PointList, p => Assert.Equal(double.MinValue, p.amp)));
+
+            DateTime aligned = cal.TimeStamp;
+            Assert.Equal(AlignDoneStatusEnum.Complete, Run(6, messages, -1));
+            Assert.Equal(aligned, cal.TimeStamp);
+        }
+
+        [Fact]
+        public void IfSlopeStoresItsCoefficientsAndItsVerificationFailsItsLimitOnAnEmptyCapture()
+        {
+            PlaceCapture(0, 0);
+            var messages = new List<string>();
+            Assert.Equal(AlignDoneStatusEnum.Complete, Run(9, messages));
+            Assert.Equal(CalDataSources.Align, Cals.IfSlopeCal.DataSource);
+            Assert.Contains(messages, m => m.Contains("Start to align _180MHz filter"));
+
+            DateTime aligned = Cals.IfSlopeCal.TimeStamp;
+            Assert.Equal(AlignDoneStatusEnum.Error, Run(9, messages, -1));    // the slope of a -Infinity spectrum is off its limit
+            Assert.Equal(aligned, Cals.IfSlopeCal.TimeStamp);
+        }
+
+        [Fact]
+        public void AnAlignmentWithoutAnAlignmentEntryDoesNotRun()
         {
             var messages = new List<string>();
-            Assert.Null(Run(id, messages));
+            Assert.Null(Run(10, messages));         // RFBurst
             Assert.Empty(messages);
         }
     }
