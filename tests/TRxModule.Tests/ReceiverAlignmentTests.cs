@@ -163,7 +163,7 @@ namespace TRxModule.Tests
             var messages = new List<string>();
             Assert.Equal(AlignDoneStatusEnum.Complete, Run(9, messages));
             Assert.Equal(CalDataSources.Align, Cals.IfSlopeCal.DataSource);
-            Assert.Contains(messages, m => m.Contains("Start to align _180MHz filter"));
+            Assert.Equal(3, messages.Count(m => m.Contains("Start to align")));     // the three IF filters
 
             DateTime aligned = Cals.IfSlopeCal.TimeStamp;
             Assert.Equal(AlignDoneStatusEnum.Error, Run(9, messages, -1));    // the slope of a -Infinity spectrum is off its limit
