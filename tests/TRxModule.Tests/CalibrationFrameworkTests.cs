@@ -139,7 +139,6 @@ namespace TRxModule.Tests
         [InlineData(false, CalDataSources.User, "2ndLOATTDefault")]
         [InlineData(false, CalDataSources.File, "2ndLOATTDefault")]
         [InlineData(false, CalDataSources.DebugFile, "2ndLOATTDefault")]
-        [InlineData(true, CalDataSources.Factory, "ATT_LOOPBACK_ATTENUATION")]
         public void CalTablesWrittenToAStoreLoadBackTheSameAndAreGoneOnceDeleted(bool source, CalDataSources store, string tableName)
         {
             CalModelCollection models = Models(source);

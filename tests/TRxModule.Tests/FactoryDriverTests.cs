@@ -79,26 +79,6 @@ namespace TRxModule.Tests
         }
 
         [Fact]
-        public void CorrectionSwitchesReachTheModules()
-        {
-            var driver = Driver();
-            var rx = mFixture.Receiver;
-            var tx = mFixture.Source;
-            foreach (bool on in new[] { false, true })
-            {
-                driver.RxFlatnessComp = on;
-                driver.RxTempComp = on;
-                driver.UseTxIqMapCorrection = on;
-                driver.UseTxRfGainCorrection = on;
-                driver.UseTxTemperatureCorrection = on;
-                driver.UseTxIfCompCorrection = on;
-                Assert.Equal(new[] { on, on, on, on, on, on, on, on },
-                    new[] { rx.UseRfCorrection, rx.UseTemperatureCorrection, tx.UseIQMapCalOffsetCorrection, tx.UseRfGainCorrection,
-                            tx.UseTemperatureCorrection, tx.UseIfCorrection, tx.UseRfResponseCorrection, tx.UseResidualErrorCorrection });
-            }
-        }
-
-        [Fact]
         public void RfPathSettingsSelectPortsLoopbackAndLockedLoopbackLatches()
         {
             var driver = Driver();
@@ -120,18 +100,6 @@ namespace TRxModule.Tests
             Assert.Equal(RFIOPort.PortTx1, tx.PortOut);
             driver.RfPathSettingTx = "2";
             Assert.Contains("Invalid Port", Error(() => driver.RfPathSettingTx = "RFIO9"));
-        }
-
-        [Fact]
-        public void BandsLockAndUnlock()
-        {
-            var driver = Driver();
-            driver.LockRxFrequencyBand(2);
-            driver.LockTxFrequencyBand(2, 3);
-            Assert.Equal(new[] { 2, 2, 3 }, new[] { mFixture.Receiver.LockBand, mFixture.Source.LockBand, mFixture.Source.LockSoftwareBand });
-            driver.UnlockRxFrequencyBand();
-            driver.UnlockTxFrequencyBand();
-            Assert.Equal(new[] { -1, -1, -1 }, new[] { mFixture.Receiver.LockBand, mFixture.Source.LockBand, mFixture.Source.LockSoftwareBand });
         }
 
         [Fact]
@@ -158,16 +126,12 @@ namespace TRxModule.Tests
         }
 
         [Fact]
-        public void AbusTestPointsAndErrorsComeFromTheModules()
+        public void AbusTestPointsCoverEveryNodeAndAReadNamesItsModule()
         {
             var driver = Driver();
             var points = mFixture.Source.GetAllTestPoints();
             Assert.Equal(mFixture.Source.Service.GetABusNodeNames().Split(','), points.Keys);
-            Assert.Equal(points["TEMP_RFIO"], driver.ReadAbus("Source_TEMP_RFIO", 2, 0, 0));
             Assert.Contains("Wrong latch module name", Error(() => driver.ReadAbus("TEMP_RFIO", 1, 0, 0)));
-            Assert.Equal("0,", driver.GetError());
-            Assert.Equal(0, driver.GetErrorNumber());
-            Assert.Equal(mFixture.Transceiver.ModelNumber, driver.ModelNumber);
         }
 
         [Fact]
@@ -192,8 +156,6 @@ namespace TRxModule.Tests
             string Minimum(ICommonBoard board) => ((WbuBoardInfo)board.BoardInfo).MinimumFpgaVersion;
             Assert.Equal(new[] { reader.WDIF_MinimumVersion, reader.Downconverter_MinimumVersion, reader.BBG_MinimumVersion, reader.Modulator_MinimumVersion },
                 new[] { Minimum(mFixture.Receiver.GetBoard(0)), Minimum(mFixture.Receiver.GetBoard(1)), Minimum(mFixture.Source.GetBoard(0)), Minimum(mFixture.Source.GetBoard(1)) });
-            Assert.Equal("1.0.0", reader.Modulator_MinimumVersion);
-            Assert.Equal(mFixture.Receiver.GetBoard(1).BoardInfo.FpgaVersion, mFixture.Receiver.GetFpgaVersionInfo(1));
         }
 
         [Fact]

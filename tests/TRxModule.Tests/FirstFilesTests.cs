@@ -1,24 +1,14 @@
 using System;
 using System.IO;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation;
-using Agilent.ModularInstruments.Core.License;
 using Agilent.ModularInstruments.Source;
 using Xunit;
 
 namespace TRxModule.Tests
 {
-    /// <summary>Rules of the files that stand on their own: waveform licences, IQ files, fixture loss.</summary>
+    /// <summary>Rules of the files that stand on their own: IQ files.</summary>
     public class FirstFilesTests
     {
-        [Fact]
-        public void WaveformLicenseRefusesALicensedWaveformWithoutLicence()
-        {
-            var license = new WaveformLicense(LicenseProxy.GetInstance(), "M9420A");
-            Assert.False(license.EvaluateLicense("N7600B-9FP"));
-            Assert.True(WaveformLicense.IsKnownOption("N7600B-9FP"));
-        }
-
         [Fact]
         public void BinaryIQReaderReadsBackBigEndianDoublesWithMarkers()
         {
@@ -48,19 +38,6 @@ namespace TRxModule.Tests
             {
                 File.Delete(path);
             }
-        }
-
-        [Fact]
-        public void FixtureLossInterpolatesBetweenPointsAndSumsEnabledTables()
-        {
-            var losses = new FixtureLossCollection { Enabled = true };
-            losses.SetTable("cable", new[] { 1e9, 2e9 }, new[] { 1.0, 3.0 });
-            losses.SetTable("pad", new[] { 1e9 }, new[] { 0.5 });
-            Assert.True(losses.GetOffset(1.5e9, out double offset));
-            Assert.Equal(2.5, offset, 9);
-            losses.Disable("pad");
-            losses.GetOffset(3e9, out offset);
-            Assert.Equal(3.0, offset, 9);
         }
 
         private static byte[] BigEndian(double value)

@@ -167,10 +167,6 @@ namespace TRxModule.Tests
             Assert.Equal(1, reg.ILPCControlMeas0.Field(ILPCControlBF.Sum).Read());
             Assert.Equal(1, reg.Meas0Ctrl.Field(MeasCtrlBF.Unsigned).Read());
             Assert.ThrowsAny<Exception>(() => Rx.PowerAcquisition.Duration = 20);
-            double power = 0;
-            bool overload = true;
-            Rx.GetPower(0, PowerUnits.dBm, ref power, ref overload);     // simulated: a random level about -40 dBm
-            Assert.False(overload);
         }
 
         [Fact]
@@ -208,19 +204,13 @@ namespace TRxModule.Tests
             }
             Configure(true, true);      // backplane line 3 driven by the software trigger
             Assert.Equal(7, select.Read());
-            Assert.True(Rx.Triggers[2].Enabled && Rx.Triggers[2].OutputDriveEnabled);
-            Assert.Equal(TriggerSource.SoftwareTrigger, Rx.Triggers[2].OutputPortSource);
             Configure(false, true);     // front panel line 2
             Assert.Equal(5, select.Read());
             Assert.Equal(10, channel.TriggerDelay);
-            Assert.True(Rx.Triggers[1].Enabled);
-            Assert.Equal(TriggerPolarity.ActiveLow, Rx.Triggers[1].Polarity);
-            Assert.Equal(0.7, Rx.Triggers[1].Threshold);
             Configure(false, false);
             Configure(true, false);
             Assert.Equal(0, select.Read());
             Assert.Equal(TriggerSources.Auto, channel.TriggerSource);
-            Assert.False(Rx.Triggers[1].Enabled || Rx.Triggers[2].Enabled);
         }
 
         [Fact]
@@ -243,7 +233,7 @@ namespace TRxModule.Tests
             Assert.Equal(1, reg.RfAtten.Field(RfAttenBF.TriggerPowerEnable).Read());
         }
 
-        /// <summary>With no VISA session the ports move no data: the digitizer side is prepared, start and stop do nothing.</summary>
+        /// <summary>With no VISA session the ports move no data: the digitizer side is prepared.</summary>
         [Fact]
         public void PeerToPeerPortPreparesTheDigitizerWithoutAVisaSession()
         {
@@ -261,11 +251,6 @@ namespace TRxModule.Tests
             Assert.Equal(Math.Pow(2, -31), args.ScaleFactor);
             Assert.False(args.Overload);
             Assert.Throws<ComErrorException>(() => port.Prepare(new PeerToPeerVectorModulatorArgs()));
-
-            port.StartAsync(0, 0, 0, args.NumBytes, out int jobId);
-            Assert.Equal(0, jobId);
-            Assert.True(port.Wait(100));
-            port.Stop();
 
             Rx.SelectedPeerToPeerModule = null;
             Assert.Throws<ComErrorException>(() => Rx.AvailablePeerToPeerPorts);

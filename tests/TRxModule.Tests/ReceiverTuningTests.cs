@@ -117,10 +117,11 @@ namespace TRxModule.Tests
             R.UseStepCalCorrection = R.UseLoNullingCorrection = R.UseIfAttenCorrection = R.UseRfCorrection = R.UseTemperatureCorrection = false;
             Assert.False(R.Digitizer.UseStepCalCorrection || R.DownConverter.UseLoNulling || R.Digitizer.UseIfAttenCorrection
                 || R.DownConverter.UseRfCorrection || R.Digitizer.UseRfCorrection || R.DownConverter.UseTemperatureCorrection);
+            bool shift = R.UseShiftIF;
             R.m_UseShiftIFSoftwareLatch.Locked = true;              // a locked latch ignores the setter
-            R.UseShiftIF = !R.UseShiftIF;
+            R.UseShiftIF = !shift;
             R.m_UseShiftIFSoftwareLatch.Locked = false;
-            Assert.Equal(R.UseShiftIF, R.DownConverter.UseShiftIF);
+            Assert.Equal((shift, shift), (R.UseShiftIF, R.DownConverter.UseShiftIF));
             R.Frequency = 3e9;
 
             R.Recall();

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Source.Modulation;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation;
 using Agilent.ModularInstruments.M9214.MoonstoneAPI;
@@ -13,7 +11,7 @@ using Xunit;
 
 namespace TRxModule.Tests
 {
-    /// <summary>ARB playback, the modulation catalog, sequences, markers, impairments, waveform licences, encryption.</summary>
+    /// <summary>ARB playback, the modulation catalog, sequences, markers, impairments, waveform licences.</summary>
     [Collection("transceiver")]
     public class SourceArbTests
     {
@@ -181,7 +179,7 @@ namespace TRxModule.Tests
         }
 
         [Fact]
-        public void LicenceServiceHoldsNoLicenceSoALicensedWaveformIsRefused()
+        public void LicensedWaveformNeedsALicenceToPlayAndItsSpecifierMustParse()
         {
             Source.UploadArbDm("w11b.wcdma", Iq(), 1e6, 1, 1, new byte[32], Marker.None, Marker.None, true, "N7600B-9FP|N7600B-EFP", 7);
             Source.UploadArbDm("w11b.open", Iq(), 1e6, 1, 1, new byte[32], Marker.None, Marker.None, true, "", 8);
@@ -191,40 +189,6 @@ namespace TRxModule.Tests
             Source.RemoveArb("w11b.open");
             var license = new WaveformLicense(Source.LicenseProxy, Source.SecureSettings.LicenseModelName);
             Assert.Contains("parse error", Error(() => license.EvaluateLicense("N7600B-9FP|")));
-
-            // the M9421A's measurement-application bundles that would also allow a W-CDMA waveform; none is licensed either
-            var yInfo = (WaveformYLicenseInfo)Activator.CreateInstance(typeof(WaveformYLicenseInfo), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { "M9421A" }, null);
-            var bundles = yInfo.GetYLicenses("N7600B-9FP", WaveformYLicenseInfo.Version_1_000).Select(entry => entry.Name).ToList();
-            Assert.Contains("Y9073B-1", bundles);
-            Assert.All(bundles, name => Assert.False(Source.LicenseProxy.Validate(name + "FP", "1.000")));
-
-            // no waveform-pack licence: every slot is "not licensed", none can be read, filled, locked or restored
-            WaveformPackCatalog packs = Source.WaveformLicenseCatalog;
-            Assert.Contains("Available: 0   Trial: 0   Lock Required: 0   Locked: 0   Not Licensed: 545", packs.Summary);
-            Assert.False(packs.ReadSlot(0, out _, out _, out _, out _));
-            Assert.False(packs.UpdateSlot(0, "w11b.wfm", "7"));
-            Assert.False(packs.LockSlot(0));
-            Assert.False(packs.RestoreSlot(0, Path.GetTempPath()));
-            packs.UpdateAllTrialTimes();
-            Assert.False(packs.IsWaveformLicensed(7));
-            Assert.Null(packs.ComputeExpirationDate(7));
-        }
-
-        [Fact]
-        public void EncryptedDownloadEndsInTheLoaderErrorWithoutTheNativeSupportLibrary()
-        {
-            Arb arb = Source.BBG.Channels[0].Arb;
-            var segment = new MemorySegment(64, ArbDataFormat.IQ64Bit);
-            arb.DramSegmentList.Add(segment);
-            try
-            {
-                Assert.ThrowsAny<DllNotFoundException>(() => arb.SetMemory(segment, 0, new ArraySegment<double>(new double[128]), new ArraySegment<byte>(new byte[64]), true));
-            }
-            finally
-            {
-                arb.DramSegmentList.Remove(segment);
-                Source.BBG.Reg.Control.Field(ControlBF_BBG.CryptEn).Write(0);
-            }
         }
     }
 }

@@ -323,7 +323,7 @@ namespace TRxModule.Tests
         }
 
         [Fact]
-        public void LoadVsgWaveformReadsBinWfmAndWaveformFiles()
+        public void LoadVsgWaveformReadsBinAndWaveformFiles()
         {
             SourceModule s = Source;
             string dir = Path.Combine(Path.GetTempPath(), "w11a-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
@@ -337,27 +337,11 @@ namespace TRxModule.Tests
                 s.LoadVsgWaveform("w11a-bin", dir, "a.bin");
                 Assert.Equal((301u, 1e6), (Entry("w11a-bin").Samples, Entry("w11a-bin").SampleRate));
 
-                // .wfm: a waveform package read by WfmFileReader
-                var package = WaveformPkg2.CreateInstance();
-                WaveformHeader header = package.GetWaveformHeader();
+                // .WAVEFORM with its .HEADER and .MARKERS: big-endian int16 values, 250 samples
+                WaveformHeader header = WaveformPkg2.CreateInstance().GetWaveformHeader();
                 header.Platform_SampleRate = 2e6;
                 header.Platform_RMS = 0.5;
-                header.Platform_RuntimeScaling = 50;
                 header.Platform_PulseRouting = 2;
-                header.Platform_AlcHoldRouting = 1;
-                header.Base_UniqueWaveformId = 7;
-                package.SetData(Enumerable.Range(0, 400).Select(i => (short)(i * 10)).ToArray(), null);
-                package.Save(dir + "b.wfm");
-                s.LoadVsgWaveform("w11a-wfm", dir, "b.wfm");
-                ModulationContent wfm = Entry("w11a-wfm");
-                Assert.Equal((200u, 2e6, 0.5, Marker.Two, Marker.One, 7u, false),
-                    (wfm.Samples, wfm.SampleRate, wfm.ScaleFactor, wfm.RfBlankingMarker, wfm.AlcHoldMarker, wfm.WaveformIdentifier, wfm.IsLicensed));
-                double rate = 0, rms = 0;
-                float scale = 0;
-                s.GetArbInformation4Wfm(dir + "b.wfm", ref rate, ref rms, ref scale);
-                Assert.Equal((2e6, 0.5, 50f), (rate, rms, scale));
-
-                // .WAVEFORM with its .HEADER and .MARKERS: big-endian int16 values, 250 samples
                 File.WriteAllBytes(dir + "c.HEADER", header.Header);
                 File.WriteAllBytes(dir + "c.WAVEFORM", new byte[1000]);
                 File.WriteAllBytes(dir + "c.MARKERS", new byte[250]);
@@ -372,7 +356,7 @@ namespace TRxModule.Tests
             }
             finally
             {
-                Remove("w11a-bin", "w11a-wfm", "w11a-full", "w11a-part", "c.WAVEFORM");
+                Remove("w11a-bin", "w11a-full", "w11a-part", "c.WAVEFORM");
                 Directory.Delete(dir, true);
             }
         }

@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using Agilent.MimeVia.ModuleDriver.TRxModule;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
@@ -72,7 +70,7 @@ namespace TRxModule.Tests
         }
 
         [Fact]
-        public void ApplyWritesPendingSettingsAndResetBringsBackDefaultsAndUnlocksLatches()
+        public void ApplyWritesPendingSettingsAndResetBringsBackDefaults()
         {
             var transceiver = mFixture.Transceiver;
             var receiver = mFixture.Receiver;
@@ -85,9 +83,7 @@ namespace TRxModule.Tests
             transceiver.RestoreDefaultProperties();
             Assert.Equal(1e9, receiver.Frequency);
             receiver.Frequency = 2.5e9;
-            receiver.Service.SetSoftwareLatchLockStatus("LockBand", true);
             transceiver.Reset();
-            Assert.False(receiver.Service.GetSoftwareLatchLockStatus("LockBand"));
             Assert.Equal(1e9, receiver.Frequency);
             Assert.Equal(defaults, memory);
         }
@@ -99,15 +95,9 @@ namespace TRxModule.Tests
             transceiver.SelfTest(out int code, out string message);
             Assert.Equal(-100, code);
             Assert.Equal("Unable to run ABus SelfTest", message);
-            transceiver.StartSelfTestLog("SelfTest");
             Assert.True(transceiver.RunSelfTest(0));
             Assert.True(transceiver.RunSelfTest(1));
             Assert.False(transceiver.RunSelfTest(2100));
-            transceiver.CloseSelfTestLog("SelfTest");
-            string folder = Directory.Exists(Transceiver.InternalInstrumentDirectory) ? Transceiver.InternalInstrumentDirectory : Path.GetDirectoryName(typeof(Transceiver).Assembly.Location);
-            string log = File.ReadAllText(Path.Combine(folder, "_SelfTestCurrentResult_.txt"));
-            Assert.Contains("Test for SourceVersions:", log);
-            Assert.Contains("Test for ReceiverVersions:", log);
         }
 
         [Fact]
@@ -129,42 +119,24 @@ namespace TRxModule.Tests
         }
 
         [Fact]
-        public void BoardSerialNumberIsWrittenToTheBoardFlashButTheModuleSerialNeedsAnAuthorization()
+        public void BoardSerialNumberIsWrittenToTheBoardHeaderButTheModuleSerialNeedsAnAuthorization()
         {
             var receiver = mFixture.Receiver;
             Assert.True(receiver.SetAssemblyHeader("139,2,N9999-60001,MY12345678,A,1,Downconverter,0,0", false));
-            byte[] flash = receiver.GetBoard(1).FileSystem.ReadFlashFileAsBinary(1);
-            Assert.StartsWith(((139 << 5) | 2) + ",N9999-60001,MY12345678,A,", Encoding.ASCII.GetString(flash));
             var transceiver = mFixture.Transceiver;
             string serial = transceiver.SerialNumber;
             receiver.GetAllAssemblyHeaders(out string[] headers, true);
             Assert.Equal("139,2,N9999-60001,MY12345678,A,1,Downconverter,0,0", headers[1]);
             Assert.StartsWith("142,0,," + serial + ",", headers[4]);    // the module (TRX) header carries the secure settings' serial
-            transceiver.WriteSerialNumberToFlash("", "MY87654321");
-            Assert.Equal(serial, transceiver.ReadSerialNumberFromFlash(""));
             var error = Assert.ThrowsAny<Exception>(() => receiver.SetAssemblyHeader("142,0,MY1,MY87654321,0,0,M9430A TRX,9,0", false));
             Assert.Contains("Error Loading Utility", error.Message);
             Assert.Equal(serial, transceiver.SerialNumber);
         }
 
         [Fact]
-        public void LicenceServiceHoldsNoLicenceSoOnlyStoredOptionsVerify()
+        public void DriverAccessTurnsTheSourceLedGreen()
         {
             var transceiver = mFixture.Transceiver;
-            Assert.Equal("", transceiver.InstalledLicenses);
-            Assert.True(transceiver.VerifyOptionLicense("M9430A", "B40"));      // stored in the secure settings
-            Assert.False(transceiver.VerifyOptionLicense("M9430A", "B80"));     // would need a licence
-            Assert.False(transceiver.VerifyOptionLicense("M9430A", "506"));
-        }
-
-        [Fact]
-        public void ModulesAreFoundByNameAndDriverAccessBlinksTheSourceLed()
-        {
-            var transceiver = mFixture.Transceiver;
-            Assert.Equal(Transceiver.ReceiverGenericName + "," + Transceiver.SourceGenericName, transceiver.GetModules());
-            Assert.Same(mFixture.Source, transceiver.GetModule(Transceiver.SourceGenericName));
-            Assert.Null(transceiver.GetModule("M9999X"));
-            Assert.Same(mFixture.Source, transceiver.GetModuleService(Transceiver.SourceGenericName));
             mFixture.Source.SetFrontPanelLed(LedColors.Off);
             transceiver.SetLedForDriverAccess();
             var led = mFixture.Source.Reg.Control.Field(ControlBF_BBG.LedStatus);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Agilent.MimeVia.ModuleDriver.TRxModule;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
@@ -13,8 +14,14 @@ namespace TRxModule.Tests
     /// <summary>The transceiver as a host opens it: through the factory, simulated.</summary>
     public sealed class TransceiverFixture : IDisposable
     {
+        private readonly string mPreviousFolder = Environment.CurrentDirectory;
+
+        // The tests' current folder, a new temporary one: the driver writes its files (user calibration, logs) relative to it.
+        private readonly string mFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "trx-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+
         public TransceiverFixture()
         {
+            Environment.CurrentDirectory = mFolder;
             Transceiver = Open("");
         }
 
@@ -38,6 +45,8 @@ namespace TRxModule.Tests
         public void Dispose()
         {
             Transceiver.Close();
+            Environment.CurrentDirectory = mPreviousFolder;
+            Directory.Delete(mFolder, true);
         }
     }
 

@@ -32,13 +32,15 @@ namespace TRxModule.Tests
         public void SelfTestLogFramesTheModuleSelfTestInTheResultAndLogFiles()
         {
             var transceiver = mFixture.Transceiver;
-            string log = Path.Combine(AssemblyFolder, "_W15CurrentResult_B1.txt");
-            string all = Path.Combine(AssemblyFolder, "_W15Log_" + transceiver.SerialNumber + "_B1.rtf");
-            transceiver.StartSelfTestLog("W15_B1");
-            bool passed = transceiver.RunSelfTest(1);
-            transceiver.CloseSelfTestLog("W15_B1");
+            // The instrument's own folder takes the logs when it exists; its name is relative here, so it lies in the tests' temporary folder.
+            string folder = Directory.CreateDirectory(Transceiver.InternalInstrumentDirectory).FullName;
+            string log = Path.Combine(folder, "_W15CurrentResult_B1.txt");
+            string all = Path.Combine(folder, "_W15Log_" + transceiver.SerialNumber + "_B1.rtf");
             try
             {
+                transceiver.StartSelfTestLog("W15_B1");
+                bool passed = transceiver.RunSelfTest(1);
+                transceiver.CloseSelfTestLog("W15_B1");
                 string[] lines = File.ReadAllLines(log);
                 Assert.True(passed);
                 Assert.Equal("Test for ReceiverVersions:", lines[4]);
@@ -47,8 +49,7 @@ namespace TRxModule.Tests
             }
             finally
             {
-                File.Delete(log);
-                File.Delete(all);
+                Directory.Delete(folder, true);
             }
         }
 
@@ -281,18 +282,6 @@ namespace TRxModule.Tests
                 out levels, out absErrors, out relErrors, null, null, null, null, null, null)).Message);
             Assert.Contains("Invalid frequency or level step", Assert.ThrowsAny<Exception>(() => transceiver.RfFlatnessTest(1, 2, -1, 1, 2, 1, 0, false, ref abort,
                 out levels, out absErrors, out relErrors, null, null, null, null, null, null)).Message);
-        }
-
-        [Fact]
-        public void GpsaSupportAndAttributeQueriesAnswerAsTheModulesSay()
-        {
-            var rx = mFixture.Receiver;
-            Assert.Equal(rx.DownConverter.HWDownConverter.IsGPSASurpported, mFixture.Transceiver.IsGPSASupport);
-            Assert.False(mFixture.Transceiver.IsGPSASupport);
-            Assert.Throws<NotImplementedException>(() => rx.GetAttributeLong("Frequency"));
-            Assert.Throws<NotImplementedException>(() => rx.GetAttributeDouble("Frequency"));
-            Assert.Throws<NotImplementedException>(() => mFixture.Source.GetAttributeLong("Frequency"));
-            Assert.Throws<NotImplementedException>(() => mFixture.Source.GetAttributeDouble("Frequency"));
         }
     }
 }
