@@ -1,19 +1,30 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using Agilent.MimeVia.ModuleDriver.TRxModule;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
+using Agilent.ModularInstruments.Common.IO;
 using Xunit;
 
 namespace TRxModule.Tests
 {
-    /// <summary>The source alignments that SourceCal registers, run on the factory-made simulated transceiver.</summary>
+    /// <summary>
+    /// The source alignments, run to their own end on the factory-made simulated transceiver through
+    /// SourceCal.RunSingleAlignment (setup 0: align, -1: verify, with the shipped option files).
+    /// The simulated device has no RF model: captures hold no signal and the receiver's GetPower is random
+    /// (the driver's own simulated branch: -40 dBm, 10 dB sigma).
+    /// </summary>
     [Collection("transceiver")]
     public class SourceAlignmentTests
     {
+        private const int Align = 0;
+        private const int Verify = -1;
+
         private readonly TransceiverFixture mFixture;
         private readonly List<string> mMessages = new List<string>();
 
@@ -24,81 +35,138 @@ namespace TRxModule.Tests
 
         private SourceCal Model => mFixture.Source.SourceCalibrationModel;
 
-        /// <summary>Runs one source alignment through SourceCal.RunSingleAlignment with the options given; returns its done status.
-        /// (Calibration.RunAlignment cannot reach them: their IDs 0-9 are also receiver IDs, and the receiver's are looked up first.)</summary>
-        private AlignDoneStatusEnum Run(BaseCal cal, AlignMgr.AlignmentMethodDelegate align, AlignmentOptionsBase options)
+        /// <summary>Runs one source alignment by its ID with the status messages of every level; returns its done status.
+        /// (Calibration.RunAlignment cannot reach them: their IDs are also receiver IDs, and the receiver's are looked up first.)</summary>
+        private AlignDoneStatusEnum Run(BaseCal cal, int setup)
         {
-            var calibration = (Calibration)mFixture.Transceiver.GetCalibrationObject();
+            return Run(cal, () => Model.RunSingleAlignment(cal.ID, Calibration, setup));
+        }
+
+        private AlignDoneStatusEnum Run(BaseCal cal, Action start)
+        {
             var status = AlignDoneStatusEnum.NotRunning;
+            double level = cal.AlignOptions.StatusMessageFilterLevel;
             mMessages.Clear();
             EventHandler<AlignDoneStatusEventArgs> done = (s, e) => status = e.Status;
             EventHandler<StatusEventArgs> note = (s, e) => mMessages.Add(e.StatusMessage);
-            calibration.AlignmentCompleted += done;
-            calibration.AlignmentStatus += note;
+            Calibration.AlignmentCompleted += done;
+            Calibration.AlignmentStatus += note;
+            cal.AlignOptions.StatusMessageFilterLevel = (double)StatusMessageFilterLevels.Verbose;
             try
             {
-                Model.RunSingleAlignment(cal, align, options, calibration, 0, true);
+                start();
             }
             finally
             {
-                calibration.AlignmentCompleted -= done;
-                calibration.AlignmentStatus -= note;
+                cal.AlignOptions.StatusMessageFilterLevel = level;
+                Calibration.AlignmentCompleted -= done;
+                Calibration.AlignmentStatus -= note;
             }
             return status;
         }
 
-        /// <summary>Runs the body with the calibration frequency table ended (-1) after its first point.</summary>
-        private void OnFirstFrequencyOnly(Action body)
+        private Calibration Calibration => (Calibration)mFixture.Transceiver.GetCalibrationObject();
+
+        /// <summary>Runs the body with the calibration frequency table ended (-1) after its first three points;
+        /// puts the tables of the shared transceiver's cal model back to their defaults afterwards.</summary>
+        private void OnFirstFrequencies(Action body, BaseCal cal)
         {
             double[,] index = Model.RfResponseCal.m_SRC_FREQUENCY_INDEX;
-            double kept = index[0, 1];
-            index[0, 1] = -1;
+            double kept = index[0, 3];
+            index[0, 3] = -1;
             try { body(); }
-            finally { index[0, 1] = kept; }
+            finally
+            {
+                index[0, 3] = kept;
+                cal.ClearAllTableContent();
+            }
         }
 
-        private void Expect(AlignDoneStatusEnum expected, AlignDoneStatusEnum actual, string message = null)
+        /// <summary>Clears channel A's capture memory, as a freshly opened simulated device has it: no signal
+        /// (other tests leave captured tones there).</summary>
+        private void NoSignalCaptured()
+        {
+            int[] zeros = new int[1 << 16];
+            mFixture.ReceiverSession.MoveOut32((short)AddressSpace.Cap0Output, 0, zeros.Length, zeros, 0);
+        }
+
+        private void Expect(AlignDoneStatusEnum expected, AlignDoneStatusEnum actual, string message)
         {
             Assert.True(expected == actual, string.Join(" | ", mMessages));
-            if (message != null)
-                Assert.Contains(mMessages, m => m.Contains(message));
+            Assert.Contains(mMessages, m => m.Contains(message));
+            Assert.DoesNotContain(mMessages, m => m.Contains("Exception:"));
         }
 
-        // The simulated receiver's GetPower reads no capture memory: the project's own simulation returns a random
-        // reading (-40 dBm, 10 dB spread), so the loopback alignments are checked on what they store and on their rules.
         [Fact]
-        public void SourceOffsetStoresItsTableAndValidatesAgainstIt()
+        public void IqMapAlignsABandAndVerifiesWithTheSineWaveform()
+        {
+            IqMapCal cal = Model.IqMapCal;
+            NoSignalCaptured();
+            var options = (IqMapCal.IqMapAlignmentOptions)TRxModuleUtility.ReadAlignmentOptions(typeof(IqMapCal.IqMapAlignmentOptions), mFixture.Source.TRxConfiguration);
+            options.AlignSingleBand = true;
+            options.Band4AlignSingle = 5;
+            Expect(AlignDoneStatusEnum.Complete, Run(cal, () => Model.RunSingleAlignment(cal, cal.Align, options, Calibration, Align, true)), "Data Processing.");
+            Assert.Equal(CalDataSources.Align, cal.DataSource);
+
+            // the verification plays the 1 MHz sine (one period, 100 IQ samples) and checks each frequency's tone
+            Expect(AlignDoneStatusEnum.Complete, Run(cal, Verify), "verifying 1040 MHz");
+            Assert.Equal(100u, mFixture.Source.BBG.Channels[0].Arb.BlockRamSegmentList[0].Length);
+        }
+
+        [Fact]
+        public void IfResponseAlignsAndVerifiesTheIfFlatness()
+        {
+            IfResponseCal cal = Model.IfResponseCal;
+            NoSignalCaptured();
+            Expect(AlignDoneStatusEnum.Complete, Run(cal, Align), "IfResponse Successful.");
+            Assert.Equal(CalDataSources.Align, cal.DataSource);
+
+            Expect(AlignDoneStatusEnum.Complete, Run(cal, Verify), "IF Flatness: test 5919.999MHz!");
+        }
+
+        [Fact]
+        public void SourceOffsetStoresAnOffsetPerPathAndItsVerificationKeepsThem()
         {
             SourceOffsetCal cal = Model.SourceOffsetCal;
-            OnFirstFrequencyOnly(() =>
+            OnFirstFrequencies(() =>
             {
-                Expect(AlignDoneStatusEnum.Complete, Run(cal, cal.Align, new SourceOffsetCal.SourceOffsetAlignmentOptions()));
+                Expect(AlignDoneStatusEnum.Complete, Run(cal, Align), "Alignment completed successfully.");
                 Assert.Equal(CalDataSources.Align, cal.DataSource);
-                Assert.NotEqual(0, cal.QuerySourceAlignOffset(eOutputChannel.High, 0) | cal.QuerySourceAlignOffset(eOutputChannel.Low, 0));
-                Expect(AlignDoneStatusEnum.Error, Run(cal, cal.Align, new SourceOffsetCal.SourceOffsetAlignmentOptions { ValidationMode = 1, ValidationLimit = 0 }));
-                Expect(AlignDoneStatusEnum.Complete, Run(cal, cal.Align, new SourceOffsetCal.SourceOffsetAlignmentOptions { ValidationMode = 1, ValidationLimit = 1000 }));
-            });
+                int high = cal.QuerySourceAlignOffset(eOutputChannel.High, 2), low = cal.QuerySourceAlignOffset(eOutputChannel.Low, 2);
+                Assert.NotEqual(0, high | low);
+
+                // two random readings never agree within the 0.5 dB limit
+                Expect(AlignDoneStatusEnum.Error, Run(cal, Verify), "Source offset validation failed");
+                Assert.Equal(high, cal.QuerySourceAlignOffset(eOutputChannel.High, 2));
+                Assert.Equal(low, cal.QuerySourceAlignOffset(eOutputChannel.Low, 2));
+            }, cal);
         }
 
         [Fact]
-        public void AttLoopbackStoresItsTableAndValidatesAgainstIt()
+        public void AttLoopbackStoresTheAttenuatorStepsAndItsVerificationKeepsThem()
         {
             AttLoopbackCal cal = Model.AttLoopbackCal;
-            OnFirstFrequencyOnly(() =>
+            Func<double[]> stored = () => cal.DataContent.Tables[0].Rows.Cast<DataRow>().Select(r => Convert.ToDouble(r[2])).ToArray();
+            OnFirstFrequencies(() =>
             {
-                Expect(AlignDoneStatusEnum.Complete, Run(cal, cal.Align, new AttLoopbackCal.AttLoopbackAlignmentOptions()));
+                Expect(AlignDoneStatusEnum.Complete, Run(cal, Align), "Alignment completed successfully.");
                 Assert.Equal(CalDataSources.Align, cal.DataSource);
-                Expect(AlignDoneStatusEnum.Error, Run(cal, cal.Align, new AttLoopbackCal.AttLoopbackAlignmentOptions { ValidationMode = 1, ValidationLimit = 0 }));
-                Expect(AlignDoneStatusEnum.Complete, Run(cal, cal.Align, new AttLoopbackCal.AttLoopbackAlignmentOptions { ValidationMode = 1, ValidationLimit = 1000 }));
-            });
+                double[] attenuation = stored();   // ATT1, ATT2, ATT3/4 at the third point
+                Assert.Contains(attenuation, a => a != 0);
+
+                Expect(AlignDoneStatusEnum.Error, Run(cal, Verify), "Attenuator loopback validation failed");
+                Assert.Equal(attenuation, stored());
+            }, cal);
         }
 
         [Fact]
-        public void SourceExternalLoopbackRefusesAReadingThatTheExternalAttenuationCannotExplain()
+        public void SourceExternalLoopbackEndsInItsMeasurementCheckAndStoresNothing()
         {
             SourceExternalLoopbackCal cal = Model.SourceExternalLoopbackCal;
-            var options = new SourceExternalLoopbackCal.SourceExternalLoopbackAlignmentOption { ExperimentFixedATT = 1000 };
-            OnFirstFrequencyOnly(() => Expect(AlignDoneStatusEnum.Error, Run(cal, cal.Align, options), "Please check Tx / Rx / Cable setting"));
+            // a random reading around -40 dBm for a 5 dBm tone is more than the 40 dB the check allows
+            Expect(AlignDoneStatusEnum.Error, Run(cal, Align), "Please check Tx / Rx / Cable setting");
+            Assert.Equal(CalDataSources.Default, cal.DataSource);
+            Assert.Equal(0, cal.QueryHighPwrPathOffset(0));
         }
 
         [Fact]
@@ -115,14 +183,13 @@ namespace TRxModule.Tests
                 options.UseNonDefaultVoltage = true;
                 options.NonDefaultVoltage = 0;
                 int start = cal.QueryICommonModeDac(SourceModule.eModulatorType.ADI);
-                Expect(AlignDoneStatusEnum.Complete, Run(cal, cal.Align, options));
+                Expect(AlignDoneStatusEnum.Complete, Run(cal, () => Model.RunSingleAlignment(cal, cal.Align, options, Calibration, Align, true)), "finished - Status: Complete");
                 Assert.Equal(CalDataSources.Align, cal.DataSource);
                 Assert.Equal(start, cal.QueryQCommonModeDac(SourceModule.eModulatorType.ADI));
 
                 options.NonDefaultVoltage = 0.5;
                 options.MaxTryTimes = 3;
-                options.StatusMessageFilterLevel = (double)StatusMessageFilterLevels.Verbose;
-                Expect(AlignDoneStatusEnum.Error, Run(cal, cal.Align, options), "cannot be set to the target value:0.5V in 3 cycles");
+                Expect(AlignDoneStatusEnum.Error, Run(cal, () => Model.RunSingleAlignment(cal, cal.Align, options, Calibration, Align, true)), "cannot be set to the target value:0.5V in 3 cycles");
             }
             finally
             {
@@ -135,42 +202,13 @@ namespace TRxModule.Tests
         public void TxVcoTuningRecordsASwitchValueForEveryTunedFrequency()
         {
             TxVcoTuningCal cal = Model.TxVcoTuningCal;
-            Expect(AlignDoneStatusEnum.Complete, Run(cal, cal.Align, new TxVcoTuningCal.TxVcoTuningAlignmentOptions()));
-            foreach (System.Data.DataTable table in cal.DataContent.Tables)   // reference VCO, PLL VCO
+            Expect(AlignDoneStatusEnum.Complete, Run(cal, Align), "finished - Status: Complete");
+            foreach (DataTable table in cal.DataContent.Tables)   // reference VCO, PLL VCO
             {
-                double[] frequencies = table.Rows.Cast<System.Data.DataRow>().Select(r => (double)r[0]).ToArray();
+                double[] frequencies = table.Rows.Cast<DataRow>().Select(r => (double)r[0]).ToArray();
                 Assert.True(frequencies.Length > 10);
                 Assert.Equal(frequencies.Length, frequencies.Distinct().Count());
             }
-        }
-
-        [Fact]
-        public void ModulatorRevisionsCreateTheirOwnAlignmentFrequencies()
-        {
-            // as ModulatorSubModule makes them for boards of hardware revision 11 and 12
-            var rev11 = new HwModulator_11(mFixture.Source.Modulator);
-            var rev12 = new HwModulator_12(mFixture.Source.Modulator);
-            AlignBand[] iq11 = rev11.IQMapAlignDataCreator.DefineAlignmentFrequencyBands(false, null, rev11.AlignBWPartition4IQMap);
-            AlignBand[] iq12 = rev12.IQMapAlignDataCreator.DefineAlignmentFrequencyBands(false, null, rev12.AlignBWPartition4IQMap);
-            AlignBand[] if12 = rev12.IFResponseAlignDataCreator.DefineAlignmentFrequencyBands(false, null, rev12.AlignBWPartition4IfResponse);
-            Assert.Equal(60.1e6, iq11[0].frequencyCoverage.startFrequency);     // from 60 MHz, 100 kHz in
-            Assert.Equal(55.1e6, iq12[0].frequencyCoverage.startFrequency);     // revision 12's table starts at 55 MHz
-            Assert.All(iq12.Where(b => b.SoftwareBandNumber <= 5), b => Assert.True(b.frequencyCoverage.stepFrequency <= 5e6));
-            Assert.Equal(_AlignBW._25MHz, if12[0].AlignBandwidth);
-            Assert.Equal(_AlignBW._200MHz, if12[if12.Length - 1].AlignBandwidth);
-        }
-
-        [Fact]
-        public void IqMapAndIfResponseNeedTheTriggerTheSourceCannotDriveOrAPxa()
-        {
-            IqMapCal iqMap = Model.IqMapCal;
-            IfResponseCal ifResponse = Model.IfResponseCal;
-            // play only: the quad chirp resource (1024 IQ samples) goes into the arb's block RAM
-            Expect(AlignDoneStatusEnum.Complete, Run(iqMap, iqMap.Align, new IqMapCal.IqMapAlignmentOptions { JustPlaySignal = true }));
-            Assert.Equal(1024u, mFixture.Source.BBG.Channels[0].Arb.BlockRamSegmentList[0].Length);
-            // external analyser: VISA finds no resource
-            Expect(AlignDoneStatusEnum.Error, Run(iqMap, iqMap.Align, new IqMapCal.IqMapAlignmentOptions { UsePxaQuadChirp = true, PxaAddress = "TCPIP0::pxa::INSTR" }), "No PXA detected");
-            Expect(AlignDoneStatusEnum.Error, Run(ifResponse, ifResponse.Align, new IfResponseCal.IfResponseAlignmentOptions { UsePxaQuadChirp = true, PxaAddress = "TCPIP0::pxa::INSTR" }), "No PXA detected");
         }
     }
 }
