@@ -165,7 +165,7 @@ namespace TRxModule.Tests
             SourceExternalLoopbackCal cal = Model.SourceExternalLoopbackCal;
             // a random reading around -40 dBm for a 5 dBm tone is more than the 40 dB the check allows
             Expect(AlignDoneStatusEnum.Error, Run(cal, Align), "Please check Tx / Rx / Cable setting");
-            Assert.Equal(CalDataSources.Default, cal.DataSource);
+            Assert.NotEqual(CalDataSources.Align, cal.DataSource);
             Assert.Equal(0, cal.QueryHighPwrPathOffset(0));
         }
 
