@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Agilent.MimeVia.ModuleDriver.TRxModule;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
@@ -68,7 +69,8 @@ namespace TRxModule.Tests
         public void SourceSelfTestChecksModelAndPlugInAndLogsAResultRowForEach()
         {
             var transceiver = mFixture.Transceiver;
-            string folder = Path.GetDirectoryName(typeof(Transceiver).Assembly.Location);
+            // The instrument's own folder takes the logs when it exists; its name is relative here, so it lies in the tests' temporary folder.
+            string folder = Directory.CreateDirectory(Transceiver.InternalInstrumentDirectory).FullName;
             string log = Path.Combine(folder, "_RowsCurrentResult_B1.txt");
             string all = Path.Combine(folder, "_RowsLog_" + transceiver.SerialNumber + "_B1.rtf");
             int status = mFixture.Source.CommonReg.GetRegCommon(eCommonReg.ModuleStatus).Offset;
@@ -81,6 +83,7 @@ namespace TRxModule.Tests
                 Assert.False(transceiver.RunSelfTest(0));
                 transceiver.CloseSelfTestLog("Rows_B1");
                 string text = File.ReadAllText(log);
+                Assert.EndsWith(string.Join("\n", File.ReadAllLines(log).Skip(1)), File.ReadAllText(all).Replace("\r\n", "\n").TrimEnd('\n'));
                 Assert.Matches(@"-Model,\s+\S+,\s+0x4302,\s+Pass", text);
                 Assert.Matches(@"-PlugInPresent,\s+\S+,\s+1,\s+Pass", text);
                 Assert.Matches(@"-PlugInPresent,\s+\S+,\s+0 - 1,\s+Fail", text);
@@ -91,8 +94,7 @@ namespace TRxModule.Tests
             finally
             {
                 mFixture.SourceSession.Memory[status] = present;
-                File.Delete(log);
-                File.Delete(all);
+                Directory.Delete(folder, true);
             }
         }
     }

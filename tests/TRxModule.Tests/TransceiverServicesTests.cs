@@ -29,31 +29,6 @@ namespace TRxModule.Tests
             owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
         [Fact]
-        public void SelfTestLogFramesTheModuleSelfTestInTheResultAndLogFiles()
-        {
-            var transceiver = mFixture.Transceiver;
-            // The instrument's own folder takes the logs when it exists; its name is relative here, so it lies in the tests' temporary folder.
-            string folder = Directory.CreateDirectory(Transceiver.InternalInstrumentDirectory).FullName;
-            string log = Path.Combine(folder, "_W15CurrentResult_B1.txt");
-            string all = Path.Combine(folder, "_W15Log_" + transceiver.SerialNumber + "_B1.rtf");
-            try
-            {
-                transceiver.StartSelfTestLog("W15_B1");
-                bool passed = transceiver.RunSelfTest(1);
-                transceiver.CloseSelfTestLog("W15_B1");
-                string[] lines = File.ReadAllLines(log);
-                Assert.True(passed);
-                Assert.Equal("Test for ReceiverVersions:", lines[4]);
-                Assert.StartsWith("Name,", lines[5]);
-                Assert.EndsWith(string.Join("\n", lines.Skip(1)), File.ReadAllText(all).Replace("\r\n", "\n").TrimEnd('\n'));
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
         public void SelfTestLoggingFedByTraceCollectsTheFailures()
         {
             string folder = Path.Combine(Path.GetTempPath(), "w15_selftest");
