@@ -104,14 +104,8 @@ namespace Agilent.ModularInstruments.Core.Utility
 			Stopwatch watch = Stopwatch.StartNew();
 			while (watch.Elapsed.TotalMilliseconds * 1e6 < duration_ns)
 				Thread.Sleep(1);
-			lock (session)
-			{
-				mShadowEvent |= mask;
-				session.Memory[EVENT_ADDRESS] = mShadowEvent;
-				mSession = session;
-				if ((mShadowEvent & mShadowEventMask) != 0)
-					mInterruptSignal.Set();
-			}
+			mSession = session;
+			RaiseEvent(mask);
 		}
 	}
 }

@@ -165,8 +165,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                 exec.UpdateDataTab(this, StatusMessageFilterLevels.DataPoints, "Frequency(MHz),ATT1(mdB),ATT2(mdB),ATT3_4(mdB)");
                 for (int f = 0; f < frequencyCount; f++)
                 {
-                    if (exec.CancellationPending || respCal.m_SRC_FREQUENCY_INDEX[(int)Adapter4FrequencyDomain.FrequencyIndicator4Effect, f] == -1
-                        || respCal.m_SRC_FREQUENCY_INDEX[(int)Adapter4CalSequence.Frequency2Effect, f] == 0)   // past the used points the default table holds no frequency
+                    if (exec.CancellationPending || SourceOffsetCal.IsPastLastFrequency(respCal, f))
                     {
                         break;
                     }

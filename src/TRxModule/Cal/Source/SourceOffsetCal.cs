@@ -231,6 +231,16 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             return resized;
         }
 
+        /// <summary>
+        /// True when calibration frequency point <paramref name="f"/> is past the used points: the -1 end marker, or
+        /// no frequency (the default table holds none past its used points).
+        /// </summary>
+        internal static bool IsPastLastFrequency(RfResponseCal respCal, int f)
+        {
+            return respCal.m_SRC_FREQUENCY_INDEX[(int)Adapter4FrequencyDomain.FrequencyIndicator4Effect, f] == -1
+                || respCal.m_SRC_FREQUENCY_INDEX[(int)Adapter4CalSequence.Frequency2Effect, f] == 0;
+        }
+
         private int QueryFrequencyCount()
         {
             if (CalModels == null)
@@ -280,8 +290,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                 exec.UpdateDataTab(this, StatusMessageFilterLevels.DataPoints, "Frequency(MHz),Path,Offset(mdB)");
                 for (int f = 0; f < frequencyCount; f++)
                 {
-                    if (exec.CancellationPending || respCal.m_SRC_FREQUENCY_INDEX[(int)Adapter4FrequencyDomain.FrequencyIndicator4Effect, f] == -1
-                        || respCal.m_SRC_FREQUENCY_INDEX[(int)Adapter4CalSequence.Frequency2Effect, f] == 0)   // past the used points the default table holds no frequency
+                    if (exec.CancellationPending || IsPastLastFrequency(respCal, f))
                     {
                         break;
                     }
