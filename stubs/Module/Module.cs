@@ -751,7 +751,8 @@ namespace Agilent.ModularInstruments.Core.Module
 			int revision = CommonReg != null ? CommonReg.GetRegCommon(eCommonReg.Version).Read() : 0;
 			if (expectedModel != null)
 			{
-				int expected = Convert.ToInt32(expectedModel, CultureInfo.InvariantCulture);
+				// the model the module was created for; the caller's model when it was created for none
+				int expected = ModelCode != 0 ? ModelCode : Convert.ToInt32(expectedModel, CultureInfo.InvariantCulture);
 				int device = Session != null ? Session.ModelCode : ModelCode;
 				if (device != expected)
 					errors |= ModuleErrors.ModelMismatch;

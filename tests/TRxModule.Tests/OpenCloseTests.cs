@@ -1,7 +1,11 @@
+using System.Collections.Generic;
 using System.Reflection;
 using Agilent.MimeVia.ModuleDriver.TRxModule;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Source;
+using Agilent.ModularInstruments.Common.IO;
+using Agilent.ModularInstruments.Core.Module;
 using Xunit;
 
 namespace TRxModule.Tests
@@ -23,11 +27,27 @@ namespace TRxModule.Tests
 
             // a lone source has no receiver to build the RF IO board
             var source = (SourceModule)factory.CreateModule("", "M943xS", "", true);
+            Assert.Equal(RFIOPort.PortHalfDuplex1, source.PortOut);
             source.Frequency = 2e9;
             source.Apply();
             source.SelfTest(out int code, out string message);
             Assert.Equal(0, code);
             source.Close();
+
+            // the M9420A receiver and source alone pass the self test on their own model's device
+            var receiver = (ReceiverModule)factory.CreateModule("", "M9420AR", "ForceModel=M9420AR", true);
+            receiver.SelfTest(out code, out message);
+            Assert.Equal(0, code);
+            receiver.Close();
+            source = (SourceModule)factory.CreateModule("", "M9420AS", "ForceModel=M9420AS", true);
+            source.SelfTest(out code, out message);
+            Assert.Equal(0, code);
+            source.Close();
+            // but not on a device that reports another model than the one the module was created for
+            receiver = new ReceiverModule("M9420AR", (int)ModuleNameDeviceID.M9420A_Receiver,
+                new MockSession((short)ModuleNameDeviceID.M943x_Receiver, "Mock-M943xR", 2), null, new Dictionary<string, string>());
+            receiver.SelfTest(out code, out message);
+            Assert.Equal((int)ModuleErrors.ModelMismatch, code);
 
             // Initialize called again stops the factory's temperature monitor before it starts its own
             var transceiver = TransceiverFixture.Open("");

@@ -99,9 +99,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
 
                     CreateModulationCatalog();
 
+                    m_rfioSubModule.FinishConstruction();
                     ResetParentProperties();
                     m_BBG.FinishConstruction();
-                    m_rfioSubModule.FinishConstruction();
                     m_rfioSubModule.PostSetSourceModule(this);
 
                     SetFrontPanelLed(LedColors.Both);
