@@ -743,7 +743,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <summary>Checks the module: model and plug-in; throws for the errors in throwExceptionOn.</summary>
 		public virtual ModuleErrors ValidateModule(ModuleErrors throwExceptionOn) { return ValidateModule(null, throwExceptionOn); }
 
-		/// <summary>Checks the module against the expected model: the device's model code and its plug-in board.
+		/// <summary>Checks the module: the device's model code against the model the module was created for, and its plug-in board.
 		/// Each check is a row of the self-test log.</summary>
 		protected ModuleErrors ValidateModule(Enum expectedModel, ModuleErrors throwExceptionOn)
 		{
@@ -763,7 +763,7 @@ namespace Agilent.ModularInstruments.Core.Module
 				errors |= ModuleErrors.PlugInMissing;
 			AddSelfTestRow(present ? ModuleErrors.NoError : ModuleErrors.PlugInMissing, "PlugInPresent", present ? "1" : "0", "1", revision);
 			if ((errors & throwExceptionOn) != 0)
-				throw new HardwareInitializationException(string.Format("Module {0} ({1}) failed validation: {2}", ModuleName, expectedModel, errors));
+				throw new HardwareInitializationException(string.Format("Module {0} failed validation: {1}", ModuleName, errors));
 			return errors;
 		}
 
