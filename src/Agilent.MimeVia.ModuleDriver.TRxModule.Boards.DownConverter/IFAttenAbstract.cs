@@ -37,8 +37,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter
         {
             if (index < 0)
                 index = 0;
-            else if (mTotalNumber <= index)
-                index = mTotalNumber - 1;
+            else if (mIFAttSetting.Length <= index)
+                index = mIFAttSetting.Length - 1;
             return mIFAttSetting[index];
         }
 
