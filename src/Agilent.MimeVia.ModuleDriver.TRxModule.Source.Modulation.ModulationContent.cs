@@ -38,7 +38,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation
 
         public UInt64 SizeInBytes
         {
-            get { return Samples * 8; }
+            get { return (UInt64)Samples * 8; }
         }
 
         private readonly List<MemorySegment> mDramBlockReferences = new List<MemorySegment>();
