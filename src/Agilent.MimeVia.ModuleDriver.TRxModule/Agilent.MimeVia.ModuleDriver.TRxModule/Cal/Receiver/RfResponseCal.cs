@@ -426,13 +426,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 feGainIndex = tableNumber - m_FactoryCalibrationLoopBack_NUMBER_MIN;
                 port = PORT_LOOP;
             }
-            else if (tableNumber <= m_FactoryCalibrationFD3_NUMBER_MAX)
+            else if (tableNumber >= m_FactoryCalibrationFD3_NUMBER_MIN && tableNumber <= m_FactoryCalibrationFD3_NUMBER_MAX)
             {
                 ListFEGain = mFactoryCalibrationFD3;
                 feGainIndex = tableNumber - m_FactoryCalibrationFD3_NUMBER_MIN;
                 port = PORT_FD3;
             }
-            else if (tableNumber <= m_FactoryCalibrationFD4_NUMBER_MAX)
+            else if (tableNumber >= m_FactoryCalibrationFD4_NUMBER_MIN && tableNumber <= m_FactoryCalibrationFD4_NUMBER_MAX)
             {
                 ListFEGain = mFactoryCalibrationFD4;
                 feGainIndex = tableNumber - m_FactoryCalibrationFD4_NUMBER_MIN;
@@ -448,6 +448,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             GetTable(tableNumber, out ListFEGain, out feGainIndex, out port);
             if (ListFEGain == null)
             {
+                if (tableNumber > m_FactoryCalibrationLoopBack_NUMBER_MAX && tableNumber < m_FactoryCalibrationFD3_NUMBER_MIN)
+                {
+                    SetDefaultIfAttenuators();
+                    return true;
+                }
                 return false;
             }
             CreateDefaultFeGainState(ListFEGain, feGainIndex, true, tableNumber, port);
