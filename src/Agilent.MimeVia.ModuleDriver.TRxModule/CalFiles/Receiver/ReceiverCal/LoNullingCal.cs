@@ -178,8 +178,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             if (realNumber >= 0 && m_dataSet.Tables.Count > realNumber)
             {
                 m_dataSet.Tables[realNumber].Rows.Clear();
-                ResetDataToDefault();
-                GenerateRows(m_dataSet.Tables[realNumber], GetNullingDataByTableNumber(realNumber));
+                LoNullingData nulling = GetNullingDataByTableNumber(realNumber);
+                if (nulling != null)
+                {
+                    nulling.ResetAdjusetmentToDefault();
+                    nulling.TableNumber = realNumber;
+                }
+                GenerateRows(m_dataSet.Tables[realNumber], nulling);
                 return true;
             }
             return false;
@@ -394,6 +399,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                     {
                         Count += kp.Value.DataNumbers;
                     }
+                else
+                    Count = nullingData[cfgs[PreIndex].IFPath.IfPath].DataNumbers;
                 pregress.progress = 0;
                 pregress.progessInter = (99 - pregress.progress) / Count;
                 align.PregressArg = pregress;
