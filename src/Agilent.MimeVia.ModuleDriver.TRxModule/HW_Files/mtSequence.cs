@@ -24,13 +24,20 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
         public MemorySegment this[int index]
         {
             get { return List[index]; }
-            set { List[index] = value; }
+            set
+            {
+                MemorySegment old = List[index];
+                old.Configured = false;
+                this.ReturnUsedBlock(old.Block);
+                ConfigureSegment(value);
+                List[index] = value;
+            }
         }
 
         object System.Collections.IList.this[int index]
         {
             get { return List[index]; }
-            set { List[index] = (MemorySegment)value; }
+            set { this[index] = (MemorySegment)value; }
         }
 
         public int Count { get { return List.Count; } }
