@@ -80,7 +80,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             for (int i = 0; i < DataNumber; i++)
             {
                  object[] values = new object[AttNumber*2];
-                 for (int j = 0; j < PathNumber; j++)
+                 int j = GetPathIndex((int)table.ExtendedProperties["TableNumber"] - 1);
                  {
                      long attNumber = 0, attNumber2 = 0;
                      while (attNumber < AttNumber)
