@@ -2061,9 +2061,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 				{
 					SignalDone = CoreEvents.RegisterWaitForEvent(DigitizerEventBits.Done0);
 					if (!CoreEvents.WaitForEvent(SignalDone, 1000))
-						return true;
-					else
 						return false;
+					else
+						return true;
 				}
 				else
 					return true;
@@ -2086,7 +2086,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 			ICoreWaitObject signalTriggered = CoreEvents.RegisterWaitForEvent(DigitizerEventBits.TrigState0);
 			try
 			{
-				if (!CoreEvents.WaitForEvent(signalTriggered, 1000))
+				if (!CoreEvents.WaitForEvent(signalTriggered, Timeout))
 				{
 					throw new InternalApplicationException("Measurement did not trigger (TrigState0)");
 				}
@@ -2103,7 +2103,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 			ICoreWaitObject signalTriggered = CoreEvents.RegisterWaitForEvent(DigitizerEventBits.RunState0);
 			try
 			{
-				if (!CoreEvents.WaitForEvent(signalTriggered, 1000))
+				if (!CoreEvents.WaitForEvent(signalTriggered, Timeout))
 				{
 					throw new InternalApplicationException("Measurement did not trigger (RunState0)");
 				}
@@ -2957,7 +2957,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 					key = "Trigger0Input";
 					break;
 				case LogicalTrigger.Trigger2:
-					key = "Trigger0Input";
+					key = "Trigger1Input";
 					break;
 				default:
 					throw new COMException(String.Format("Unsupported trigger ({0}) for IsTriggerLevelValid", whichTrig), COMError.E_INVALIDARG);
