@@ -98,7 +98,11 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
 
         public void ClearMask()
         {
-            mValue = 0;
+            if (mValue != 0)
+            {
+                mValue = 0;
+                this.NeedApply = true;
+            }
         }
 
         internal Boolean NeedApply { get; set; }
