@@ -135,6 +135,7 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
             m_BurstMrk = SignalSources.Off;
             m_ArbRestart = SignalSources.Off;
             m_SeqAdvance = SignalSources.Off;
+            bNeedApply = true;
         }
 
         #region Private Methods
