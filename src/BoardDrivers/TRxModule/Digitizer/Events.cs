@@ -36,8 +36,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
             this.ConfigureEvent((int)DigitizerEventBits.TrigState0, commonOpts);
             this.ConfigureEvent((int)DigitizerEventBits.RunState0, commonOpts);
             this.ConfigureEvent((int)DigitizerEventBits.Done0, commonOpts);
-            this.ConfigureEvent((int)DigitizerEventBits.IdleState0, commonOpts);
+            this.ConfigureEvent((int)DigitizerEventBits.IdleState1, commonOpts);
             this.ConfigureEvent((int)DigitizerEventBits.TrigState1, commonOpts);
+            this.ConfigureEvent((int)DigitizerEventBits.RunState1, commonOpts);
             this.ConfigureEvent((int)DigitizerEventBits.Done1, commonOpts);
         }
         #endregion
