@@ -2,6 +2,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Text;
     using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
@@ -20,7 +21,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
         {
             bandIndex = 0;
             double frequencyInkHz = frequencyInHz / 1000;
-            TxBandFrequencies band = this.mAllBands.Where(em => em.HardwardBand == hardwareBand && em.SoftwareBand == softwareBand).First();
+            TxBandFrequencies band = this.mAllBands.Where(em => em.HardwardBand == hardwareBand && em.SoftwareBand == softwareBand).FirstOrDefault();
             if (band != null)
             {
                 bandIndex = Array.IndexOf(this.mAllBands, band);
@@ -119,6 +120,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                         softwareBand = (int)freqIndex[1, i];
                         bandFreq.HardwardBand = hardwareBand;
                         bandFreq.SoftwareBand = softwareBand;
+                        freqs.Add(freqIndex[2, i]);
                     }
                     else
                     {
@@ -186,7 +188,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                 showntext.Append(string.Format("{0},{1},", band.HardwardBand, band.SoftwareBand));
                 foreach (var item in band.Frequencies)
                 {
-                    showntext.Append(item.ToString() + ",");
+                    showntext.Append(item.ToString(CultureInfo.InvariantCulture) + ",");
                 }
                 showntext.AppendLine();
             }
