@@ -245,7 +245,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
 
         internal string GetValuesAsString()
         {
-            PlynomialCoefficient[] items = GetCoefficients();
+            PlynomialCoefficient[] items = GetCoefficients() ?? new PlynomialCoefficient[0];
             StringBuilder sb = new StringBuilder(items.Count());
             foreach (PlynomialCoefficient item in items)
             {
