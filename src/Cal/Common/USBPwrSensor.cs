@@ -57,6 +57,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             // Reset instrument
             tx_buffer = StrToBytes("*RST\n");
             AgVisa32.viWrite(vi, tx_buffer, tx_buffer.Length, out retCount);
+            mLastPower = -9876;
+            mLastAccuracy = 88;
+            mLastFreq = -132;
+            mConfigState = pm_ConfigState.pm_NotConfigured;
 
             if (external)
             {
