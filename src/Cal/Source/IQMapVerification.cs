@@ -2,6 +2,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
 {
     using System;
     using System.IO;
+    using System.Globalization;
     using System.Collections.Generic;
     using Agilent.BasebandStudio.AgtWfmPkgLib2;
     using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
@@ -291,21 +292,21 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
 
         private void PXAGetIQMapPowers(PXA pxa, double frequency, out double signalPower, out double loPower, out double imagePower)
         {
-            pxa.SendCommand(":FREQuency:CENTer " + frequency.ToString());
+            pxa.SendCommand(":FREQuency:CENTer " + frequency.ToString(CultureInfo.InvariantCulture));
             pxa.SendCommand(":INIT:IMM");
 
             pxa.SendCommand("*OPC?");
             pxa.ReadResponse();
 
-            pxa.SendCommand(":CALCulate:MARKer1:X " + (frequency + 2e6).ToString());
+            pxa.SendCommand(":CALCulate:MARKer1:X " + (frequency + 2e6).ToString(CultureInfo.InvariantCulture));
             pxa.SendCommand("CALC:MARK1:Y?");
-            signalPower = Convert.ToDouble(pxa.ReadResponse());
-            pxa.SendCommand(":CALCulate:MARKer1:X " + frequency.ToString());
+            signalPower = Convert.ToDouble(pxa.ReadResponse(), CultureInfo.InvariantCulture);
+            pxa.SendCommand(":CALCulate:MARKer1:X " + frequency.ToString(CultureInfo.InvariantCulture));
             pxa.SendCommand("CALC:MARK1:Y?");
-            loPower = Convert.ToDouble(pxa.ReadResponse());
-            pxa.SendCommand(":CALCulate:MARKer1:X " + (frequency - 2e6).ToString());
+            loPower = Convert.ToDouble(pxa.ReadResponse(), CultureInfo.InvariantCulture);
+            pxa.SendCommand(":CALCulate:MARKer1:X " + (frequency - 2e6).ToString(CultureInfo.InvariantCulture));
             pxa.SendCommand("CALC:MARK1:Y?");
-            imagePower = Convert.ToDouble(pxa.ReadResponse());
+            imagePower = Convert.ToDouble(pxa.ReadResponse(), CultureInfo.InvariantCulture);
         }
 
         private void ReceiverGetIQMapPowers(double frequency, out double signalPower, out double loPower, out double imagePower, out double receiverPower, out double feGainState)
