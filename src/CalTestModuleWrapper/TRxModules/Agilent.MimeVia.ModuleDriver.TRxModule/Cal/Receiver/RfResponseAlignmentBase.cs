@@ -376,8 +376,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 {
                     for (int i = 0; i < caldata.Count; ++i)
                     {
+                        int j = fegain.PointList.FindIndex(q => q.band == caldata[i].HWBand && q.frequency == caldata[i].Freq_Hz);
+                        if (j < 0)
+                        {
+                            continue;
+                        }
                         Point p = new Point();
-                        p.amp = caldata[i].CalValue - fegain.PointList[i].amp;
+                        p.amp = caldata[i].CalValue - fegain.PointList[j].amp;
                         p.band = caldata[i].HWBand;
                         p.frequency = caldata[i].Freq_Hz;
                         feGai.PointList.Add(p);
