@@ -96,7 +96,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule
 
         public Transceiver(bool isSimulated, Dictionary<string, string> options)
         {
-            IsSimulated = true;
+            IsSimulated = isSimulated;
             bool temperatureLog = false;
             if (options != null && options.ContainsKey("TemperatureLog") && bool.TryParse(options["TemperatureLog"], out temperatureLog))
             {
@@ -910,8 +910,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule
 
                 mSelfTestLoggingService.LogErrorMessage = false;
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                mSelfTestLoggingService.LogErrorMessage = false;
+                code = -100;
+                message = "Unable to run ABus SelfTest: " + ex.Message;
+            }
         }
 
         #endregion // end IInstrument
