@@ -177,7 +177,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 //POLES and ZEROS
                 for (int j = 0; j < v.Length; j++)
                 {
-                    if ((j & 1) == 0)
+                    if (j < v.Length / 2)
                         resp[i] /= (rotater - v[j]);
                     else
                         resp[i] *= (rotater - v[j]);
