@@ -137,7 +137,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.FactoryDrivers
         {
             if (mLogFileOpen)
             {
-                mLogFileWriter.Close();
+                if (mLogFileWriter != null)
+                    mLogFileWriter.Close();
                 mLogFileStream.Close();
                 mLogFileOpen = false;
             }
