@@ -1485,7 +1485,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             double opDivide              = 200e6;
             int    averages              = m_MapOptions.UsePxaQuadChirp ? 1000 : 1024;
             int    tpOverlaps            = 0;
-            double channelSampleRate     = m_MapOptions.UsePxaQuadChirp ? opDivide : opDivide * (1 - 1.0 / (averages * tpOverlaps));
+            double channelSampleRate     = (m_MapOptions.UsePxaQuadChirp || tpOverlaps == 0) ? opDivide : opDivide * (1 - 1.0 / (averages * tpOverlaps));
             subModuleBbg.Channels[0].SampleRate = channelSampleRate;
 
             Complex[] signal             = ChirpUtil.Chirp(4, ref m_ChirpLegth, 2048);
