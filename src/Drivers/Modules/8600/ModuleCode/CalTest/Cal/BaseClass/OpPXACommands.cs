@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using Agilent.ModularInstruments.Core.DspLib;
 using Agilent.ModularInstruments.Common.IO;
 
@@ -73,7 +74,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             byte[] inBuffer = new byte[1024];
             int readSize;
             CheckStatus(AgVisa32.viRead(this.vi, inBuffer, 1024, out readSize));
-            return new System.Text.UTF8Encoding().GetString(inBuffer);
+            return new System.Text.UTF8Encoding().GetString(inBuffer, 0, readSize).TrimEnd('\r', '\n');
         }
 
         internal byte[] ReadResponse(int count)
@@ -192,11 +193,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                 SendCommand(":CONF:WAV");
             SendCommand(":INIT:CONT OFF");
             SendCommand(":POW:MW:PATH MPB");
-            SendCommand(":FREQ:CENTER " + frequency.ToString());
+            SendCommand(":FREQ:CENTER " + frequency.ToString(CultureInfo.InvariantCulture));
             SendCommand(":DISP:WAV:VIEW RFEN");
-            SendCommand(":DISP:WAV:VIEW:WIND:TRAC:Y:RLEV " + expectedLevel.ToString() + "dBm");
+            SendCommand(":DISP:WAV:VIEW:WIND:TRAC:Y:RLEV " + expectedLevel.ToString(CultureInfo.InvariantCulture) + "dBm");
             double atten = this.CalcAtten(expectedLevel);
-            SendCommand(":POW:ATT " + atten.ToString());
+            SendCommand(":POW:ATT " + atten.ToString(CultureInfo.InvariantCulture));
             // BANDWIDTH IS CAPPED AT 20% OF SAMPLING RATE - 200MSps HERE - 20MHz MAX BANDWIDTH
             string bandwidth = "";
             string sweeptime = "";
@@ -237,12 +238,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
 
             SendCommand(":READ:WAV1?");
             string[] resultString = ReadResponse().Split(',');
-            double avgPower = double.Parse(resultString[1]);
-            double trigCount = double.Parse(resultString[2]);
-            double filteredTraceIdx = double.Parse(resultString[3]);
-            double avgTrace3POI = double.Parse(resultString[4]);
-            double trigTraceIdx = double.Parse(resultString[5]);
-            double startTimestamp = double.Parse(resultString[6]);
+            double avgPower = double.Parse(resultString[1], CultureInfo.InvariantCulture);
+            double trigCount = double.Parse(resultString[2], CultureInfo.InvariantCulture);
+            double filteredTraceIdx = double.Parse(resultString[3], CultureInfo.InvariantCulture);
+            double avgTrace3POI = double.Parse(resultString[4], CultureInfo.InvariantCulture);
+            double trigTraceIdx = double.Parse(resultString[5], CultureInfo.InvariantCulture);
+            double startTimestamp = double.Parse(resultString[6], CultureInfo.InvariantCulture);
             return avgPower;
         }
 
@@ -284,18 +285,18 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             SendCommand(":INIT:CONT OFF");
             SendCommand(":POW:MW:PATH MPB");
             SendCommand(":DISP:WAV:VIEW RFEN");
-            SendCommand(":DISP:WAV:VIEW:WIND:TRAC:Y:RLEV " + expectedLevel.ToString() + "dBm");
+            SendCommand(":DISP:WAV:VIEW:WIND:TRAC:Y:RLEV " + expectedLevel.ToString(CultureInfo.InvariantCulture) + "dBm");
             double atten = this.CalcAtten(expectedLevel);
-            SendCommand(":POW:ATT " + atten.ToString());
-            SendCommand(":FREQ:CENTER " + frequency.ToString());
+            SendCommand(":POW:ATT " + atten.ToString(CultureInfo.InvariantCulture));
+            SendCommand(":FREQ:CENTER " + frequency.ToString(CultureInfo.InvariantCulture));
             SendCommand(":WAV:DIF:FILT:TYPE FLAT");
-            SendCommand(":WAV:SRAT " + sampleRate.ToString());
-            SendCommand(":WAV:SWE:TIME " + timeSweep.ToString());
+            SendCommand(":WAV:SRAT " + sampleRate.ToString(CultureInfo.InvariantCulture));
+            SendCommand(":WAV:SWE:TIME " + timeSweep.ToString(CultureInfo.InvariantCulture));
             SendCommand(":WAV:AVER:TAC " + averages.ToString());
             SendCommand(":TRIG:WAV:SOUR FRAM");
-            SendCommand(":TRIG:FRAM:PER " + frameLength.ToString());
+            SendCommand(":TRIG:FRAM:PER " + frameLength.ToString(CultureInfo.InvariantCulture));
             SendCommand(":TRIG:FRAM:OFFS 0");
-            SendCommand(":TRIG:FRAM:DEL " + extTriggerDelay.ToString());
+            SendCommand(":TRIG:FRAM:DEL " + extTriggerDelay.ToString(CultureInfo.InvariantCulture));
             switch (triggerSource)
             {
                 case 1:
@@ -355,6 +356,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             // For the case of phase noise measurements, the averages parameter is used to vary the time offset in the i/q stream
             // this needs to be turned on and starts with a negative sign, sets number of packets in i/q return stream
             int triggerSource = 0;
+            double maxSampleRate = this.GetMaxSampleRate();
+            if (maxSampleRate < 175e6)
+            {
+                throw new Exception("PXA wideband option (B1X or B1Y) not installed.");
+            }
+            // We only support 175 MSa/s.
+            sampleRate = Math.Min(maxSampleRate, sampleRate);
             double timeSweep = blockSize / sampleRate;
             double frameLength = blockSize / sampleRate;
             double captureTime = blockSize / sampleRate;
@@ -378,13 +386,6 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
 
                 }
             }
-            double maxSampleRate = this.GetMaxSampleRate();
-            if (maxSampleRate < 175e6)
-            {
-                throw new Exception("PXA wideband option (B1X or B1Y) not installed.");
-            }
-            // We only support 175 MSa/s.
-            sampleRate = Math.Min(maxSampleRate, sampleRate);
             if (readBlocks > 1)
             {
                 triggerSource = 2;
@@ -417,25 +418,25 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             SendCommand(":DISP:WAV:VIEW RFEN");
             if (!settingFreeze)
             {
-                SendCommand(":DISP:WAV:VIEW:WIND:TRAC:Y:RLEV " + expectedLevel.ToString() + "dBm");
+                SendCommand(":DISP:WAV:VIEW:WIND:TRAC:Y:RLEV " + expectedLevel.ToString(CultureInfo.InvariantCulture) + "dBm");
             }
             if (!settingFreeze)
             {
                 double atten = this.CalcAtten(expectedLevel);
-                SendCommand(":POW:ATT " + atten.ToString());
+                SendCommand(":POW:ATT " + atten.ToString(CultureInfo.InvariantCulture));
             }
-            SendCommand(":FREQ:CENTER " + frequency.ToString());
+            SendCommand(":FREQ:CENTER " + frequency.ToString(CultureInfo.InvariantCulture));
 
             SendCommand(":WAV:DIF:FILT:TYPE FLAT");
-            SendCommand(":WAV:SRAT " + sampleRate.ToString());
-            SendCommand(":WAV:SWE:TIME " + timeSweep.ToString());
+            SendCommand(":WAV:SRAT " + sampleRate.ToString(CultureInfo.InvariantCulture));
+            SendCommand(":WAV:SWE:TIME " + timeSweep.ToString(CultureInfo.InvariantCulture));
             SendCommand(":WAV:AVER:TAC " + readBlocks.ToString());
             if (useFrame)
             {
                 SendCommand(":TRIG:WAV:SOUR FRAM");
-                SendCommand(":TRIG:FRAM:PER " + frameLength.ToString());
+                SendCommand(":TRIG:FRAM:PER " + frameLength.ToString(CultureInfo.InvariantCulture));
                 SendCommand(":TRIG:FRAM:OFFS 0");
-                SendCommand(":TRIG:FRAM:DEL " + triggerDelay.ToString());
+                SendCommand(":TRIG:FRAM:DEL " + triggerDelay.ToString(CultureInfo.InvariantCulture));
 
                 switch (triggerSource)
                 {
@@ -459,7 +460,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             else
             {
                 SendCommand(":TRIG:WAV:SOUR EXT2");
-                SendCommand(":TRIG:EXT2:DEL " + triggerDelay.ToString());
+                SendCommand(":TRIG:EXT2:DEL " + triggerDelay.ToString(CultureInfo.InvariantCulture));
                 SendCommand(":TRIG:EXT2:DEL:STAT ON");
                 SendCommand(":TRIG:EXT2:LEV 1.5 V");
                 SendCommand(":FORM:DATA REAL,32");
