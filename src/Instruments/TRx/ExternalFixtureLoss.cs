@@ -21,6 +21,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
         private double mLastListRFCenterFrequency;
         private bool mValidLastTable;
         private Complex[] mLastFlatnessTable;
+        private bool mLastTableFromGetter;
 
         public void SetTable(string tableName, double[] frequency, double[] offset)
         {
@@ -41,22 +42,23 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
             if (!Enabled) return true;
 
             mActiveFlatnessTable = new Complex[nPoints];
-            mLastListStartFrequency = startFrequency;
-            mLastListFrequencyStep = frequencyStep;
-            mLastListNumPoints = nPoints;
             
             double stopFrequency = startFrequency + (nPoints - 1) * frequencyStep;
 
             if (!Enabled || mActiveComplexTable.Length == 0) return true;
-            if (mValidLastTable)
+            if (mValidLastTable && !mLastTableFromGetter)
             {
                 if (mLastFlatnessTable != null && Math.Abs(mLastListStartFrequency - startFrequency) < 1.0 &&
                     Math.Abs(mLastListFrequencyStep - frequencyStep) < 1.0 && mLastListNumPoints == nPoints)
                 {
-                    mActiveFlatnessTable = mLastFlatnessTable;
+                    mActiveFlatnessTable = (Complex[])mLastFlatnessTable.Clone();
                     return true;
                 }
             }
+            mLastListStartFrequency = startFrequency;
+            mLastListFrequencyStep = frequencyStep;
+            mLastListNumPoints = nPoints;
+            mValidLastTable = false;
             if (mLinearComplexTable == null || mLinearComplexTable.Length < mActiveComplexTable.Length)
             {
                 mLinearComplexTable = new Complex[mActiveComplexTable.Length];                
@@ -75,6 +77,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
 
             int lowerIndex = 0;
             int upperIndex = mActiveComplexTable.Length - 1;
+            int firstIndex = 0;
+            int lastIndex = nPoints;
 
             if (startFrequency < frequencyList[lowerIndex] || stopFrequency < frequencyList[lowerIndex])
             {
@@ -85,43 +89,46 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
                 }
                 else
                 {
-                    stopIndex = (int) ((frequencyList[lowerIndex] - startFrequency)/frequencyStep);
+                    stopIndex = (int) Math.Ceiling((frequencyList[lowerIndex] - startFrequency)/frequencyStep);
                 }
                 for (int i = 0; i < stopIndex; i++)
                 {
                     mActiveFlatnessTable[i].re = mLinearComplexTable[lowerIndex].re;
                     mActiveFlatnessTable[i].im = mLinearComplexTable[lowerIndex].im;
                 }
-                return true;
+                if (stopIndex >= nPoints) return true;
+                firstIndex = stopIndex;
             }
             if (startFrequency > frequencyList[upperIndex] || stopFrequency > frequencyList[upperIndex])
             {
                 int stopIndex = 0;
                 if (startFrequency > frequencyList[upperIndex])
                 {
-                    stopIndex = nPoints;
+                    stopIndex = 0;
                 }
                 else
                 {
-                    stopIndex = (int)((frequencyList[upperIndex] - startFrequency) / frequencyStep);
+                    stopIndex = (int)((frequencyList[upperIndex] - startFrequency) / frequencyStep) + 1;
                 }
-                for (int i = stopIndex - 1; i >= 0; i--)
+                for (int i = stopIndex; i < nPoints; i++)
                 {
                     mActiveFlatnessTable[i].re = mLinearComplexTable[upperIndex].re;
                     mActiveFlatnessTable[i].im = mLinearComplexTable[upperIndex].im;
                 }
+                lastIndex = stopIndex;
             }
 
             //Find bounding index
+            double searchFrequency = startFrequency + firstIndex * frequencyStep;
             while (lowerIndex <= upperIndex)
             {
                 int testIndex = (lowerIndex + upperIndex)/2;
-                if (Math.Abs(startFrequency - frequencyList[testIndex]) < 1)
+                if (Math.Abs(searchFrequency - frequencyList[testIndex]) < 1)
                 {
                     lowerIndex = testIndex;
                     break;
                 }
-                if (startFrequency < frequencyList[testIndex])
+                if (searchFrequency < frequencyList[testIndex])
                 {
                     upperIndex = testIndex - 1;
                 }
@@ -131,13 +138,14 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
                 }                
             }
 
+            if (lowerIndex > mActiveComplexTable.Length - 2) lowerIndex = mActiveComplexTable.Length - 2;
             double prevMag = 1.0, prevIm = 1.0, nextMag = 1.0, nextIm = 1.0;
             int lastPrevIndex = -10, lastNextIndex = -10;
-            for (int i = 0; i < nPoints; i++)
+            for (int i = firstIndex; i < lastIndex; i++)
             {
                 double frequencyPoint = startFrequency + i*frequencyStep;
                 
-                if (frequencyList[lowerIndex] > frequencyPoint)
+                if (lowerIndex > 0 && frequencyList[lowerIndex] > frequencyPoint)
                 {
                     lowerIndex--;
                 }
@@ -173,7 +181,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
                     }
                     mActiveFlatnessTable[i].re = (nextMag - prevMag) * x / x0 + prevMag;
                     mActiveFlatnessTable[i].im = (nextIm - prevIm) * x / x0 + prevIm;
-                    if (i < nPoints - 1)
+                    if (i < lastIndex - 1)
                     {
                         frequencyPoint += frequencyStep; 
                         while (frequencyList[upperIndex1] < frequencyPoint)
@@ -189,6 +197,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
             mLastListFrequencyStep = frequencyStep;
             mLastListNumPoints = nPoints;
             mLastFlatnessTable = (Complex[])mActiveFlatnessTable.Clone();
+            mLastTableFromGetter = false;
             mValidLastTable = true;
             return true;
         }
@@ -325,11 +334,13 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
             for (index = 0; index < nPoints; index++)
             {
                 mLastFlatnessTable[index].re = Math.Pow(10, (rfMag - mLastFlatnessTable[index].re) / 20);
+                mLastFlatnessTable[index].im = 0;
             }
 
             mLastListStartFrequency = startFrequency;
             mLastListFrequencyStep = frequencyStep;
             mLastListRFCenterFrequency = rfCenterFrequency;
+            mLastTableFromGetter = true;
             mLastListNumPoints = nPoints;
             mValidLastTable = true;
 
@@ -341,6 +352,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
             Complex flatness = new Complex(1, 0);
             if (!Enabled) return flatness;
             int index = (int) ((currentFreq - mLastListStartFrequency)/mLastListFrequencyStep);
+            if (index < 0) index = 0;
             if (index >= mActiveFlatnessTable.Length) index = mActiveFlatnessTable.Length - 1;
             flatness = mActiveFlatnessTable[index];
             return flatness;
