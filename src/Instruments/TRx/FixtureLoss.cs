@@ -44,13 +44,18 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
                 throw new Exception(String.Format("tableName \"{0}\" not found in FixtureLoss tables", tableName));
             ExternalFixtureLoss table = mTableCache[tableName];
             Modified |= table.Enabled;
+            mValidLastList = false;
             table.Enabled = false;
         }
 
         public void DisableAll()
         {
+            mValidLastList = false;
             foreach (var item in mTableCache)
+            {
+                Modified |= item.Value.Enabled;
                 item.Value.Enabled = false;
+            }
         }
 
         public void Enable(string tableName)
@@ -59,6 +64,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
                 throw new Exception(String.Format("tableName \"{0}\" not found in FixtureLoss tables", tableName));
             ExternalFixtureLoss table = mTableCache[tableName];
             Modified |= (!table.Enabled);
+            mValidLastList = false;
             table.Enabled = true;
         }
 
@@ -103,6 +109,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
             if (!mTableCache.ContainsKey(tableName))
                 throw new Exception(String.Format("tableName \"{0}\" not found in FixtureLoss tables", tableName));
             Modified |= mTableCache[tableName].Enabled;
+            mValidLastList = false;
             mTableCache.Remove(tableName);
         }
 
@@ -111,6 +118,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
             if (mTableCache.ContainsKey(tableName))
             {
                 Modified |= mTableCache[tableName].Enabled;
+                mValidLastList = false;
                 mTableCache.Remove(tableName);
             }
         }
