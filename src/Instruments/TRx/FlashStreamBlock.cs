@@ -84,7 +84,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
                 mBufferValid = true;
                 offset += bytesToCopy;
                 count -= bytesToCopy;
-                mBufferIndex += bytesToCopy;
+                BufferIndex += bytesToCopy;
                 if (mBufferIndex == mBlockSize) // We filled the block with new data, so write that block out
                     Flush();
             }
