@@ -50,7 +50,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
                 for (int i = 0; i < resourceList.Length; i++)
                 {
                     string finalResourceName = resourceList[i];
-                    if (finalResourceName.Contains(configPath[p]))
+                    if (finalResourceName.Contains("." + configPath[p] + "."))
                     {// We have found it based on the configuration path!
                         // Let's see if we should load this as a file instead of a resource (for first pass code changes prior to archiving, to save compilation time.
                         string pathHeadInStackTrace = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
