@@ -269,7 +269,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 bool isASeries = false;
                 FEGain item = this.AlignData[fegainCase];
                 FEGain referlist;
-                if (referFeGainList != null)
+                if (referFeGainList != null && referFeGainList.Count == this.AlignData.Count)
                     referlist = referFeGainList[fegainCase];
                 else
                     referlist = new FEGain() { PointList = null };
@@ -297,6 +297,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                             if (oneAbandList.Count() > 1)
                             {
                                 double amp = alignGroup.Aggregate((l, r) => l.frequency > r.frequency ? l : r).amp;
+                                double ampLow = alignGroup.Aggregate((l, r) => l.frequency < r.frequency ? l : r).amp;
                                 List<Point> pointList = new List<Point>();
                                 foreach (FrequencyBand fb in oneAbandList)
                                 {
@@ -304,7 +305,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                                     {
                                         index = -1,
                                         band = fb.BandIndex,
-                                        amp = amp,
+                                        amp = fb.Frequency < freqMix ? ampLow : amp,
                                         frequency = fb.Frequency
                                     });
                                 }
@@ -324,7 +325,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 }
 
 
-                if (AddPointList.Count > 1)
+                if (AddPointList.Count > 0)
                 {
                     item.PointList.AddRange(AddPointList);
                     item.PointList.Sort((x, y) => x.band >= y.band ? x.band <= y.band ? x.frequency.CompareTo(y.frequency) : 1 : -1);
