@@ -160,7 +160,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Receiver
                 // If the compression test was run, apprpriate ampl was found. Offset by 5 dB to stay below compression
                 if (Options != null && Options.RunCompTest)
                 {
-                    ampl = FindLimitingAmpCompressionPoint() + 5.0;
+                    ampl = FindLimitingAmpCompressionPoint() - 5.0;
                     UpdateInfo(StatusMessageFilterLevels.Verbose, "Using source level of: " + ampl);
                 }
                     // Use default source level for the minimum level for each frequency band.
