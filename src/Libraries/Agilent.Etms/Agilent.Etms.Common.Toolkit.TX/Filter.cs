@@ -188,6 +188,9 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI {
 
             obj.m_A = (int[])m_A.Clone();
             obj.m_B = (int[])m_B.Clone();
+            obj.m_Resp = (double[])m_Resp.Clone();
+            obj.customCoefA = customCoefA == null ? null : ((Array)customCoefA).Clone();
+            obj.customCoefB = customCoefB == null ? null : ((Array)customCoefB).Clone();
 
             return obj;
         }
@@ -205,6 +208,11 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI {
             dst.m_Shape = src.m_Shape;
             dst.m_FftShape = src.m_FftShape;
             dst.m_Scale = src.m_Scale;
+            dst.m_Mode = src.m_Mode;
+            dst.ShareMode = src.ShareMode;
+            dst.coefficientType = src.coefficientType;
+            dst.customCoefA = src.customCoefA == null ? null : ((Array)src.customCoefA).Clone();
+            dst.customCoefB = src.customCoefB == null ? null : ((Array)src.customCoefB).Clone();
         }
         private void VectorDivideComplexReal(double[] a, int aIndex, double[] b, int bIndex, int Count) {
 
