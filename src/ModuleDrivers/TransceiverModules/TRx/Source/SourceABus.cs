@@ -37,7 +37,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
             mNodeInfoArrayCarrier[25].Scaling = 0.5F;
             mNodeInfoArrayCarrier[26].Scaling = 0.5F;
             mNodeInfoArrayCarrier[27].Scaling = 0.5F;
+            mNodeInfoArrayCarrier[30].Convert = CurrentConversionRoutine;
             mNodeInfoArrayCarrier[30].Units = "A";
+            mNodeInfoArrayCarrier[31].Convert = CurrentConversionRoutine;
             mNodeInfoArrayCarrier[31].Units = "A";
 
             base.CreateAndInitializeNodeInfoArray(typeof(SourceSlugABusNode), out mNodeInfoArraySlug);
