@@ -994,6 +994,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                         if (frequency == tmpband.frequencyCoverage.startFrequency + j * tmpband.frequencyCoverage.stepFrequency)
                         {
                             alignFrequency.frequencyBandIndex = i;
+                            alignFrequency.frequencySoftwareBand = tmpband.SoftwareBandNumber;
                             alignFrequency.frequencyIndex = j;
                             alignFrequency.frequencyValue = tmpband.frequencyCoverage.startFrequency + j * tmpband.frequencyCoverage.stepFrequency;
                             break;
@@ -1329,6 +1330,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                         double mLoFrequencyTMP = mLoFrequency;
                         int mAT3indexTMP = mAT3index;
                         double mValidBandwidthTMP = mValidBandwidth;
+                        AlignBand[] mSlopeDataTMP = mSlopeData;
                        
                         mIfResponseA = ifresponseA;
                         mIfResponseB = ifresponseB;
@@ -1377,6 +1379,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                             mLoFrequency = mLoFrequencyTMP;
                             mAT3index = mAT3indexTMP;
                             mValidBandwidth = mValidBandwidthTMP;
+                            mSlopeData = mSlopeDataTMP;
                             eventArgs.Status = AlignDoneStatusEnum.Cancel;
 
                         }
@@ -1902,6 +1905,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
 
                     for (int j = 0; j < alignmentData[bandIndex].frequencyCoverage.numberFrequency; j++)
                         frequencies.Add(new AlignmentFrequency() { frequencyBandIndex = bandIndex,
+                            frequencySoftwareBand = alignmentData[bandIndex].SoftwareBandNumber,
                             frequencyIndex = j,
                             frequencyValue = alignmentData[bandIndex].frequencyCoverage.startFrequency + alignmentData[bandIndex].frequencyCoverage.stepFrequency * (double)j,
                             frequencyAlignBW = alignmentData[bandIndex].AlignBandwidth
