@@ -296,12 +296,14 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver {
                 }
 
                 Args.DataDown = CaptureData(ref overload);
+                bool anyOverload = overload;
                 SetupHw(blocksize, 0 , 0 + step, atten.setting);
                 if (!SkipLoNulling) {
                     int[] n = LoNullingDacValue[1];
                     mReceiver.DownConverter.ApplyIQLoNullingDac(n[0], n[1], n[2], n[3]);
                 }
                 Args.DataMid = CaptureData(ref overload);
+                anyOverload |= overload;
 
                 SetupHw(blocksize, Args.FreqShift, Args.FreqShift + step, atten.setting);
                 if (!SkipLoNulling) {
@@ -309,6 +311,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver {
                     mReceiver.DownConverter.ApplyIQLoNullingDac(n[0], n[1], n[2], n[3]);
                 }
                 Args.DataUp = CaptureData(ref overload);
+                overload |= anyOverload;
 
                 if (overload && i < maxAtt && atten.setting < 17) {
                     atten = HandleOverload(atten);
