@@ -126,6 +126,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
             else
             {
                 segment = (m_fastCapInUse) ? null : m_fastCapSegment;
+                m_fastCapInUse = true;
             }
             if (segment != null)
             {
@@ -220,6 +221,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
             
 
             m_tagCount = 0;
+            m_fastCapInUse = false;
             m_tagLogSize = Utility.Log2Ceiling((uint)tagSize);
             FreeTagList = new List<uint>(tagCount);
 
