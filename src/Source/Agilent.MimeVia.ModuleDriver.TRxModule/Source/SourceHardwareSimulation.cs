@@ -119,7 +119,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
                 case CARRIER_ERROR_MASK_ADDRESS:
                   {
                     if (session.Memory.ContainsKey(CARRIER_ERROR_ADDRESS)
-                      && (session.Memory[CARRIER_ERROR_ADDRESS] & session.Memory[CARRIER_ERROR_ADDRESS]) != 0)
+                      && (session.Memory[CARRIER_ERROR_ADDRESS] & (Int32)data) != 0)
                     {
                       mShadowEvent |= (int)SourceEventBits.Error;
                       session.Memory[0x460] = mShadowEvent;
