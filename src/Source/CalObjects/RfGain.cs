@@ -1049,7 +1049,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
 
                 //Linear interpolation
                 tmp = (compArray[attenDirection, (int)(Math.Ceiling(frequencyIndex))] - compArray[attenDirection, (int)(Math.Floor(frequencyIndex))]) *
-                    (frequencyIndex - Math.Floor(frequencyIndex));
+                    (frequencyIndex - Math.Floor(frequencyIndex)) + compArray[attenDirection, (int)(Math.Floor(frequencyIndex))];
 
 
 
