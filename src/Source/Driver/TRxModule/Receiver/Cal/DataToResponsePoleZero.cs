@@ -10,7 +10,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         protected override Complex[] Differ(Complex[] data, bool sincFix)
         {
             var resp = new Complex[data.Length];
-            Differentiate(PoleOrZero.Pole, PoleOrZero.Zero, data, resp, true);
+            Differentiate(PoleOrZero.Pole, PoleOrZero.Zero, data, resp, sincFix);
             return resp;
         }
 
