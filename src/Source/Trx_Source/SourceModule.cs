@@ -656,6 +656,7 @@ TempSensor,         C,  25,   0.0,  75.0, true, Module {0} in slot {1}:  INFO  P
 		public void UploadArbFile(string ReferenceName, string FileName, BinaryFileFormats format, double sampleRate,
 															double rmsPower, double scaleFactor, Marker rfBlankingMarker, Marker alcHoldMarker, ushort markerPolarity = 0) {
 			ValidateUploadParameters(sampleRate, rmsPower, scaleFactor);
+			bool entryAdded = false;
 
 			try {
 				using (BinaryIQReader iqreader = new BinaryIQReader(format, FileName)) {
@@ -669,6 +670,7 @@ TempSensor,         C,  25,   0.0,  75.0, true, Module {0} in slot {1}:  INFO  P
 						RfBlankingMarker = rfBlankingMarker, AlcHoldMarker = alcHoldMarker, MarkerPolarity=markerPolarity
 					};
 					this.ModulationCatalog.Add(ReferenceName, avlEntry);
+					entryAdded = true;
 					while (!(iqreader.EndOfData)) {
 						MemorySegment ms;
 						int iqLength;
@@ -749,9 +751,12 @@ TempSensor,         C,  25,   0.0,  75.0, true, Module {0} in slot {1}:  INFO  P
 					}
 				}
 			} catch (Exception ex) {
+				if (entryAdded) {
+					ModulationCatalog.RemoveModulationContent(ReferenceName);
+				}
 				throw new Exception(
 					string.Format("An error occurred opening/reading the ARB file {0}\nMessage:{1}",
-							FileName, ex.Message));
+							FileName, ex.Message), ex);
 			}
 		}
 
