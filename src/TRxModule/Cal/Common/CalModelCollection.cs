@@ -524,6 +524,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                     userCalSystem.Close();
                 factoryCalSystem.Close();
             }
+            else
+            {
+                userCalSystem.Close();
+            }
             internCalSystem.Close();
         }
         /// <summary> Check if any of the factory files are newer.  If they are, reinitialize them into userCal and write
