@@ -46,7 +46,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
         {
             Complex[] x3 = GetEffectiveArb(x, alignBw);
             SetupForChirpMeas(source, arbLevel, pxa, sampleRate, x3);
-            return x;
+            return x3;
         }
         public static void SetupForChirpMeas(SourceModule source,
             double arbLevel,
