@@ -186,7 +186,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         {
             double[] col = QueryIfSlope(filter,frequency, band);
             slope = col[0];
-            curve = col[1];
+            curve = col.Length > 1 ? col[1] : 0;
         }
 
         public double[] QueryIfSlope(IfOutputFilters filter, double frequency, int band)
