@@ -785,7 +785,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
         /// <param name="includeSerialized">boolean flag indicate if includes serialized objects</param>
         private void createInitializedObjects(bool includeSerialized)
         {
-            if (includeSerialized)
+            if (includeSerialized || null == this.m_Source_External_Loopback_Offset)
             {
                 this.m_Source_External_Loopback_Offset = new int[Convert.ToInt32(m_PATH_NUMBER), QueryFrequencyCount()];
             }
