@@ -35,7 +35,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.FactoryDrivers
             StatusMessageFilterLevels msgLevelBefore = StatusMessageFilterLevels.Verbose;
 
             if (text.Contains("Fail"))
+            {
                 msgLevelBefore = StatusMessageFilterLevels.Off;
+                mErrorMessage = text;
+            }
             AlignMgrExec.UpdateDataTab(CurrentCalObject, msgLevelBefore, new string[] { text });
         }
         public override void OpenRecord()
