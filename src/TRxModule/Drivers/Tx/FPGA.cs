@@ -223,7 +223,7 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
 				temp = new int[Math.Min(0x10000, byteLength) >> 2];
 			}
 			int bytesLeft = byteLength;
-			int srcOffset = 0;
+			int srcOffset = (data.Offset * elementSize) >> 2;
 
 			mModRegs.MuxEnable.Field(MuxStreamBF.FromProc1_ToDram).Write(1);
 
