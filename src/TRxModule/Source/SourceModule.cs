@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Xml.XPath;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 using Agilent.MimeVia.ModuleDriver.Model.ConCite;
 using Agilent.MimeVia.ModuleDriver.Core;
@@ -293,7 +294,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
         {
             try
             {
-                string headerFileName = fileName.Replace(".WAVEFORM", ".HEADER");
+                string headerFileName = Regex.Replace(fileName, @"\.WAVEFORM", ".HEADER", RegexOptions.IgnoreCase);
                 FileStream headFileStream = new FileStream(filePath + headerFileName, FileMode.Open, FileAccess.Read);
                 BinaryReader headBinaryReader = new BinaryReader(headFileStream);
                 byte[] headStreamFile = headBinaryReader.ReadBytes((int)headBinaryReader.BaseStream.Length);
@@ -406,7 +407,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
                 byte[] markerData_byte = null;
                 try
                 {
-                    string markerFileName = fileName.Replace(".WAVEFORM", ".MARKERS");
+                    string markerFileName = Regex.Replace(fileName, @"\.WAVEFORM", ".MARKERS", RegexOptions.IgnoreCase);
                     fileStream2 = new FileStream(filePath + markerFileName, FileMode.Open, FileAccess.Read);
                     binaryReader2 = new BinaryReader(fileStream2);
                     markerData_byte = new byte[waveformLength / 2];
