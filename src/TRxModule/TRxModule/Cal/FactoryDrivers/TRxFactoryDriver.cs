@@ -340,6 +340,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
         public void LockRxFrequencyBand(int bandNumber)
         {
             m_ReceiverModule.LockBand = bandNumber;
+            m_ReceiverModule.Apply();
         }
 
         public void LockTxFrequencyBand(int HWBandNumber, int SWBandNumber)
@@ -861,6 +862,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
                 m_SourceModule.UseIfCorrection = value;
                 m_SourceModule.UseRfResponseCorrection = value;
                 m_SourceModule.UseResidualErrorCorrection = value;
+                m_SourceModule.Apply();
                 
             }
         }
