@@ -212,7 +212,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                     throw new Exception("Wrong modulator type ");
             }
 
-            if (m_IQ_COMMON_MODE_DAC != null)
+            if (m_IQ_COMMON_MODE_DAC != null &&
+                !(DataSource == CalDataSources.Default && m_IQ_COMMON_MODE_DAC[index] == defaultSetting_ADI))
             {
                 dacValue = m_IQ_COMMON_MODE_DAC[index];
                 //Safty check!
