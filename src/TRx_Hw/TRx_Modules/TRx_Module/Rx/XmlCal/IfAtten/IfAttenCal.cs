@@ -198,7 +198,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
 
             int pathIndex = GetPathIndex(iffreq, iffilter);
 
-            if (Disable || mVResponse[pathIndex][attenIndex] == null)
+            if (Disable || mVResponse == null || mVResponse[pathIndex] == null || mVResponse[pathIndex][attenIndex] == null)
             {
                 resultArray = mResponse.QueryDefault(attenIndex);
             }
