@@ -410,6 +410,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                             double startFrequncy = 1.45e9;
                             double stopFrequncy = 1.8e9;
 
+                            var previousLoAttCofig = m_LoAttCofig;
                             m_LoAttCofig = this.InitializeLOAttCfgFromFile();
                             pReceiver.Reset();
                             pReceiver.Apply();
@@ -470,6 +471,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                             }
                             else
                             {
+                                this.m_LoAttCofig = previousLoAttCofig;
                                 eventArgs.Status = AlignDoneStatusEnum.Cancel;
                             }
                         }
