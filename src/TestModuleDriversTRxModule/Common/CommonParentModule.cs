@@ -112,7 +112,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Common
         {
             CreateAllBoards(PlugInJtagEnable, FlashError, RfFlashError, RfFlashCmdReg, RfFlashLockReg, RfFlashSpiAddrReg);
 
-            base.PostRegCreationInit(PlugInJtagEnable, RfFlashError, RfFlashError, RfFlashCmdReg, RfFlashLockReg);
+            base.PostRegCreationInit(PlugInJtagEnable, FlashError, RfFlashError, RfFlashCmdReg, RfFlashLockReg);
         }
         
 		#endregion
