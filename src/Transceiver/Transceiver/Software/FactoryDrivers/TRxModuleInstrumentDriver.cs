@@ -140,6 +140,14 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
             int size = TRxModuleFactoryUtility.GetCalFileSize(mCalModule, mCalTableNumber);
 
             double[] outputArray;
+            if (calArrayName == "Source_SRC_FREQUENCY_INDEX")
+            {
+                int numCols = size / 3;
+                double[] scaledPart;
+                TRxModuleFactoryUtility.GetCalFileRangeValue(mCalModule, mCalTableNumber, 0, 2 * numCols, out outputArray, false);
+                TRxModuleFactoryUtility.GetCalFileRangeValue(mCalModule, mCalTableNumber, 2 * numCols, size, out scaledPart, true);
+                return outputArray.Concat(scaledPart).ToList<double>();
+            }
             TRxModuleFactoryUtility.GetCalFileRangeValue(mCalModule, mCalTableNumber, 0, size, out outputArray, inScaledArray);
 
             return outputArray.ToList<double>();
