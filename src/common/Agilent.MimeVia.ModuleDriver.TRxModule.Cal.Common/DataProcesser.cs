@@ -143,8 +143,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                 //AP
                 for (int j = 0; j < mData.Length; ++j)
                 {
-                    double f = mData[j][i].re==0?1:mData[j][i].re;
-                    f = Math.Atan(mData[j][i].im / f);
+                    double f = mData[j][i].re;
+                    f = Math.Atan2(mData[j][i].im, f);
                     temp += f.ToString() + ",";
                 }
                 str.AppendLine(temp);
