@@ -152,7 +152,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                                 for (int j = 0; j < specs.Length; j++)
                                 {
                                     if (i < specs[j].Length)
-                                        writer.Write(string.Format("{0},",specs[j][i]/specs[j].Length));
+                                        writer.Write(string.Format("{0},",specs[j][i]));
                                 }
                                 writer.WriteLine();
                             }
