@@ -47,7 +47,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         internal override bool UpdateSingleValueFromTables(StepCalData data, int rowNumber, int ColumnNumber, double value)
         {
             if (data != null && rowNumber >= 0 && rowNumber < mStepCfg.Pathes.Count &&
-                  ColumnNumber >= 0 && ColumnNumber < data.PathData.Count)
+                  ColumnNumber >= 0 && ColumnNumber < 6)
             {
                 switch (ColumnNumber)
                 {    /*"AttPre"*/
@@ -90,7 +90,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 /*"Evm"*/
                 data.PathData[mStepCfg.Pathes[rowNumber]].Evm = (double)values[4];
                 /*"NormIndex"*/
-                data.PathData[mStepCfg.Pathes[rowNumber]].NormlIndex = (int)values[5];
+                data.PathData[mStepCfg.Pathes[rowNumber]].NormlIndex = (int)Convert.ToDouble(values[5]);
                 return true;
             }
             return false;
@@ -98,7 +98,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         }
         internal override bool UpdateSingleColumnFromTables(StepCalData data, int ColumnNumber, double[] values)
         {
-            if (data != null && ColumnNumber >= 0 && ColumnNumber < data.PathData.Count &&
+            if (data != null && ColumnNumber >= 0 && ColumnNumber < 6 &&
                values != null && values.Length >= data.PathData.Count)
             {
                 int count = 0;
@@ -182,7 +182,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 return false;
             bool succ = false;
             int tempColumnNumber = ColumnNumber / 2;
-            if (data.PathData.ContainsKey(mStepCfg.Pathes[tempColumnNumber]) && rowNumber > 0 &&
+            if (data.PathData.ContainsKey(mStepCfg.Pathes[tempColumnNumber]) && rowNumber >= 0 &&
                 rowNumber < data.PathData[mStepCfg.Pathes[tempColumnNumber]].Filt.Length)
             {
                 if (ColumnNumber % 2 == 0)
@@ -204,7 +204,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             int tempColumnNumber = 0;
             foreach (KeyValuePair<IRxIFChannel, IStepCalDataVersusPath> kv in data.PathData)
             {
-                if (rowNumber > 0 && rowNumber < kv.Value.Filt.Length)
+                if (rowNumber >= 0 && rowNumber < kv.Value.Filt.Length)
                 {
                     kv.Value.Filt[rowNumber].re = (double)values[tempColumnNumber++];
                     kv.Value.Filt[rowNumber].im = (double)values[tempColumnNumber++];
@@ -328,7 +328,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             bool succ = false;
             int tableCol = ColumnNumber / 2;
 
-            bool poleFlagTemp = (tableCol > data.IFPathData.Count);
+            bool poleFlagTemp = (tableCol < data.IFPathData.Count);
             if (poleFlagTemp)
             {
                 // Pole
@@ -346,11 +346,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             }
             else
             {
-                tableCol = poleFlagTemp ? tableCol - data.IFPathData.Count : tableCol;
+                tableCol = poleFlagTemp ? tableCol : tableCol - data.IFPathData.Count;
                 // Zero
                 if (data.IFPathData.ContainsKey(mStepCfg.IFPaths[tableCol].IfPath) &&
                     data.IFPathData[mStepCfg.IFPaths[tableCol].IfPath].PoleAndZero.Zero != null &&
-                    rowNumber < data.IFPathData[mStepCfg.IFPaths[tableCol].IfPath].PoleAndZero.Pole.Length &&
+                    rowNumber < data.IFPathData[mStepCfg.IFPaths[tableCol].IfPath].PoleAndZero.Zero.Length &&
                     rowNumber >= 0)
                 {
                     if ((ColumnNumber % 2) == 0)
@@ -373,21 +373,21 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             for (int columnIndex = 0; columnIndex < mStepCfg.IFPaths.Length; columnIndex++)
             {
                 // Pole
-                if (rowNumber < data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Pole.Length &&
-                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Pole != null)
+                if (data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Pole != null &&
+                    rowNumber < data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Pole.Length)
                 {
-                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Pole[valueIndex].re = (double)values[valueIndex++];
-                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Pole[valueIndex].im = (double)values[valueIndex++];
+                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Pole[rowNumber].re = (double)values[valueIndex++];
+                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Pole[rowNumber].im = (double)values[valueIndex++];
                 }
             }
             for (int columnIndex = 0; columnIndex < mStepCfg.IFPaths.Length; columnIndex++)
             {
                 // Zero
-                if (rowNumber < data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Zero.Length &&
-                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Zero != null)
+                if (data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Zero != null &&
+                    rowNumber < data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Zero.Length)
                 {
-                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Zero[valueIndex].re = (double)values[valueIndex++];
-                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Zero[valueIndex].im = (double)values[valueIndex++];
+                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Zero[rowNumber].re = (double)values[valueIndex++];
+                    data.IFPathData[mStepCfg.IFPaths[columnIndex].IfPath].PoleAndZero.Zero[rowNumber].im = (double)values[valueIndex++];
                 }
             }
             return true;
@@ -401,7 +401,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             bool succ = false;
             int tableCol = ColumnNumber / 2;
 
-            bool poleFlagTemp = (tableCol > data.IFPathData.Count);
+            bool poleFlagTemp = (tableCol < data.IFPathData.Count);
             if (poleFlagTemp)
             {
                 // Pole
@@ -419,9 +419,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                     succ = true;
                 }
             }
-            tableCol = poleFlagTemp ? tableCol - data.IFPathData.Count : tableCol;
+            tableCol = poleFlagTemp ? tableCol : tableCol - data.IFPathData.Count;
             // Zero
-            if (data.IFPathData.ContainsKey(mStepCfg.IFPaths[tableCol].IfPath) &&
+            if (!poleFlagTemp && data.IFPathData.ContainsKey(mStepCfg.IFPaths[tableCol].IfPath) &&
                 data.IFPathData[mStepCfg.IFPaths[tableCol].IfPath].PoleAndZero.Zero != null &&
                 values.Length == data.IFPathData[mStepCfg.IFPaths[tableCol].IfPath].PoleAndZero.Zero.Length)
             {
@@ -515,7 +515,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             int columnIndex = 0;
             foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> pee in data.IFPathData)
             {
-                pee.Value.NullingDac[columnIndex][rowNumber] = (int)values[columnIndex++];
+                for (int col = 0; col < pee.Value.NullingDac.Length; col++)
+                    pee.Value.NullingDac[col][rowNumber] = (int)values[columnIndex++];
             }
             return true;
         }
@@ -560,8 +561,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         {
             if (data == null)
                 return;
-            mTable.Rows.Add(new object[] { data.Ref10PhaseDetectVolts });
-            mTable.Rows.Add(new object[] { data.AdcClockShift });
+            mTable.Rows.Add(new object[] { data.Ref10PhaseDetectVolts, data.AdcClockShift });
         }
 
         internal override bool UpdateSingleValueFromTables(StepCalData data, int rowNumber, int ColumnNumber, double value)
@@ -578,7 +578,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
 
         internal override bool UpdateSingleRowFromTables(StepCalData data, int rowNumber, object[] values)
         {
-            if (rowNumber != 1 || values == null || values.Length != 2)
+            if (rowNumber != 0 || values == null || values.Length != 2)
                 return false;
             int valueIndex = 0;
             data.Ref10PhaseDetectVolts = (double)values[valueIndex++];
@@ -591,7 +591,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             if (ColumnNumber < 0 || ColumnNumber >= 2 ||
                 values == null || values.Length != 1)
                 return false;
-            return UpdateSingleValueFromTables(data, 1, ColumnNumber, values[0]);
+            return UpdateSingleValueFromTables(data, 0, ColumnNumber, values[0]);
         }
     }
 
