@@ -1962,7 +1962,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
                 } else {
                     offsetMeas1 = magTrigDelay.Field( MagTrigDelayBF.Meas1TrigDelay ).Value;// Sandbox cross error
                     double transitTime = ( samples1 - (uint)offsetMeas1 ) / settings.Channel[1].SampleRate;
-                    offsetMeas0 = ( samples0 / settings.Channel[0].SampleRate - transitTime ) * settings.Channel[1].SampleRate;
+                    offsetMeas0 = ( samples0 / settings.Channel[0].SampleRate - transitTime ) * settings.Channel[0].SampleRate;
                 }
             } else {
                 if ( measBlock0 ) {
@@ -2018,7 +2018,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
             offsetMeas0 += ( settings.Channel[0].TrigDelayAdjust - magTrigDelay.Field( MagTrigDelayBF.Meas0PackDelay ).Value );
             offsetMeas1 += ( settings.Channel[1].TrigDelayAdjust - magTrigDelay.Field( MagTrigDelayBF.Meas1PackDelay ).Value );
 
-            trigOffset0 = offset0 + offsetMeas0 + syncTrigDelay * settings.Channel[1].SampleRate / settings.Channel[1].InputSampleRate;
+            trigOffset0 = offset0 + offsetMeas0 + syncTrigDelay * settings.Channel[0].SampleRate / settings.Channel[0].InputSampleRate;
             trigOffset1 = offset1 + offsetMeas1 + syncTrigDelay * settings.Channel[1].SampleRate / settings.Channel[1].InputSampleRate;
         } //  ReSharper restore CyclomaticComplexity
 
@@ -2099,7 +2099,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer
 
                     if ( enabled1 ) {
                         int filterStepB = RegFeldspar.StatusRegisters.InputFilter.Field( InputFilterBF.Dib ).Value;
-                        int filterTB = RegFeldspar.StatusRegisters.Ta.Value;
+                        int filterTB = RegFeldspar.StatusRegisters.Tb.Value;
                         int filterDB = ( RegFeldspar.StatusRegisters.Db.Value << 8 ) >> 8;
                         int decStatusB = RegFeldspar.StatusRegisters.OutputFilter.Field( OutputFilterBF.Dob ).Value;
                         int decRateB = RegFeldspar.FilterMode2.Field( FilterMode2BF.DecimationB ).Value + 1;
