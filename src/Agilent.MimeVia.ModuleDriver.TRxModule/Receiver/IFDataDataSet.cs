@@ -97,9 +97,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         
         }
 
-        internal void SetRow(int dataIndex, object[] values)
+        internal void SetRow(int tableIndex, int dataIndex, object[] values)
         {
-            for (int j = 0; j < PathNumber; j++)
+            int j = GetPathIndex(tableIndex);
             {
                 int attNumber = 0, attNumber2 = 0;
                 while (attNumber < AttNumber)
@@ -160,9 +160,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             long dataTableNumber = tableNumber - 1;
             if(dataTableNumber >=0 && mDataSet.Tables.Count > dataTableNumber)
             {
-                mDataSet.Tables[tableNumber-1].Rows.Clear();
                 mIFDatas.Reset();
-                GeneratRows(mDataSet.Tables[tableNumber-1]);                
+                RefreshTables();
                 return true;
             }
             return false;

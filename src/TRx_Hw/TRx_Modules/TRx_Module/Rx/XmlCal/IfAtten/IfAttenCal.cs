@@ -461,7 +461,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                     }
                     try
                     {
-                        mIFAttDataSet.SetRow(PathIndex, values);
+                        mIFAttDataSet.SetRow(PathIndex, rowNumber, values);
                         success = true;
                     }
                     catch { }
