@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -1455,17 +1456,17 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             if (!pxa.ReadResponse().StartsWith("WAV"))
                 pxa.SendCommand(":CONF:WAV");
             pxa.SendCommand("DISP:WAV:VIEW:WIND:TRAC:Y:RLEV?");
-            pxaSetting.m_PXAReferenceLevel = Convert.ToDouble(pxa.ReadResponse());            
+            pxaSetting.m_PXAReferenceLevel = Convert.ToDouble(pxa.ReadResponse(), CultureInfo.InvariantCulture);            
             pxa.SendCommand(":POW:ATT?");
-            pxaSetting.m_PXAAtt = Convert.ToDouble(pxa.ReadResponse());
+            pxaSetting.m_PXAAtt = Convert.ToDouble(pxa.ReadResponse(), CultureInfo.InvariantCulture);
         }
                 
         private void RestorePXASetting(PXA pxa,PXASetting pxaSetting)
         {
             if (pxa == null) return;
             
-            pxa.SendCommand(":DISP:WAV:VIEW:WIND:TRAC:Y:RLEV " + pxaSetting.m_PXAReferenceLevel.ToString() + "dBm");
-            pxa.SendCommand(":POW:ATT " + pxaSetting.m_PXAAtt.ToString());
+            pxa.SendCommand(":DISP:WAV:VIEW:WIND:TRAC:Y:RLEV " + pxaSetting.m_PXAReferenceLevel.ToString(CultureInfo.InvariantCulture) + "dBm");
+            pxa.SendCommand(":POW:ATT " + pxaSetting.m_PXAAtt.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -2211,7 +2212,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                 if (m_MapOptions.PxaSettingFreeze)
                 {
                     m_PXA.SendCommand("DISP:WAV:VIEW:WIND:TRAC:Y:RLEV?");
-                    m_rcvrInputLevel =Convert.ToDouble(m_PXA.ReadResponse());   
+                    m_rcvrInputLevel =Convert.ToDouble(m_PXA.ReadResponse(), CultureInfo.InvariantCulture);   
                 }
                 else
                 {
@@ -2434,7 +2435,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                 if (m_MapOptions.PxaSettingFreeze)
                 {
                     m_PXA.SendCommand("DISP:WAV:VIEW:WIND:TRAC:Y:RLEV?");
-                    m_rcvrInputLevel = Convert.ToDouble(m_PXA.ReadResponse()) + 20.0;
+                    m_rcvrInputLevel = Convert.ToDouble(m_PXA.ReadResponse(), CultureInfo.InvariantCulture) + 20.0;
                 }
                 else
                 {
