@@ -121,6 +121,9 @@ namespace TRxModule.Tests
             driver.WriteCal(6121, 0, 7);
             Assert.Equal(7, driver.ReadCal("Receiver_Factory Reference Alignment FEGain:-44", 0));
             driver.WriteCal(6121, 0, rxOriginal);
+            double ifAtten = driver.ReadCal("Receiver_NominalIFAttenuators", 0);
+            driver.InitAndWriteCalArray("Receiver_NominalIFAttenuators", new List<double> { ifAtten }, 0);   // the IF attenuator table is reset, then written
+            Assert.Equal(ifAtten, driver.ReadCal("Receiver_NominalIFAttenuators", 0));
             Assert.Contains("Array Name Not Found", Error(() => driver.ReadCal("Source_NO_SUCH_TABLE", 0)));
             Assert.Contains("Array Name Not Found", Error(() => driver.ReadCal(5000, 0)));
         }

@@ -207,6 +207,7 @@ namespace TRxModule.Tests
             Configure(false, true);     // front panel line 2
             Assert.Equal(5, select.Read());
             Assert.Equal(10, channel.TriggerDelay);
+            Assert.False(Rx.IsTriggered);                 // no capture was started, so none finished
             Configure(false, false);
             Configure(true, false);
             Assert.Equal(0, select.Read());

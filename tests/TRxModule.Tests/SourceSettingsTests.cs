@@ -348,6 +348,10 @@ namespace TRxModule.Tests
                 s.LoadVsgWaveform("w11a-full", dir, "c.WAVEFORM");
                 s.LoadShortVsgWaveform("w11a-part", dir, "c.WAVEFORM", 10e-6, 100e-6);
                 Assert.Equal((250u, 200u, Marker.Two), (Entry("w11a-full").Samples, Entry("w11a-part").Samples, Entry("w11a-full").RfBlankingMarker));
+                File.Move(dir + "c.WAVEFORM", dir + "c.waveform");   // the header and markers are found whatever the case of the extension
+                s.LoadVsgWaveform("w11a-lower", dir, "c.waveform");
+                File.Move(dir + "c.waveform", dir + "c.WAVEFORM");
+                Assert.Equal(250u, Entry("w11a-lower").Samples);
                 Assert.Contains("shorter than requested", Assert.ThrowsAny<Exception>(() => s.LoadShortVsgWaveform("w11a-long", dir, "c.WAVEFORM", 0, 1.0)).Message);
                 Assert.Contains("Waveform Type", Assert.ThrowsAny<Exception>(() => s.LoadVsgWaveform("w11a-txt", dir, "c.txt")).Message);
                 // PlayArbFile_WAVEFORM loads the file, then plays it (its start event StartTriggerType.OFF is Immediate)
@@ -356,7 +360,7 @@ namespace TRxModule.Tests
             }
             finally
             {
-                Remove("w11a-bin", "w11a-full", "w11a-part", "c.WAVEFORM");
+                Remove("w11a-bin", "w11a-full", "w11a-part", "w11a-lower", "c.WAVEFORM");
                 Directory.Delete(dir, true);
             }
         }

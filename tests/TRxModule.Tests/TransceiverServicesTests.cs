@@ -151,6 +151,11 @@ namespace TRxModule.Tests
                     Assert.Equal(Math.Pow(10, (1e9 - f) / 100e6 * 2 / 20), collection.QueryFlatness(f).re, 3);
                 Assert.True(collection.GetOffset(rx.Frequency, out double offset));
                 Assert.Equal(20.0, offset, 9);
+                collection.SetTable("w15b", new[] { 0.5e9, 1.5e9 }, new[] { 10.0, 30.0 });
+                rx.Apply();
+                collection.Disable("w15b");
+                rx.Apply();
+                Assert.Equal(Math.Pow(10, (1e9 - 0.98e9) / 100e6 * 2 / 20), collection.QueryFlatness(0.98e9).re, 3);   // a disabled table no longer counts
 
                 rx.SetupFixtureLoss(true, true, 2);
                 var first = rx.ExternalFixtureLoss;
