@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -250,11 +251,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             foreach (PlynomialCoefficient item in items)
             {
 
-                sb.AppendFormat("{0},{1},", item.Band, item.Frequency);
+                sb.AppendFormat(CultureInfo.InvariantCulture, "{0},{1},", item.Band, item.Frequency);
                 foreach (double c in item.Coefficients)
                 {
 
-                    sb.AppendFormat("{0},", c);
+                    sb.AppendFormat(CultureInfo.InvariantCulture, "{0},", c);
                 }
                 sb.AppendLine();
             }

@@ -253,9 +253,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                         for (int i = 0; i < frequencies.Count; ++i)
                         {
                             tw.Write((frequencies[i].frequencyValue / 1E6).ToString() + ",");
-                            tw.Write(signalAmp[i].ToString() + ",");
-                            tw.Write(loAmp[i].ToString() + ",");
-                            tw.Write(deltaLoPower[i].ToString() + ",");
+                            tw.Write(signalAmp[i].ToString(CultureInfo.InvariantCulture) + ",");
+                            tw.Write(loAmp[i].ToString(CultureInfo.InvariantCulture) + ",");
+                            tw.Write(deltaLoPower[i].ToString(CultureInfo.InvariantCulture) + ",");
                             if (deltaLoPower[i] > iqmaptestlothreshold)
                             {
                                 tw.Write("Pass,");
@@ -264,8 +264,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                             {
                                 tw.Write("Fail,");
                             }
-                            tw.Write(imageAmp[i].ToString() + ",");
-                            tw.Write(deltaImagePower[i].ToString() + ",");
+                            tw.Write(imageAmp[i].ToString(CultureInfo.InvariantCulture) + ",");
+                            tw.Write(deltaImagePower[i].ToString(CultureInfo.InvariantCulture) + ",");
                             if (deltaImagePower[i] > iqmaptestimagethreshold)
                             {
                                 tw.Write("Pass,");
@@ -274,8 +274,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                             {
                                 tw.Write("Fail,");
                             }
-                            tw.Write(string.Format("{0},{1},", iOffset[i], qOffset[i]));
-                            tw.WriteLine(string.Format("{0},{1},", receiverPower[i], feGainState[i]));
+                            tw.Write(string.Format(CultureInfo.InvariantCulture, "{0},{1},", iOffset[i], qOffset[i]));
+                            tw.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},", receiverPower[i], feGainState[i]));
                         }
                     }
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -299,7 +300,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Modules.Cal.Receiver
             {
                 if (j < bandList.Count)
                 {
-                    line = bandList[j].ToString() + "," + freqList[j].ToString();
+                    line = bandList[j].ToString() + "," + freqList[j].ToString(CultureInfo.InvariantCulture);
 
                     for (int k = 0; k < stateList.Count; k++)
                     {

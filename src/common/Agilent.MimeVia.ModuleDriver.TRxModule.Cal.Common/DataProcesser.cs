@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -108,7 +109,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                 string temp=string.Empty;
                 for (int j = 0; j < Data.Length; ++j)
                 {
-                    temp += Data[j][i].re.ToString()+","+Data[j][i].im.ToString()+",";
+                    temp += Data[j][i].re.ToString(CultureInfo.InvariantCulture)+","+Data[j][i].im.ToString(CultureInfo.InvariantCulture)+",";
                 }
                 str.AppendLine(temp);
             }
@@ -138,14 +139,14 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                     double f = (mData[j][i]).Mag();
                     if (f == 0.0) f += 1.0E-19;
                     f = 20 * Math.Log10(f / mData[j].Length) + 13.01;
-                    temp += f.ToString() + ",";
+                    temp += f.ToString(CultureInfo.InvariantCulture) + ",";
                 }
                 //AP
                 for (int j = 0; j < mData.Length; ++j)
                 {
                     double f = mData[j][i].re;
                     f = Math.Atan2(mData[j][i].im, f);
-                    temp += f.ToString() + ",";
+                    temp += f.ToString(CultureInfo.InvariantCulture) + ",";
                 }
                 str.AppendLine(temp);
             }
@@ -171,7 +172,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                 for (int j = 0; j < mData.Length; ++j)
                 {
                     double f = mData[j][i].Mag();
-                    temp += f.ToString() + ",";
+                    temp += f.ToString(CultureInfo.InvariantCulture) + ",";
                 }
                 str.AppendLine(temp);
             }

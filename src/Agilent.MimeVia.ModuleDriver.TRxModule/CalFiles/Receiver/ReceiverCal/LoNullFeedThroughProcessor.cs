@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Agilent.Etms.Utilities;
 using Agilent.Etms.Constants;
@@ -82,7 +83,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 string temp = string.Empty;
                 for (int j = 0; j < data2.GetLength(0); j++)
                 {
-                    temp = temp + data2[j][i].ToString() + ",";
+                    temp = temp + data2[j][i].ToString(CultureInfo.InvariantCulture) + ",";
                 }
                 str.AppendLine(temp);
             }

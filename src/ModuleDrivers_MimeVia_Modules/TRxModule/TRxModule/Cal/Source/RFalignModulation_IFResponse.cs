@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -2578,10 +2579,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
         {
             DataSaver Saver = new DataSaver();
             StringBuilder data = new StringBuilder(complexData.Length + 1);
-            data.AppendLine((frequnecy / 1000000.0).ToString()+",");
+            data.AppendLine((frequnecy / 1000000.0).ToString(CultureInfo.InvariantCulture)+",");
             for (int i = 0; i < complexData.Length; i++)
             {
-                data.AppendLine(String.Format("{0},{1},", complexData[i].re, complexData[i].im));
+                data.AppendLine(String.Format(CultureInfo.InvariantCulture, "{0},{1},", complexData[i].re, complexData[i].im));
             }
             Saver.Save(header, data.ToString());
         }
