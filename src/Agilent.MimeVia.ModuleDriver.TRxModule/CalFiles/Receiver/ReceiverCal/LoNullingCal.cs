@@ -97,8 +97,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             int[] temporyInfo = null;
             if (Configuration.ContainsKey(ifFreq))
             {
-                Complex yyy = Configuration[ifFreq].QueryByLoFrequency(loFreq);
-                temporyInfo = SetFinaleResult(DefaultNulling, yyy);
+                Complex adjust = Configuration[ifFreq].QueryByLoFrequency(loFreq);
+                temporyInfo = SetFinaleResult(DefaultNulling, adjust);
             }
             else
             {

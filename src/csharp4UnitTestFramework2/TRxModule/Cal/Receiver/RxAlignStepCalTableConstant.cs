@@ -275,12 +275,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             if (data == null)
                 return;
             int len = int.MinValue;
-            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> pee in data.IFPathData)
+            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> ifPath in data.IFPathData)
             {
-                if (pee.Value.PoleAndZero.Pole != null && pee.Value.PoleAndZero.Zero != null)
+                if (ifPath.Value.PoleAndZero.Pole != null && ifPath.Value.PoleAndZero.Zero != null)
                 {
-                    len = len < pee.Value.PoleAndZero.Pole.Length ? pee.Value.PoleAndZero.Pole.Length :len;
-                    len = len < pee.Value.PoleAndZero.Zero.Length ? pee.Value.PoleAndZero.Zero.Length : len;
+                    len = len < ifPath.Value.PoleAndZero.Pole.Length ? ifPath.Value.PoleAndZero.Pole.Length :len;
+                    len = len < ifPath.Value.PoleAndZero.Zero.Length ? ifPath.Value.PoleAndZero.Zero.Length : len;
                 }
             }
             for (int i = 0; i < len; i++)
@@ -449,11 +449,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             if (data == null)
                 return;
 
-            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> pee in data.IFPathData)
+            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> ifPath in data.IFPathData)
             {
-                foreach (double nullingFrequency in RxAlignConstant.RxAlignConfiguration.AlignLoNullingCfg.Get(pee.Key, false).NullingFrequency.Frequencies)
+                foreach (double nullingFrequency in RxAlignConstant.RxAlignConfiguration.AlignLoNullingCfg.Get(ifPath.Key, false).NullingFrequency.Frequencies)
                 {
-                    string columnName = string.Format("{0}{1}MHzNullDac", pee.Key, Math.Round(nullingFrequency / 1e6));
+                    string columnName = string.Format("{0}{1}MHzNullDac", ifPath.Key, Math.Round(nullingFrequency / 1e6));
                     mTable.Columns.Add(columnName, typeof(int));
                 }
             }
@@ -465,9 +465,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 return;
             List<int[][]> pathData = new List<int[][]>();
 
-            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> pee in data.IFPathData)
+            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> ifPath in data.IFPathData)
             {
-                pathData.Add(pee.Value.NullingDac);
+                pathData.Add(ifPath.Value.NullingDac);
             }
 
             int[][][] d = pathData.ToArray();
@@ -493,16 +493,16 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 return false;
             bool succ = false;
             int colNo = ColumnNumber;
-            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> pee in data.IFPathData)
+            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> ifPath in data.IFPathData)
             {
-                if (colNo - pee.Value.NullingDac.Length < 0)
+                if (colNo - ifPath.Value.NullingDac.Length < 0)
                 {
-                    if (pee.Value.NullingDac[colNo].Length > rowNumber && rowNumber >= 0)
-                        pee.Value.NullingDac[colNo][rowNumber] = (int)value;
+                    if (ifPath.Value.NullingDac[colNo].Length > rowNumber && rowNumber >= 0)
+                        ifPath.Value.NullingDac[colNo][rowNumber] = (int)value;
                     succ = true;
                     break;
                 }
-                colNo -= pee.Value.NullingDac.Length;
+                colNo -= ifPath.Value.NullingDac.Length;
             }
 
             return succ;
@@ -513,10 +513,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             if (data == null)
                 return false;
             int columnIndex = 0;
-            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> pee in data.IFPathData)
+            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> ifPath in data.IFPathData)
             {
-                for (int col = 0; col < pee.Value.NullingDac.Length; col++)
-                    pee.Value.NullingDac[col][rowNumber] = (int)values[columnIndex++];
+                for (int col = 0; col < ifPath.Value.NullingDac.Length; col++)
+                    ifPath.Value.NullingDac[col][rowNumber] = (int)values[columnIndex++];
             }
             return true;
         }
@@ -527,18 +527,18 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 return false;
             bool succ = false;
             int colNo = ColumnNumber;
-            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> pee in data.IFPathData)
+            foreach (KeyValuePair<IfFrequencies, IStepCalDataVersusIFPathes> ifPath in data.IFPathData)
             {
-                if (colNo - pee.Value.NullingDac.Length < 0)
+                if (colNo - ifPath.Value.NullingDac.Length < 0)
                 {
-                    for (int i = 0; i < pee.Value.NullingDac[colNo].Length; i++)
+                    for (int i = 0; i < ifPath.Value.NullingDac[colNo].Length; i++)
                     {
-                        pee.Value.NullingDac[colNo][i] = (int)values[i] ;
+                        ifPath.Value.NullingDac[colNo][i] = (int)values[i] ;
                     }
                     succ = true;
                     break;
                 }
-                colNo -= pee.Value.NullingDac.Length;
+                colNo -= ifPath.Value.NullingDac.Length;
             }
 
             return succ;
