@@ -10,7 +10,7 @@ using Xunit;
 
 namespace TRxModule.Tests
 {
-    /// <summary>Opening and closing the modules and the transceiver the ways a host may do it (issue 19).</summary>
+    /// <summary>Opening and closing the modules and the transceiver the ways a host may do it.</summary>
     public class OpenCloseTests
     {
         private static object Field(object owner, string name) =>

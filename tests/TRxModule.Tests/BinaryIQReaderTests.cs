@@ -6,8 +6,8 @@ using Xunit;
 
 namespace TRxModule.Tests
 {
-    /// <summary>Rules of the files that stand on their own: IQ files.</summary>
-    public class FirstFilesTests
+    /// <summary>The binary IQ file reader.</summary>
+    public class BinaryIQReaderTests
     {
         [Fact]
         public void BinaryIQReaderReadsBackBigEndianDoublesWithMarkers()
