@@ -148,7 +148,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 		private bool m_useTemperatureCorrection;
 		private bool m_useCalDiskFile;
 		private const double ScaleFactorDefault = 65535.0;
-		private double m_ScaleFactorLatch = 65535.0;
+		private double m_ScaleFactorLatch = ScaleFactorDefault;
 		private IfOutputFilters m_ifOutputFiltersLatchValue = (IfOutputFilters)Enum.ToObject(typeof(IfOutputFilters), 2);
 		private bool m_IFBWAutoMode = true;
 		private bool m_UseShiftIF;
@@ -1203,7 +1203,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 		private SoftwareLatchPropertyBacking m_UseOptimumMixerLevelOffsetSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseOptimumMixerLevelOffset", typeof(ReceiverModule), false);
 		private SoftwareLatchPropertyBacking m_UseTemperatureCorrectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseTemperatureCorrection", typeof(ReceiverModule), false);
 		private SoftwareLatchPropertyBacking m_UseCalDiskFileSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseCalDiskFile", typeof(ReceiverModule), false);
-		private SoftwareLatchPropertyBacking m_ScaleFactorLatchSoftwareLatch = SoftwareLatchPropertyBacking.Register("ScaleFactorLatch", typeof(ReceiverModule), 65535.0);
+		private SoftwareLatchPropertyBacking m_ScaleFactorLatchSoftwareLatch = SoftwareLatchPropertyBacking.Register("ScaleFactorLatch", typeof(ReceiverModule), ScaleFactorDefault);
 		internal SoftwareLatchPropertyBacking m_ifFilterSoftwareLatch = SoftwareLatchPropertyBacking.Register("IfFilter", typeof(ReceiverModule), 0);
 		internal SoftwareLatchPropertyBacking m_UseShiftIFSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseShiftIF", typeof(ReceiverModule), false);
 		internal SoftwareLatchPropertyBacking m_UseIFResponse2OffsetSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseIFResponse2Offset", typeof(ReceiverModule), false);

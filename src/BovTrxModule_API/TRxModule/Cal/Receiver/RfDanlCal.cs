@@ -511,7 +511,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             }
             else
             {
-                for (int i = 1; i < 21; i++)
+                for (int i = 1; i < m_Freq_NUMBER; i++)
                 {
                     if (DanlValue[i + StepofRow, 0] >= frequency)
                     {
