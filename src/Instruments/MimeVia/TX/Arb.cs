@@ -568,7 +568,7 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
             {
                 ((RegBase)m_SourceModule.Reg.DownUpSampling).Field(2).Value = m_AccumulationCount - 1;
                 ((RegBase)m_SourceModule.Reg.DownUpSampling).Field(1).Value = m_UpSample1Count - 1;
-                ((RegBase)m_SourceModule.Reg.DownUpSampling).Field(0).Value = (m_UpSample1Mode == UpSampleMode.ZeroPad) ? (int)0 : (int)1;
+                ((RegBase)m_SourceModule.Reg.DownUpSampling).Field(0).Value = (m_UpSample1Mode == UpSampleMode.ZeroPad) ? 0 : 1;
 
                 ((RegBase)m_SourceModule.Reg.DownUpSampling).Apply(port, force);
             }
@@ -576,7 +576,7 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
             if ((m_NeedApply & ApplyMasks.ApplyFeldsparUpSampling) != 0)
             {
                 m_SourceModule.RegFeldspar.FilterMode1.Field(FilterMode1BF.RepeatCount).Value = m_UpSample2Count - 1;
-                m_SourceModule.RegFeldspar.FilterMode1.Field(FilterMode1BF.RepeatMode).Value = (m_UpSample2Mode == UpSampleMode.ZeroPadGainAdjust) ? (int)1 : (int)2;
+                m_SourceModule.RegFeldspar.FilterMode1.Field(FilterMode1BF.RepeatMode).Value = (m_UpSample2Mode == UpSampleMode.ZeroPadGainAdjust) ? 1 : 2;
 
                 m_SourceModule.RegFeldspar.FilterMode1.Apply(port, force);
             }

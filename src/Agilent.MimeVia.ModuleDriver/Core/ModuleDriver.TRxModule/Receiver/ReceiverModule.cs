@@ -1878,11 +1878,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 				// Generate a tone in gaussian noise.
 				for (int i = 0; i < Samples; i++)
 				{
-					float vI = (float)RandomGaussian(rand, (double)0.0, (double)0.001);
-					float pI = (float)RandomGaussian(rand, (double)0.0, (double)(0.02));
+					float vI = (float)RandomGaussian(rand, 0.0, 0.001);
+					float pI = (float)RandomGaussian(rand, 0.0, 0.02);
 					Data[i * 2] = (T)Convert.ChangeType(System.Math.Sin(2 * Math.PI * i / Samples + pI) + (double)vI, typeof(T));
-					float vQ = (float)RandomGaussian(rand, (double)0.0, (double)0.002);
-					float pQ = (float)RandomGaussian(rand, (double)0.0, (double)(0.010));
+					float vQ = (float)RandomGaussian(rand, 0.0, 0.002);
+					float pQ = (float)RandomGaussian(rand, 0.0, 0.010);
 					Data[i * 2 + 1] = (T)Convert.ChangeType(System.Math.Cos(2 * Math.PI * i / Samples + pQ) + (double)vQ, typeof(T));
 				}
 			}
@@ -1929,7 +1929,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Receiver
 			{
 				Overload = false;
 				Random rand = new Random();
-				Power = 0 + RandomGaussian(rand, (double)-40, (double)(10));
+				Power = 0 + RandomGaussian(rand, -40, 10);
 				return;
 			}
 			// Support 4-byte and 8-byte power integration values.

@@ -1165,12 +1165,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio
 			if (SrcReg != null)
 			{
 				SrcReg.RefreshPlugInRegs();
-				((Reg32)SrcReg.Control).Write((int)0);
+				((Reg32)SrcReg.Control).Write(0);
 			}
 			if (RcvReg != null)
 			{
 				RcvReg.RefreshPlugInRegs();
-				((Reg32)RcvReg.Control).Write((int)0);
+				((Reg32)RcvReg.Control).Write(0);
 			}
 
 			HWRFIO.HWDependentInit();
