@@ -1,645 +1,835 @@
 using System;
-
-using System.Timers;
-using System.Threading;
-
 using System.Collections.Generic;
-
-using Agilent.ModularInstruments.Core.Events;
-using Agilent.ModularInstruments.Core.Fpga;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation;
+using Agilent.ModularInstruments;
+using Agilent.ModularInstruments.Core.Board;
+using Agilent.ModularInstruments.Core.Flash;
+using Agilent.ModularInstruments.Core.License;
 using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Register;
 using Agilent.ModularInstruments.Core.Utility;
-
-using Reg = Agilent.ModularInstruments.Core.Register;
-
 using Agilent.ModularInstruments.Source;
-using Agilent.ModularInstruments.Source.Fpgas;
-using Agilent.CalTest.ModuleCommon.Data;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Source.Modulation;
-
-using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
-using System.Data;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.BBG;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.PowerSupply;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
-using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
-
-
-
-
+using Agilent.ModularInstruments.Trigger;
+using Agilent.ModularInstruments.Core.Settings;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Boards;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
 {
-    
-   
+
     /// <summary>
-    /// This class is the driver of Source Module.
+    /// Source module driver. Inherits from the <see cref="AbstractCoreModule"/> base class.
     /// </summary>
-	public partial class SourceModule : CommonParentModule,
-		IArbSequence, IImpairments
-	{
-
-        #region Fields
-
-        /// <summary>
-        /// The name of ARB waveform file for CW, also used as default source file.
-        /// </summary>
-        string mCWWaveformFile = "CWSignal_1v.txt";
-
-        string mLastPlayedReferenceName = "CWSignal_1v.txt";
-
-        /// <summary>
-        /// The referfence name for the debug marker test to indicate the last playback.
-        /// </summary>
-        string mMarkerCWReferencePrefix = "_DEBUG_MARKER_CW_";
-
-        string mLastMarkerCWReferenceName ="_DEBUG_MARKER_CW_" ;
-
-        /// <summary>
-        /// The modulation RMS setting.
-        /// </summary>
-        double mRmsModulation = 1.0;
-
-        /// <summary>
-        /// Flag which determines whether to enable modulation.
-        /// </summary>
-        bool mIQModulationOn = true;
-
-        #endregion
-       
-        EventArgs ALM0EventArgs = new EventArgs();
-
-        readonly AutoResetEvent mTriggerEvent = new AutoResetEvent(false);
-
-        SoftwareLatchPropertyBacking m_LockBandSoftwareLatch = SoftwareLatchPropertyBacking.Register("LockBand", typeof(SourceModule), -1);
-        int m_lockBand = -1;
-        SoftwareLatchPropertyBacking m_LockSoftwareBandSoftwareLatch = SoftwareLatchPropertyBacking.Register("LockSoftwareBand", typeof(SourceModule), -1);
-        int m_lockSoftwareBand = -1;
-        SoftwareLatchPropertyBacking m_ReadCurrentUnlockedBandSoftwareLatch = SoftwareLatchPropertyBacking.Register("ReadCurrentUnlockedBand", typeof(SourceModule), -1);
-        SoftwareLatchPropertyBacking m_ReadCurrentUnlockedSoftwareBandSoftwareLatch = SoftwareLatchPropertyBacking.Register("ReadCurrentUnlockedSoftwareBand", typeof(SourceModule), -1);
-        SoftwareLatchPropertyBacking m_UseRfResponseCorrectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseRfResponseCorrection", typeof(SourceModule), true);
-        bool m_useRfResponseCorrection = true;
-        SoftwareLatchPropertyBacking m_UseRfGainCorrectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseRfGainCorrection", typeof(SourceModule), true);
-        bool m_useRfGainCorrection = true;
-        SoftwareLatchPropertyBacking m_UseRfCalTablesSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseRfCalTables", typeof(SourceModule), true);
-        bool m_useRfCalTables = true;
-        SoftwareLatchPropertyBacking m_UseIfCorrectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseIfCorrection", typeof(SourceModule), true);
-        bool m_useIfCorrection = true;
-        SoftwareLatchPropertyBacking m_UseOnly1TapIqMapCalSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseOnly1TapIqMapCal", typeof(SourceModule), true);
-        SoftwareLatchPropertyBacking m_UseResidualErrorCorrectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseResidualErrorCorrection", typeof(SourceModule), true);
-        bool m_useResidualErrorCorrection = true;
-        SoftwareLatchPropertyBacking m_UseTemperatureCorrectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseTemperatureCorrection", typeof(SourceModule), true);
-        public bool m_useTemperatureCorrection = true;
-        SoftwareLatchPropertyBacking m_UseVCOTuningCorrectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseVCOTuningCorrection", typeof(SourceModule), true);
-        bool m_useVCOTuningCorrection = true;
-        SoftwareLatchPropertyBacking m_EnableCalFilterSoftwareLatch = SoftwareLatchPropertyBacking.Register("EnableCalFilter", typeof(SourceModule), true);
-        bool m_enableCalFilter = true;
-        SoftwareLatchPropertyBacking m_HoldCalFilterSoftwareLatch = SoftwareLatchPropertyBacking.Register("HoldCalFilter", typeof(SourceModule), false);
-        SoftwareLatchPropertyBacking m_UseIQMapCalOffsetCorrectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseIQMapCalOffsetCorrection", typeof(SourceModule), true);
-        public bool m_useIQMapCalOffsetCorrection = true;
-        SoftwareLatchPropertyBacking m_IQDriveLevel_nmdBSoftwareLatch = SoftwareLatchPropertyBacking.Register("IQDriveLevel_nmdB", typeof(SourceModule), 0);
-        SoftwareLatchPropertyBacking m_RfChannelLockSoftwareLatch = SoftwareLatchPropertyBacking.Register("RfChannelLock", typeof(SourceModule), false);
-        SoftwareLatchPropertyBacking m_UseFixtureLossCorrectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseFixtureLossCorrection", typeof(SourceModule), true);
-        public bool m_useFixtureLossCorrection = true;
-        SoftwareLatchPropertyBacking m_UseCalDiskFileSoftwareLatch = SoftwareLatchPropertyBacking.Register("UseCalDiskFile", typeof(SourceModule), false);
-        SoftwareLatchPropertyBacking m_EnableLOPllBWSelectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("EnableLOPllBWSelection", typeof(SourceModule), false);
-        SoftwareLatchPropertyBacking m_EnableHmc833RefSelectionSoftwareLatch = SoftwareLatchPropertyBacking.Register("EnableHmc833RefSelection", typeof(SourceModule), false);
-        SoftwareLatchPropertyBacking m_resetTransceiverSoftwareLatch = SoftwareLatchPropertyBacking.Register("ResetTransceiver", typeof(SourceModule), 0);
-        SoftwareLatchPropertyBacking m_Use128TapsFilterSoftwareLatch = SoftwareLatchPropertyBacking.Register("Use128TapsFilter", typeof(SourceModule), false);
-        SoftwareLatchPropertyBacking m_HDLoopBackSoftwareLatch = SoftwareLatchPropertyBacking.Register("HDLoopBack", typeof(SourceModule), 0);
-        SoftwareLatchPropertyBacking m_HDLoopBackInitSoftwareLatch = SoftwareLatchPropertyBacking.Register("HDLoopBackInit", typeof(SourceModule), 0);
-        internal SoftwareLatchPropertyBacking m_DumpLatchValuesSoftwareLatch = SoftwareLatchPropertyBacking.Register("DumpLatchValues", typeof(SourceModule), 0);
-        internal SoftwareLatchPropertyBacking m_DebugSourceTempLatch = SoftwareLatchPropertyBacking.Register("DebugSourceTemp", typeof(SourceModule), 0.0);
-        int m_IsFacotoryPresent = 255;
-        internal SoftwareLatchPropertyBacking m_IsFacotoryPresentLatch = SoftwareLatchPropertyBacking.Register("FactoryPresent", typeof(SourceModule), 255);
-        SoftwareLatchPropertyBacking m_EnableOverTemperatureReporting = SoftwareLatchPropertyBacking.Register("EnableOverTemperatureReporting", typeof(SourceModule), true);
-        SoftwareLatchPropertyBacking m_OptimizeForIM3SoftwareLatch = SoftwareLatchPropertyBacking.Register("OptimizeForIM3", typeof(SourceModule), true);
-        SoftwareLatchPropertyBacking m_SyncRef10SoftwareLatch = SoftwareLatchPropertyBacking.Register("SyncRef10", typeof(SourceModule), 0);
-        SoftwareLatchPropertyBacking m_DisableMixerChannelSoftwareLatch = SoftwareLatchPropertyBacking.Register("DisableMixerChannel", typeof(SourceModule), false);
-        SoftwareLatchPropertyBacking m_RfBlankEnhanceSoftwareLatch = SoftwareLatchPropertyBacking.Register("RfBlankEnhance", typeof(SourceModule), 0);
-
-        /// <summary>
-        /// Initialize the module.
-        /// </summary>
-        /// <param name="associatedTransceiver"> The parent transceiver module.</param>
-        /// <param name="moduleName"> The module name.</param>
-        /// <param name="deviceID"> The module device ID.</param>
-        /// <param name="visaSession"> The Visa session.</param>
-        /// <param name="regDriver"> The register driver.</param>
-        /// <param name="options"> The options.</param>
-		public SourceModule(Transceiver associatedTransceiver, string moduleName, int deviceID, Agilent.ModularInstruments.Common.IO.ISession visaSession, Agilent.ModularInstruments.Core.Register.IRegDriver regDriver, Dictionary<string, string> options)
-			: base(3, moduleName, deviceID, visaSession, regDriver, options)
-		{
-
-            m_associatedTransceiver = associatedTransceiver;
-			base.SelfTestManager.RootFolder = Transceiver.InternalFileRootFolder;
-
-			if (m_associatedTransceiver != null)
-			{
-				IsWorkingAsFullModule = true;
-				m_associatedTransceiver.Register(this);
-			}
-			else
-			{
-				IsWorkingAsFullModule = false;
-			}
-
-			base.RegManager = new SourceReg(base.ModuleName, this);
-			base.CommonReg.RegArrayPlugInDirtyBit.IsDirty = false;
-			base.CommonReg.RegArrayPlugIn64DirtyBit.IsDirty = false;
-			base.CommonReg.RegArrayCarrierDirtyBit.IsDirty = false;
-			SubLockObject = new Object();
-			m_BBG = new BBG_SubModule(BBG_NAME, 0, this, options);
-            mModulator = new ModulatorSubModule(MODULATOR_NAME, 0, this, SubLockObject, options);
-
-
-			if (m_associatedTransceiver == null)
-			{
-				m_rfioSubModule = new RFIO_SubModule(RFIO_NAME, 0, this, SubLockObject, options);
-			}
-			else
-			{
-				m_rfioSubModule = m_associatedTransceiver.GetRfioModule(this);
-				if (m_rfioSubModule == null)
-				{
-					m_rfioSubModule = new RFIO_SubModule(RFIO_NAME, 0, this,SubLockObject,options);
-					m_associatedTransceiver.RegisterSubModule(m_rfioSubModule);
-				}
-			}
-			// Let the RFIO module knows the SourceModule just created
-			m_rfioSubModule.SetSourceModule(this);
-
-			if (m_associatedTransceiver != null)
-			{
-				PowerSupplySubModule psSubModule = m_associatedTransceiver.GetPsModule(this);
-				if (psSubModule != null)
-				{
-					psSubModule.SetSourceModule(this);
-				}
-			}
-
-            mEntries[0] = new SubModuleEntry() { Name = BBG_NAME, Board = null, SubModule = m_BBG };
-            mEntries[1] = new SubModuleEntry() { Name = MODULATOR_NAME, Board = null, SubModule = mModulator };
-            mEntries[2] = new SubModuleEntry() { Name = RFIO_NAME, Board = null, SubModule = m_rfioSubModule };
-
-            this.IsFinishedConstruction = false;
-
-
-            mLimitsRmsModulation = new PropertyLimits<double>(0.1, 1.0);
-            mLimitsPowerLeveldBm = new PropertyLimits<double>(-140.0, 30.0);
-			
-			mFixtureLoss = new FixtureLossCollection();
-            mSettingPowerLevel = mLimitsPowerLeveldBm.Minimum;
-            mRmsIQDriveLevelOffset = 0;
-            mRmsPowerLevelOffset = 0;
-            mFixtureLossPowerLevelOffset = 0;
-            mActualPowerLevel = mSettingPowerLevel + mRmsPowerLevelOffset - mFixtureLossPowerLevelOffset;
-		}
-
-    	public void SetFrontPanelLed(LedColors ledColor)
+    public partial class SourceModule : CommonParentModule, IArbSequence, IModule, IInstrument, ISource, IModuleService, IImpairments
+    {
+        public override void FinishConstruction()
         {
-            Reg.Control.Field(ControlBF_BBG.LedStatus).Write((Int32)ledColor);
-        }
-
-        /// <inheritdoc />
-        public override string LicenseModelNumber
-        {
-			get
-			{
-                return base.SecureSettings.LicenseModelName;
-			}
-        }
-
-        /// <inheritdoc />
-        public override void Close()
-        {
-            if (!m_calledFromTransceiver && (m_associatedTransceiver != null))
+            if (!IsFinishedConstruction)
             {
-                m_calledFromTransceiver = true;
-                m_associatedTransceiver.Close();
-                m_calledFromTransceiver = false;
+                try
+                {
+                    Reg.FinishConstruction();
+
+                    AddSoftwareLatchAccess(m_UseTemperatureCorrectionSoftwareLatch);
+                    AddSoftwareLatchAccess(m_RfChannelLockSoftwareLatch);
+
+                    AddSoftwareLatchAccess(m_UseVCOTuningCorrectionSoftwareLatch);
+                    AddSoftwareLatchAccess(m_EnableCalFilterSoftwareLatch);
+
+                    // BBG properties
+                    AddSoftwareLatchAccess(m_LockBandSoftwareLatch);
+                    AddSoftwareLatchAccess(m_LockSoftwareBandSoftwareLatch);
+                    AddSoftwareLatchAccess(m_ReadCurrentUnlockedBandSoftwareLatch);
+                    AddSoftwareLatchAccess(m_ReadCurrentUnlockedSoftwareBandSoftwareLatch);
+                    AddSoftwareLatchAccess(m_UseRfResponseCorrectionSoftwareLatch);
+                    AddSoftwareLatchAccess(m_UseRfGainCorrectionSoftwareLatch);
+                    AddSoftwareLatchAccess(m_UseRfCalTablesSoftwareLatch);
+                    AddSoftwareLatchAccess(m_UseFixtureLossCorrectionSoftwareLatch);
+                    AddSoftwareLatchAccess(m_UseIfCorrectionSoftwareLatch);
+                    AddSoftwareLatchAccess(m_UseOnly1TapIqMapCalSoftwareLatch);
+                    AddSoftwareLatchAccess(m_UseResidualErrorCorrectionSoftwareLatch);
+                    AddSoftwareLatchAccess(m_HoldCalFilterSoftwareLatch);
+                    AddSoftwareLatchAccess(m_UseIQMapCalOffsetCorrectionSoftwareLatch);
+                    AddSoftwareLatchAccess(m_IQDriveLevel_nmdBSoftwareLatch);
+                    AddSoftwareLatchAccess(m_UseCalDiskFileSoftwareLatch);
+                    AddSoftwareLatchAccess(m_EnableLOPllBWSelectionSoftwareLatch);
+                    AddSoftwareLatchAccess(m_EnableHmc833RefSelectionSoftwareLatch);
+
+                    AddSoftwareLatchAccess(m_Use128TapsFilterSoftwareLatch);
+                    AddSoftwareLatchAccess(m_resetTransceiverSoftwareLatch);
+                    AddSoftwareLatchAccess(m_HDLoopBackInitSoftwareLatch);
+                    AddSoftwareLatchAccess(m_HDLoopBackSoftwareLatch);
+                    AddSoftwareLatchAccess(m_DumpLatchValuesSoftwareLatch);
+                    AddSoftwareLatchAccess(m_DebugSourceTempLatch);
+                    AddSoftwareLatchAccess(m_OnlySelecetCalDataEnabledLatch);
+                    AddSoftwareLatchAccess(m_IsFacotoryPresentLatch);
+
+                    AddSoftwareLatchAccess(m_OptimizeForIM3SoftwareLatch);
+
+                    AddSoftwareLatchAccess(m_SyncRef10SoftwareLatch);
+
+                    AddSoftwareLatchAccess(m_RfBlankEnhanceSoftwareLatch);
+
+                    AddSoftwareLatchAccess(m_DisableMixerChannelSoftwareLatch);
+
+                    PostRegCreationInit(
+                        Reg.Control.Field(ControlBF_BBG.JtagEnable),
+                        Reg.Error.Field(ErrorBF_BBG.FlashError),
+                        Reg.Error.Field(ErrorBF_BBG.SlugFlashError),
+                        Reg.SlugFlashCmd,
+                        Reg.SlugFlashLock,
+                        Reg.GetRegForCarrier(75));
+
+                    CoreEvents = new SourceEvents(this);
+
+                    ABus = new SourceABus(this, Reg.GetRegForPlugIn(6).Field(0), Reg.GetRegForPlugIn(6));
+
+                    CreateTriggers();
+
+                    mModulator.FinishConstruction();
+
+                    FileSystem = CreateBasicFileSystem();
+                    var sourceCalibrationModel = new SourceCal(this, TRxConfiguration);
+                    SourceCalibrationModel = sourceCalibrationModel;
+                    CalModel = sourceCalibrationModel;
+
+                    CreateModulationCatalog();
+
+                    m_rfioSubModule.FinishConstruction();
+                    ResetParentProperties();
+                    m_BBG.FinishConstruction();
+                    m_rfioSubModule.PostSetSourceModule(this);
+
+                    SetFrontPanelLed(LedColors.Both);
+                }
+                finally
+                {
+                    // pretend it worked: to avoid exceptions in destructor
+                    IsFinishedConstruction = true;
+                }
+            }
+        }
+
+        internal void CreateModulationCatalog()
+        {
+            string licenseModelName = "";
+            if (SecureSettings != null)
+                licenseModelName = SecureSettings.LicenseModelName;
+
+                WaveformLicenseCatalog = WaveformPackCatalog.GetInstance(LicenseProxy, licenseModelName);
+            ModulationCatalog = new Catalog(ErrorLog, licenseModelName);
+
+            if (SecureSettings == null)
                 return;
-            }
 
-            if (!isClosing)
-            {
-                isClosing = true;
-                base.Close();
-                this.CalModel = null;
-            }
+            ModulationCatalog.MaxSampleRate = (SecureSettings as TransceiverSecureSettings).MaxSourceSampleRate;
+            int maxMemoryForWaveFormStorageMB = (SecureSettings as TransceiverSecureSettings).MaxSampleMemoryMB;
+            if (maxMemoryForWaveFormStorageMB == 512)
+                ModulationCatalog.MemoryAllocation = MemorySizeOption.M40;
+            else
+                ModulationCatalog.MemoryAllocation = MemorySizeOption.M20;
+
+            mLicenseMonitor = new WaveformLicenseMonitor(this);
+        }
+
+        protected override void CreateTriggers()
+        {
+            Triggers = new ICoreTrigger[]
+                           {
+                               new AnalogTrigger(
+                                   LogicalTrigger.Core0,
+                                   4e-9,
+                                   this,
+                                   TriggerSupportedSources(LogicalTrigger.Core0),
+                                   TriggerSourceToSelect),
+
+                               new AnalogTrigger(
+                                   LogicalTrigger.Core1,
+                                   4e-9,
+                                   this,
+                                   TriggerSupportedSources(LogicalTrigger.Core1),
+                                   TriggerSourceToSelect),
+
+                               new CardToCardTrigger(
+                                   LogicalTrigger.Core2,
+                                   this,
+                                   TriggerSupportedSources(LogicalTrigger.Core2),
+                                   TriggerSourceToSelect),
+
+                               new CardToCardTrigger(
+                                   LogicalTrigger.Core3,
+                                   this,
+                                   TriggerSupportedSources(LogicalTrigger.Core3),
+                                   TriggerSourceToSelect),
+
+                               new CardToCardTrigger(
+                                   LogicalTrigger.Core4,
+                                   this,
+                                   TriggerSupportedSources(LogicalTrigger.Core4),
+                                   TriggerSourceToSelect),
+
+                               new CardToCardTrigger(
+                                   LogicalTrigger.Core5,
+                                   this,
+                                   TriggerSupportedSources(LogicalTrigger.Core5),
+                                   TriggerSourceToSelect),
+
+                               new CardToCardTrigger(
+                                   LogicalTrigger.Core6,
+                                   this,
+                                   TriggerSupportedSources(LogicalTrigger.Core6),
+                                   TriggerSourceToSelect),
+                           };
+
+            TriggerResources = new ICoreTrigger[]
+                                   {
+                                       Triggers[0],
+                                       Triggers[1],
+                                       Triggers[2],
+                                       Triggers[3],
+                                       Triggers[4],
+                                       Triggers[5],
+                                       Triggers[6],
+                           };
         }
 
         /// <summary>
-        /// Return the number of Boards in a module.
+        /// Reads the Status register of the CommonModule to determine what boards are present
         /// </summary>
-		public override int GetBoardCount()
-		{
-            return 2;
-		}
-
-        /// <summary>
-        /// /* Create the various PXI sessions used by the module */
-        /// </summary>
-        override protected Agilent.ModularInstruments.Common.IO.ISession[] CreatePxiSessions(Agilent.ModularInstruments.Common.IO.ISession session)
+        private void GetBoardsInfo()
         {
-        	
-			if (session is Agilent.ModularInstruments.Common.IO.MockSession)
-			{
-				return new Agilent.ModularInstruments.Common.IO.ISession[] { session, session, session, session};
-			}
-            
-            Agilent.ModularInstruments.Common.IO.VisaSession visaSession = (Agilent.ModularInstruments.Common.IO.VisaSession)session;
-            Agilent.ModularInstruments.Common.IO.ISession[] pxiSessions = new Agilent.ModularInstruments.Common.IO.ISession[] { session, null, null, null };
+            Reg.Status.Read();
 
-            pxiSessions[1] = visaSession.NewSession();
-            SetVisaSessionDmaAttributes(pxiSessions[1], AbstractCoreModule.DMA.READ);
-
-            pxiSessions[2] = pxiSessions[1];
-
-            pxiSessions[3] = visaSession.NewSession();
-            SetVisaSessionDmaAttributes(pxiSessions[3], AbstractCoreModule.DMA.WRITE);
-
-            return pxiSessions;
-        }
-
-        /// <summary>
-        /// Set LED to the desired value.
-        /// </summary>
-		protected override Agilent.ModularInstruments.Core.Register.IBitField LedStatusBitField
-		{
-			get
-			{
-				return Reg.Control.Field(ControlBF_BBG.LedStatus);
-			}
-		}		
-
-        /// <summary>
-        /// Perform the minimal initialization.
-        /// </summary>
-        public override void Initialize()
-        {
-			FinishConstruction();
-            InitializeCarrierBoard();
-            InitializePluginBoards();
-			SyncPropertiesWithSubModules();
-            Apply();
-
-            
-           
-        }
-
-        public override void InitEvent()
-        { 
-           
-               
-            slugEventHandler = new EventHandler(SlugEventParser);
-
-            OverTempEventHandler = new EventHandler(OnOverTempEvent);
-            ALM0EventHandler = new EventHandler(OnALM0Event);
-            AddCarrierEvent();
-            AddSlugEvent();
-            Modulator.InitEvent(Reg.GetRegForPlugIn(16), Reg.GetRegForPlugIn(17));       
-
-        }
-
-        public override void AddSlugEvent()
-        {
-            
-            SourceEvents BbgPlugInEvents = BBG.CoreEvents as SourceEvents;
-
-            BbgPlugInEvents.S2C_User1 += slugEventHandler;
-            Modulator.InitEvent(Reg.GetRegForPlugIn(16), Reg.GetRegForPlugIn(17));
-            BBG.ClearEvent((int)PlugInEventBits.User1Event);
-            BbgPlugInEvents.EnableEvent((int)PlugInEventBits.User1Event);
-
-        }
-       
-
-        public override void RemoveSlugEvent()
-        {
-           
-            SourceEvents BbgPlugInEvents = BBG.CoreEvents as SourceEvents;
-            BbgPlugInEvents.S2C_User1 -= slugEventHandler;
-            BBG.ClearEvent((int)PlugInEventBits.User1Event);
-            BbgPlugInEvents.DisableEvent((int)PlugInEventBits.User1Event);
-            Modulator.DisableEvent(Reg.GetRegForPlugIn(16), Reg.GetRegForPlugIn(17));
-        }
-
-        public override void SlugEventParser(object sender, EventArgs args)
-        {
-            lock (TransceiverModule.HandlingSlugEvent)
+            if (Reg.Status.Field(StatusBF_BBG.SlugPresent).Value == 1)
             {
-                Reg32 EventDirtyBitReg = Reg.GetRegForPlugIn(16);
-                Reg32 PLLEventStatusReg = Reg.GetRegForPlugIn(17);
-                Reg32 PLL_StatusReg = Reg.GetRegForPlugIn(15);
+                IsModulatorBoardPresent = true;
+                Reg.Command.Field(Agilent.ModularInstruments.Core.Module.CommandBF.LoadRegPresents).Write(1);
 
-                Modulator.Reg.UpdatePlugInRegistersFromHw();
-
-                int pllstatus = PLL_StatusReg.Read();
-                int whichEvent = EventDirtyBitReg.Read();
-                int EventStatusSrc = PLLEventStatusReg.Read();
-                EventDirtyBitReg.Write(0xFF);
-                int EventStatus = (whichEvent & EventStatusSrc);
-                int HMC_LO2_PLL_LOCK_UNLOCK = 0x00000008;
-                int HMC_PLL_LOCK_UNLOCK = 0x0000000C;
-
-                bool optionalHMC = false;
-                int optionalEventMask = HMC_PLL_LOCK_UNLOCK;
-
-                if (this.EnableHmc833RefSelection && (Frequency % 5.0E6 == 0.0))
-                {
-                    optionalHMC    = true;
-                    optionalEventMask = HMC_LO2_PLL_LOCK_UNLOCK;
-                }
-
-                if ((EventStatus & optionalEventMask) == 0)
-                {
-                    return;
-                }
-
-                bool lo1UnlockStatus = ((pllstatus & 0x00000004) != 0);
-                bool lo2UnlockStatus = ((pllstatus & 0x00000008) != 0);
-                
-
-                if (optionalHMC)
-                {   
-                    /* first time sequencing:
-                     * (1) lo2 unlocks,
-                     * (2) LO2 does several internal unlocks
-                     * (3) lo2 locks
-                     * hence instead of monitoring the bit all the time
-                     * read LO2_PLL_STATUS = UNLOCK prevent from possible
-                     * endless event firings.
-                    */
-                    if ((EventStatus & HMC_LO2_PLL_LOCK_UNLOCK) != 0)
-                    {
-                        if ((pllstatus & 0x00000008) == 0)
-                        {
-                            Modulator.RaiseSlugEvent(AbstractCommonSlug.SlugEventBits.Lo1Lock);
-                            Modulator.VCOCntrl.Vco2.UnLocked = false;
-                        }
-                        else
-                        {
-                            Modulator.RaiseSlugEvent(AbstractCommonSlug.SlugEventBits.Lo1Unlock);
-                            Modulator.VCOCntrl.Vco2.UnLocked = true;
-                        }
-                    }
-                }
-                else
-                {
-                    if ((EventStatus & HMC_PLL_LOCK_UNLOCK) != 0)
-                    {
-                        TransceiverModule.AddLogIntoFile(string.Format(
-                            "Event coming from Source Module, whichEvent = {0}, bit3Status = {1}, bit4Status = {2}",
-                            EventStatus, lo1UnlockStatus, lo2UnlockStatus));
-                        
-                        if (!lo1UnlockStatus && !lo2UnlockStatus)
-                        {
-                            Modulator.RaiseSlugEvent(AbstractCommonSlug.SlugEventBits.Lo1Lock);
-                            
-                            if (TransceiverModule.ExtRefMissingFlag && TransceiverModule.CheckExtRefABusStatus())
-                            {
-                                TransceiverModule.ExtRefMissingFlag = false;
-                                TransceiverModule.AddLogIntoFile("ExtRefMissing is set to false in Source Module");
-                                Modulator.RaiseSlugEvent(AbstractCommonSlug.SlugEventBits.ExtRefRecover);
-                                TransceiverModule.InitHardwareAfterExtRefRecover();
-                            }
-
-                            Modulator.VCOCntrl.Vco1.UnLocked = false;
-                            Modulator.VCOCntrl.Vco2.UnLocked = false;
-                            TransceiverModule.AddLogIntoFile("Set Source LO1 and LO2 unlock = false");
-                        }
-                        else
-                        {
-                            Modulator.RaiseSlugEvent(AbstractCommonSlug.SlugEventBits.Lo1Unlock);
-
-                            if (!TransceiverModule.ExtRefMissingFlag && !TransceiverModule.CheckExtRefABusStatus())
-                            {
-                                TransceiverModule.ExtRefMissingFlag = true;
-                                TransceiverModule.AddLogIntoFile("ExtRefMissing is set to true in Source Module");
-                                Modulator.RaiseSlugEvent(AbstractCommonSlug.SlugEventBits.ExtRefMissing);
-                            }
-                        
-                            if (lo1UnlockStatus)
-                            {
-                                Modulator.VCOCntrl.Vco1.UnLocked = true;
-                                TransceiverModule.AddLogIntoFile("Set Source LO1 unlock = true");
-                            }
-
-                            if (lo2UnlockStatus)
-                            {
-                                Modulator.VCOCntrl.Vco2.UnLocked = true;
-                                TransceiverModule.AddLogIntoFile("Set Source LO2 unlock = true");
-                            }
-                        }
-                    }
-                }
-            }
-        }
-
-        public void AddCarrierEvent()
-        {
-            ((SourceEvents)this.CoreEvents).OverTemp += OverTempEventHandler;
-            ((SourceEvents)this.CoreEvents).ALM0 += ALM0EventHandler;
-
-            TemperatureOverDetectedReportHandler += new EventHandler(DebugTemperatureOverReport);
-            TemperatureAlarmDetectedReportHandler += new EventHandler(DebugTemperatureAlarmReport);
-            TemperatureAlarmClearedReportHandler += new EventHandler(DebugTemperatureAlarmClearReport);
-
-            BBG.ClearEvent((int)CarrierEventBits.AlarmEvent);
-            ((SourceEvents)this.CoreEvents).EnableEvent((int)CarrierEventBits.AlarmEvent);
-            
-            BBG.ClearEvent((int)CarrierEventBits.OverTempEvent);
-            ((SourceEvents)this.CoreEvents).EnableEvent((int)CarrierEventBits.OverTempEvent);
-        }
-
-        public void RemoveCarrierEvent()
-        {
-            ((SourceEvents)this.CoreEvents).OverTemp -= OverTempEventHandler;
-            ((SourceEvents)this.CoreEvents).ALM0 -= ALM0EventHandler;
-
-            TemperatureOverDetectedReportHandler -= new EventHandler(DebugTemperatureOverReport);
-            TemperatureAlarmDetectedReportHandler -= new EventHandler(DebugTemperatureAlarmReport);
-            TemperatureAlarmClearedReportHandler -= new EventHandler(DebugTemperatureAlarmClearReport);
-
-            BBG.ClearEvent((int)CarrierEventBits.AlarmEvent);
-            ((SourceEvents)this.CoreEvents).DisableEvent((int)CarrierEventBits.AlarmEvent);
-            
-            BBG.ClearEvent((int)CarrierEventBits.OverTempEvent);
-            ((SourceEvents)this.CoreEvents).DisableEvent((int)CarrierEventBits.OverTempEvent);
-        }
-
-        void OnOverTempEvent(object sender, EventArgs args)
-        {
-            if (TemperatureOverDetectedReportHandler != null)
-            {
-                TemperatureOverDetectedReportHandler(sender, args);
-            }
-        }
-        void OnALM0Event(object sender, EventArgs args)
-        {
-            if (!AlrmEventing)
-            {
-                if (TempAlrm == null)
-                {
-                    TempAlrm = new System.Timers.Timer(5);
-                    TempAlrm.Elapsed += new ElapsedEventHandler(TimerCheckTempAlrmEvent);
-                    TempAlrm.AutoReset = false;
-                }
-                this.ALM0EventArgs = args;
-                TempAlrm.Enabled = true;
-                TempAlrm.Start();
-                AlrmEventing = true;
-                alrmEventCnt = 0;
-                if (TemperatureAlarmDetectedReportHandler != null)
-                {
-                    TemperatureAlarmDetectedReportHandler(sender, args);
-                }
-            }
-            alrmEventCnt++;
-        }
-
-        private void TimerCheckTempAlrmEvent(object sender, ElapsedEventArgs e)
-        {
-            if (alrmEventCnt > 0)
-            {
-                alrmEventCnt = 0;
-                TempAlrm.Start();
+                Modulator.Reg.RfStatus.Read();
+                IsRfioBoardPresent = ((Modulator.Reg.RfStatus.Field(RfEventBF.RfioPresent).Value == 1) ? true : false);
             }
             else
             {
-                TempAlrm.Enabled = false;
-                TempAlrm.Stop();
-                AlrmEventing = false;
-                if (TemperatureAlarmClearedReportHandler != null)
-                {
-                    TemperatureAlarmClearedReportHandler(sender, ALM0EventArgs);
-                }
+                IsModulatorBoardPresent = false;
+                IsRfioBoardPresent = false;
+                ModulatorType = eModulatorType.None;
             }
         }
 
-        void DebugTemperatureOverReport(object sender, EventArgs args)
+        private void GetModulatorType()
         {
-        }
-        void DebugTemperatureAlarmReport(object sender, EventArgs args)
-        {
-        }
-        void DebugTemperatureAlarmClearReport(object sender, EventArgs args)
-        {
+            if((GetBoardOptionFlags(1) & 0x1) != 0)
+                ModulatorType = eModulatorType.Hitite;
+            else
+                ModulatorType = eModulatorType.ADI;
         }
 
-        public void InitHardwareAfterExtRefRecover()
+        public override ModuleErrors ValidateModule(ModuleErrors throwExceptionOn)
         {
-            TransceiverModule.AddLogIntoFile("Init Source After Ext Ref Recover");
-            Modulator.InitializeHardware();
+            return base.ValidateModule(ModuleNameDeviceID.XSGModule, throwExceptionOn);
+        }
+
+        public override ModuleErrors ValidateFpgaSource(
+                string sourceFile, 
+                ModuleErrors        throwExceptionOn)
+        {
+            return ModuleErrors.None;
+        }
+
+        protected override List<FlashFileInfo> CreateCarrierFlashFileInfo()
+        {
+            List<FlashFileInfo> fileInfoList = base.CreateCarrierFlashFileInfo();
+
+            //
+            // Support older boards using the PNA4VXarea
+            //
+            var info = new FlashFileInfo(5, FlashFileType.Global, 0x82, 0, 0x00008000);
+            fileInfoList.Add(info);
+
+            return fileInfoList;
+        }
+
+        protected override ISecureSettings CreateSecureSettings()
+        {
+            return TransceiverSecureSettings.CommonTransceiverSecureSettings();
+        }
+
+        protected override ILicenseProxy CreateLicenseProxy()
+        {
+            try
+            {
+                return Agilent.ModularInstruments.Core.License.LicenseProxy.GetInstance();
+            }
+            catch (Exception)
+            {
+                return base.CreateLicenseProxy();
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                // Cleanup Object Models
+                BBG.Stop();
+
+                SetSourceAttsToMaximum();
+
+                if (mLicenseMonitor != null)
+                {
+                    mLicenseMonitor.Dispose();
+                    mLicenseMonitor = null;
+                }
+
+                try
+                {
+                    ModulationCatalog.Clear();
+                }
+                catch
+                {
+                }
+
+                // ... and this is only here until we limit the Catalog class's lifetime to one module instance
+                if (WaveformLicenseCatalog != null)
+                {
+                    WaveformPackCatalog.ReleaseInstance();
+                }
+
+                try
+                {
+                    // Turn OFF LEDs on shutdown
+                    Reg.Control.Field(ControlBF_BBG.LedRed).Value = 0;
+                    Reg.Control.Field(ControlBF_BBG.LedGreen).Value = 0;
+                    Reg.Control.Apply(true);
+                }
+                catch
+                {
+                }
+
+                if (LicenseProxy is LicenseProxy)
+                {
+                    try
+                    {
+                        Agilent.ModularInstruments.Core.License.LicenseProxy.ReleaseInstance();
+                        LicenseProxy = null;
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+            base.Dispose(disposing);
+        }
+
+        public ICommonBoard GetBoard(SourceModule.SourceSubModules SubModule)
+        {
+            return GetBoard((int)SubModule);
+        }
+
+        public override void CreateAllBoards(IBitField PlugInJtagEnable, IBitField FlashError, IBitField RfFlashError,
+                                             Reg32T<SlugFlashCmdBF> RfFlashCmdReg, Reg32 RfFlashLockReg, Reg32 RfFlashSpiAddreg)
+        {
+            mEntries[(int)SourceModule.SourceSubModules.BBG].Board = m_BBG.CreateBoard(
+                null, FlashError, null, null, RfFlashSpiAddreg);
+
+            // Hold the HW reset on the FPGA
+            Reg.Control.Field(ControlBF_BBG.RfFpgaHardReset).Write(1);
+
+            // Wait 200ms
+            HiPerfTimer.BusyWait(0.200);
+            
+            mEntries[(int)SourceModule.SourceSubModules.Modulator].Board = mModulator.CreateBoard(
+                PlugInJtagEnable, RfFlashError, RfFlashCmdReg, RfFlashLockReg, RfFlashSpiAddreg);
+
+            TRxConfiguration = mModulator.HWModulator.GetTRxConfig(m_rfioSubModule.Has4FullDuplexPorts);
+
+            FpgaMinimumVersionReader fpgaReader = FpgaMinimumVersionReader.Instance(TRxConfiguration);
+            ((WbuBoardInfo)mEntries[(int)SourceModule.SourceSubModules.BBG].Board.BoardInfo).MinimumFpgaVersion = fpgaReader.BBG_MinimumVersion;
+            ((WbuBoardInfo)mEntries[(int)SourceModule.SourceSubModules.Modulator].Board.BoardInfo).MinimumFpgaVersion = fpgaReader.Modulator_MinimumVersion;
+        }
+
+        protected override BoardCarrier CreateBoardCarrier(IBitField flashError)
+        {
+            return null;
+        }
+        
+        protected override BoardPlugIn CreateBoardPlugIn(
+                IBitField            plugInJtagEnable, 
+                IBitField            flashError, 
+                Reg32T<SlugFlashCmdBF> flashCmdReg, 
+                Reg32                flashLockReg)
+        {
+            return null;
+        }
+
+        public Transceiver TransceiverModule
+        {
+            get
+            {
+                if(m_associatedTransceiver == null)
+                    throw new Exception("No Traceiver Module");
+
+                return m_associatedTransceiver;
+            }
+        }
+
+        #region IInstrument Members
+
+        /// <summary>
+        /// Validate settings.
+        /// </summary> 
+        public override void Validate()
+        {
+            if (m_BBG.NeedValidate)
+                m_BBG.Validate();
+
+            if (mModulator.NeedValidate)
+                mModulator.Validate();
+
+            if (m_rfioSubModule.NeedValidate)
+                m_rfioSubModule.Validate();
+        }
+
+        /// <summary>
+        /// Determine if any property changes are pending to be applied to the module.
+        /// </summary>
+        public override bool AnyPropertyChangePending
+        {
+            get
+            {
+                bool anyChangePending = base.AnyPropertyChangePending ||
+                    ABus.AnyPropertyChangePending ||
+                    m_BBG.AnyPropertyChangePending || 
+                    mModulator.AnyPropertyChangePending ||
+                    m_rfioSubModule.AnyPropertyChangePending ;
+
+                foreach (ICoreTrigger iCoreTrigger in Triggers)
+                {
+                    anyChangePending |= iCoreTrigger.AnyPropertyChangePending;
+                }
+
+
+                return anyChangePending;
+            }
+        }
+
+        /// <summary>
+        /// Get a logical or of the AnyDirty methods.
+        /// </summary>
+        public override bool AnyRegSettingsDirty
+        {
+            get
+            {
+                return m_BBG.AnyRegSettingsDirty ||
+                    mModulator.AnyRegSettingsDirty ||
+                    m_rfioSubModule.AnyRegSettingsDirty ;
+            }
+        }
+        /// <summary>
+        /// Update the hardware settings. 
+        /// <param name="ForceApply">If true, all hardware settings will be recalculated, otherwise, only
+        /// those settings flaged as dirty are updated</param>
+        /// </summary>
+        public override void UpdateRegValues(bool ForceApply)
+        {
+            if(ForceApply)
+                SetPropertyChangePending(PropertyChanged.All);
+
+            if(ABus.AnyPropertyChangePending | ForceApply)
+                ABus.UpdateRegValues(ForceApply);
+
+            // handle source specific properties
+
+            if (AnyPropertyChangePending_CommonProperties | ForceApply)
+                UpdateRegValues_CommomProperties(ForceApply);
+
+            if (PropertyChangePending(PropertyChanged.RF_OutputPort | PropertyChanged.Frequency) ||
+                mFixtureLoss.Modified)
+            {
+                if (UseFixtureLossCorrection)
+                    UpdateFixtureLoss();
+            }
+
+            if (PropertyChangePending(PropertyChanged.RfSourcePowerLevel | PropertyChanged.FrequencyCorrection |
+                                 PropertyChanged.ResidualErrorCorrection| PropertyChanged.RMS_Modulation| PropertyChanged.Ucap))
+                if (!RfChannelLock) // when RF chain is locked, don't apply power level related settings
+                    UpdatePowerLevelSettings();
+
+
+            if (m_BBG.AnyPropertyChangePending | ForceApply)
+                m_BBG.UpdateRegValues(ForceApply);
+
+            if (mModulator.AnyPropertyChangePending | ForceApply)
+                mModulator.UpdateRegValues(ForceApply);
+
+            if ((IsRfioBoardPresent && m_rfioSubModule.AnyPropertyChangePending | ForceApply))
+                m_rfioSubModule.UpdateRegValues(ForceApply);
+
+            ClearPropertyChangePending(PropertyChanged.All);
+
+            mIQDriveOverride = false;
+        }
+
+        /// <summary>
+        /// Reset the object model back to its default state.
+        /// </summary>
+        public override void ResetProperties()
+        {
+            ResetParentProperties();
+            ResetSubmoduleProperties();
             SyncPropertiesWithSubModules();
-            Apply(true);
+        }
+
+        private void ResetParentProperties()
+        {
+            SetPropertyChangePending(PropertyChanged.All);
+            ResetCommonProperties();
+
+            m_Frequency = 1.0e9;
+            m_LOFrequency = m_Frequency;
+            mSettingPowerLevel = -100.0;
+            mIQModulationOn = true;
+            m_OutputEnabled = false;
+            if ((RFIO == null) || (RFIO.HWRFIO == null))
+                m_PortOut = Boards.Rfio.RFIOPort.PortNone;
+            else
+                m_PortOut = RFIO.HWRFIO.DefaultSrcPort;
+            m_RfBlankingMode = eRfBlankingMode.None;
+            m_RfBlankingTriggerSource = eRfBlankingTriggerSource.C2S_USER2;
+            mRmsModulation = 1;
+
+            m_iqDriveLevel = 0;
+
+            m_Use128TapsFilter = false;
+
+            m_lockBand = -1;
+            m_lockSoftwareBand = -1;
+            m_useRfResponseCorrection = true;
+            m_useRfGainCorrection = true;
+            m_useRfCalTables = true;
+            m_useIfCorrection = true;
+            m_useOnly1TapIqMapCal = false;
+            m_useResidualErrorCorrection = true;
+            m_useTemperatureCorrection = true;
+            m_useVCOTuningCorrection = true;
+            m_enableCalFilter = true;
+            m_holdCalFilter = false;
+            m_useIQMapCalOffsetCorrection = true;
+
+            m_rfChannelLock = false;
+
+            m_useFixtureLossCorrection = false;
+
+            m_useCalDiskFile = false;
+
+            m_EnableLOPllBWSelection = false;
+            m_EnableHmc833RefSelection = false;
+
+            m_OnlySelecetCalData = false;
+
+            m_RfBlankEnhance = 0;
+
+            StartPlaybackOn10MHzClock = false;
+
+            ARBStateOn = false;
+            ModulationStateOn = false;
+
+            DisableC25MixerChannel = false;
+        }
+
+        private void ResetSubmoduleProperties()
+        {
+            m_BBG.ResetProperties();
+            mModulator.ResetProperties();
+            if (IsRfioBoardPresent)
+            {
+                m_rfioSubModule.ResetProperties();
+            }
+        }
+
+        public void SyncPropertiesWithSubModules()
+        {
+            // Frequency related properties are being set by the LO and BBG modules independently
+            // however they need to stay in sync since they will both be used to generate an interpolator
+            // input frequency based on desired RF frequency and IFNonlinearity.
+            Modulator.Frequency = Frequency;
+            BBG.Frequency = Frequency;
+
+            Modulator.IQModulationOn = IQModulationOn;
+            BBG.IQModulationOn = IQModulationOn;
+
+            Modulator.OutputEnabled = OutputEnabled;
+            RFIO.PortOutEnabled = OutputEnabled;
+            RFIO.PortOut = PortOut;
+
+            Modulator.RfBlankingMode = RfBlankingMode;
+            Modulator.RfBlankingTriggerSource = RfBlankingTriggerSource;
+
+
+            // BB module prop synchronization
+            BBG.RmsModulation = RmsModulation;
+            BBG.IQDriveLevel_mdB = IQDriveLevel_nmdB;
+            BBG.Use128TapsFilter = Use128TapsFilter;
+
+            Modulator.LockBand = LockBand;
+            Modulator.LockSoftwareBand = LockSoftwareBand;
+
+            BBG.UseRfOutputCorrections = UseRfResponseCorrection;
+
+            BBG.UseIFCorrection = UseIfCorrection;
+            BBG.UseOnly1TapIqMapCal = UseOnly1TapIqMapCal;
+            BBG.UseResidualErrorCorrections = UseResidualErrorCorrection;
+            Modulator.UseVcoTuning = UseVCOTuningCorrection;
+            BBG.EnableCalFilter = EnableCalFilter;
+            BBG.HoldCalFilter = HoldCalFilter;
+            BBG.UseIQMapCalOffsetCorrection = UseIQMapCalOffsetCorrection;
+            Modulator.UseIQMapCalOffsetCorrection = UseIQMapCalOffsetCorrection;
+
+            Modulator.mEnableLOPllBWSelection = EnableLOPllBWSelection;
+            Modulator.EnableHmc833RefSelection = EnableHmc833RefSelection;
+
         }
 
         /// <summary>
-        /// Initialize the hardware slugs based on the action requested
-        /// Get the Source module board information and set the power up state for all source boards
+        /// Reset hardware CSR's to their default value. 
         /// </summary>
-		public void InitializeCarrierBoard()
-		{
-            /* Clear hardware frames only on the initial ResetHardware
-            */
-            this.CommonReg.Command.Field(CommandBF.ClearFrames).Write(1);
+        public override void ResetDefaultRegValues()
+        {
+            ResetCommonRegs();
+            ResetCommonCarrierRegs();
 
-			((Agilent.ModularInstruments.Core.Events.AbstractCoreEvents)this.CommonEvents).EnableSubscribedEvents();
-            GetModulatorType();
-            m_BBG.InitializeHardware();
-			
-			Reg.Control.Field(ControlBF_BBG.RfFpgaHardReset).Write(0);
-			Agilent.ModularInstruments.Core.Utility.HiPerfTimer.BusyWait(0.001);
+            Reg.Control.Field(ControlBF_BBG.LedRed).Value = 0;
+            Reg.Control.Field(ControlBF_BBG.LedGreen).Value = 1;
 
-			Reg.Control.Field(ControlBF_BBG.RfFpgaHardReset).Write(1);
-			Agilent.ModularInstruments.Core.Utility.HiPerfTimer.BusyWait(0.200);
-
-			GetBoardsInfo();
-			
-			if (IsModulatorBoardPresent)
-			{
-				//Writing init data at DacICntrl and DacQCntrl for dac control
-        	    m_BBG.Reg.DacICntrl.Write(0x1CC);
-        	    m_BBG.Reg.DacQCntrl.Write(0x1CC);
-			}
-			
-			if ((IsRfioBoardPresent) || (IsSimulated))
-			{
-				m_rfioSubModule.SrcReg.UpdateBitField(this);
-			}
-		}
+            m_BBG.ResetDefaultRegValues();
+            mModulator.ResetDefaultRegValues();
+            if (IsRfioBoardPresent)
+            {
+                m_rfioSubModule.ResetDefaultRegValues();
+            }
+        }
         /// <summary>
-        /// Initialize Plugin boards
+        /// Applies all dirty parazmeters to the module, and applies any dirty 
+        /// hardware regsiter settings to hardware.
         /// </summary>
-        public void InitializePluginBoards()
+        /// <param name="forceApply">If true, hardware registers will be recalaculated, even if their setting hasn't changed.</param>
+        public override void Apply(bool forceApply)
         {
-			if (IsModulatorBoardPresent) mModulator.InitializeHardware();
+            // Disable LateApply during capture 
+            if (IsRecording == false)
+                EnableLateApply = true;
+            else
+                EnableLateApply = false;
 
-        	if (IsRfioBoardPresent)
-        	{
-        		m_rfioSubModule.InitializeHardware();
-        	}
+            base.Apply(forceApply);
 
-            //Need to enable events after plugins are initialized
-            /* Enable Events */
-            InitEvent();
+            m_BBG.Apply(forceApply);
+
+            // Late apply for submodule registers should be enabled
+
+            if (EnableLateApply)
+                LateApplyRegValues(forceApply);
         }
 
-		public override System.Type ModuleEventType
-		{
-			get
-			{
-				return typeof(SourceModuleEvent);
-			}
-		}
-
-		 // Convert the provided software based events into hardware based events
-		protected override EventBF ModuleEventToBF(Agilent.ModularInstruments.ModuleEvent value)
-		{
-			switch ((SourceModuleEvent)value)
-			{
-				case SourceModuleEvent.SyncTrig:
-					return EventBF.Trig;
-				case SourceModuleEvent.SyncRun:
-					return EventBF.Run;
-				case SourceModuleEvent.SyncIdle:
-					return EventBF.Idle;
-				case SourceModuleEvent.Sync:
-					return EventBF.Sync;
-				case SourceModuleEvent.Stop:
-					return EventBF.Stop;
-				case SourceModuleEvent.Pause:
-					return EventBF.Pause;
-				case SourceModuleEvent.Arm:
-					return EventBF.Arm;
-				case SourceModuleEvent.BbgUser0:
-					return EventBF.BbgUser0;
-				case SourceModuleEvent.BbgUser1:
-					return EventBF.BbgUser1;
-				case SourceModuleEvent.Stall:
-					return EventBF.Stall;
-				case SourceModuleEvent.FeldStat:
-					return EventBF.FeldStat;
-				case SourceModuleEvent.AecStall:
-					return EventBF.AecStall;
-				default:
-					return base.ModuleEventToBF(value);
-			}
-		}
-
-        public override string InstrumentCapability
+        private void LateApplyRegValues(bool forceApply)
         {
-            get { return "<InstrumentCapability> <General>  <Supported>   <Interface>IModule</Interface>   <Interface>ISource</Interface>  </Supported> </General></InstrumentCapability>"; }
+            m_BBG.LateApplyRegValues(forceApply);
+            mModulator.LateApplyRegValues(forceApply);
+
+            m_rfioSubModule.LateApplyRegValues(forceApply);
         }
 
-        #region IMPAIRMENT_PROPERTY
-        internal PropertyLimits<Double> mLimits_IMPAIRMENT_IQ_OFFSET_Percentage = new PropertyLimits<Double>(-25.0, 25.0);
-        internal PropertyLimits<Double> mLimits_IMPAIRMENT_IQ_GAIN_ERROR_dB = new PropertyLimits<Double>(-1.0, 1.0);
-        internal PropertyLimits<Double> mLimits_IMPAIRMENT_IQ_QUAD_SKEW_Degree = new PropertyLimits<Double>(-10.0, 10.0);
+        /// <summary>
+        /// Applies hardware registers settings to hardware if they are marked as dirty.
+        /// </summary>
+        /// <param name="ForceApply">Recalculcate all hardware settings.</param>
+        public override void ApplyRegValuesToHw(bool ForceApply)
+        {
+            SoftwareTriggerIfPropertySet(DebugTrigger.ApplyRegValuesToHw);
+
+            if (ABus.AnyRegSettingsDirty)
+                ABus.ApplyRegValuesToHw(ForceApply);
+
+            if (IsRecording == true)
+                RecordingDriver.EnablePeerForwarding();
+
+            mModulator.ApplyRegValuesToHw(ForceApply);
+
+            m_rfioSubModule.ApplyRegValuesToHw(ForceApply);
+
+            if (AnyRegSettingsDirty_Common)
+                ApplyRegValuesToHw_CommonOnly(ForceApply);
+
+            ApplyRegValuesToHw(ActiveDriver, Reg, ForceApply);
+
+            if (IsRecording == true)
+                RecordingDriver.DisablePeerForwarding();
+
+            SoftwareTriggerIfPropertySet(DebugTrigger.ApplyRegValuesToHw_Exit);
+        }
+
         #endregion
-        readonly Impairments mImpairments = new Impairments();
-	}
+
+        #region IModuleServices Members
+
+        /// <summary>
+        /// Get a long integer attribute.
+        /// </summary>
+        /// <param name="Name">The name oh the string attribute.</param>
+        /// <returns>The long integer attribute value.</returns>
+        public virtual long GetAttributeLong(string Name)
+        {
+            throw new NotImplementedException("GetAttributeLong not implemented");
+        }
+
+        /// <summary>
+        /// Get a double attribute.
+        /// </summary>
+        /// <param name="Name">The name oh the string attribute.</param>
+        /// <returns>The double integer attribute value.</returns>
+        public virtual double GetAttributeDouble(string Name)
+        {
+            throw new NotImplementedException("GetAttributeDouble not implemented");
+        }
+
+        #endregion
+
+        #region Submodule Properties
+
+        /// <summary>
+        /// Get the object model for the Baseband Generator submodule
+        /// </summary>
+        public BBG_SubModule BBG
+        {
+            get { return m_BBG; }
+        }
+
+        /// <summary>
+        /// Get the object model for the Modulator submodule
+        /// </summary>
+        public ModulatorSubModule Modulator
+        {
+            get { return mModulator; }
+        }
+
+        /// <summary>
+        /// Get the object model for the RFIO submodule.
+        /// </summary>
+        /// 
+        public RFIO_SubModule RFIO
+        {
+            get { return m_rfioSubModule; }
+        }
+
+        #endregion
+
+        public SourceCal SourceCalibrationModel { get; private set; }
+
+        public new SourceReg Reg
+        {
+            get { return (SourceReg)base.CommonReg; }
+        }
+
+        public SourceABus ABus
+        {
+            get { return (SourceABus)mABus; }
+            set { mABus = value; }
+        }
+
+        protected static TriggerSource[] TriggerSupportedSources(LogicalTrigger which)
+        {
+            switch (which)
+            {
+                case LogicalTrigger.Core0:
+                    return mTriggerSources1;
+                case LogicalTrigger.Core1:
+                    return mTriggerSources2;
+                case LogicalTrigger.Core2:
+                    return mTriggerSources3;
+                case LogicalTrigger.Core3:
+                    return mTriggerSources4;
+                case LogicalTrigger.Core4:
+                    return mTriggerSources5;
+                case LogicalTrigger.Core5:
+                    return mTriggerSources6;
+                case LogicalTrigger.Core6:
+                    return mTriggerSources7;
+                default:
+                    throw new InternalApplicationException(
+                        string.Format("Unsupported LogicalTriggers ({0})", which));
+            }
+        }
+
+        protected static int TriggerSourceToSelect(TriggerSource source)
+        {
+            switch (source)
+            {
+                case TriggerSource.Ext1:
+                    return 0;
+                case TriggerSource.Ext2:
+                    return 16;
+                case TriggerSource.AdvTrg:
+                    return 17;
+                case TriggerSource.Ext1Rising:
+                    return 19;
+                case TriggerSource.Ext2Rising:
+                    return 20;
+                case TriggerSource.Command:
+                    return 1;
+                case TriggerSource.Timer:
+                    return 18;
+
+                //
+                // Cradle trigger lines
+                //
+                case TriggerSource.C2S_USER_TR1:
+                    return 12;
+                case TriggerSource.C2S_USER_TR2:
+                    return 13;
+                case TriggerSource.C2S_USER_TR3:
+                    return 14;
+                case TriggerSource.C2S_USER_TR4:
+                    return 15;
+                case TriggerSource.C2S_USER_TR5:
+                    return 8;
+                case TriggerSource.C2S_USER_TR6:
+                    return 9;
+                case TriggerSource.C2S_USER_TR7:
+                    return 10;
+                case TriggerSource.C2S_USER_TR8:
+                    return 11;
+                case TriggerSource.C2S_USER_TR9:
+                    return 4;
+                case TriggerSource.C2S_USER_TR10:
+                    return 5;
+                case TriggerSource.C2S_USER_TR11:
+                    return 6;
+                case TriggerSource.C2S_USER_TR12:
+                    return 7;
+
+                case TriggerSource.Ext3Rist:
+                    return 3;
+
+                case TriggerSource.RxTriggerEvent:
+                    return 2;
+
+                case TriggerSource.ExtTriggerGroup1:
+                    return 21;
+                case TriggerSource.ExtTriggerGroup2:
+                    return 22;
+                case TriggerSource.ExtTriggerGroup3:
+                    return 23;
+                case TriggerSource.ExtTriggerGroup4:
+                    return 24;
+                default:
+                    throw new InternalApplicationException(
+                            string.Format(
+                                "Unsupported TriggerSource ({0}), should have been detected in Validate()", source));
+            }
+        }
+    }
 }
