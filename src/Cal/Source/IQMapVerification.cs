@@ -252,7 +252,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                         tw.WriteLine("Freq(MHz),Signal Amplitude(dBm),LO Amplitude(dBm),LO Delta(dB),LO Pass/Fail,Image Amplitude(dBm),Image Delta(dB),Image Pass/Fail,IOffset,QOffset,ReceiverPower,FeGainState");
                         for (int i = 0; i < frequencies.Count; ++i)
                         {
-                            tw.Write((frequencies[i].frequencyValue / 1E6).ToString() + ",");
+                            tw.Write((frequencies[i].frequencyValue / 1E6).ToString(CultureInfo.InvariantCulture) + ",");
                             tw.Write(signalAmp[i].ToString(CultureInfo.InvariantCulture) + ",");
                             tw.Write(loAmp[i].ToString(CultureInfo.InvariantCulture) + ",");
                             tw.Write(deltaLoPower[i].ToString(CultureInfo.InvariantCulture) + ",");
