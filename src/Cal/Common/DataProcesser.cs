@@ -144,8 +144,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                 //AP
                 for (int j = 0; j < mData.Length; ++j)
                 {
-                    double f = mData[j][i].re;
-                    f = Math.Atan2(mData[j][i].im, f);
+                    double f = Math.Atan2(mData[j][i].im, mData[j][i].re);
                     temp += f.ToString(CultureInfo.InvariantCulture) + ",";
                 }
                 str.AppendLine(temp);
