@@ -146,12 +146,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
 
         internal bool ResetTables()
         {
-            long tableNumber = 0;
-            while (tableNumber < mDataSet.Tables.Count)
-            {
-                ResetTable((int)tableNumber + 1);
-                tableNumber++;
-            }
+            ResetTable(1);      // resets every path's data and redraws every table
             return true;
         }
 
