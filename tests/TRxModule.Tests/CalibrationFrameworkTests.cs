@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
@@ -220,6 +222,14 @@ namespace TRxModule.Tests
                 model.Selected = false;
                 models.AllowDefaultWrites = false;
             }
+        }
+
+        [Fact]
+        public void CalDataHoldingATypeOtherThanCalDataIsNotRead()
+        {
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, new System.Collections.Hashtable());
+            Assert.Throws<SerializationException>(() => RfDanlCal.Deserialize(stream.ToArray()));
         }
 
         [Fact]

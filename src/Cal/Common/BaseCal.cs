@@ -483,7 +483,27 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                     }
                 }
 
-                return null;
+                // only the calibration data's own types, and the values and collections they are made of, are read
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsCalDataType(type))
+                {
+                    throw new SerializationException("Calibration data may not hold the type " + typeName);
+                }
+                return type;
+            }
+
+            private static bool IsCalDataType(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsCalDataType(type.GetElementType());
+                }
+                if (type.IsGenericType && type.Namespace == "System.Collections.Generic" && type.Assembly == typeof(object).Assembly)
+                {
+                    return type.GetGenericArguments().All(IsCalDataType);
+                }
+                return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
+                    || type == typeof(TimeSpan) || type == typeof(Complex) || type.Assembly == typeof(BaseCal).Assembly;
             }
         }  
         #endregion
