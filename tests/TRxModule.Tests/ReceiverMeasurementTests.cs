@@ -1,10 +1,12 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Agilent.MimeVia.ModuleDriver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Acquisition;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Digitizer;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.DownConverter;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
+using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Peer2Peer;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Receiver;
 using Agilent.ModularInstruments.Common.IO;
@@ -288,13 +290,23 @@ namespace TRxModule.Tests
             Assert.Equal(-170 + 0.95, Rx.GetDanlValue(1050e6, -60, RFIOPath.PathFullDuplex1, false), 1e-9);
             Assert.Equal(-170 + 12 + 2, Rx.GetDanlValue(5e9, 20, RFIOPath.PathFullDuplex1, false), 1e-9);
             Assert.ThrowsAny<Exception>(() => Rx.GetDanlValue(1e9, 0, RFIOPath.PathTx1, false));
-            Rx.ReceiverCalibrationModel.RfDanlCal.SetDefaultValues();
+            // cal data stored without the Rx1 table: Rx1 reads full duplex port 2's data
+            RfDanlCal danl = Rx.ReceiverCalibrationModel.RfDanlCal;
+            FieldInfo rx1 = typeof(RfDanlCal).GetField("m_PORT_RX1_DANL", BindingFlags.NonPublic | BindingFlags.Instance);
+            rx1.SetValue(danl, null);
+            RfDanlCal loaded = RfDanlCal.Deserialize(danl.Serialize());
+            rx1.SetValue(danl, new double[rows, 3]);
+            Assert.Equal(-170 + 3.5 + 0.95, loaded.QueryDanl(1050e6, -32.5, RFIOPath.PathRx1, false), 1e-9);
+            danl.SetDefaultValues();
         }
 
         private void RfDanlCalTable(params double[][] columns)
         {
             for (int c = 0; c < columns.Length; c++)
+            {
                 Rx.ReceiverCalibrationModel.RfDanlCal.SetTableColumn(1, c, columns[c]);    // table 1: full duplex port 1
+                Rx.ReceiverCalibrationModel.RfDanlCal.SetTableColumn(2, c, columns[c]);    // table 2: full duplex port 2
+            }
         }
 
         [Fact]

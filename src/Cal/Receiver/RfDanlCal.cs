@@ -110,12 +110,14 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 retVal.m_PORT_HD2_DANL = new double[m_Danl_NUMBER, m_Column_NUMBER];
                 retVal.m_PORT_Loopback1_DANL = new double[m_Danl_NUMBER, m_Column_NUMBER];
                 retVal.m_PORT_Loopback2_DANL = new double[m_Danl_NUMBER, m_Column_NUMBER];
+                retVal.m_PORT_RX1_DANL = new double[m_Danl_NUMBER, m_Column_NUMBER];
                 retVal.SetDefaultValues();
             }
             else
             {
                 retVal.CopyCalData(retVal.m_PORT_FD1_DANL, ref retVal.m_PORT_FD3_DANL);
                 retVal.CopyCalData(retVal.m_PORT_FD2_DANL, ref retVal.m_PORT_FD4_DANL);
+                retVal.CopyCalData(retVal.m_PORT_FD2_DANL, ref retVal.m_PORT_RX1_DANL);
             }
             return retVal;
         }
@@ -251,6 +253,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                     m_PORT_FD2_DANL[i, j] = hdValue2;
                     m_PORT_FD3_DANL[i, j] = hdValue2;
                     m_PORT_FD4_DANL[i, j] = hdValue2;
+                    m_PORT_RX1_DANL[i, j] = hdValue2;
                     m_PORT_HD1_DANL[i, j] = hdValue1;
                     m_PORT_HD2_DANL[i, j] = hdValue1;
                     m_PORT_Loopback1_DANL[i, j] = loopBackValue;
