@@ -122,6 +122,13 @@ namespace TRxModule.Tests
             Assert.Equal(CalDataSources.Align, cal.DataSource);
 
             Expect(AlignDoneStatusEnum.Complete, Run(cal, Verify), "IF Flatness: test 5919.999MHz!");
+
+            // an impulse captured gives a flat spectrum: the signal out of the band fails at each frequency, not only at the first of its bandwidth
+            int[] impulse = new int[1 << 16];
+            impulse[0] = 0x10001000;
+            mFixture.ReceiverSession.MoveOut32((short)AddressSpace.Cap0Output, 0, impulse.Length, impulse, 0);
+            Expect(AlignDoneStatusEnum.Error, Run(cal, Verify), "Signal delta 0 <= 40 at 398.33MHz");
+            NoSignalCaptured();
         }
 
         [Fact]

@@ -350,6 +350,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
             double ignoreStart = mUsePxa ? 15e6 : 15e6;
             double samplingCLK = mUsePxa ? 200e6: 200e6;
             bool firstTimeFlage = true;
+            int alignBWStartMask = 0;
+            int alignBWEndMask = Amplitudes[0].Length;
 
             for (int i = 0; i < TotalSize; i++)
             {
@@ -359,8 +361,6 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                 bool display = false;
                 bool displayErrImg = false;
                 bool displayErrSig = false;
-                int alignBWStartMask = 0;
-                int alignBWEndMask = Amplitudes[0].Length;
                 if (firstTimeFlage || alignBWIndexPreviousIndex != alignBWIndex)
                 {
                     firstTimeFlage = false;
