@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Common;
@@ -313,5 +314,12 @@ namespace TRxModule.Tests
         }
 
         #endregion
+
+        [Fact]
+        public void PowerSensorZeroEndsWithAnErrorWhenTheSensorDoesNotAnswer()
+        {
+            Task zero = Task.Run(() => new USBPwrSensor(0).Zero(false));
+            Assert.Throws<AggregateException>(() => zero.Wait(TimeSpan.FromSeconds(10)));
+        }
     }
 }

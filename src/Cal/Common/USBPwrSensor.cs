@@ -81,8 +81,11 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             {
                 tx_buffer = StrToBytes("*OPC?\n");
                 AgVisa32.viWrite(vi, tx_buffer, tx_buffer.Length, out retCount);
-                AgVisa32.viRead(vi, out myBuffer, 1024);
-            } while (myBuffer != "1\n");
+                if (AgVisa32.viRead(vi, out myBuffer, 1024) < AgVisa32.VI_SUCCESS)
+                {
+                    throw new Exception("The power sensor did not answer while zeroing.");
+                }
+            } while (myBuffer.Trim().TrimStart('+') != "1");
 
             tx_buffer = StrToBytes("CAL:ZERO:TYPE INT\n");
             AgVisa32.viWrite(vi, tx_buffer, tx_buffer.Length, out retCount);
