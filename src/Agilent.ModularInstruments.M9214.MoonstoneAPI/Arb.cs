@@ -773,7 +773,7 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
                 if (val != m_SymbolCounterSize)
                 {
                     m_SymbolCounterSize = val;
-                    m_NeedApply = ApplyMasks.ApplySymbolMapControl;
+                    m_NeedApply |= ApplyMasks.ApplySymbolMapControl;
                     bNeedsValidate = true;
                 }
             }
@@ -788,7 +788,7 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
                 if (val != m_SymbolSize)
                 {
                     m_SymbolSize = val;
-                    m_NeedApply = ApplyMasks.ApplySymbolMapControl;
+                    m_NeedApply |= ApplyMasks.ApplySymbolMapControl;
                     bNeedsValidate = true;
                 }
             }

@@ -156,6 +156,30 @@ namespace TRxModule.Tests
         }
 
         [Fact]
+        public void ArbChangesMadeBeforeItsSymbolSizesChangeAreWrittenToo()
+        {
+            Arb arb = Source.BBG.Channels[0].Arb;
+            var accumulation = Source.BBG.Reg.DownUpSampling.Field(2);
+            var upSample = Source.BBG.Reg.DownUpSampling.Field(1);
+            try
+            {
+                arb.AccumulationCount = 3;
+                arb.SymbolCounterSize = 1;
+                arb.Apply(Source.BBG.RegDriver, false);
+                Assert.Equal(2, accumulation.Read());
+                arb.UpSample1Count = 5;
+                arb.SymbolSize = 3;
+                arb.Apply(Source.BBG.RegDriver, false);
+                Assert.Equal(4, upSample.Read());
+            }
+            finally
+            {
+                arb.Reset();
+                arb.Apply(Source.BBG.RegDriver, false);
+            }
+        }
+
+        [Fact]
         public void ImpairmentsAreClippedToTheirLimitsAndTheBbgWritesTheOffsets()
         {
             IImpairments impairments = Source.Impairments;
