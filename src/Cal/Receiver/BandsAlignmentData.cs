@@ -70,7 +70,10 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
             int totalNumber = 0;
             foreach (var item in AlignDataList)
             {
-                totalNumber += item.Frequencies.Length;
+                if (item.Frequencies != null)
+                {
+                    totalNumber += item.Frequencies.Length;
+                }
             }
             return totalNumber;
         }

@@ -451,14 +451,14 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 if (configures[j].Frequencies != null)
                 {
                     result[j] = new double[configures[j].Frequencies.Length][];
-                }
-                foreach (var item in configures[j].Frequencies)
-                {
-                    fs.Add(item);
-                }
-                for (int i = 0; i < configures[j].Frequencies.Length; i++)
-                {
-                    bs.Add(configures[j].Band);
+                    foreach (var item in configures[j].Frequencies)
+                    {
+                        fs.Add(item);
+                    }
+                    for (int i = 0; i < configures[j].Frequencies.Length; i++)
+                    {
+                        bs.Add(configures[j].Band);
+                    }
                 }
                 result[j] = Align(configures[j].Frequencies, ifbw, configures[j].Band, configures[j].IFAttIndex);
             }
