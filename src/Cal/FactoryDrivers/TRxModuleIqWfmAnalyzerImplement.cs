@@ -651,6 +651,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
             catch
             {
                 // Errors during acquisition leave the trace data as it is and are not reported.
+                rawTraceData = mRawTraceData;
             }
 
             return rawTraceData;
