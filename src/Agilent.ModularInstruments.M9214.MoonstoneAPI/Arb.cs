@@ -478,6 +478,7 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
             else
             {
                 string s = string.Format("Arb Data type:{0}, not currently supported.", arr.GetType().ToString());
+                throw new NotSupportedException(s);
             }
         }
 

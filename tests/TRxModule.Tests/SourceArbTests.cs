@@ -150,6 +150,7 @@ namespace TRxModule.Tests
             arb.BlockRamSegmentList.Clear();
             arb.BlockRamSegmentList.Add(segment);
             arb.SetMemory(segment, 0, new ArraySegment<double>(new[] { 0.5, 0.25, 0.5, 0.25, 0, 0, 0, 0 }), new ArraySegment<byte>(new byte[] { 0x5, 0xA, 0, 0 }));
+            Assert.Contains("not currently supported", Error(() => arb.SetMemory(segment, 0, new ArraySegment<long>(new long[8]))));
             arb.BlockRamSegmentList.Clear();
             int at = BlockRamAddress + segment.MemoryAddress * 8;
             Assert.Equal(new[] { 0x40000005, 0x20000000, 0x4000000A, 0x20000000 }, Enumerable.Range(0, 4).Select(i => mFixture.SourceSession.Memory[at + 4 * i]));
