@@ -142,6 +142,7 @@ namespace TRxModule.Tests
         [InlineData(false, CalDataSources.User, "2ndLOATTDefault")]
         [InlineData(false, CalDataSources.File, "2ndLOATTDefault")]
         [InlineData(false, CalDataSources.DebugFile, "2ndLOATTDefault")]
+        [InlineData(false, CalDataSources.File, "PORT_FD1_DANL")]
         public void CalTablesWrittenToAStoreLoadBackTheSameAndAreGoneOnceDeleted(bool source, CalDataSources store, string tableName)
         {
             CalModelCollection models = Models(source);

@@ -290,6 +290,7 @@ namespace TRxModule.Tests
             Assert.Equal(-170 + 0.95, Rx.GetDanlValue(1050e6, -60, RFIOPath.PathFullDuplex1, false), 1e-9);
             Assert.Equal(-170 + 12 + 2, Rx.GetDanlValue(5e9, 20, RFIOPath.PathFullDuplex1, false), 1e-9);
             Assert.ThrowsAny<Exception>(() => Rx.GetDanlValue(1e9, 0, RFIOPath.PathTx1, false));
+            Assert.Equal(-170 + 3.5 + 0.95, Rx.GetDanlValue(1050e6, -32.5, RFIOPath.PathRx1, false), 1e-9);
             // cal data stored without the Rx1 table: Rx1 reads full duplex port 2's data
             RfDanlCal danl = Rx.ReceiverCalibrationModel.RfDanlCal;
             FieldInfo rx1 = typeof(RfDanlCal).GetField("m_PORT_RX1_DANL", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -297,7 +298,7 @@ namespace TRxModule.Tests
             RfDanlCal loaded = RfDanlCal.Deserialize(danl.Serialize());
             rx1.SetValue(danl, new double[rows, 3]);
             Assert.Equal(-170 + 3.5 + 0.95, loaded.QueryDanl(1050e6, -32.5, RFIOPath.PathRx1, false), 1e-9);
-            danl.SetDefaultValues();
+            danl.ClearAllTableContent();
         }
 
         private void RfDanlCalTable(params double[][] columns)
@@ -306,6 +307,7 @@ namespace TRxModule.Tests
             {
                 Rx.ReceiverCalibrationModel.RfDanlCal.SetTableColumn(1, c, columns[c]);    // table 1: full duplex port 1
                 Rx.ReceiverCalibrationModel.RfDanlCal.SetTableColumn(2, c, columns[c]);    // table 2: full duplex port 2
+                Rx.ReceiverCalibrationModel.RfDanlCal.SetTableColumn(9, c, columns[c]);    // table 9: Rx1
             }
         }
 

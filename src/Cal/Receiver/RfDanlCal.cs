@@ -26,6 +26,8 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         double[,] m_PORT_FD3_DANL = new double[m_Danl_NUMBER, m_Column_NUMBER];
         double[,] m_PORT_FD4_DANL = new double[m_Danl_NUMBER, m_Column_NUMBER];
         double[,] m_PORT_RX1_DANL = new double[m_Danl_NUMBER, m_Column_NUMBER];
+        [NonSerialized]
+        bool mDefaultsLoaded;
 
         #endregion
 
@@ -67,7 +69,12 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
 
         public override void FinishConstruction()
         {
-            SetDefaultValues();
+            // the defaults fill a new cal once; stored data that was loaded stays
+            if (!mDefaultsLoaded)
+            {
+                SetDefaultValues();
+                mDefaultsLoaded = true;
+            }
         }
 
         public override int NumberOfTables
@@ -94,6 +101,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
 
             RfDanlCal retVal = ObjectFormatter.Deserialize(ms) as RfDanlCal;
             retVal.OnDeserialized();
+            retVal.mDefaultsLoaded = true;
             if ((retVal.m_PORT_FD1_DANL.GetLength(0) != m_Danl_NUMBER)
                  || (retVal.m_PORT_FD2_DANL.GetLength(0) != m_Danl_NUMBER)
                  || (retVal.m_PORT_HD1_DANL.GetLength(0) != m_Danl_NUMBER)
@@ -148,6 +156,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 GenerateTables();
 
             this.SetDefaultValues();
+            GenerateTables();
             return true;
         }
 
@@ -306,6 +315,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
 
             GenerateRfDanlCalTable(m_dataSet, "PORT_FD3_DANL", this.m_PORT_FD3_DANL);
             GenerateRfDanlCalTable(m_dataSet, "PORT_FD4_DANL", this.m_PORT_FD4_DANL);
+            GenerateRfDanlCalTable(m_dataSet, "PORT_RX1_DANL", this.m_PORT_RX1_DANL);
         }
         private void TransTableNumber(out double[,] TargetPort, int tableNumber)
         {
@@ -337,6 +347,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                     break;
                 case 8:
                     TargetPort = m_PORT_FD4_DANL;
+                    break;
+                case 9:
+                    TargetPort = m_PORT_RX1_DANL;
                     break;
 
             }
