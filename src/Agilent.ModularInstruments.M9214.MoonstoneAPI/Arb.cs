@@ -99,43 +99,49 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
                 //////////////////////////////////////////////////////////
                 // DRAM
                 BitField cryptEn = null;
-                if (decrypt)
+                try
                 {
-                    cryptEn = (BitField)m_SourceModule.Reg.Control.Field(ControlBF_BBG.CryptEn);
-                    cryptEn.Write(1);
-                    // Initialize the crypto pipeline keys before writing encrypted samples.
-                    var key=m_SourceModule.Encryption.InitAppKey();
-                    m_SourceModule.Reg.AppKeyLower.Write((int)(key&0xFFFFFFFF));
-                    m_SourceModule.Reg.AppKeyUpper.Write((int)((key>>32)&0xFFFFFFFF));
-                }
-
-
-                // length of the resutls in 64-bit words, must be quad-aligned
-                length = (length + 3) & ~3;
-
-
-                // if this is raw data and fits the size then so we can take a quick path
-                if (segment.Raw && arbData is ArraySegment<int> && arbData.Count == length * 2 && !decrypt)
-                {
-                    m_txFpga.WriteDram(outIndex, arbData);
-                }
-                else
-                {
-                    // the input may not be quad-aligned
-                    // so we must use the result array in this case
-                    int[] result = new int[length * 2];
-
-                    ConvertData(arbData.Array, arbData.Offset, word32Length, result, 0, segment.DataFormat, segment.Raw, marks, newPureRawData);
                     if (decrypt)
                     {
-                        for (int i = 0; i < result.Length; i++)
-                            result[i]=m_SourceModule.Encryption.Encrypt(result[i]);
+                        cryptEn = (BitField)m_SourceModule.Reg.Control.Field(ControlBF_BBG.CryptEn);
+                        cryptEn.Write(1);
+                        // Initialize the crypto pipeline keys before writing encrypted samples.
+                        var key=m_SourceModule.Encryption.InitAppKey();
+                        m_SourceModule.Reg.AppKeyLower.Write((int)(key&0xFFFFFFFF));
+                        m_SourceModule.Reg.AppKeyUpper.Write((int)((key>>32)&0xFFFFFFFF));
                     }
-                    m_txFpga.WriteDram(outIndex, new ArraySegment<int>(result));
-                }
 
-                if (decrypt)
-                    cryptEn.Write(0);
+
+                    // length of the resutls in 64-bit words, must be quad-aligned
+                    length = (length + 3) & ~3;
+
+
+                    // if this is raw data and fits the size then so we can take a quick path
+                    if (segment.Raw && arbData is ArraySegment<int> && arbData.Count == length * 2 && !decrypt)
+                    {
+                        m_txFpga.WriteDram(outIndex, arbData);
+                    }
+                    else
+                    {
+                        // the input may not be quad-aligned
+                        // so we must use the result array in this case
+                        int[] result = new int[length * 2];
+
+                        ConvertData(arbData.Array, arbData.Offset, word32Length, result, 0, segment.DataFormat, segment.Raw, marks, newPureRawData);
+                        if (decrypt)
+                        {
+                            for (int i = 0; i < result.Length; i++)
+                                result[i]=m_SourceModule.Encryption.Encrypt(result[i]);
+                        }
+                        m_txFpga.WriteDram(outIndex, new ArraySegment<int>(result));
+                    }
+                }
+                finally
+                {
+                    // the decipher is switched off again whatever happened, or later plain uploads would go through it
+                    if (decrypt && cryptEn != null)
+                        cryptEn.Write(0);
+                }
             }
             else
             {

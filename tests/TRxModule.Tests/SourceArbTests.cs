@@ -152,6 +152,11 @@ namespace TRxModule.Tests
             arb.SetMemory(segment, 0, new ArraySegment<double>(new[] { 0.5, 0.25, 0.5, 0.25, 0, 0, 0, 0 }), new ArraySegment<byte>(new byte[] { 0x5, 0xA, 0, 0 }));
             Assert.Contains("not currently supported", Error(() => arb.SetMemory(segment, 0, new ArraySegment<long>(new long[8]))));
             arb.BlockRamSegmentList.Clear();
+            var dram = new MemorySegment(4, ArbDataFormat.IQ64Bit);
+            arb.DramSegmentList.Add(dram);
+            Error(() => arb.SetMemory(dram, 0, new ArraySegment<long>(new long[8]), true));
+            arb.DramSegmentList.Remove(dram);
+            Assert.Equal(0, Source.BBG.Reg.Control.Field(ControlBF_BBG.CryptEn).Read());   // a failed encrypted upload leaves the decipher off
             int at = BlockRamAddress + segment.MemoryAddress * 8;
             Assert.Equal(new[] { 0x40000005, 0x20000000, 0x4000000A, 0x20000000 }, Enumerable.Range(0, 4).Select(i => mFixture.SourceSession.Memory[at + 4 * i]));
         }
