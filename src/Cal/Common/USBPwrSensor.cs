@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using Agilent.ModularInstruments.Common.IO;
 
@@ -180,7 +181,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             tx_buffer = StrToBytes(FetchCommand.ToString());
             AgVisa32.viWrite(vi, tx_buffer, tx_buffer.Length, out retCount);
             // Configure the power meter:
-            tx_buffer = StrToBytes(":FREQ " + ((freq * 1e-6).ToString("F1")) + " MHz\n");
+            tx_buffer = StrToBytes(":FREQ " + ((freq * 1e-6).ToString("F1", CultureInfo.InvariantCulture)) + " MHz\n");
             AgVisa32.viWrite(vi, tx_buffer, tx_buffer.Length, out retCount);
             // decide which range we should be in:
             tx_buffer = expected_level < -10 ? StrToBytes("SENS:POW:AC:RANG 0\n") : StrToBytes("SENS:POW:AC:RANG 1\n");
@@ -201,7 +202,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             }            // for                  i
 
             double ret = 1000;
-            try { ret = Convert.ToDouble(rx); }
+            try { ret = Convert.ToDouble(rx, CultureInfo.InvariantCulture); }
             catch // trap for Bad Value exception
             {
                 // read out any errors so they don't pop up later:
@@ -274,7 +275,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
             {
                 StringBuilder FreqCommand = new StringBuilder();
                 FreqCommand.Append(":FREQ ");
-                FreqCommand.Append(freq.ToString());
+                FreqCommand.Append(freq.ToString(CultureInfo.InvariantCulture));
                 FreqCommand.Append("\n");
                 tx_buffer = StrToBytes(FreqCommand.ToString());
                 AgVisa32.viWrite(vi, tx_buffer, tx_buffer.Length, out retCount);
@@ -341,7 +342,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Common
                 curRes = 1000;
                 try
                 {
-                    curRes = Convert.ToDouble(rx);
+                    curRes = Convert.ToDouble(rx, CultureInfo.InvariantCulture);
                 }
                 catch // trap for Bad Value exception
                 {
