@@ -76,7 +76,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Source
 
                     foreach (string s in itemLine)
                     {
-                        samples[i] = Double.Parse(s);
+                        samples[i] = Double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                         if (++i == maxWaves)
                             break;
                     }

@@ -11,6 +11,7 @@ using Agilent.ModularInstruments.Receiver;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Modulator;
 using Agilent.MimeVia.ModuleDriver.TRxModule.Boards.Rfio;
 using System.IO;
+using System.Globalization;
 
 namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
 {
@@ -813,7 +814,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
 
                 for (int i = 0; i < mFrequecies.Length; i++)
                 {
-                    sb.Append(string.Format("{0:f4},",mFrequecies[i]/1e6));
+                    sb.Append(string.Format(CultureInfo.InvariantCulture, "{0:f4},",mFrequecies[i]/1e6));
                 }
                 sb.Append("\n");
             }
@@ -825,7 +826,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                     if (i < dataToProcess[j].Length)
                     {
                        
-                        sb.Append(string.Format("{0:f4},",  dataToProcess[j][i]));
+                        sb.Append(string.Format(CultureInfo.InvariantCulture, "{0:f4},",  dataToProcess[j][i]));
                     }
                     else
                     {
@@ -917,7 +918,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Source
                 for (int j = 0; j < dataToProcess.Length; j++)
                 {
                     
-                        sb.Append(string.Format("{0:f4},", dataToProcess[j][i]));
+                        sb.Append(string.Format(CultureInfo.InvariantCulture, "{0:f4},", dataToProcess[j][i]));
                  }
               
                 sb.Append("\n");
