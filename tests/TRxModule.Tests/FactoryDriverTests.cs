@@ -266,6 +266,10 @@ namespace TRxModule.Tests
             analyzer.MarkerSetBand(0, 1e12);
             double band = 10 * Math.Log10(trace.Sum(p => Math.Pow(10, p / 10))) - 10 * Math.Log10(3.822108760);
             Assert.Equal(band, analyzer.MarkerPower, 9);
+            double[] kept = trace.ToArray();
+            analyzer.InitiateMeasurement();
+            Assert.NotEqual(kept, analyzer.ReadTrace());
+            Assert.Equal(kept, trace);      // a trace read before keeps its values
 
             analyzer.AutoRange = true;
             driver.WriteLatch("Receiver UseRfCorrection", 0);

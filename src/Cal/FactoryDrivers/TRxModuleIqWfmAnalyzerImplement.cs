@@ -568,7 +568,7 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.FactoryDrivers
             if (mMeasuring == true)
                 WaitForMeasureComplete();
 
-            return mTraceData;
+            return (double[])mTraceData.Clone();
         }
 
         private void DoMeasure()
