@@ -131,9 +131,11 @@ namespace TRxModule.Tests
             var path = RxAlignConstant.RxAlignConfiguration.AlignConfiguration.IFPaths[0].IfPath;
             var filter = RxAlignConstant.RxAlignConfiguration.AlignConfiguration.IfOutfilters[0].IfFilter;
             var messages = new List<string>();
+            Assert.NotNull(Cals.IfAttenCal.DataContent);      // the tables were read before the alignment
             Assert.Equal(AlignDoneStatusEnum.Complete, Run(5, messages));
             Assert.Equal(CalDataSources.Align, Cals.IfAttenCal.DataSource);
             Assert.All(Cals.IfAttenCal.QueryResponse(path, filter, 1), c => Assert.Equal(0.0, c.Mag()));   // the capture held no signal
+            Assert.All(Cals.IfAttenCal.DataContent.Tables[0].Rows[0].ItemArray, v => Assert.Equal(0.0, (double)v));   // and so do its tables
 
             DateTime aligned = Cals.IfAttenCal.TimeStamp;
             Assert.Equal(AlignDoneStatusEnum.Complete, Run(5, messages, -1));

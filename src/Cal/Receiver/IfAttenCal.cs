@@ -272,6 +272,9 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
                 InitializeConfigure();
                 mResponse = new IFAttData(PathNumber, AttNumber, DataNumber, 2);
                 mResponse.IFCenterFrequency = new GetIFCenterFrequency(GetIFCenterFrequency);
+                // the tables are drawn again from the new response when they are next read
+                mIFAttDataSet = null;
+                m_dataSet = null;
                 mAdditionalConfigure = RxAlignConstant.RxAlignConfiguration.IFAttAdditionalCfg;
             }
 
