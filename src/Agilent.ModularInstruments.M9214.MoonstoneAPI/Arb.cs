@@ -139,7 +139,7 @@ namespace Agilent.ModularInstruments.M9214.MoonstoneAPI
                 finally
                 {
                     // the decipher is switched off again whatever happened, or later plain uploads would go through it
-                    if (decrypt && cryptEn != null)
+                    if (cryptEn != null)
                         cryptEn.Write(0);
                 }
             }

@@ -152,9 +152,6 @@ namespace Agilent.MimeVia.ModuleDriver.TRxModule.Cal.Receiver
         #region OCXO Cal object 
         protected override bool ResetTables()
         {
-            if (m_dataSet == null)
-                GenerateTables();
-
             this.SetDefaultValues();
             GenerateTables();
             return true;
